@@ -1,0 +1,7 @@
+namespace weldaZa.Wydruki;
+
+public enum CodeSet
+{
+    CodeA,
+    CodeB,
+}
