@@ -330,7 +330,9 @@ namespace weldaZa.Core.Dane
             string s       => _u.PrzekodujLatin1NaCp1250 ? Kodowanie.DoLatin1(s) : s,
             bool b         => b ? 1 : 0,
             DateTime d     when d == DateTime.MinValue => PustaData,
+#if NET6_0_OR_GREATER
             DateOnly d     => d.ToDateTime(TimeOnly.MinValue),
+#endif
             _              => v
         };
 

@@ -296,10 +296,10 @@ public sealed class Fiskalizacja
             decimal proc = s == "Z" ? 100 : s == "0" ? 0 : stawkiVat.GetValueOrDefault(s, -1);
             StawkaDrukarki? wg = null;
             if (przypisania.TryGetValue(s, out char ch))
-                wg = drukarka.FirstOrDefault(x => x.Litera == ch);
+                wg = drukarka.Cast<StawkaDrukarki?>().FirstOrDefault(x => x!.Value.Litera == ch);
             // Without an assigned letter, the first printer rate with the same value is used. A
             // printer rate of 101 is never chosen, because it is treated as having no rate set.
-            wg ??= drukarka.FirstOrDefault(x => x.Procent == proc && x.Procent != 101);
+            wg ??= drukarka.Cast<StawkaDrukarki?>().FirstOrDefault(x => x!.Value.Procent == proc && x.Value.Procent != 101);
             if (wg is null || wg.Value.Procent == 101)
                 throw new InvalidOperationException(
                     $"Stawka VAT {s} ({(s == "Z" ? "zw." : proc + "%")}) nie ma odpowiednika w drukarce fiskalnej. Sprawdź parametr „stawki drukarki” (111112).");

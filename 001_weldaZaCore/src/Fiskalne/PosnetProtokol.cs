@@ -151,6 +151,13 @@ public sealed class BladDrukarkiException : Exception
 {
     public string Rozkaz { get; }
     public int Kod { get; }
+
+    public BladDrukarkiException(string rozkaz, int kod, string? opis)
+        : base($"Drukarka fiskalna zgłosiła błąd {kod} przy rozkazie „{rozkaz}”" + (opis is null ? "." : $": {opis}."))
+    {
+        Rozkaz = rozkaz;
+        Kod = kod;
+    }
 }
 
 /// <summary>

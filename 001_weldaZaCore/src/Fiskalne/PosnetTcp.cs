@@ -44,7 +44,7 @@ public sealed class PosnetTcp : IDisposable
             _tcp.Dispose();
             _tcp = null;
             throw new IOException($"Nie można połączyć się z drukarką fiskalną {_u.Adres}:{_u.Port} – " +
-                                  (ex is TimeoutException ? "przekroczony czas" : ex.Message), ex);
+                                  (ex is TimeoutException ? "przekroczony czas" : ex.GetBaseException().Message), ex);
         }
         // Only bytes already received are dropped; bytes that arrive later are skipped by the wait
         // for STX.

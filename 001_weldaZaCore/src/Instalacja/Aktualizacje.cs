@@ -108,8 +108,8 @@ public static class Aktualizacje
         {
             odp.EnsureSuccessStatusCode();
             var razem = odp.Content.Headers.ContentLength ?? w.Rozmiar;
-            await using var we = await odp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var wy = File.Create(tymczasowy);
+            using var we = await odp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var wy = File.Create(tymczasowy);
             var bufor = new byte[80 * 1024];
             long pobrano = 0;
             for (int n; (n = await we.ReadAsync(bufor, ct).ConfigureAwait(false)) > 0; )

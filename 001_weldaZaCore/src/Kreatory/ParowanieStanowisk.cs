@@ -59,7 +59,7 @@ public sealed class ParowanieStanowisk
     }
 
     /// <summary>Losuje świeży kod (<c>6 cyfr</c>) i unieważnia poprzedni</summary>
-    public (string Kod, DateTime Do) NowyKod()
+    public (string Kod, DateTime WaznyDo) NowyKod()
     {
         // Range 100000–999999 always gives exactly six digits, e.g. 042017 is never produced.
         var kod = RandomNumberGenerator.GetInt32(100000, 1000000).ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -1,19 +1,6 @@
 namespace weldaZa.Core.Logika;
 
-/// <summary>Rodzaj zmiany w danych rezerwacji z punktu widzenia przetwarzania.</summary>
-public enum RodzajZmiany
-{
-    /// <summary>Zmiany nie mają wpływu na rachunek.</summary>
-    Brak,
-    /// <summary>Zmiana istotna z punktu widzenia rozliczenia.</summary>
-    ZmianaRozliczenia,
-    /// <summary>Zmiana krytyczna.</summary>
-    ZmianaKrytyczna,
-    /// <summary>Zmiana niemożliwa.</summary>
-    ZmianaNiemozliwa
-}
-
 /// <summary>
 /// Pairs the kind of change with a message shown to the user.
 /// </summary>
-public sealed record OcenaZmiany(RodzajZmiany Rodzaj, string Komunikat);
+public sealed record OcenaZmiany(RodzajZmiany Rodzaj, string Komunikat = "");

@@ -266,7 +266,7 @@ namespace weldaZa.Core.Logika
 
             // sprawdź miejsca w docelowym pokoju
             if (r.PokojZajety && poj.LiczbaMiejsc > 0 &&
-                ns.Rezerwacje.IloscZameldowanych(nowyPokojId, nowaData, nowaData.AddDays(pozostaloDni - 1)) >= poj.LiczbaMiejsc)
+                ns.Rezerwacje.IloscZameldowanych(nowyPokojId, nowaData, nowaData.AddDays(pozostaloDni - 1), r.Id) >= poj.LiczbaMiejsc)
                 return WynikOperacji.Blad($"W pokoju {poj.Numer} w wybranym okresie nie można zameldować gościa z powodu braku miejsca.");
 
             if (r.Data > dzis)

@@ -1,4 +1,3 @@
-using weldaZa.Core.Algorytmy;
 using weldaZa.Core.Dane;
 
 namespace weldaZa.Core.Repozytoria;

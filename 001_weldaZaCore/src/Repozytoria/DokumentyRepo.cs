@@ -44,7 +44,7 @@ public sealed class DokumentyRepo
     /// <summary>Maksymalna liczba wierszy listy dokumentów.</summary>
     public const int LimitWierszy = 20000;
 
-    public DataTable Lista(string warunekFiltra, DateTime od, DateTime @do, StatusZaplaty status)
+    public DataTable Lista(string warunekFiltra, DateTime od, DateTime @do, StatusZaplaty status = StatusZaplaty.Wszystkie)
     {
         var warunki = new List<string> { "d.data >= @od", "d.data <= @do" };
         if (!string.IsNullOrWhiteSpace(warunekFiltra) && warunekFiltra.Trim() != "1=1") warunki.Insert(0, $"({warunekFiltra})");
@@ -76,7 +76,7 @@ public sealed class DokumentyRepo
     }
 
     /// <summary>Symbol faktury wystawianej przy zmianie faktury na paragon: parametr 408003, domyślnie „FV” (ddokument.pas).</summary>
-    public string SymbolFakturyDoParagonu() => new ParametryRepo(ms).Tresc(408003, defaultowa: "FV").Trim();
+    public string SymbolFakturyDoParagonu() => new ParametryRepo(ms).Tresc(408003, domyslna: "FV").Trim();
 
     /// <summary>
     /// Zmiana rodzaju dokumentu (paragon↔faktura) – ddokument.pas btnZmianaRodzajuClick. Nadaje nowy numer z właściwego

@@ -123,7 +123,7 @@ public sealed class KasaRepo
     /// <summary>Rezerwacje z przedpłatą, której data wpłaty mieści się w podanym zakresie.</summary>
     /// <param name="rodzaje">2 – rodzaj rezerwacji R lub G, 3 – Z lub M, inne – wszystkie.</param>
     /// <param name="tylkoRozliczone">true – tylko rezerwacje z idem różnym od 0.</param>
-    public DataTable Przedplaty(DateTime od, DateTime @do, int rodzaje, bool tylkoRozliczone)
+    public DataTable Przedplaty(DateTime od, DateTime @do, int rodzaje = 0, bool tylkoRozliczone = false)
     {
         var warunkiRodzaj = rodzaje switch
         {

@@ -348,7 +348,7 @@ public sealed class RaportyRepo
 
     /// <summary>Pokoje wolne danego dnia.</summary>
     /// <param name="takzeZarezerwowane">gdy true, pokoje z rezerwacjami R i G też uznawane za wolne</param>
-    public DataTable PokojeWolne(DateTime dzien, bool takzeZarezerwowane)
+    public DataTable PokojeWolne(DateTime dzien, bool takzeZarezerwowane = false)
     {
         // With takzeZarezerwowane the R and G kinds no longer make a room busy, but the rezerwacje
         // column still counts R bookings for that day.
