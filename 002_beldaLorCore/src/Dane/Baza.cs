@@ -319,8 +319,10 @@ public sealed class Baza
         bool b => b ? 1 : 0,
         // DateTime.MinValue zapisywany jako pusta data
         DateTime d when d == DateTime.MinValue => PustaData,
+#if NET6_0_OR_GREATER
         // DateOnly zapisywany jako DateTime
         DateOnly d => d.ToDateTime(TimeOnly.MinValue),
+#endif
         _ => v,
     };
 

@@ -16,18 +16,18 @@ public interface IKanalFiskalny : IDisposable
     byte[] Odbierz(TimeSpan czas);
 
     /// <summary>Zrywa sesję z drukarką, żeby uzgodnić stan.</summary>
-    bool Odnow() => false;
+    bool Odnow();
 }
 
 /// <summary>Błąd pracy z drukarką fiskalną.</summary>
 public sealed class FiskalnaException : Exception
 {
     /// <summary>
-    /// paragonZamkniety tells the caller that the receipt is known to be closed even though the
+    /// wykonany tells the caller that the receipt is known to be closed even though the
     /// operation failed.
     /// </summary>
-    public FiskalnaException(string message, bool paragonZamkniety = false, Exception? inner = null)
-        : base(message, inner) => ParagonZamkniety = paragonZamkniety;
+    public FiskalnaException(string message, bool wykonany = false, Exception? innerException = null)
+        : base(message, innerException) => ParagonZamkniety = wykonany;
 
     public bool ParagonZamkniety { get; }
 }

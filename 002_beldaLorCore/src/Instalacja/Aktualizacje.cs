@@ -97,8 +97,8 @@ public static class Aktualizacje
         {
             odp.EnsureSuccessStatusCode();
             long razem = odp.Content.Headers.ContentLength ?? w.Rozmiar;
-            await using Stream we = await odp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var wy = File.Create(tymczasowy);
+            using Stream we = await odp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var wy = File.Create(tymczasowy);
             var bufor = new byte[81920];
             long pobrano = 0;
             for (int n; (n = await we.ReadAsync(bufor, ct).ConfigureAwait(false)) > 0;)

@@ -61,7 +61,7 @@ public sealed class UstawieniaPolaczenia
         };
         // host: dopuszczalna postać `host=adres;charset=cp1250` – pierwsza
         // część to host, charset= to zestaw znaków połączenia.
-        foreach (string cz in ini.Czytaj(Sekcja, "host", "").Trim().Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string cz in ini.Czytaj(Sekcja, "host", "").Trim().Split(';').Select(c => c.Trim()).Where(c => c.Length > 0))
         {
             int r = cz.IndexOf('=');
             if (r < 0) { if (u.Host.Length == 0) u.Host = cz; }
@@ -70,7 +70,7 @@ public sealed class UstawieniaPolaczenia
         }
         if (u.CharSet.Length == 0) u.CharSet = "latin1";
         u.Sterownik = ini.Czytaj("NET", "Sterownik", "MySqlData")
-            .Equals("Odbc", StringComparison.OrdinalIgnoreCase) ? RodzajSterownika.Odbc : RodzajSterownika.BezposredniMySql;
+            .Equals("Odbc", StringComparison.OrdinalIgnoreCase) ? RodzajSterownika.Odbc : RodzajSterownika.MySqlData;
         if (int.TryParse(ini.Czytaj("NET", "TimeoutPolecen", ""), out int tp) && tp > 0) u.TimeoutPolecen = tp;
         return u;
     }

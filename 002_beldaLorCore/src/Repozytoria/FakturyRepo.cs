@@ -160,11 +160,11 @@ public sealed class FakturyRepo
         var odbiorcy = wiersze.Select(r => r.Long("kod")).Distinct().ToList();
         return new ProjektFakturyZbiorczej(
             Dokumenty: wiersze.Select(r => r.Long("id")).ToList(),
-            OdbiorcaId: odbiorcy[0],
-            OdbiorcyDlaZaznaczenia: odbiorcy.Count,
+            KodPlatnika: odbiorcy[0],
+            IluPlatnikow: odbiorcy.Count,
             Kwota: wiersze.Sum(r => r.Dec("kwota")),
             Zaplacono: wiersze.Sum(r => r.Dec("zaplata")),
-            DataDok: wiersze.Max(r => r.Data("data") ?? DateTime.Today),
+            Data: wiersze.Max(r => r.Data("data") ?? DateTime.Today),
             Termin: wiersze.Max(r => r.Data("termin") ?? DateTime.Today),
             JuzZafakturowane: wiersze.Where(r => r.Long("idf") > 0).Select(r => r.Str("sdow").Trim()).ToList());
     }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using beldaLor.Core.Baza;
-using beldaLor.Core.Importery.ifk;
 using MySql.Data.MySqlClient;
 
 namespace beldaLor.Core.Repozytoria;

@@ -86,13 +86,13 @@ public sealed class NarzedziaRepo
 
         var potrawy = baza.Zapytanie(
             $"SELECT id, ind_typ, nazw_mat, grupa, {NieMaKol("nazwa")}, {NieMaKol("nieakt")} FROM slpotraw " +
-            $"ORDER BY {(tryb == RozmieszczenieKlawiszy.PoDziale ? "grupa, nazw_mat" : "nazwa, nazw_mat")}")
+            $"ORDER BY {(tryb == RozmieszczenieKlawiszy.WgGrup ? "grupa, nazw_mat" : "nazwa, nazw_mat")}")
             .Rows.Cast<DataRow>()
             .Where(r => !pominNieaktywne || r.Str("nieakt").Trim().ToUpperInvariant() != "T")
             .ToList();
 
         var plan = new List<KlawiszAuto>();
-        if (tryb == RozmieszczenieKlawiszy.PoDziale)
+        if (tryb == RozmieszczenieKlawiszy.WgGrup)
         {
             foreach (var dzial in potrawy.GroupBy(r => r.Str("grupa")))
             {

@@ -87,7 +87,7 @@ public sealed class RaportyRepo
     /// <summary>Dokumenty sprzedaży z płatnikiem, pracownikiem i rozbiciem VAT.</summary>
     public DataTable DokumentySprzedazy(ParametryRaportu p)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p, stawki: true, stawkiVat: true, formy: true, rodzaje: true, magazyny: true);
+        WarunekSql zap = WarunekSql.Dokumenty(vd, p, formy: true, rodzaje: true);
         if (!p.CaleGrupy) zap.Grupa(p, "k.grupa");
         string sql = "SELECT d.id, d.sdow, d.typ, t.symbol AS typ_symbol, t.nazwa AS typ_nazwa, d.data, "
                    + D("datasp", "datasp", "NULL") + ", d.kod, "
@@ -170,8 +170,8 @@ public sealed class RaportyRepo
     /// <summary>Pozycje sprzedaży do raportu - z dokumentem, płatnikiem, netto, VAT i marżą.</summary>
     public DataTable PozycjeSprzedazy(ParametryRaportu p, string dodatkowyWarunek = null)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p, stawki: true, stawkiVat: true, formy: true,
-                                              rodzaje: true, magazyny: true)
+        WarunekSql zap = WarunekSql.Dokumenty(vd, p, formy: true,
+                                              rodzaje: true)
             .Magazyny(p.Magazyny, "o.magazyn").Grupa(p, "p.grupa");
         if (dodatkowyWarunek != null) zap.Dodaj(dodatkowyWarunek);
         string sql = "SELECT o.id, o.idd, d.sdow, t.symbol AS typ_symbol, d.data, " + D("datasp", "datasp", "NULL") + ", d.kod, "
@@ -628,8 +628,8 @@ public sealed class RaportyRepo
     /// <summary>Ilości sprzedanych potraw w okresie, zestawy rozłożone na składniki.</summary>
     public Dictionary<string, decimal> SprzedanePotrawy(ParametryRaportu p)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p, stawki: true, stawkiVat: false,
-                                              formy: p.RodzajeDokumentow.Count > 0, rodzaje: false, magazyny: false)
+        WarunekSql zap = WarunekSql.Dokumenty(vd, p,
+                                              formy: p.RodzajeDokumentow.Count > 0, rodzaje: false)
             .Magazyny(p.Magazyny, "o.magazyn");
         DataTable potrawy = vd.Zapytanie(
             "SELECT o.ind_typ, SUM(o.ilosc) AS ilosc, MAX(p.zestaw) AS zestaw "

@@ -172,7 +172,7 @@ public sealed class ZakupyRepo
 
     /// <summary>
     /// Wystawia dokumenty PZ z zamówienia: jeden dokument na każdą niepustą część planu,
-    /// numer = pierwsze dwa znaki symbolu rodzaju dokumentu + kolejny numer,
+    /// numer wg rodzaju dokumentu (jego wzór albo symbol + kolejny numer),
     /// pozycje do obrpz, zamówienie usuwane.
     /// </summary>
     public List<long> Wystaw(DanePZ d, IReadOnlyList<CzescPZ> czesci)
@@ -184,8 +184,6 @@ public sealed class ZakupyRepo
 
         var rodzaj = wx.Zapytanie("SELECT id, symbol FROM dokseth WHERE id=@id", new { id = d.IdRodzaju });
         if (rodzaj.Rows.Count == 0) throw new InvalidOperationException("Nie wybrano rodzaju dokumentu.");
-        string symbol = rodzaj.Rows[0].Str("symbol").Trim();
-        string prefiks = symbol.Length > 2 ? symbol[..2] : symbol;
         var numeracja = new RozliczenieRepo(wx, wy);
 
         return wx.Transakcja(() =>
@@ -195,9 +193,9 @@ public sealed class ZakupyRepo
             {
                 var sum = czesc.Sumy;
                 // Each part takes its own number inside the transaction, so two parts get two
-                // consecutive numbers. The prefix is at most two characters of the type symbol,
-                // e.g. symbol "PZM" with number 17 gives "PZ17".
-                string nr = prefiks + numeracja.ZwiekszNumer(d.IdRodzaju, d.Filia, DateTime.Today);
+                // consecutive numbers. ZwiekszNumer already gives the full symbol (pattern of the
+                // type, or symbol + number), e.g. symbol "PZ" with number 17 gives "PZ17".
+                string nr = numeracja.ZwiekszNumer(d.IdRodzaju, d.Filia, DateTime.Today);
                 long idd = wx.Wstaw("dokupz", new Dictionary<string, object?>
                 {
                     ["sdow"] = nr, ["typ"] = d.IdRodzaju,

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using beldaLor.Core.Baza;
-using beldaLor.Core.Importery.ifk;
 using MySql.Data.MySqlClient;
 
 namespace beldaLor.Core.Repozytoria;

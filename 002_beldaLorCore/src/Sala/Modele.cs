@@ -22,6 +22,8 @@ public sealed class Klawisz
     public int Kolor2 { get; set; } = 65000;
     public int Czcionka1 { get; set; } = 9;
     public int Czcionka2 { get; set; } = 9;
+    /// <summary>Styl napisu klawisza: 'B' = pogrubiony.</summary>
+    public string Czcionka3 { get; set; } = "";
     public int Tlo { get; set; } = 0xFF0000;
     public string Procedura { get; set; } = "";
 

@@ -346,5 +346,8 @@ public sealed class RezerwacjeRepo
 /// <summary>Zapis rezerwacji nie udał się z powodu rezerwacji innego gościa na ten stolik.</summary>
 public sealed class KolizjaRezerwacjiException : InvalidOperationException
 {
+    public KolizjaRezerwacjiException(List<Rezerwacja> kolizje)
+        : base("Stolik jest już zarezerwowany: " + string.Join("; ", kolizje.Select(k => k.Opis)) + ".") => Kolizje = kolizje;
+
     public List<Rezerwacja> Kolizje { get; }
 }

@@ -150,7 +150,7 @@ public sealed class SalaRepo
             .Cast<System.Data.DataRow>().GroupBy(r => r.Str("stolik").Trim(), StringComparer.OrdinalIgnoreCase);
         foreach (var g in dane)
             wynik[g.Key] = new StanStolika(
-                Ilosc: g.Count(),
+                Zamowien: g.Count(),
                 Osob: g.Sum(r => r.Int("osob")),
                 Opisy: g.Select(r => r.Str("opis").Trim()).Where(o => o.Length > 0).Select(o => o.Length > 20 ? o[..20] : o).ToList());
         return wynik;
