@@ -553,7 +553,7 @@ public sealed class SerwerTelefonow
         // without it the target level is used for both.
         var l0 = biezacy is { Length: > 0 } ? UprawnieniaEkranow.Poziom(Math.Clamp((int)ParametryRepo.Val(biezacy), 1, 99)) : lp;
         var pp = UprawnieniaEkranow.Ustal(sala ? p.PermStoliki : p.PermPotrawy, l0, lp);
-        var tr = sala ? TrybEkranu.Sala : TrybEkranu.Potrawy;
+        var tr = sala ? TrybEkranu.Stoliki : TrybEkranu.Potrawy;
 
         var uk = _k.Sala.Uklad(tr, pp);
         var kl = _k.Sala.Klawisze(tr, pp);
@@ -821,7 +821,7 @@ public sealed class SerwerTelefonow
         if (d.Blad != null) return new DodajPozycjeOdpowiedz { Komunikat = d.Blad };
         // When the rule needs more data (quantity, store and so on) nothing is added; the phone is
         // asked for it and sends the item again.
-        if (d.Wymaga != BrakDanychPotrawy.Nic)
+        if (d.Wymaga != BrakDanychPotrawy.Brak)
             return new DodajPozycjeOdpowiedz
             {
                 Wymaga = d.Wymaga.ToString().ToLowerInvariant(),
