@@ -372,8 +372,8 @@ namespace weldaZa.Core.Logika
             if (!r.JestMeldunkiem) return WynikOperacji.Blad("To nie jest meldunek.");
 
             // Undoing a check-in restores the booking type that matches hourly or nightly
-            // bookings.
-            ns.Rezerwacje.UstawRodzaj(r.Id, r.JestGodzinowa ? "G" : "R");
+            // bookings and clears the occupied marker (set by a group check-in or a re-occupy).
+            ns.Rezerwacje.UstawRodzaj(r.Id, r.JestGodzinowa ? "G" : "R", "");
             ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji, "odwolanie zajecia|net");
             return WynikOperacji.Sukces();
         }
