@@ -812,6 +812,15 @@ namespace CustomGrid
             }
         }
 
+        /// <summary>
+        /// Kolumny wydruku w kolejności DisplayIndex: od pierwszej wyświetlanej, dalej widoczne (jak
+        /// GetFirstColumn(Displayed)/GetNextColumn(Visible), które pod Mono zwracają null).
+        /// </summary>
+        private IEnumerable<DataGridViewColumn> KolumnyWydruku()
+        {
+            return Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).SkipWhile(c => !c.Displayed);
+        }
+
         private void printDocument1_PrintPage(object? sender, PrintPageEventArgs e) // The method that calls the drawing routines
         {
             try
@@ -828,9 +837,7 @@ namespace CustomGrid
                 {
                     // Column geometry is measured once, on the first page, and reused for every
                     // later page, so the header height is that of the last displayed column.
-                    for (DataGridViewColumn? gridCol = Columns.GetFirstColumn(DataGridViewElementStates.Displayed);
-                         gridCol != null;
-                         gridCol = Columns.GetNextColumn(gridCol, DataGridViewElementStates.Visible, DataGridViewElementStates.None))
+                    foreach (DataGridViewColumn gridCol in KolumnyWydruku())
                     {
                         // Wyliczanie szerokości kolumn
                         double counter = ((double)gridCol.Width / (double)iTotalWidth) * iTotalWidth;
@@ -902,9 +909,7 @@ namespace CustomGrid
                             iTopMargin = e.MarginBounds.Top;
                             // Columns are walked in the same order as when arrColumnLefts was
                             // filled, so iCount indexes the matching left and width entries.
-                            for (DataGridViewColumn? GridCol = Columns.GetFirstColumn(DataGridViewElementStates.Displayed);
-                                 GridCol != null;
-                                 GridCol = Columns.GetNextColumn(GridCol, DataGridViewElementStates.Visible, DataGridViewElementStates.None))
+                            foreach (DataGridViewColumn GridCol in KolumnyWydruku())
                             {
                                 if (GridCol.Displayed)
                                 {
@@ -929,9 +934,7 @@ namespace CustomGrid
                         }
                         iCount = 0;
                         //Draw Columns Contents
-                        for (DataGridViewColumn? gridCol = Columns.GetFirstColumn(DataGridViewElementStates.Displayed);
-                             gridCol != null;
-                             gridCol = Columns.GetNextColumn(gridCol, DataGridViewElementStates.Visible, DataGridViewElementStates.None))
+                        foreach (DataGridViewColumn gridCol in KolumnyWydruku())
                         {
                             // Cells are looked up by column name, so two columns sharing a name
                             // would print the same cell twice.

@@ -48,6 +48,7 @@ namespace CustomGrid
         private void NotifyProertyChanged(string property) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property)); }
 
     }
+    public delegate void ColumnSaveEventHandler(object sender, ColumnSaveEventArgs e);
     public class ColumnSaveEventArgs : EventArgs
     {
         public ColumnSaveEventArgs(IEnumerable<CustomGridColumnDO> columnList) { ColumnList = columnList; }

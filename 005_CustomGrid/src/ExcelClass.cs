@@ -28,11 +28,9 @@ namespace CustomGrid
 
         static IEnumerable<DataGridViewColumn> Columns(DataGridView dgv, bool tylkoWidoczne)
         {
-            var state = tylkoWidoczne ? DataGridViewElementStates.Visible : DataGridViewElementStates.None;
-            var col = dgv.Columns.GetFirstColumn(state);
-            // Walking GetFirstColumn/GetNextColumn follows DisplayIndex order, not the Columns
-            // collection order.
-            while (col != null) { yield return col; col = dgv.Columns.GetNextColumn(col, state, DataGridViewElementStates.None); }
+            // Kolejność wg DisplayIndex, nie kolejności kolekcji Columns (GetFirstColumn/GetNextColumn
+            // pod Mono zwracają null).
+            return dgv.Columns.Cast<DataGridViewColumn>().Where(c => !tylkoWidoczne || c.Visible).OrderBy(c => c.DisplayIndex);
         }
 
         static string HeaderText(DataGridViewColumn col)

@@ -63,6 +63,28 @@ namespace CustomGrid
 					}
 					return "";
 				}
+				set
+				{
+					// Odczyt zapisu z historii: tekst w kulturze Culture, "1"/"0" dla pól wyboru.
+					switch (Kontrolka.GetType().Name)
+					{
+						case "TextBox":
+						case "ComboBox":
+						case "Filtr":
+							KontrolkaWartosc = value;
+							break;
+						case "DateTimePicker":
+							KontrolkaWartosc = DateTime.Parse(value, Culture);
+							break;
+						case "NumericUpDown":
+							KontrolkaWartosc = decimal.Parse(value, Culture);
+							break;
+						case "RadioButton":
+						case "CheckBox":
+							KontrolkaWartosc = value == "1";
+							break;
+					}
+				}
 			}
 
 			public void Reset()
