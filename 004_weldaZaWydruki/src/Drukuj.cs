@@ -58,10 +58,10 @@ namespace weldaZa.Wydruki
             this.dt = dt;
 
             //Przeszukuje wzory i biblioteke tabel
-            if (System.IO.File.Exists(UstawieniaWydrukow.KatalogProgramu + cplik))
-                plik = UstawieniaWydrukow.KatalogProgramu + cplik;
-            else if (System.IO.File.Exists(UstawieniaWydrukow.KatalogLokalny + cplik))
-                plik = UstawieniaWydrukow.KatalogLokalny + cplik;
+            if (System.IO.File.Exists(Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'));
+            else if (System.IO.File.Exists(Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'));
 
             string linia;
 
@@ -204,10 +204,10 @@ namespace weldaZa.Wydruki
         {
 
             //Przeszukuje wzory i biblioteke tabel
-            if (File.Exists(UstawieniaWydrukow.KatalogProgramu + cplik))
-                plik = UstawieniaWydrukow.KatalogProgramu + cplik;
-            else if (File.Exists(UstawieniaWydrukow.KatalogLokalny + cplik))
-                plik = UstawieniaWydrukow.KatalogLokalny + cplik;
+            if (File.Exists(Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'));
+            else if (File.Exists(Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'));
 
             StreamWriter streamToPrint = new(plik + "_values.txt", false, Encoding.GetEncoding(1250));
         }
@@ -234,10 +234,10 @@ namespace weldaZa.Wydruki
         public void DrukujStart(DataSet ds, System.String cplik, Dictionary<string, string> d, Dictionary<string, int> wierszeTabel)
         {
             //Przeszukuje wzory i biblioteke tabel
-            if (File.Exists(UstawieniaWydrukow.KatalogProgramu + cplik))
-                plik = UstawieniaWydrukow.KatalogProgramu + cplik;
-            else if (File.Exists(UstawieniaWydrukow.KatalogLokalny + cplik))
-                plik = UstawieniaWydrukow.KatalogLokalny + cplik;
+            if (File.Exists(Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogProgramu, cplik.TrimStart('\\', '/'));
+            else if (File.Exists(Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'))))
+                plik = Path.Combine(UstawieniaWydrukow.KatalogLokalny, cplik.TrimStart('\\', '/'));
 
             string aktualnaTabela = "";
             this.ds = ds;

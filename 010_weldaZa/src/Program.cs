@@ -112,9 +112,9 @@ internal static class Program
             using (var fl = new Formy.FormLogowanie(ctx, ostatni))
             {
                 var w = fl.ShowDialog();
-                // Abort together with ZmienPolaczenie means the user asked to change the
+                // Retry together with ZmienPolaczenie means the user asked to change the
                 // connection, not to quit.
-                if (w == DialogResult.Abort && fl.ZmienPolaczenie)
+                if (w == DialogResult.Retry && fl.ZmienPolaczenie)
                 {
                     using var fp = new Formy.FormPolaczenie(ini, ust);
                     fp.ShowDialog();

@@ -70,7 +70,7 @@ public sealed class DokumentyRepo
     {
         return ms.Zapytanie(
             "SELECT o.id, o.ind_typ, o.usluga, s.nazwa, o.ilosc, s.jm, o.cena, o.upust, "
-            + "ROUND(o.ilosc * o.cena * (100 - o.upust) / 100, 2) AS wartosc, s.vat, s.pkwiu, s.grupa, o.magazyn, o.cena1, o.idt "
+            + "ROUND(o.ilosc * ROUND(o.cena * (100 - o.upust) / 100, 2), 2) AS wartosc, s.vat, s.pkwiu, s.grupa, o.magazyn, o.cena1, o.idt "
             + "FROM obroty o LEFT JOIN slusl s ON o.ind_typ = s.ind_typ WHERE o.idd = @id ORDER BY o.id",
             new { id = idDokumentu });
     }
@@ -195,7 +195,7 @@ public sealed class DokumentyRepo
 
         var poz = ms.Zapytanie(
             "SELECT o.id, o.ind_typ, o.usluga, s.nazwa, o.ilosc, s.jm, o.cena, o.upust, "
-            + "ROUND(o.ilosc * o.cena * (100 - o.upust) / 100, 2) AS wartosc, s.vat, s.pkwiu, s.grupa "
+            + "ROUND(o.ilosc * ROUND(o.cena * (100 - o.upust) / 100, 2), 2) AS wartosc, s.vat, s.pkwiu, s.grupa "
             + $"FROM obroty o LEFT JOIN slusl s ON o.ind_typ = s.ind_typ WHERE o.idd IN ({lista}) ORDER BY o.idd, o.id");
         return (naglowek.Rows.Count > 0 ? naglowek.Rows[0] : null, poz, ids, opisDok);
     }

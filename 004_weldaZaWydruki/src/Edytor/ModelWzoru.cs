@@ -83,7 +83,7 @@ public class ElementWzoru
         RodzajElementu.Licznik => "Liczba porządkowa " + (Zrodlo.StartsWith("~L") ? "(ciągła)" : "w grupie") + ", cyfra = szerokość",
         RodzajElementu.Strona => "Numer strony",
         RodzajElementu.Czcionka => "Zmiana czcionki: nazwa,rozmiar,styl (0 zwykła, 1 pogrubiona, 2 kursywa, 4 podkreślona)",
-        RodzajElementu.Petla => Zrodlo == "~NEX" ? "Koniec pętli" : "Początek pętli po wierszach tabeli (po nim [#4|tabela|pole])",
+        RodzajElementu.Petla => Zrodlo == "~NEX" ? "Początek pętli po wierszach tabeli (po nim [#4|tabela|pole])" : "Koniec pętli",
         RodzajElementu.Grupa => "Tabela pętli i pole grupujące: " + Tabela + "." + NazwaPola + " (zmiana wartości = nowa grupa)",
         RodzajElementu.Sekcja => Zrodlo switch
         { "[#1]" => "Sekcja nagłówka grupy (raz na grupę, przed wierszami)", "[#2]" => "Sekcja wiersza (powtarzana dla każdego wiersza)", "[#3]" => "Sekcja stopki grupy (po ostatnim wierszu grupy)", _ => "Sekcja " + Zrodlo },

@@ -98,7 +98,7 @@ internal sealed class FormAktualizacjaProgramu : Form
     public FormAktualizacjaProgramu(WydanieProgramu w)
     {
         _w = w;
-        Ui.UstawFormularz(this, "Aktualizacja programu", new Size(580, 420), rozmiarStaly: true);
+        Ui.UstawFormularz(this, "Aktualizacja programu", new Size(580, 420), dialog: true);
         var naglowek = new Label
         {
             Dock = DockStyle.Top,
@@ -165,7 +165,7 @@ internal sealed class FormAktualizacjaProgramu : Form
                 _stan.Text = $"Pobieranie… {p.Pobrane / 1048576.0:0.0} MB"
                     + (p.Suma > 0 ? $" z {p.Suma / 1048576.0:0.0} MB" : "");
             });
-            sciezka = await Aktualizacje.Pobierz(_w, progress: postep, anuluj: _anuluj.Token);
+            sciezka = await Aktualizacje.Pobierz(_w, postep: postep, ct: _anuluj.Token);
         }
         catch (OperationCanceledException)
         {

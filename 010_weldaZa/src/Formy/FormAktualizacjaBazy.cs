@@ -74,10 +74,10 @@ public sealed partial class FormAktualizacjaBazy : Form
         foreach (var z in zmiany)
             _lista.Items.Add(z);
         _lista.EndUpdate();
-        var tabel = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.BrakujaceTablice);
-        var kolumn = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.BrakujaceKolumny);
-        var indeksow = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.BrakujaceIndeksyKlucze);
-        var inne = zmiany.Count(z => z.Rodzaj is RodzajZmianyBazy.AlterKolumny or RodzajZmianyBazy.Rozszerzenie);
+        var tabel = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.Tabela);
+        var kolumn = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.Kolumna);
+        var indeksow = zmiany.Count(z => z.Rodzaj == RodzajZmianyBazy.Indeks);
+        var inne = zmiany.Count(z => z.Rodzaj is RodzajZmianyBazy.Poprawka or RodzajZmianyBazy.Dane);
         _naglowek.ForeColor = zmiany.Count == 0 ? Color.DarkGreen : Color.Firebrick;
         _naglowek.Text = zmiany.Count == 0
             ? "Struktura bazy " + _baza.Ustawienia.Baza + " jest zgodna z programem."

@@ -145,7 +145,7 @@ public sealed class FormDokumentKasowy : Form
         {
             // In general mode with no customer passed in, the picker opens at once. Cancelling it
             // leaves the form open with no customer, and Zatwierdz then refuses to save.
-            if (_kontrahent is null && tryb == TrybKasy.ZwykłaWpłata)
+            if (_kontrahent is null && tryb == TrybKasy.WplataWyplata)
                 if (FormGoscie.Wybierz(this, _k) is { } g) UstawKontrahenta(g);
             (_wplacono.Enabled ? _wplacono : _pobrano).Focus();
         };

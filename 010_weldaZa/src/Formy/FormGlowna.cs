@@ -42,8 +42,8 @@ public sealed class FormGlowna : Form
             [105] = ("Koniec pracy", Close),
 
             // Dokumenty
-            [201] = ("Rachunek za pokój", () => Rachunek(TrybRachunku.Pokoj)),
-            [203] = ("Rachunek za usługi", () => Rachunek(TrybRachunku.Uslugi)),
+            [201] = ("Rachunek za pokój", () => Rachunek(TrybRachunku.ZaPokoj)),
+            [203] = ("Rachunek za usługi", () => Rachunek(TrybRachunku.ZaUslugi)),
             [202] = ("Dopisz usługę", () => FormUslugiPokoju.Otworz(this, _k)),
 
             // Raporty .NET
@@ -60,7 +60,7 @@ public sealed class FormGlowna : Form
             [407] = ("Zamknij raport kasowy", ZamknijRaportKasowy),
             [408] = ("Dopłaty do rachunków", () => Pokaz("doplaty", () => new FormDoplaty(_k, 0))),
             [409] = ("Wpłaty / wypłaty", () => { using var d = new FormDokumentKasowy(_k, TrybKasy.WplataWyplata, 0, 0, 0, 0, ""); d.ShowDialog(this); }),
-            [208] = ("Szybki paragon", () => Rachunek(TrybRachunku.Paragon)),
+            [208] = ("Szybki paragon", () => Rachunek(TrybRachunku.SzybkiParagon)),
 
             // Raporty .NET
             [308] = ("Wykaz gości", () => Pokaz("rap308", () => FormRaport.WykazGosci(_k))),
@@ -316,7 +316,9 @@ public sealed class FormGlowna : Form
         var panel = new FlowLayoutPanel
         {
             Location = new Point(36, 150),
-            AutoSize = true,
+            // Stały rozmiar zamiast AutoSize: pod Mono panel z AutoSize układa kafelki w jednym
+            // wierszu i ucina resztę; 1000 px mieści cztery kafelki w wierszu, 430 px – cztery wiersze.
+            Size = new Size(1000, 430),
             MaximumSize = new Size(1000, 0)
         };
         var przyciski = new (string Tekst, string Opis, int Kod)[]

@@ -516,7 +516,7 @@ public sealed partial class FormGrafik : Form
         Dodaj("Otwórz…", () => Otworz(r.Id)).Font = Ui.CzcionkaPogrubiona;
         if (!r.JestMeldunkiem) Dodaj("Zamelduj gościa", () => SzybkieZameldowanie(r.Id), uprawnienie);
         m.Items.Add(new ToolStripSeparator());
-        Dodaj("Rachunek…", () => Rachunek(TrybRachunku.Bezposredni, r.PlatnikId), podpowiedz: "Rachunek za nierozliczone meldunki płatnika i usługi z pokoi").Font = Ui.CzcionkaPogrubiona;
+        Dodaj("Rachunek…", () => Rachunek(TrybRachunku.ZaPokoj, r.PlatnikId), podpowiedz: "Rachunek za nierozliczone meldunki płatnika i usługi z pokoi").Font = Ui.CzcionkaPogrubiona;
         // Idem not zero marks a settled stay, so services and prepayment are turned off.
         Dodaj("Dopisz usługę do pokoju…", () => UslugiPokoju(r.PokojId, r.Id), uprawnienie && r.Idem == 0, r.Idem != 0 ? "Pobyt jest rozliczony" : "Usługi oczekujące na rozliczenie (trafią na rachunek)");
         // Rekasy holds the linked prepayment document. When one is set, the menu offers a refund

@@ -60,7 +60,7 @@ public sealed partial class FormGrafik
             if (form.ShowDialog(this) == DialogResult.OK) { WczytajPokoje(); Odswiez(); }
         });
         m.Items.Add($"Usługi pokoju {pokoj.Numer}…", null, (_, _) => UslugiPokoju(pokoj.Id, 0));
-        m.Items.Add($"Rachunek za usługi z pokoju {pokoj.Numer}…", null, (_, _) => Rachunek(TrybRachunku.Usluga, 0, pokoj.Id));
+        m.Items.Add($"Rachunek za usługi z pokoju {pokoj.Numer}…", null, (_, _) => Rachunek(TrybRachunku.ZUslugPokoju, 0, pokoj.Id));
         m.Items.Add(pokoj.Posprzatany ? "Oznacz: do sprzątania" : "Oznacz: posprzątany", null, (_, _) =>
         {
             // The local room object is changed only after the database update succeeds, so the
@@ -253,19 +253,19 @@ public sealed partial class FormGrafik
         var r = Ui.Bezpiecznie(this, () => _k.Rezerwacje.Pobierz(e.Pozycja.Rezerwacja.Id));
         if (r == null) { Odswiez(wymus: true); return; }
         var ocena = _k.Recepcja.OcenZmiane(r, e.NowyPokoj.Id, e.NowaData, e.NoweDni);
-        // The recepcja logic decides which kind of change the drag is. Brak returns before the
+        // The recepcja logic decides which kind of change the drag is. BrakZmian returns before the
         // reload at the end.
         switch (ocena.Rodzaj)
         {
-            case RodzajZmiany.Brak:
+            case RodzajZmiany.BrakZmian:
                 return;
-            case RodzajZmiany.BlokadaMeldunku:
+            case RodzajZmiany.Odmowa:
                 Ui.Uwaga(this, ocena.Komunikat);
                 break;
-            case RodzajZmiany.Doby:
+            case RodzajZmiany.TylkoDlugosc:
                 Ui.Bezpiecznie(this, () => _k.Recepcja.ZmienDlugosc(r, e.NoweDni), "Zmiana liczby dób");
                 break;
-            case RodzajZmiany.Pokoj:
+            case RodzajZmiany.PrzeniesienieMeldunku:
                 if (Ui.Pytanie(this, ocena.Komunikat + "\n\nPokój " + e.Pozycja.NrPokoju + " → " + e.NowyPokoj.Numer, "weldaZa", false))
                 {
                     var wynik = Ui.Bezpiecznie(this, () => _k.Recepcja.PrzeniesMeldunek(r, e.NowyPokoj.Id), "Przeniesienie gościa");
@@ -273,7 +273,7 @@ public sealed partial class FormGrafik
                         Ui.Uwaga(this, wynik.Komunikat);
                 }
                 break;
-            case RodzajZmiany.Termin:
+            case RodzajZmiany.Zwykla:
                 using (var form = new FormZmianaTerminu(_wszystkiePokoje, e.Pozycja, r, e.NowyPokoj, e.NowaData, e.NoweDni))
                 {
                     if (form.ShowDialog(this) != DialogResult.OK || form.Pokoj == null) break;
@@ -293,7 +293,7 @@ public sealed partial class FormGrafik
                 }
                 break;
         }
-        // Each path except Brak reloads, so the chart returns to the stored state even after a
+        // Each path except BrakZmian reloads, so the chart returns to the stored state even after a
         // refusal.
         WczytajPokoje();
         Odswiez(wymus: true);

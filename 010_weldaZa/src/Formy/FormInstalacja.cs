@@ -1,5 +1,7 @@
+using beldaLor.Kontrakt;
 using weldaZa.Core.Instalacja;
 using weldaZa.Wspolne;
+using StanowiskoOdpowiedz = weldaZa.Core.Kreatory.StanowiskoOdpowiedz;
 
 namespace weldaZa.Formy;
 
@@ -325,7 +327,7 @@ public sealed class FormInstalacja : Form
                 Haslo = o.Haslo,
                 CharSet = o.CharSet,
                 PrzekodujLatin1NaCp1250 = o.Przekoduj,
-                Sterownik = Core.Konfiguracja.RodzajSterownika.MySql,
+                Sterownik = Core.Konfiguracja.RodzajSterownika.MySqlData,
             };
             Log($"Baza {u.Baza} na {u.Host}:{u.Port}");
             var blad = await Task.Run(() => new Core.Dane.Baza(u).Testuj());
@@ -580,7 +582,7 @@ public sealed class FormInstalacja : Form
                 Haslo = haslo,
                 CharSet = "latin1",
                 PrzekodujLatin1NaCp1250 = true,
-                Sterownik = Core.Konfiguracja.RodzajSterownika.MySql,
+                Sterownik = Core.Konfiguracja.RodzajSterownika.MySqlData,
             };
             var blad = await Task.Run(() => new Core.Dane.Baza(u).Testuj());
             if (blad != null)

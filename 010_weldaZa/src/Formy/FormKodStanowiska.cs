@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using beldaLor.Kontrakt;
 using weldaZa.Core.Instalacja;
 using weldaZa.Core.Konfiguracja;
+using weldaZa.Core.Kreatory;
 using weldaZa.Core.Logika;
 using weldaZa.Wspolne;
 
@@ -39,7 +41,7 @@ public sealed class FormKodStanowiska : Form
     public FormKodStanowiska(Kontekst k)
     {
         _k = k;
-        Ui.UstawFormularz(this, "Dodaj stanowisko", new Size(560, 420), rozmiarStaly: true);
+        Ui.UstawFormularz(this, "Dodaj stanowisko", new Size(560, 420), dialog: true);
 
         var opis = new Label
         {
@@ -100,7 +102,7 @@ public sealed class FormKodStanowiska : Form
         _serwer.Text = "Sprawdzam aplikację dla pokojowych (serwer stanowisk) na tym komputerze…";
         IPAddress[] lokalne = [IPAddress.Loopback];
         var dziala = (await WyszukiwanieSerwera.Szukaj(TimeSpan.FromSeconds(1.5),
-                         lokalne: lokalne)).Count > 0;
+                         adresy: lokalne, port: 5091)).Count > 0;
         if (!dziala)
         {
             var sciezka = Path.Combine(AppContext.BaseDirectory, "weldaZaPokojowe.exe");
@@ -118,7 +120,7 @@ public sealed class FormKodStanowiska : Form
                 catch { }
                 await Task.Delay(4000);
                 dziala = (await WyszukiwanieSerwera.Szukaj(TimeSpan.FromSeconds(2),
-                             lokalne: lokalne)).Count > 0;
+                             adresy: lokalne, port: 5091)).Count > 0;
             }
         }
         if (IsDisposed) return;

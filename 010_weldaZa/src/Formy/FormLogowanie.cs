@@ -26,7 +26,7 @@ public sealed class FormLogowanie : Form
     public FormLogowanie(Kontekst k, string? ostatniLogin)
     {
         _k = k;
-        Ui.UstawFormularz(this, "weldaZa – logowanie", new Size(400, 250), resizable: true);
+        Ui.UstawFormularz(this, "weldaZa – logowanie", new Size(400, 250), dialog: false);
         StartPosition = FormStartPosition.CenterScreen;
         ShowInTaskbar = true;
 

@@ -50,14 +50,14 @@ public sealed partial class FormParametry
     private void Zaawansowane()
     {
         FormTabelaEdycyjna f = new("Parametry – startmag", () => _k.Administracja.Parametry(),
-            zapis: r =>
+            zapisz: r =>
             {
                 int numer = Convert.ToInt32(r["pomeg"]);
                 _k.Administracja.UstawParametr(numer, r["tresc"]?.ToString()?.TrimEnd() ?? "", r["jaka"]?.ToString()?.TrimEnd() ?? "");
             },
             usun: r => { _k.Administracja.UsunParametr(Convert.ToInt32(r["pomeg", DataRowVersion.Original])); return null; },
-            opisy: new() { ["pomeg"] = "Numer", ["tresc"] = "Treść", ["jaka"] = "Wartość dodatkowa", ["nrtpor"] = "Nr procedury" },
-            tylkoDoOdczytu: ["nrtpor"]);
+            naglowki: new Dictionary<string, string> { ["pomeg"] = "Numer", ["tresc"] = "Treść", ["jaka"] = "Wartość dodatkowa", ["nrtpor"] = "Nr procedury" },
+            tylkoOdczyt: ["nrtpor"]);
         // Closing the table reloads the cached parameters and the tabs. Edits made there would
         // otherwise be overwritten by the next Save from this window.
         f.FormClosed += (_, _) => { _k.Parametry.Odswiez(); Wczytaj(); };

@@ -315,7 +315,7 @@ public sealed class FormPokojowe : Form
             if (odNowa) _k.Pokojowe.UsunPrzydzial(dzien);
             // The count is captured from inside the guarded call; if it fails, ile stays 0 and the
             // message reports 0 rooms.
-            ile = _k.Pokojowe.PrzydzielAutomatycznie(dzien, osoby, _k.IdPracownika, sprawiedliwieCzas: true);
+            ile = _k.Pokojowe.PrzydzielAutomatycznie(dzien, osoby, _k.IdPracownika);
         });
         WczytajPrzydzial();
         Ui.Info(this, $"Przydzielono {ile} pokoi ({osoby.Count} pokojowe).");

@@ -55,7 +55,7 @@ public sealed class FormPolaczenie : Form
         // The handler is attached before the initial selection below so that it also sets the
         // starting state.
         _sterownik.SelectedIndexChanged += (_, _) => _odbc.Enabled = _sterownik.SelectedIndex == 1;
-        _sterownik.SelectedIndex = u.Sterownik == RodzajSterownika.ODBC ? 1 : 0;
+        _sterownik.SelectedIndex = u.Sterownik == RodzajSterownika.Odbc ? 1 : 0;
         _host.Text = u.Host;
         _port.Value = u.Port;
         _baza.Text = u.Baza;
@@ -74,7 +74,7 @@ public sealed class FormPolaczenie : Form
     void Przepisz()
     {
         var u = Ustawienia;
-        u.Sterownik = _sterownik.SelectedIndex == 1 ? RodzajSterownika.ODBC : RodzajSterownika.MySQLDataProvider;
+        u.Sterownik = _sterownik.SelectedIndex == 1 ? RodzajSterownika.Odbc : RodzajSterownika.MySqlData;
         u.Host = _host.Text.Trim();
         u.Port = (int)_port.Value;
         u.Baza = _baza.Text.Trim();

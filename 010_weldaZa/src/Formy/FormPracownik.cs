@@ -26,7 +26,7 @@ public sealed class FormPracownik : Form
 
 	public FormPracownik(Kontekst k, long id, DataRow? r)
 	{
-		Ui.UstawFormularz(this, id == 0 ? "Nowy pracownik" : $"Pracownik nr {id}", new(760, 600), pytajPrzyZamykaniu: true);
+		Ui.UstawFormularz(this, id == 0 ? "Nowy pracownik" : $"Pracownik nr {id}", new(760, 600), dialog: true);
 
 		var login = new TextBox { Text = r?.Str("nazwisko").Trim() ?? "", MaxLength = 30 };
 		var imie = new TextBox { Text = r?.Str("imie").Trim() ?? "", MaxLength = 30 };

@@ -29,10 +29,10 @@ public sealed class FormRachunek : Form
     Ui.UstawFormularz(this, tryb switch
     {
       TrybRachunku.ZaPokoj => "Wystawianie rachunku za pokój",
-      TrybRachunku.Paragon => "Szybki paragon",
-      TrybRachunku.ZaUslugiPokoju => "Rachunek za usługi z pokoju",
+      TrybRachunku.SzybkiParagon => "Szybki paragon",
+      TrybRachunku.ZUslugPokoju => "Rachunek za usługi z pokoju",
       _ => "Wystawianie rachunku za usługi",
-    }, new Size(1180, 720), maksymalizuj: true);
+    }, new Size(1180, 720), dialog: true);
     FormBorderStyle = FormBorderStyle.Sizable;
     MaximizeBox = true;
     MinimumSize = new Size(980, 600);
@@ -386,7 +386,7 @@ public sealed class FormRachunek : Form
     ForeColor = Ui.Akcent,
   };
 
-  private readonly ComboBox _rodzaj = FormularzPol.Lista(poprawny: false);
+  private readonly ComboBox _rodzaj = FormularzPol.Lista();
   private readonly NumericUpDown _numer = FormularzPol.Liczba(1, 99999999, 0);
   private readonly CheckBox _numerNaStale = new()
   {
@@ -394,8 +394,8 @@ public sealed class FormRachunek : Form
     AutoSize = true,
     Visible = false,
   };
-  private readonly DateTimePicker _dataSprzedazy = FormularzPol.Data(poprawny: false);
-  private readonly DateTimePicker _termin = FormularzPol.Data(poprawny: false);
+  private readonly DateTimePicker _dataSprzedazy = FormularzPol.Data();
+  private readonly DateTimePicker _termin = FormularzPol.Data();
   private readonly NumericUpDown _dniTerminu = FormularzPol.Liczba(0, 999, 0);
   private readonly Label _lblDoZaplaty = new() { AutoSize = true, Font = Ui.CzcionkaPogrubiona };
   private readonly Label _lblPrzedplata = new() { AutoSize = true };
@@ -408,7 +408,7 @@ public sealed class FormRachunek : Form
 
   private Dictionary<string, string> _pytania = new();
   private readonly TextBox _nrOrig = FormularzPol.Tekst(20);
-  private readonly DateTimePicker _dataOrig = FormularzPol.Data(poprawny: false);
+  private readonly DateTimePicker _dataOrig = FormularzPol.Data();
   private readonly TextBox _dopisy1 = FormularzPol.Tekst(250), _dopisy2 = FormularzPol.Tekst(250);
   private int _maxNazwa;
 
@@ -446,9 +446,9 @@ public sealed class FormRachunek : Form
       }
       w.Forma.SelectedIndex = 0;
     }
-    var puste = _tryb == TrybRachunku.Paragon
+    var puste = _tryb == TrybRachunku.SzybkiParagon
       ? _rodzaje.FirstOrDefault(r => r.Symbol == "PA") : null;
-    if (_tryb == TrybRachunku.Paragon && puste is null)
+    if (_tryb == TrybRachunku.SzybkiParagon && puste is null)
     {
       Ui.Uwaga(this, "Nie można wystawić paragonu – w definicji dokumentów nie ma dokumentu o symbolu PA.");
       Close();
@@ -457,7 +457,7 @@ public sealed class FormRachunek : Form
     // In receipt mode the document kind is fixed to PA. Otherwise FV is preferred, and then the
     // first kind defined.
     _rodzaj.SelectedItem = puste ?? _rodzaje.FirstOrDefault(r => r.Symbol == "FV") ?? _rodzaje.FirstOrDefault();
-    _rodzaj.Enabled = _tryb != TrybRachunku.Paragon;
+    _rodzaj.Enabled = _tryb != TrybRachunku.SzybkiParagon;
     if (Korekta is not null)
     {
       // For a correction, a corrective kind whose symbol starts with FK is preferred, and any
@@ -478,7 +478,7 @@ public sealed class FormRachunek : Form
 
     _split.Panel1Collapsed = _tryb != TrybRachunku.ZaPokoj;
     // A receipt opened without a payer falls back to payer id 1.
-    if (platnikId == 0 && _tryb == TrybRachunku.Paragon)
+    if (platnikId == 0 && _tryb == TrybRachunku.SzybkiParagon)
       platnikId = 1;
     // If the payer cannot be loaded, or the user picks none, the window closes.
     if (platnikId > 0 && Ui.Bezpiecznie(this, () => _k.Goscie.Pobierz(platnikId)) is { } wybrany)
@@ -549,13 +549,13 @@ public sealed class FormRachunek : Form
           // In service mode the user decides whether services booked to the guest's room are
           // included as well.
           var zPokoju = Ui.Pytanie(this, "Wyszukać usługi z pokoju gościa?", "Wystawianie rachunku");
-          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, uslugiZaPokoj: zPokoju);
+          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, zPokoiPlatnika: zPokoju);
           break;
-        case TrybRachunku.ZaUslugiPokoju:
-          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, uslugiZaPokoj: false, pokojId: _pokojId);
+        case TrybRachunku.ZUslugPokoju:
+          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, zPokoiPlatnika: false, pokojId: _pokojId);
           break;
         default:
-          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, uslugiZaPokoj: false);
+          _pozycje = _k.Rachunki.PozycjeZaUslugi(g, zPokoiPlatnika: false);
           break;
       }
     });
@@ -584,7 +584,7 @@ public sealed class FormRachunek : Form
       // 1–4, so for example -7 is read as 4 and -0.5 as 1.
       var cena = m.Cena >= 0 ? m.Cena.ToString("N2") : (RodzajCeny)Math.Clamp((int)(-m.Cena), 1, 4) switch
       {
-        RodzajCeny.Cennik => "wg cennika",
+        RodzajCeny.WgCennika => "wg cennika",
         RodzajCeny.Specjalna1 => "cena spec. 1",
         RodzajCeny.Specjalna2 => "cena spec. 2",
         _ => "cena pokoju",
@@ -969,7 +969,7 @@ public sealed class FormRachunek : Form
     // If stays are ticked but not yet calculated, this offers to calculate and then stops, so the
     // user can check the items before issuing.
     if (_tryb == TrybRachunku.ZaPokoj && !_naliczono && ZaznaczoneMeldunki().Count > 0 &&
-        Ui.Pytanie(this, "Nie naliczono pozycji za zaznaczone meldunki. Naliczyć teraz?", domyslnyTak: false))
+        Ui.Pytanie(this, "Nie naliczono pozycji za zaznaczone meldunki. Naliczyć teraz?", domyslnieNie: true))
     {
       Nalicz();
       return;
@@ -1021,7 +1021,7 @@ public sealed class FormRachunek : Form
     if (rach.NumerReczny is not null && !rach.ZapamietajNumer &&
         !Ui.Pytanie(this, $"Numer {rach.NumerReczny} jest inny niż kolejny ({rodzaj.Numer + 1}). Wystawić z tym numerem bez zmiany numeracji?"))
       return;
-    if (!Ui.Pytanie(this, $"Wystawić dokument {rodzaj.Symbol} na kwotę {Ui.Kwota(rach.Kwota)} zł dla {_platnik.NazwaPelna}?", "Wystawianie dokumentu", domyslnyTak: false))
+    if (!Ui.Pytanie(this, $"Wystawić dokument {rodzaj.Symbol} na kwotę {Ui.Kwota(rach.Kwota)} zł dla {_platnik.NazwaPelna}?", "Wystawianie dokumentu", domyslnieNie: true))
       return;
 
     (long Id, string Numer) wystawiony = default;
@@ -1059,7 +1059,7 @@ public sealed class FormRachunek : Form
     /// The range allows negative amounts, which correction documents need.
     /// </summary>
     public NumericUpDown Kwota { get; } = FormularzPol.Liczba(-99999999, 99999999, 2);
-    public ComboBox Forma { get; } = FormularzPol.Lista(poprawny: false);
+    public ComboBox Forma { get; } = FormularzPol.Lista();
     public TextBox Numer { get; } = new() { Visible = false };
   }
 

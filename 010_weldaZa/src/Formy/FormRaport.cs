@@ -92,7 +92,7 @@ public sealed class FormRaport : Form
         }
         steruj.Controls.Add(Ui.PrzyciskGlowny("Pokaż", (_, _) => Odswiez(), 90));
         steruj.Controls.Add(Ui.Przycisk("Drukuj", (_, _) => _grid.Drukuj(), 80));
-        steruj.Controls.Add(Ui.Przycisk("Excel", (_, _) => _grid.SaveGridToExcel(enableEdit: true), 80));
+        steruj.Controls.Add(Ui.Przycisk("Excel", (_, _) => _grid.SaveGridToExcel(tylkoWidoczne: true), 80));
         steruj.Controls.Add(_suma);
 
         // Docking is laid out from the last-added control, so the bars added after the grid claim
@@ -155,7 +155,7 @@ public sealed class FormRaport : Form
     }
 
     // ================= GOTOWE ZESTAWY =================
-    public static FormRaport Przedplaty(Kontekst k) => new(
+    public static FormRaport Przedplaty(Kontekst k) => new FormRaport(
         "Przedpłaty", "grdRapPrzedplaty", false,
         (od, @do) => k.Kasa.Przedplaty(od, @do),
         new Kol("data_wplaty", "Data wpłaty", 85, "yyyy-MM-dd"),
@@ -174,7 +174,7 @@ public sealed class FormRaport : Form
     /// <summary>
     /// The method group is passed directly, so the source takes the start and end dates unchanged.
     /// </summary>
-    public static FormRaport KsiegaMeldunkowa(Kontekst k) => new(
+    public static FormRaport KsiegaMeldunkowa(Kontekst k) => new FormRaport(
         "Księga meldunkowa", "grdRapKsiegaMeldunkowa", false,
         k.Zestawienia.KsiegaMeldunkowa,
         new Kol("lp", "Poz.", 50),
@@ -188,7 +188,7 @@ public sealed class FormRaport : Form
         new Kol("adres", "Adres", 230),
         new Kol("panstwo", "Państwo", 90),
         new Kol("dowod", "Dokument tożsamości", 110),
-        new Kol("gosc_id", "Nr gościa", 60, visible: false)
+        new Kol("gosc_id", "Nr gościa", 60, Widoczna: false)
     ).UstawDate(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today);
 
     /// <summary>
@@ -233,9 +233,9 @@ public sealed class FormRaport : Form
         new Kol("doby", "Doby", 45),
         new Kol("posprzatany", "Posprzątany", 75),
         new Kol("rezinfo", "Uwagi", 200),
-        new Kol("id", "Nr rez.", 60, visible: false));
+        new Kol("id", "Nr rez.", 60, Widoczna: false));
 
-    public static FormRaport Nierozliczone(Kontekst k) => new(
+    public static FormRaport Nierozliczone(Kontekst k) => new FormRaport(
         "Płatności nierozliczone (bezgotówkowe)", "grdRapNierozliczone", false,
         (od, @do) => k.Zestawienia.Nierozliczone(od, @do),
         new Kol("data", "Data", 85, "yyyy-MM-dd"),
@@ -249,10 +249,10 @@ public sealed class FormRaport : Form
         new Kol("dozaplaty", "Do zapłaty", 90, "N2"),
         new Kol("termin", "Termin", 85, "yyyy-MM-dd"),
         new Kol("dni_po_terminie", "Dni po terminie", 70),
-        new Kol("id", "Id", 60, visible: false)
+        new Kol("id", "Id", 60, Widoczna: false)
     ).UstawDate(DateTime.Today.AddYears(-1), DateTime.Today);
 
-    public static FormRaport PokojeNiezaplacone(Kontekst k) => new(
+    public static FormRaport PokojeNiezaplacone(Kontekst k) => new FormRaport(
         "Pokoje niezapłacone", "grdRapPokojeNiezaplacone", false,
         (od, @do) => k.Zestawienia.PokojeNiezaplacone(od, @do),
         new Kol("pokoj", "Pokój", 60),
@@ -267,10 +267,10 @@ public sealed class FormRaport : Form
         new Kol("kwota", "Kwota", 90, "N2"),
         new Kol("zaplata", "Zapłacono", 90, "N2"),
         new Kol("dozaplaty", "Do zapłaty", 90, "N2"),
-        new Kol("id", "Nr rez.", 60, visible: false)
+        new Kol("id", "Nr rez.", 60, Widoczna: false)
     ).UstawDate(DateTime.Today.AddDays(-30), DateTime.Today);
 
-    public static FormRaport WykazGosci(Kontekst k) => new(
+    public static FormRaport WykazGosci(Kontekst k) => new FormRaport(
         "Wykaz gości", "grdRapWykazGosci", false,
         (od, @do) => k.Zestawienia.WykazGosci(od, @do),
         new Kol("przyjazd", "Przyjazd", 85, "yyyy-MM-dd"),
@@ -288,8 +288,8 @@ public sealed class FormRaport : Form
         new Kol("sdow", "Rachunek", 100),
         new Kol("kwota", "Kwota", 85, "N2"),
         new Kol("zaplata", "Zapłacono", 85, "N2"),
-        new Kol("miejsceu", "Miejsce ur.", 100, visible: false),
-        new Kol("id", "Nr rez.", 60, visible: false)
+        new Kol("miejsceu", "Miejsce ur.", 100, Widoczna: false),
+        new Kol("id", "Nr rez.", 60, Widoczna: false)
     ).UstawDate(PoczatekMiesiaca, DateTime.Today);
 
     /// <summary>Informacja o gościu/płatniku: wybór osoby, potem raport.</summary>
@@ -327,7 +327,7 @@ public sealed class FormRaport : Form
                 new Kol("datadok", "Data dok.", 85, "yyyy-MM-dd"),
                 new Kol("kwota", "Kwota", 90, "N2"),
                 new Kol("zaplata", "Zapłacono", 90, "N2"),
-                new Kol("id", "Nr rez.", 60, visible: false)
+                new Kol("id", "Nr rez.", 60, Widoczna: false)
         ).UstawDate(DateTime.Today.AddYears(-3), DateTime.Today.AddYears(1));
     }
 
@@ -347,7 +347,7 @@ public sealed class FormRaport : Form
         new Kol("innedane", "Uwagi", 200)
     );
 
-    public static FormRaport UslugiOczekujace(Kontekst k) => new(
+    public static FormRaport UslugiOczekujace(Kontekst k) => new FormRaport(
         "Zestawienie usług oczekujących (nierozliczonych)", "grdRapUslugiOczekujace", false,
         k.Zestawienia.UslugiOczekujace,
         new Kol("pozycja", "Pozycja", 65),
@@ -359,13 +359,13 @@ public sealed class FormRaport : Form
         new Kol("wartosc", "Wartość", 90, "N2"),
         new Kol("gosc", "Gość", 180),
         new Kol("platnik", "Płatnik", 180),
-        new Kol("id", "Id", 60, visible: false)
+        new Kol("id", "Id", 60, Widoczna: false)
     ).UstawDate(DateTime.Today.AddDays(-30), DateTime.Today);
     /// <summary>
     /// The range runs from the first to the last day of the current month: starting on 1 February,
     /// adding one month and subtracting one day gives 28 or 29 February.
     /// </summary>
-    public static FormRaport Oblozenie(Kontekst k) => new(
+    public static FormRaport Oblozenie(Kontekst k) => new FormRaport(
         "Obłożenie pokoi", "grdRapOblozenie", false,
         k.Zestawienia.Oblozenie,
         new Kol("data", "Data", 85, "yyyy-MM-dd"),
@@ -379,7 +379,7 @@ public sealed class FormRaport : Form
         new Kol("oblozenie", "Obłożenie %", 80, "0.0")
     ).UstawDate(PoczatekMiesiaca, PoczatekMiesiaca.AddMonths(1).AddDays(-1));
 
-    public static FormRaport Sniadania(Kontekst k) => new(
+    public static FormRaport Sniadania(Kontekst k) => new FormRaport(
         "Śniadania", "grdRapSniadania", false,
         k.Zestawienia.Sniadania,
         new Kol("data", "Data", 85, "yyyy-MM-dd"),
@@ -403,6 +403,6 @@ public sealed class FormRaport : Form
         new("wyjazd", "Wyjazd", 90, "yyyy-MM-dd"),
         new("doby", "Doby", 50),
         new("grupa", "Grupa", 60),
-        new("id", "Nr rez.", 70, visible: false)
+        new("id", "Nr rez.", 70, Widoczna: false)
     ];
 }

@@ -34,12 +34,12 @@ public sealed class FormRezerwacja : Form
     private readonly NumericUpDown _cena = FormularzPol.Liczba(0, 999999, 2);
     private readonly Label _wartosc = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = Ui.CzcionkaPogrubiona };
     private readonly Label _lblWazna = new() { Text = "Rezerwacja ważna do:", AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly DateTimePicker _waznaDo = FormularzPol.Data(nullable: true);
+    private readonly DateTimePicker _waznaDo = FormularzPol.Data(zPustym: true);
     private readonly DateTimePicker _waznaGodz = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
     private readonly CheckBox _potwierdzona = new() { Text = "potwierdzona", AutoSize = true };
     private readonly DateTimePicker _potwData = FormularzPol.Data();
     private readonly DateTimePicker _potwGodz = new() { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
-    private readonly ComboBox _typ = FormularzPol.Lista(rozwijana: true);
+    private readonly ComboBox _typ = FormularzPol.Lista(edytowalna: true);
     private readonly CheckBox _sniadanie = new() { Text = "ze śniadaniem", AutoSize = true };
     private readonly TextBox _info = FormularzPol.Wielowierszowy(64);
 
@@ -191,7 +191,7 @@ public sealed class FormRezerwacja : Form
             // counts as allowed to edit.
             if (_zmiana && DialogResult != DialogResult.OK &&
                 _k.Pracownik?.MozeEdytowac != false &&
-                !Ui.Pytanie(this, "W oknie pozostały niezapisane zmiany. Czy na pewno zamknąć okno?", "weldaZa", domyslneTak: true))
+                !Ui.Pytanie(this, "W oknie pozostały niezapisane zmiany. Czy na pewno zamknąć okno?", "weldaZa", domyslnieNie: false))
             {
                 e.Cancel = true;
             }
@@ -633,7 +633,7 @@ public sealed class FormRezerwacja : Form
             pytanie = string.Join("\n", przygotowanie.Ostrzezenia) + "\n\n" + pytanie;
         }
 
-        if (!Ui.Pytanie(this, pytanie, "weldaZa", domyslneTak: true))
+        if (!Ui.Pytanie(this, pytanie, "weldaZa", domyslnieNie: false))
         {
             return;
         }

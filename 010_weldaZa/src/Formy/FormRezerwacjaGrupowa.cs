@@ -32,7 +32,7 @@ namespace weldaZa.Formy
         private readonly DateTimePicker _od = FormularzPol.Data();
         private readonly NumericUpDown _doby = FormularzPol.Liczba(1, 999);
         private readonly DateTimePicker _wyjazd = FormularzPol.Data();
-        private readonly DateTimePicker _waznaDo = FormularzPol.Data(opcjonalna: true);
+        private readonly DateTimePicker _waznaDo = FormularzPol.Data(zPustym: true);
         private readonly DateTimePicker _waznaGodz = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
         private readonly NumericUpDown _osob = FormularzPol.Liczba(1, 9999);
         private readonly NumericUpDown _osobWPokoju = FormularzPol.Liczba(0, 50);

@@ -14,7 +14,7 @@ public sealed class FormUslugi : FormSlownik
         : base(k, "Słownik usług", "grdUslugi", trybWyboru,
             new Kol("ind_typ", "Symbol", 80), new Kol("nazwa", "Nazwa usługi", 260), new Kol("cena", "Cena brutto", 90, "N2"),
             new Kol("vat", "VAT", 45), new Kol("jm", "J.m.", 50), new Kol("pkwiu", "PKWiU", 100),
-            new Kol("grupa", "Grupa", 80), new Kol("pasek", "Kod paskowy", 120, visible: false),
+            new Kol("grupa", "Grupa", 80), new Kol("pasek", "Kod paskowy", 120, Widoczna: false),
             new Kol("gastro", "Gastro", 55), new Kol("blokada", "Blokada", 60))
     {
         PasekGorny.Controls.Add(_aktywne);

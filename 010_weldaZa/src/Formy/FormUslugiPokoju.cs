@@ -45,7 +45,7 @@ public sealed class FormUslugiPokoju : Form
     {
         _k = k; _pokojId = pokojId; _goscId = goscId; _opis = opis;
         Ui.UstawFormularz(this,
-            "Usługi do rozliczenia", new Size(1100, 700), zMaksymalizacja: false);
+            "Usługi do rozliczenia", new Size(1100, 700), dialog: false);
         KeyPreview = true;
 
         _gSlownik = Gridy.Nowy("grdUslugiPokojuSlownik", "Słownik usług",
@@ -55,7 +55,7 @@ public sealed class FormUslugiPokoju : Form
             new Kol("vat", "VAT", 40, ""),
             new Kol("jm", "J.m.", 45, ""),
             new Kol("grupa", "Grupa", 60, ""),
-            new Kol("id", "Id", 50, "", zr: false));
+            new Kol("id", "Id", 50, "", Widoczna: false));
         // SelectionChanged also fires while the grid rebinds; during an edit it must not load
         // another service into the form. WybierzZeSlownika itself returns early while editing, so
         // this check only narrows when the call is made.
@@ -81,7 +81,7 @@ public sealed class FormUslugiPokoju : Form
             new Kol("upust", "Upust %", 60, "0.##"),
             new Kol("wartosc", "Wartość", 90, "N2"),
             new Kol("prac", "Prac.", 45, ""),
-            new Kol("id", "Id", 50, "", zr: false));
+            new Kol("id", "Id", 50, "", Widoczna: false));
         _gOczekujace.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Popraw(); };
         _gOczekujace.KeyDown += (_, e) =>
         {
@@ -225,7 +225,7 @@ public sealed class FormUslugiPokoju : Form
             ?.Where(p => !p.Wylaczony).OrderBy(p => p.Numer.PadLeft(8)).ToList();
         if (pokoje is null) return null;
         using Form f = new();
-        Ui.UstawFormularz(f, "Dopisz usługę – pokój albo gość", new Size(420, 190), zMaksymalizacja: true);
+        Ui.UstawFormularz(f, "Dopisz usługę – pokój albo gość", new Size(420, 190), dialog: true);
         ComboBox cb = FormularzPol.Lista(edytowalna: false);
         foreach (Pokoj p in pokoje) cb.Items.Add(p);
         // Preselects the current room. When it is missing or disabled, the first room is chosen;
@@ -505,7 +505,7 @@ public sealed class FormUslugiPokoju : Form
                 gId = g.Id;
             }
         }
-        using FormRachunek f = new(_k, _goscId > 0 ? TrybRachunku.Zadatek : TrybRachunku.Pokoj, gId, _pokojId);
+        using FormRachunek f = new(_k, _goscId > 0 ? TrybRachunku.ZaUslugi : TrybRachunku.ZUslugPokoju, gId, _pokojId);
         if (f.ShowDialog(this) == DialogResult.OK)
         {
             Zmieniono = true; // rachunek może dotknąć oczekujących pokoju

@@ -11,7 +11,7 @@ public sealed class FormWybierzDate : Form
 
     public FormWybierzDate(string tytul, string opis, DateTime domyslna)
     {
-        Ui.UstawFormularz(this, tytul, new Size(420, 170), rozmiarStaly: true);
+        Ui.UstawFormularz(this, tytul, new Size(420, 170), dialog: true);
         var uklad = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(14), RowCount = 2 };
         uklad.Controls.Add(new Label { Text = opis, AutoSize = true, MaximumSize = new Size(380, 0) }, 0, 0);
         _data.Width = 220;

@@ -54,8 +54,8 @@ public static class Ui
         T? wynik = default;
         // The lambda assigns the captured local, so when the action throws, the error box is shown
         // and the caller gets default(T), which is indistinguishable from a legitimately default
-        // result.
-        Bezpiecznie(w, () => wynik = f(), kontekst);
+        // result. The body is a block, so the Action overload is called and not this one again.
+        Bezpiecznie(w, () => { wynik = f(); }, kontekst);
         return wynik;
     }
 
