@@ -538,11 +538,11 @@ public sealed class SalaRepo
     }
 
     /// <summary>Zamknięcie na kwotę: kwota całego zamówienia rozłożona proporcjonalnie na ceny pozycji.
-    /// Różnica po zaokrągleniach trafia do pierwszej pozycji.</summary>
+    /// Kwota to wartość po upustach pozycji (tyle wychodzi na rachunku). Różnica po zaokrągleniach trafia do pierwszej pozycji.</summary>
     public void UstawKwoteZamowienia(long idZamowienia, decimal kwota)
     {
         var pozycje = Pozycje(idZamowienia).Rows.Cast<System.Data.DataRow>().ToList();
-        decimal suma = pozycje.Sum(r => r.Dec("cena") * r.Dec("ilosc"));
+        decimal suma = pozycje.Sum(r => r.Dec("cena") * r.Dec("ilosc") * (100 - r.Dec("upust")) / 100);
         // Returns with nothing done when there are no items or the total value is zero. This
         // avoids dividing by zero in wsp.
         if (suma == 0 || pozycje.Count == 0) return;
@@ -552,7 +552,7 @@ public sealed class SalaRepo
         var ceny = pozycje.Select(r => Math.Round(r.Dec("cena") * wsp, 2)).ToList();
         // The rounded prices times their quantities can miss the target by a few grosze. That
         // remainder is measured here and moved onto the first item.
-        decimal roznica = kwota - pozycje.Select((r, i) => ceny[i] * r.Dec("ilosc")).Sum();
+        decimal roznica = kwota - pozycje.Select((r, i) => ceny[i] * r.Dec("ilosc") * (100 - r.Dec("upust")) / 100).Sum();
         // The remainder is spread over the first item's quantity and the price is rounded again,
         // so the total can still be off by a grosz. A first item with quantity 0 gets no
         // correction at all.
@@ -599,7 +599,13 @@ public sealed class SalaRepo
         if (IlePozycji(idZamowienia) == 0) _baza.Wykonaj("DELETE FROM zamowie WHERE id=@id", new { id = idZamowienia });
     }
 
-    public void OznaczKasowanie(long idZamowienia) => _baza.Wykonaj("UPDATE zamowie1 SET doskas='T' WHERE idz=@id", new { id = idZamowienia });
+    /// <summary>Kasowanie zamówienia jak <see cref="UsunLubKoryguj"/>: pozycje niewydrukowane są kasowane od razu,
+    /// wydrukowane dostają znacznik korekty – bon kasowania idzie tylko na to, co kuchnia dostała.</summary>
+    public void OznaczKasowanie(long idZamowienia)
+    {
+        _baza.Wykonaj("DELETE FROM zamowie1 WHERE idz=@id AND (wydruk='0' OR wydruk='')", new { id = idZamowienia });
+        _baza.Wykonaj("UPDATE zamowie1 SET doskas='T' WHERE idz=@id", new { id = idZamowienia });
+    }
 
     /// <summary>Usuwa zamówienie do końca – nagłówek i pozycje.</summary>
     public void UsunZamowienie(long idZamowienia)
