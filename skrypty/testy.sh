@@ -10,6 +10,6 @@ set +e
 xvfb-run -a dotnet test weldaZa_beldaLor.sln --no-build -nologo 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 set -e
-awk -F'[:,]' '/(Passed|Failed)! +- +Failed:/ { f += $3; p += $5 } END { printf "%d passed, %d failed\n", p, f }' "$log"
+awk -F'[:,]' '/(Passed|Failed)! +- +Failed:/ { f += $2; p += $4 } END { printf "%d passed, %d failed\n", p, f }' "$log"
 rm -f "$log"
 exit $rc
