@@ -159,7 +159,7 @@ public sealed class InwentaryzacjaRepo
                 ["dekret"] = "", ["dokument"] = "inwentaryzacja", ["prac"] = prac, ["kod"] = 1,
                 ["kwota"] = w.Razem, ["wargas"] = w.RazemGas,
                 ["bra"] = w.WgVat('A'), ["brb"] = w.WgVat('B'), ["brc"] = w.WgVat('C'),
-                ["brd"] = w.WgVat('D'), ["bre"] = w.WgVat('E'), ["br0"] = w.WgVat('0'),
+                ["brd"] = w.WgVat('D'), ["bre"] = w.WgVat('E'), ["brf"] = w.WgVat('F'), ["br0"] = w.WgVat('0'),
                 ["brz"] = w.WgVat('Z'), ["termin"] = DateTime.Today,
                 ["spzaplaty"] = "G", ["zaplata"] = 0m
             });
@@ -318,7 +318,7 @@ ORDER BY i.ind_mat", new { idd });
                 ["kwota"] = Math.Round(stany.Sum(s => s.CenaZak * s.Stan), 2),
                 ["wargas"] = Math.Round(stany.Sum(s => s.CenaGas * s.Stan), 2),
                 ["bra"] = VatW('A'), ["brb"] = VatW('B'), ["brc"] = VatW('C'),
-                ["brd"] = VatW('D'), ["bre"] = VatW('E'), ["br0"] = VatW('0'), ["brz"] = VatW('Z'),
+                ["brd"] = VatW('D'), ["bre"] = VatW('E'), ["brf"] = VatW('F'), ["br0"] = VatW('0'), ["brz"] = VatW('Z'),
                 ["termin"] = DateTime.Today, ["spzaplaty"] = "G", ["zaplata"] = 0m
             });
             foreach (var s in stany)

@@ -68,7 +68,7 @@ public sealed class NarzedziaRepo
             }
             var wyd = p0.Dec("wydaj");
             lp.Add($"{"Razem na wydajność:",-64} {Dk(zn),11} {"",11} {Dk(zg),12}");
-            lp.Add($"{"Razem na porcję:",-64} {Dk(wyd == 0 ? 0 : zn / wyd),11} {"",11} {Dk(wyd == 0 ? 0 : zg / wyd * p0.Dec("gram")),12}");
+            lp.Add($"{"Razem na porcję:",-64} {Dk(wyd == 0 ? 0 : zn / wyd * p0.Dec("gram")),11} {"",11} {Dk(wyd == 0 ? 0 : zg / wyd * p0.Dec("gram")),12}");
             lp.Add("");
         }
         return lp;
