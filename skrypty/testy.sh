@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash skrypty/baza.sh
+bash skrypty/drukarka.sh
 dotnet build weldaZa_beldaLor.sln -nologo -v q
 log=$(mktemp)
 set +e

@@ -1083,7 +1083,7 @@ namespace weldaZa.Wydruki
                     }//gdy nie nag³ówek
                 }
                 if (nagOn)
-                    nag += Environment.NewLine[1];
+                    nag += '\n';
                 i++;
                 yPos = yPos + sheight;
             }
