@@ -13,14 +13,18 @@ public static class Kodowanie
     {
         Cp1250 = InitCp1250();
         Cp1252 = System.Text.Encoding.GetEncoding(1252);
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        if (!PodMono) System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
     }
 
     public static System.Text.Encoding Cp1250 { get; }
 
+    // Mono ma strony kodowe u siebie (I18N), a dostawca z pakietu pyta tam Windows o stronę ANSI
+    // (GetCPInfoExW) i psuje każde Encoding.GetEncoding(0) w procesie, np. w HttpListener.
+    private static readonly bool PodMono = Type.GetType("Mono.Runtime") is not null;
+
     private static System.Text.Encoding InitCp1250()
     {
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        if (!PodMono) System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         return System.Text.Encoding.GetEncoding(1250);
     }
 
