@@ -47,7 +47,7 @@ namespace beldaLor.Formy
     {
         public static (long id, string opis)? Wybierz(IWin32Window w, Kontekst k)
         {
-            using var f = FormSlownik.Goscie(k, wybieranie: true);
+            using var f = FormSlownik.Goscie(k, wybor: true);
             // Cancelling or closing the dictionary without a selection yields null, and callers
             // keep the previous customer.
             if (f.ShowDialog(w) != DialogResult.OK || f.WybraneId == 0) return null;

@@ -46,10 +46,10 @@ public sealed partial class FormAktualizacjaBazy : Form
         _lista.Items.Clear();
         foreach (var z in zmiany) _lista.Items.Add(z);
         _lista.EndUpdate();
-        int tabel = zmiany.Count(z => z.Rodzaj == RodzajZmiany.UtworzTabele);
-        int kolumn = zmiany.Count(z => z.Rodzaj == RodzajZmiany.DodajKolumne);
-        int indeksow = zmiany.Count(z => z.Rodzaj == RodzajZmiany.UtworzIndeks);
-        int inne = zmiany.Count(z => z.Rodzaj is RodzajZmiany.UtworzSekwencje or RodzajZmiany.DodajDaneStartowe);
+        int tabel = zmiany.Count(z => z.Rodzaj == RodzajZmiany.Tabela);
+        int kolumn = zmiany.Count(z => z.Rodzaj == RodzajZmiany.Kolumna);
+        int indeksow = zmiany.Count(z => z.Rodzaj == RodzajZmiany.Indeks);
+        int inne = zmiany.Count(z => z.Rodzaj is RodzajZmiany.Poprawka or RodzajZmiany.Dane);
         _naglowek.ForeColor = zmiany.Count == 0 ? Color.DarkGreen : Color.Firebrick;
         _naglowek.Text = zmiany.Count == 0
             ? $"Struktura bazy {_baza.Ustawienia.Baza} jest zgodna z programem."

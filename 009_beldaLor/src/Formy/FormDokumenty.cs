@@ -501,7 +501,7 @@ namespace beldaLor.Formy
             var zaz = Zaznaczone().Select(r => Convert.ToInt64(r["id"])).ToList();
             if (zaz.Count == 0) { Ui.Uwaga(this, "Zaznacz dokumenty (kolumna z polem wyboru albo spacja)."); return; }
             if (!Ui.Pytanie(this, $"{(impreza ? "Ustawić" : "Usunąć")} znacznik „impreza” dla {zaz.Count} dokumentów?")) return;
-            if (Ui.Bezpiecznie(this, () => _k.Dokumenty.UstawImpreza(zaz, impreza), "Zmiana znacznika impreza")) Szukaj();
+            if (Ui.Bezpiecznie(this, () => { _k.Dokumenty.UstawImpreza(zaz, impreza); }, "Zmiana znacznika impreza")) Szukaj();
         }
 
         protected override void Dispose(bool disposing)

@@ -25,19 +25,19 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
         // row and stops at 720.
         int wiersze = (lista.Count + 1) / 2;
         Ui.UstawFormularz(this, (wiersz == null ? "Nowa pozycja – " : "Edycja – ") + d.Tytul.ToLowerInvariant(),
-            new System.Drawing.Size(760, System.Math.Min(140 + wiersze * 34, 720)), resizable: true);
+            new System.Drawing.Size(760, System.Math.Min(140 + wiersze * 34, 720)), dialog: false);
 
-        var f = new FormularzPol(kolumn: 2);
+        var f = new FormularzPol(kolumnyPar: 2);
         foreach (var p in lista)
         {
             System.Windows.Forms.Control ctrl = p.Rodzaj switch
             {
-                RodzajPola.Wskaznik or RodzajPola.Liczba => FormularzPol.Liczba(-99999999, 99999999, p.Rodzaj == RodzajPola.Liczba ? 2 : p.Miejsca),
-                RodzajPola.Identyfikator => FormularzPol.Liczba(-999999999, 999999999, 0),
+                RodzajPola.Liczba or RodzajPola.Kwota => FormularzPol.Liczba(-99999999, 99999999, p.Rodzaj == RodzajPola.Kwota ? 2 : p.Miejsca),
+                RodzajPola.Calkowita => FormularzPol.Liczba(-999999999, 999999999, 0),
                 RodzajPola.Data => FormularzPol.Data(),
                 RodzajPola.TakNie => new System.Windows.Forms.CheckBox { AutoSize = true },
-                RodzajPola.ListaLaczona => FormularzPol.Lista(pusta: false),
-                RodzajPola.Wybor => FormularzPol.Lista(pusta: !p.Wymagane),
+                RodzajPola.ListaIndeks => FormularzPol.Lista(pusta: false),
+                RodzajPola.Lista => FormularzPol.Lista(pusta: !p.Wymagane),
                 _ => FormularzPol.Tekst(p.Dlugosc)
             };
             // Only combo boxes take the field's list items; a field with a list but some other
@@ -94,7 +94,7 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
                     else d.Checked = false;
                     break;
                 case System.Windows.Forms.ComboBox cb:
-                    if (p.Rodzaj == RodzajPola.ListaLaczona)
+                    if (p.Rodzaj == RodzajPola.ListaIndeks)
                     {
                         int i = 0;
                         try { if (v != null) i = System.Convert.ToInt32(v, System.Globalization.CultureInfo.InvariantCulture); } catch { }
@@ -136,10 +136,10 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
         {
             object? v = ctrl switch
             {
-                System.Windows.Forms.NumericUpDown n => p.Rodzaj == RodzajPola.Identyfikator ? (long)n.Value : n.Value,
+                System.Windows.Forms.NumericUpDown n => p.Rodzaj == RodzajPola.Calkowita ? (long)n.Value : n.Value,
                 System.Windows.Forms.CheckBox c => c.Checked ? (p.TakNie?.tak ?? "T") : (p.TakNie?.nie ?? "N"),
                 System.Windows.Forms.DateTimePicker d => d.Checked ? d.Value.Date : Baza.PustaData,
-                System.Windows.Forms.ComboBox cb => p.Rodzaj == RodzajPola.ListaLaczona ? (object)(long)System.Math.Max(0, cb.SelectedIndex)
+                System.Windows.Forms.ComboBox cb => p.Rodzaj == RodzajPola.ListaIndeks ? (object)(long)System.Math.Max(0, cb.SelectedIndex)
                     : (cb.SelectedItem?.ToString() ?? cb.Text).Trim(),
                 System.Windows.Forms.TextBox t => (p.Kolumna is "ind_typ" or "ind_mat" ? t.Text.Trim().ToUpperInvariant() : t.Text.Trim()),
                 _ => null
@@ -160,12 +160,12 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
             bool zajety = false;
             // The current Id is passed so the entry's own key is not reported as a duplicate; a
             // failed check stops the save.
-            if (!Ui.Bezpiecznie(this, () => zajety = _k.Slowniki.KluczZajety(_d, klucz, Id), "Kontrola duplikatów")) return;
+            if (!Ui.Bezpiecznie(this, () => { zajety = _k.Slowniki.KluczZajety(_d, klucz, Id); }, "Kontrola duplikatów")) return;
             if (zajety) { Ui.Uwaga(this, $"Wartość „{klucz}” jest już użyta w innej pozycji słownika."); return; }
         }
         // Id is set to what the save returns, so a new entry carries its new Id once the dialog
         // returns OK.
-        if (!Ui.Bezpiecznie(this, () => Id = _k.Slowniki.Zapisz(_d, Id, w), "Zapis")) return;
+        if (!Ui.Bezpiecznie(this, () => { Id = _k.Slowniki.Zapisz(_d, Id, w); }, "Zapis")) return;
         DialogResult = System.Windows.Forms.DialogResult.OK;
         Close();
     }
@@ -181,7 +181,7 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
         string idw = w.TryGetValue("idWew", out var i) ? i?.ToString() ?? "" : "";
         // Type 1 with a bad NIP checksum only warns, and the user may save anyway.
         if ((long)ti == 1 && !KsefRepo.NipPoprawny(nip))
-            return Ui.Pytanie(this, $"NIP „{nip}”: błędna suma kontrolna. Zapisać mimo to? (faktura nie zostanie przyjęta przez KSeF)", "KSeF", pelne: true);
+            return Ui.Pytanie(this, $"NIP „{nip}”: błędna suma kontrolna. Zapisać mimo to? (faktura nie zostanie przyjęta przez KSeF)", "KSeF", domyslnieNie: true);
         if ((long)ti >= 2 && idw.Trim().Length == 0)
         { Ui.Uwaga(this, $"Wybrano identyfikator „{KsefRepo.TypyIdentyfikatora[System.Math.Min((long)ti, 4)]}” – wpisz numer identyfikatora KSeF."); return false; }
         return true;

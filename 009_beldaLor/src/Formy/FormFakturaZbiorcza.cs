@@ -76,7 +76,7 @@ public sealed class FormFakturaZbiorcza : WF.Form
                     numer.Text, k.IdPracownika, k.Ustawienia.FiliaStanowiska);
                 // Printing happens inside the try block, so a print error is reported even though
                 // the invoice has already been issued, and the window then stays open.
-                PrzegladFakturZbiorczych.Drukuj(this, k, IdFaktury, pokaz: false);
+                PrzegladFakturZbiorczych.Drukuj(this, k, IdFaktury, duplikat: false);
                 DialogResult = WF.DialogResult.OK;
             }
             catch (InvalidOperationException ex) { Ui.Uwaga(this, ex.Message, "Faktura zbiorcza"); }

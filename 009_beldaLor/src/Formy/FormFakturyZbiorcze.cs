@@ -31,7 +31,7 @@ public sealed class FormFakturyZbiorcze : Form
             new("kod", "Kod", 50), new("platnik", "Płatnik", 200), new("nip", "NIP", 100),
             new("kwotan", "Netto", 85, "N2"), new("vat", "VAT", 75, "N2"), new("kwota", "Brutto", 85, "N2"),
             new("zaplata", "Zapłata", 85, "N2"), new("pozostalo", "Pozostało", 85, "N2"),
-            new("dokumentow", "Dok.", 45), new("id", "Id", 50, visible: false)]);
+            new("dokumentow", "Dok.", 45), new("id", "Id", 50, Widoczna: false)]);
         _dok = Gridy.Nowy("przegfak_dok", "Dokumenty faktury", [
             new("sdow", "Dokument", 110), new("data", "Data", 120, "yyyy-MM-dd HH:mm"), new("kwota", "Kwota", 85, "N2"),
             new("zaplata", "Zapłata", 85, "N2"), new("spzaplaty", "Forma", 45), new("id", "Id", 50)]);
@@ -147,7 +147,7 @@ public sealed class FormFakturyZbiorcze : Form
             return;
         // The list is reloaded only after a successful delete; selection is not kept because the
         // deleted invoice no longer exists.
-        if (Ui.Bezpiecznie(this, () => _k.Faktury.UsunFaktureZbiorcza(w.Long("id")))) Faktury();
+        if (Ui.Bezpiecznie(this, () => { _k.Faktury.UsunFaktureZbiorcza(w.Long("id")); })) Faktury();
     }
 }
 

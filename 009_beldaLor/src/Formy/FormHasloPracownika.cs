@@ -9,6 +9,23 @@ public sealed class FormHasloPracownika : Form
 
     public string Haslo { get; private set; } = "";
 
+    public FormHasloPracownika(string pracownik)
+    {
+        Ui.UstawFormularz(this, "Hasło – " + pracownik, new Size(380, 170), true);
+        _h1 = new TextBox { UseSystemPasswordChar = true, MaxLength = 40 };
+        _h2 = new TextBox { UseSystemPasswordChar = true, MaxLength = 40 };
+        var fp = new FormularzPol();
+        fp.Dodaj("Hasło lub karta", _h1);
+        fp.Dodaj("Powtórz", _h2);
+        fp.Zakoncz();
+        var ok = Ui.PrzyciskGlowny("OK", OkClick);
+        var anuluj = Ui.Przycisk("Anuluj", AnulujClick);
+        Controls.Add(fp.Panel);
+        Controls.Add(Ui.PasekPrzyciskow(anuluj, ok));
+        AcceptButton = ok;
+        CancelButton = anuluj;
+    }
+
     /// <summary>Odczyt karty (zaczyna się od %, numer do znaku ?); zwykłe hasło — jak jest.</summary>
     private static string Karta(string s)
     {

@@ -294,7 +294,7 @@ public sealed class FormInstalacja : Form
                 Haslo = o.Haslo,
                 CharSet = o.CharSet,
                 PrzekodujLatin1NaCp1250 = o.Przekoduj,
-                Sterownik = RodzajSterownika.MySqlConnector,
+                Sterownik = RodzajSterownika.MySqlData,
             };
             Log($"Baza {u.Baza} na {u.Host}:{u.Port}, stanowisko nr {o.Stanowisko}");
 
@@ -512,7 +512,7 @@ public sealed class FormInstalacja : Form
                 Haslo = haslo,
                 CharSet = "latin1",
                 PrzekodujLatin1NaCp1250 = true,
-                Sterownik = RodzajSterownika.MySqlConnector,
+                Sterownik = RodzajSterownika.MySqlData,
             };
 
             string? blad = await Task.Run(() => new Baza(u2).Testuj());

@@ -18,15 +18,15 @@ public sealed class FormInwentaryzacja : Form
 
 		_sur = Gridy.Nowy("inwent_sur", "Spis z natury surowców", new Kol[]
 		{
-			new("ind_mat", "Indeks", 70, wszedzie: true), new("nazwasur", "Surowiec", 220, wszedzie: true),
-			new("jm", "J.m.", 45, wszedzie: true), new("stani", "Spis z natury", 100, "N3", wszedzie: true),
-			new("cenazak", "Cena zak.", 80, "N2", wszedzie: true), new("id", "Id", 50)
+			new("ind_mat", "Indeks", 70, Widoczna: true), new("nazwasur", "Surowiec", 220, Widoczna: true),
+			new("jm", "J.m.", 45, Widoczna: true), new("stani", "Spis z natury", 100, "N3", Widoczna: true),
+			new("cenazak", "Cena zak.", 80, "N2", Widoczna: true), new("id", "Id", 50)
 		});
 		_pot = Gridy.Nowy("inwent_pot", "Spis z natury potraw", new Kol[]
 		{
-			new("ind_typ", "Indeks", 70, wszedzie: true), new("nazw_mat", "Potrawa", 220, wszedzie: true),
-			new("jm", "J.m.", 45, wszedzie: true), new("stani", "Spis z natury", 100, "N3", wszedzie: true),
-			new("zestaw", "Zestaw", 50, wszedzie: true), new("id", "Id", 50)
+			new("ind_typ", "Indeks", 70, Widoczna: true), new("nazw_mat", "Potrawa", 220, Widoczna: true),
+			new("jm", "J.m.", 45, Widoczna: true), new("stani", "Spis z natury", 100, "N3", Widoczna: true),
+			new("zestaw", "Zestaw", 50, Widoczna: true), new("id", "Id", 50)
 		});
 		Edytowalny(_sur, (id, v) => _k.Inwentaryzacja.UstawSpisSurowca(id, v));
 		Edytowalny(_pot, (id, v) => _k.Inwentaryzacja.UstawSpisPotrawy(id, v));
@@ -202,9 +202,9 @@ public sealed class FormInwentaryzacja : Form
 		Ui.UstawFormularz(f, "Przywróć inwentaryzację", new Size(520, 360), true);
 		var tabela = Gridy.Nowy("inwent_lista", "Inwentaryzacje", new Kol[]
 		{
-			new("id", "Id dok.", 70, wszedzie: true), new("sdow", "Dokument", 100, wszedzie: true),
-			new("data", "Data", 130, "yyyy-MM-dd HH:mm", true), new("magazyn", "Mag.", 50, wszedzie: true),
-			new("pozycji", "Pozycji", 60, wszedzie: true)
+			new("id", "Id dok.", 70, Widoczna: true), new("sdow", "Dokument", 100, Widoczna: true),
+			new("data", "Data", 130, "yyyy-MM-dd HH:mm", true), new("magazyn", "Mag.", 50, Widoczna: true),
+			new("pozycji", "Pozycji", 60, Widoczna: true)
 		});
 		tabela.DataSource = lista;
 		var przywroc = Ui.PrzyciskGlowny("Przywróć", (_, _) => f.DialogResult = DialogResult.OK, 110);

@@ -109,7 +109,7 @@ public sealed class FormKsef : Form
     /// <summary>
     /// Index 0 ("all") maps to null, meaning no status filter.
     /// </summary>
-    private StanKsef? Filtr => _stan.SelectedIndex switch { 1 => StanKsef.Wyslac, 2 => StanKsef.Blad, 3 => StanKsef.Wyslana, _ => null };
+    private StanKsef? Filtr => _stan.SelectedIndex switch { 1 => StanKsef.DoWyslania, 2 => StanKsef.Blad, 3 => StanKsef.Wyslany, _ => null };
 
     private void Szukaj()
     {

@@ -64,7 +64,7 @@ public sealed class FormLogowanie : Form
         klawisze.SetColumnSpan(ok, 3);
 
         Button zakoncz = Wspolne.Ui.Przycisk("Zakończ", (_, _) => { DialogResult = DialogResult.Cancel; Close(); }, 100);
-        Button baza = Wspolne.Ui.Przycisk("Baza…", (_, _) => { ZmienPolaczenie = true; DialogResult = DialogResult.Abort; Close(); }, 80);
+        Button baza = Wspolne.Ui.Przycisk("Baza…", (_, _) => { ZmienPolaczenie = true; DialogResult = DialogResult.Retry; Close(); }, 80);
         FlowLayoutPanel dol = trybHasla ? Wspolne.Ui.PasekPrzyciskow(zakoncz) : Wspolne.Ui.PasekPrzyciskow(zakoncz, baza);
         if (trybHasla) ShowInTaskbar = false;
         CancelButton = zakoncz;
@@ -164,7 +164,7 @@ public sealed class FormLogowanie : Form
         Pracownik? p = null;
         int ilu = 0;
         // When the lookup fails with an error, the entry is kept and no attempt is counted.
-        if (!Wspolne.Ui.Bezpiecznie(this, () => p = _k.Pracownicy.Zaloguj(haslo, ref ilu), "Logowanie"))
+        if (!Wspolne.Ui.Bezpiecznie(this, () => { p = _k.Pracownicy.Zaloguj(haslo, out ilu); }, "Logowanie"))
             return;
         if (p is null)
         {

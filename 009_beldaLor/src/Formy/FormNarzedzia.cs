@@ -45,7 +45,7 @@ public sealed class FormRozmieszczenieKlawiszy : Form
         void Pokaz()
         {
             var lista = Ui.Bezpiecznie(this, () => k.Narzedzia.Rozmiesc(
-                    wgGrup.Checked ? RozmieszczenieKlawiszy.WgGrup : RozmieszczenieKlawiszy.WgNazwy, pominNieaktywne.Checked), "Odczyt danych");
+                    wgGrup.Checked ? RozmieszczenieKlawiszy.WgGrup : RozmieszczenieKlawiszy.WgPolaNazwa, pominNieaktywne.Checked), "Odczyt danych");
             // A null result means the read failed. The grid, the summary and _plan then keep what
             // they showed before.
             if (lista is null)
@@ -103,7 +103,7 @@ public sealed class FormRozmieszczenieKlawiszy : Form
                 }
                 // The save result is a bool here, so the success message appears only when the
                 // database operation reports success.
-                if (Ui.Bezpiecznie(this, () => k.Narzedzia.ZapiszRozmieszczenie(_plan, usunWszystkie.Checked), "Operacja na bazie danych"))
+                if (Ui.Bezpiecznie(this, () => { k.Narzedzia.ZapiszRozmieszczenie(_plan, usunWszystkie.Checked); }, "Operacja na bazie danych"))
                 {
                     Ui.Info(this, $"Zapisano {_plan.Count} klawiszy. Położenie można poprawić na ekranie stolików w trybie edycji układu (procedura 1017).");
                 }
@@ -116,7 +116,7 @@ public sealed class FormOdtwarzanie : Form
 {
     public FormOdtwarzanie(Kontekst k)
     {
-        Ui.UstawFormularz(this, "Odtwarzanie awaryjne", new Size(640, 520), resizable: true);
+        Ui.UstawFormularz(this, "Odtwarzanie awaryjne", new Size(640, 520), dialog: false);
         var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(12), AutoScroll = true };
 
         var od = Ui.DataGodzina(140);
@@ -143,20 +143,20 @@ public sealed class FormOdtwarzanie : Form
         }
 
         Box("Sprawdź, czy zmieniono ceny gastronomiczne", OpcjeOdtwarzania.SprawdzCenyGastronomiczne);
-        Box("Pozycje dokumentów zakupu bez nagłówków", OpcjeOdtwarzania.PozycjeZakupuBezNaglowkow);
-        Box("Pozycje dokumentów zakupu bez surowców w słowniku", OpcjeOdtwarzania.PozycjeZakupuBezSurowcow);
-        Box("Napraw ceny ewidencyjne (wartości gastr.) dokumentów zakupu z pozycji", OpcjeOdtwarzania.NaprawCenyEwidencyjne);
-        Box("Sprawdź podsumowania dokumentów sprzedaży", OpcjeOdtwarzania.SprawdzPodsumowaniaSprzedazy);
+        Box("Pozycje dokumentów zakupu bez nagłówków", OpcjeOdtwarzania.PozycjePzBezNaglowkow);
+        Box("Pozycje dokumentów zakupu bez surowców w słowniku", OpcjeOdtwarzania.PozycjePzBezSurowcow);
+        Box("Napraw ceny ewidencyjne (wartości gastr.) dokumentów zakupu z pozycji", OpcjeOdtwarzania.NaprawWartosciPz);
+        Box("Sprawdź podsumowania dokumentów sprzedaży", OpcjeOdtwarzania.SprawdzDokumentySprzedazy);
         Box("    Zapisz poprawki dokumentów sprzedaży", OpcjeOdtwarzania.ZapiszPoprawkiSprzedazy);
         t.Controls.Add(new Label { AutoSize = true, Height = 8 });
         // These options start disabled. Only the odblokuj button enables them, because they change
         // gastronomic prices regardless of document dates.
         var bez = new[]
         {
-            Box("Uaktualnij wartości gastronomiczne dokumentów sprzedaży", OpcjeOdtwarzania.AktualizujWartosciGastronomiczneSprzedazy, false),
-            Box("Uaktualnij wartości gastronomiczne dokumentów zakupu", OpcjeOdtwarzania.AktualizujWartosciGastronomiczneZakupu, false),
-            Box("Uaktualnij ceny gastronomiczne pozycji dokumentów zakupu", OpcjeOdtwarzania.AktualizujCenyGastronomiczneZakupu, false),
-            Box("Uaktualnij ceny gastronomiczne pozycji dokumentów sprzedaży", OpcjeOdtwarzania.AktualizujCenyGastronomiczneSprzedazy, false),
+            Box("Uaktualnij wartości gastronomiczne dokumentów sprzedaży", OpcjeOdtwarzania.WartosciGastrSprzedazy, false),
+            Box("Uaktualnij wartości gastronomiczne dokumentów zakupu", OpcjeOdtwarzania.WartosciGastrZakupu, false),
+            Box("Uaktualnij ceny gastronomiczne pozycji dokumentów zakupu", OpcjeOdtwarzania.CenyGastrPozycjiZakupu, false),
+            Box("Uaktualnij ceny gastronomiczne pozycji dokumentów sprzedaży", OpcjeOdtwarzania.CenyGastrPozycjiSprzedazy, false),
         };
         var odblokuj = Ui.Przycisk("UWAGA, OPCJE UAKTUALNIAJĄ CENY GASTRONOMICZNE BEZ WZGLĘDU NA DATĘ DOKUMENTÓW – odblokuj", (_, _) =>
         {
@@ -183,9 +183,9 @@ public sealed class FormOdtwarzanie : Form
                 }
                 // Only these flags change data. Check-only options run without the extra
                 // confirmation, so a new data-changing flag must also be added here.
-                if ((wybrane & (OpcjeOdtwarzania.NaprawCenyEwidencyjne | OpcjeOdtwarzania.ZapiszPoprawkiSprzedazy
-                    | OpcjeOdtwarzania.AktualizujWartosciGastronomiczneSprzedazy | OpcjeOdtwarzania.AktualizujWartosciGastronomiczneZakupu
-                    | OpcjeOdtwarzania.AktualizujCenyGastronomiczneZakupu | OpcjeOdtwarzania.AktualizujCenyGastronomiczneSprzedazy)) != 0
+                if ((wybrane & (OpcjeOdtwarzania.NaprawWartosciPz | OpcjeOdtwarzania.ZapiszPoprawkiSprzedazy
+                    | OpcjeOdtwarzania.WartosciGastrSprzedazy | OpcjeOdtwarzania.WartosciGastrZakupu
+                    | OpcjeOdtwarzania.CenyGastrPozycjiZakupu | OpcjeOdtwarzania.CenyGastrPozycjiSprzedazy)) != 0
                     && !Ui.Pytanie(this, "Wybrane opcje zmieniają dane w bazie. Kontynuować?", "Odtwarzanie awaryjne"))
                 {
                     return;
@@ -234,25 +234,25 @@ public sealed class FormZerowanieBazy : Form
 {
     public FormZerowanieBazy(Kontekst k)
     {
-        Ui.UstawFormularz(this, "Zerowanie bazy", new Size(560, 500), resizable: true);
+        Ui.UstawFormularz(this, "Zerowanie bazy", new Size(560, 500), dialog: false);
         var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(12), AutoScroll = true };
 
         var opcje = new List<(CheckBox Box, ZakresZerowania Flaga)>();
         (string, ZakresZerowania)[] wszystkie =
         [
             ("Hasła (pracownicy – zostaje administrator i kelner)", ZakresZerowania.Hasla),
-            ("Bony kelnerskie", ZakresZerowania.Boniki),
-            ("Dokumenty sprzedaży (z fakturami zbiorczymi, numeracja od 0)", ZakresZerowania.SprzedazDokumenty),
-            ("Zakup (PZ)", ZakresZerowania.ZakupDokumenty),
+            ("Bony kelnerskie", ZakresZerowania.BonyKelnerskie),
+            ("Dokumenty sprzedaży (z fakturami zbiorczymi, numeracja od 0)", ZakresZerowania.Dokumenty),
+            ("Zakup (PZ)", ZakresZerowania.Zakup),
             ("Gridy (układy tabel VFP)", ZakresZerowania.Gridy),
             ("Inwentaryzacje", ZakresZerowania.Inwentaryzacje),
-            ("Klawisze (bez poziomu 1)", ZakresZerowania.Menuauto),
-            ("Plany imprez", ZakresZerowania.Imprezy),
-            ("Poziomy (bez poziomu 1)", ZakresZerowania.Menupoz),
-            ("Towary i zestawy (słownik potraw)", ZakresZerowania.Menupoz2),
-            ("Odbiorcy (zostaje detalista)", ZakresZerowania.Odbiorca),
-            ("Surowce i kalkulacje", ZakresZerowania.Surowiec),
-            ("Logi (syslog)", ZakresZerowania.SysLog),
+            ("Klawisze (bez poziomu 1)", ZakresZerowania.Klawisze),
+            ("Plany imprez", ZakresZerowania.Plany),
+            ("Poziomy (bez poziomu 1)", ZakresZerowania.Poziomy),
+            ("Towary i zestawy (słownik potraw)", ZakresZerowania.TowaryIZestawy),
+            ("Odbiorcy (zostaje detalista)", ZakresZerowania.Odbiorcy),
+            ("Surowce i kalkulacje", ZakresZerowania.SurowceIKalkulacje),
+            ("Logi (syslog)", ZakresZerowania.Logi),
             ("Zamówienia (sala i zakupu)", ZakresZerowania.Zamowienia),
             ("Rezerwacje stolików", ZakresZerowania.Rezerwacje),
         ];

@@ -14,7 +14,7 @@ public sealed class FormNazwyGrup : Form
 {
     public FormNazwyGrup(Kontekst k)
     {
-        Ui.UstawFormularz(this, "Nazwy pozycji faktur wg 4. znaku grupy", new Size(860, 330), rozmiarStaly: true);
+        Ui.UstawFormularz(this, "Nazwy pozycji faktur wg 4. znaku grupy", new Size(860, 330), dialog: true);
         // With eight columns, each row holds four label and text-box pairs.
         var tab = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 8, Padding = new Padding(10), AutoScroll = true };
         // Keyed by the group character; if a code repeats, the later text box is the one saved.

@@ -185,7 +185,7 @@ public sealed class FormRodzajDokumentu : Form
         _ksef = new NumericUpDown { Maximum = 9, Width = 60 };
 
         Ui.UstawFormularz(this, r == null ? "Parametry dokumentów – dodawanie"
-            : "Parametry dokumentów – edycja", new Size(560, 470), rozmiarStaly: true);
+            : "Parametry dokumentów – edycja", new Size(560, 470), dialog: true);
 
         var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(12), AutoScroll = true };
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));

@@ -245,7 +245,7 @@ public sealed class FormPlan : Form
         long id = 0;
         // The new id is assigned inside the lambda; it is left at zero if the call fails, and
         // Plany is then skipped.
-        if (Ui.Bezpiecznie(this, () => id = _k.Plan.NowyPlan(_k.IdPracownika)))
+        if (Ui.Bezpiecznie(this, () => { id = _k.Plan.NowyPlan(_k.IdPracownika); }))
             Plany(id);
     }
 
@@ -381,7 +381,7 @@ public sealed class FormPlan : Form
         decimal kwota = PlanRepo.Kwota(_pozycje);
 
         using var f = new Form();
-        Ui.UstawFormularz(f, $"Wystawienie dokumentu z planu nr {IdPlanu}", new Size(460, 220), modalne: true);
+        Ui.UstawFormularz(f, $"Wystawienie dokumentu z planu nr {IdPlanu}", new Size(460, 220), dialog: true);
         var tabela = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(12) };
         var rodzaj = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
         foreach (RodzajSprzedazy r in dok)

@@ -23,9 +23,9 @@ public sealed class FormPolaczenie : System.Windows.Forms.Form
     public FormPolaczenie(IniFile ini, UstawieniaPolaczenia u)
     {
         _ini = ini; Ustawienia = u;
-        Ui.UstawFormularz(this, "Połączenie z bazą danych", new System.Drawing.Size(540, 420), resizable: true);
+        Ui.UstawFormularz(this, "Połączenie z bazą danych", new System.Drawing.Size(540, 420), dialog: false);
         _sterownik.Items.AddRange(new object[] { "MySql.Data (zalecany)", "ODBC (jak w wersji VFP)" });
-        var f = new FormularzPol(kolumn: 1);
+        var f = new FormularzPol(kolumnyPar: 1);
         f.Naglowek("Plik: " + ini.Sciezka);
         f.Dodaj("Sterownik:", _sterownik);
         f.Dodaj("Serwer (host):", _host);
@@ -44,7 +44,7 @@ public sealed class FormPolaczenie : System.Windows.Forms.Form
 
         // The ODBC driver name can only be edited when the ODBC driver is selected.
         _sterownik.SelectedIndexChanged += (_, _) => _odbc.Enabled = _sterownik.SelectedIndex == 1;
-        _sterownik.SelectedIndex = u.Sterownik == RodzajSterownika.ODBC ? 1 : 0;
+        _sterownik.SelectedIndex = u.Sterownik == RodzajSterownika.Odbc ? 1 : 0;
         // The stored port is clamped into 1..65535 because NumericUpDown rejects values outside
         // its range.
         _host.Text = u.Host; _port.Value = System.Math.Clamp(u.Port, 1, 65535);
@@ -61,7 +61,7 @@ public sealed class FormPolaczenie : System.Windows.Forms.Form
     private void Przepisz()
     {
         var u = Ustawienia;
-        u.Sterownik = _sterownik.SelectedIndex == 1 ? RodzajSterownika.ODBC : RodzajSterownika.MySqlNet;
+        u.Sterownik = _sterownik.SelectedIndex == 1 ? RodzajSterownika.Odbc : RodzajSterownika.MySqlData;
         u.Host = _host.Text.Trim(); u.Port = (int)_port.Value; u.Baza = _baza.Text.Trim();
         u.Uzytkownik = _user.Text.Trim(); u.Haslo = _haslo.Text; u.OdbcDriverName = _odbc.Text.Trim();
         u.CharSet = _charset.Text.Trim(); u.PrzekodujLatin1NaCp1250 = _przekoduj.Checked;
@@ -84,7 +84,7 @@ public sealed class FormPolaczenie : System.Windows.Forms.Form
         if (!Ustawienia.Kompletne) { Ui.Uwaga(this, "Podaj serwer i nazwę bazy danych."); return; }
         // Answering no skips writing the file, yet the dialog still closes with OK and the caller
         // gets the updated settings.
-        if (Ui.Pytanie(this, "Zapisać ustawienia w pliku " + _ini.Sciezka + "?\n\nPlik jest wspólny z wersją VFP – zmieniona zostanie tylko sekcja [Baza] (i [NET]).", "beldaLor", pelne: false))
+        if (Ui.Pytanie(this, "Zapisać ustawienia w pliku " + _ini.Sciezka + "?\n\nPlik jest wspólny z wersją VFP – zmieniona zostanie tylko sekcja [Baza] (i [NET]).", "beldaLor", domyslnieNie: false))
         {
             try { InstalacjaBazy.ZapiszIni(_ini, Ustawienia); }
             catch (System.Exception e) { Ui.Blad(this, "Nie udało się zapisać pliku " + _ini.Sciezka + ":\n" + e.Message); return; }
@@ -127,9 +127,9 @@ public sealed class FormNowaBaza : System.Windows.Forms.Form
     public FormNowaBaza(UstawieniaPolaczenia u, string skrypt, string nazwa)
     {
         _u = u; _skrypt = skrypt;
-        Ui.UstawFormularz(this, "Nowa baza danych", new System.Drawing.Size(460, 250), resizable: true);
+        Ui.UstawFormularz(this, "Nowa baza danych", new System.Drawing.Size(460, 250), dialog: false);
         _nazwa.Text = nazwa;
-        var f = new FormularzPol(kolumn: 1);
+        var f = new FormularzPol(kolumnyPar: 1);
         f.Naglowek($"Serwer: {u.Host}:{u.Port}, użytkownik {u.Uzytkownik}");
         f.Dodaj("Nazwa nowej bazy:", _nazwa);
         f.Dodaj("", _pasek);

@@ -45,7 +45,7 @@ namespace beldaLor.Formy
                 new Kol("jm", "J.m.", 50),
                 new Kol("cena", "Cena det.", 90, "N2"),
                 new Kol("vat", "Vat", 40),
-                new Kol("id", "Id", 50, visible: false));
+                new Kol("id", "Id", 50, Widoczna: false));
             _pot.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) { Wybierz(false); _ilosc.Focus(); } };
             _pot.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { Wybierz(false); _ilosc.Focus(); e.Handled = true; } };
 

@@ -25,7 +25,7 @@ public sealed class FormPrzegladPZ : Form
     public FormPrzegladPZ(Kontekst k)
     {
         _k = k;
-        UstawFormularz(this, "Przegląd dokumentów przyjęcia surowców", new Size(1200, 640), maksymalizuj: false);
+        UstawFormularz(this, "Przegląd dokumentów przyjęcia surowców", new Size(1200, 640), dialog: false);
 
         _dok = Gridy.Nowy("przeglpz_dok", "Dokumenty PZ",
             new Kol("sdow", "Numer", 100), new Kol("dokument", "Dok. dostawcy", 110), new Kol("data", "Data", 115, "yyyy-MM-dd HH:mm"),
@@ -199,7 +199,7 @@ public sealed class FormPrzegladPZ : Form
     /// <summary>Edycja słownika surowców; po zamknięciu odświeża pozycje dokumentu.</summary>
     private void EdycjaSurowca()
     {
-        using var f = FormSlownik.Surowce(_k, pickerowy: false);
+        using var f = FormSlownik.Surowce(_k, wybor: false);
         f.ShowDialog(this);
         // Dictionary edits can change the names or units shown in the lines, so they are read
         // again.

@@ -156,9 +156,9 @@ namespace beldaLor.Formy
             // Dishes get an extra confirmation when assigned to sales screen keys; this runs
             // before the general confirmation, so both must be accepted.
             if (_d.Tabela == "slpotraw" && _k.Slowniki.PotrawaNaEkranach(wiersz.Str("ind_typ")) &&
-                !Ui.Pytanie(this, "Potrawa znajduje się na ekranach sprzedaży (klawisze). Mimo to usunąć?", "beldaLor", domyslnieTak: true))
+                !Ui.Pytanie(this, "Potrawa znajduje się na ekranach sprzedaży (klawisze). Mimo to usunąć?", "beldaLor", domyslnieNie: false))
                 return;
-            if (!Ui.Pytanie(this, "Czy na pewno usunąć wybraną pozycję?", "beldaLor", domyslnieTak: true)) return;
+            if (!Ui.Pytanie(this, "Czy na pewno usunąć wybraną pozycję?", "beldaLor", domyslnieNie: false)) return;
             // The list is reloaded only when deletion succeeds; after a failure the grid is left
             // as it was.
             if (Ui.Bezpiecznie(this, () => _k.Slowniki.Usun(_d, wiersz), "Usuwanie")) Odswiez();
@@ -200,7 +200,7 @@ namespace beldaLor.Formy
                 new("cena", "Cena", 80, "N2"), new("cena2", "Cena 2", 75, "N2", false),
                 new("cenaza", "Cena zakupu", 80, "N2"), new("cenagas", "Cena gastr.", 80, "N2", false),
                 new("magazyn", "Magazyn", 70), new("zestaw", "Zestaw", 50),
-                new("nieakt", "Blokada", 55), new("pasek", "Kod paskowy", 110, visible: false), new("id", "Id", 55, visible: false),
+                new("nieakt", "Blokada", 55), new("pasek", "Kod paskowy", 110, Widoczna: false), new("id", "Id", 55, Widoczna: false),
             ],
             k.Pracownik?.MozeEdytowacPotrawy ?? false, wybor);
 
@@ -209,9 +209,9 @@ namespace beldaLor.Formy
             [
                 new("kod", "Kod", 60), new("kto", "Nazwisko / nazwa", 220), new("kto1", "Imię", 130),
                 new("miasto", "Miasto", 120), new("ulica", "Ulica", 160), new("kodpocz", "Kod", 60),
-                new("panstwo", "Państwo", 80, visible: false), new("nip", "NIP", 105), new("telefon", "Telefon", 100),
+                new("panstwo", "Państwo", 80, Widoczna: false), new("nip", "NIP", 105), new("telefon", "Telefon", 100),
                 new("grupa", "Grupa", 50), new("upust", "Upust %", 60, "N2"),
-                new("blokada", "Blokada", 55), new("id", "Id", 55, visible: false),
+                new("blokada", "Blokada", 55), new("id", "Id", 55, Widoczna: false),
             ],
             k.Pracownik?.MozeEdytowacGosci ?? false, wybor);
 
@@ -221,7 +221,7 @@ namespace beldaLor.Formy
                 new("ind_mat", "Indeks", 65), new("nazwasur", "Nazwa surowca", 230), new("grupa", "Grupa", 50),
                 new("jm", "J.m.", 40), new("vat", "VAT", 40), new("cenazak", "Cena zakupu", 85, "N2"),
                 new("cenagas", "Cena gastr.", 85, "N2"), new("minstan", "Stan min.", 75, "N3"), new("maxstan", "Stan max.", 75, "N3"),
-                new("pasek", "Kod paskowy", 110, visible: false), new("id", "Id", 55, visible: false),
+                new("pasek", "Kod paskowy", 110, Widoczna: false), new("id", "Id", 55, Widoczna: false),
             ],
             k.Pracownik?.MozeEdytowacSurowce ?? false, wybor);
     }

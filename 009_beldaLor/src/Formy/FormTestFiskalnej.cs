@@ -15,7 +15,7 @@ public sealed class FormTestFiskalnej : Form
     public FormTestFiskalnej(Kontekst k)
     {
         _k = k;
-        Ui.UstawFormularz(this, "Test drukarki fiskalnej", new Size(640, 400), arkusz: false);
+        Ui.UstawFormularz(this, "Test drukarki fiskalnej", new Size(640, 400), dialog: false);
         var konf = k.KonfiguracjaFiskalna();
         var gora = new Label
         {

@@ -29,8 +29,8 @@ public sealed class FormWplata : Form
         {
             if (WyborKontrahenta.Wybierz(this, k) is var wybor && wybor is not null)
             {
-                kod = wybor.Value.Kod;
-                kontrahent.Text = wybor.Value.Nazwa;
+                kod = wybor.Value.id;
+                kontrahent.Text = wybor.Value.opis;
             }
         });
         caly.Controls.Add(wybierz);

@@ -278,7 +278,7 @@ public sealed class FormZakupy : Form
     {
         if (!JestZamowienie() || !Pytanie(this,
             "Czy rzeczywiście chcesz usunąć zamówienie?", "Usuwanie zamówienia przyjęcia surowców",
-            domyslneNie: true)) return;
+            domyslnieNie: true)) return;
         Bezpiecznie(this, () => _k.Zakupy.UsunZamowienie(IdZamowienia), "Operacja na bazie danych");
         Zamowienia();
     }
@@ -327,7 +327,7 @@ public sealed class FormZakupy : Form
     {
         // Deleting an item does not require a selected order, only a selected item row.
         if (Biezaca() is not { } p) return;
-        if (!Pytanie(this, $"Usunąć pozycję {p.Indeks} {p.Nazwa}?", "beldaLor", domyslneNie: true)) return;
+        if (!Pytanie(this, $"Usunąć pozycję {p.Indeks} {p.Nazwa}?", "beldaLor", domyslnieNie: true)) return;
         Bezpiecznie(this, () => _k.Zakupy.UsunPozycje(p.Id), "Operacja na bazie danych");
         Zamowienia(IdZamowienia);
     }
@@ -335,7 +335,7 @@ public sealed class FormZakupy : Form
     private void Zeruj()
     {
         if (!JestZamowienie() ||
-            !Pytanie(this, "Zerować dokument (usunąć wszystkie pozycje)?", "Anulacja", domyslneNie: true)) return;
+            !Pytanie(this, "Zerować dokument (usunąć wszystkie pozycje)?", "Anulacja", domyslnieNie: true)) return;
         Ui.Bezpiecznie(this, () => _k.Zakupy.Zeruj(IdZamowienia), "Odczyt danych");
         Zamowienia(IdZamowienia);
     }
@@ -357,7 +357,7 @@ public sealed class FormZakupy : Form
             // InvalidOperationException means the dates are rejected outright, and it is shown as
             // a notice rather than a question.
             if (ZakupyRepo.SprawdzDaty(_dataPrzyjecia.Value, _dataFaktury.Value, DateTime.Today) is { } ostrz
-                && !Pytanie(this, ostrz, "Przyjęcie surowca", domyslneNie: true))
+                && !Pytanie(this, ostrz, "Przyjęcie surowca", domyslnieNie: true))
                 return;
         }
         catch (InvalidOperationException ex)

@@ -68,7 +68,7 @@ namespace beldaLor.Formy
                 return Ui.Pytanie(w, "Faktura rozlicza zaliczki, ale klient nie ma nierozliczonych faktur zaliczkowych.\nWysłać mimo to?", "KSeF – zaliczki");
             using var frm = new FormWyborZaliczek(dt);
             if (frm.ShowDialog(w) != DialogResult.OK) return false;
-            return Ui.Bezpiecznie(w, () => k.Ksef.PowiazZaliczki(idDokumentu, frm.Wybrane), "Operacja na bazie danych");
+            return Ui.Bezpiecznie(w, () => { k.Ksef.PowiazZaliczki(idDokumentu, frm.Wybrane); }, "Operacja na bazie danych");
         }
 
         /// <summary>Po zapisaniu faktury – gdy włączona jest wysyłka automatyczna
@@ -141,9 +141,9 @@ namespace beldaLor.Formy
                 // Advance invoices are linked only for a single document, because the selection
                 // form works on one invoice and one customer; a batch is sent without that step.
                 if (ids.Count == 1 && !PrzygotujZaliczki(w, k, ids[0])) return;
-                var bezRodzaju = ids.Where(id => k.Ksef.StanDokumentu(id) == StanKsef.BezRodzaju).ToList();
+                var bezRodzaju = ids.Where(id => k.Ksef.StanDokumentu(id) == StanKsef.NieDotyczy).ToList();
                 if (bezRodzaju.Count == ids.Count) { Ui.Uwaga(w, "Wybrane dokumenty nie podlegają KSeF (rodzaj dokumentu – pole KSeF = 0).", "beldaLor"); return; }
-                var juzWyslane = ids.Where(id => k.Ksef.StanDokumentu(id) == StanKsef.JestNumer).ToList();
+                var juzWyslane = ids.Where(id => k.Ksef.StanDokumentu(id) == StanKsef.Wyslany).ToList();
                 if (juzWyslane.Count > 0 && !Ui.Pytanie(w, $"{juzWyslane.Count} z wybranych dokumentów ma już numer KSeF – zostaną pominięte. Kontynuować?", "KSeF")) return;
                 // Documents with no KSeF type and those that already have a KSeF number are
                 // dropped, so re-sending never duplicates an accepted invoice.

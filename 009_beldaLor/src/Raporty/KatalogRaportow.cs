@@ -4,7 +4,6 @@ using beldaLor.Core.Logika;
 using beldaLor.Core.Repozytoria;
 using beldaLor.Kontrakt;
 using beldaLor.Wspolne;
-using beldaLor.Wspolne.Drukarki;
 
 namespace beldaLor.Raporty
 {
@@ -1015,7 +1014,7 @@ namespace beldaLor.Raporty
                     // The archived flag makes the items load from the archive and not from the
                     // open orders.
                     Nazwa = "Zamówienia", Kolumny = KolumnyZamowien, Sumy = new[] { "wartosc", "osob" },
-                    Szczegoly = (k, r) => k.Raporty.PozycjeZamowienia(r.Long("id"), archiwalne: true),
+                    Szczegoly = (k, r) => k.Raporty.PozycjeZamowienia(r.Long("id"), archiwum: true),
                     KolumnySzczegolow = KolumnyPozycjiZamowienia, TytulSzczegolow = "Pozycje zamówienia",
                 },
             },

@@ -104,7 +104,7 @@ public sealed class FormEdycjaKlawisza : Form
         fp.Dodaj("Obrazek (jpg):", obr);
         fp.Zakoncz();
 
-        _podglad = new KlawiszControl(_kl) { Size = new Size(_rozmiar, _rozmiar), Location = new Point(20, 30) };
+        _podglad = new KlawiszControl(_kl, 1f) { Size = new Size(_rozmiar, _rozmiar), Location = new Point(20, 30) };
         var panelPodgladu = new Panel { Dock = DockStyle.Right, Width = _rozmiar + 40, BackColor = Dotyk.Tlo };
         panelPodgladu.Controls.Add(_podglad);
         panelPodgladu.Controls.Add(new Label { Text = "Podgląd", ForeColor = Color.White, Location = new Point(20, 8), AutoSize = true });
@@ -273,7 +273,7 @@ public sealed class FormEdycjaKlawisza : Form
             // A table number already used on another key only needs confirmation, and the current
             // key's Id is passed so it does not count itself; on a database error nothing is
             // saved.
-            if (!Ui.Bezpiecznie(this, () => zajety = _k.Sala.StolikIstnieje(_kl.Indeks, _kl.Id), "Operacja na bazie danych"))
+            if (!Ui.Bezpiecznie(this, () => { zajety = _k.Sala.StolikIstnieje(_kl.Indeks, _kl.Id); }, "Operacja na bazie danych"))
                 return;
             if (zajety && !Ui.Pytanie(this, "Stolik nr " + _kl.Indeks + " jest już na którymś ekranie. " +
                 "Zapisać mimo to (oba klawisze otworzą ten sam stolik)?", "beldaLor", true))
@@ -285,7 +285,7 @@ public sealed class FormEdycjaKlawisza : Form
             Ui.Uwaga(this, "Wybierz potrawę.");
             return;
         }
-        if (!Ui.Bezpiecznie(this, () => _k.Sala.ZapiszKlawisz(_kl), "Zapis klawisza"))
+        if (!Ui.Bezpiecznie(this, () => { _k.Sala.ZapiszKlawisz(_kl); }, "Zapis klawisza"))
             return;
         DialogResult = DialogResult.OK;
         Close();
@@ -320,7 +320,7 @@ public sealed class FormEdycjaKlawisza : Form
             return false;
         }
         int ile = 0;
-        if (!Ui.Bezpiecznie(w, () => ile = k.Sala.PowielKlawisz(kl, a, b), "Powielanie klawisza"))
+        if (!Ui.Bezpiecznie(w, () => { ile = k.Sala.PowielKlawisz(kl, a, b); }, "Powielanie klawisza"))
             return false;
         Ui.Info(w, $"Klawisz „{kl.Nazwa}” powielono na {ile} ekranów ({a:00}–{b:00}).");
         return true;

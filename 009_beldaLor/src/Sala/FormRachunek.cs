@@ -73,8 +73,8 @@ public sealed class FormRachunek : Form
         _bWplata = Dotyk.Przycisk("", (_, _) => PrzelaczWplate());
         _bDopisy = Dotyk.Przycisk("Dopisy", (_, _) => Dopisy());
         foreach (var p in new[] { _bRodzaj, _bForma, _bUpust, _bWplata, _bDopisy }) p.Font = Dotyk.Pogrubiona;
-        // Only staff with the percentage-discount right can change discounts here.
-        _bUpust.Enabled = prac.Moze(Funkcja.UpustProcentowy);
+        // Only staff with the discount right (position 14) can change discounts here.
+        _bUpust.Enabled = prac.Moze(14);
 
         var gorne = new TableLayoutPanel { Dock = DockStyle.Top, Height = 110, ColumnCount = 2, BackColor = Ui.TloPaska };
         gorne.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

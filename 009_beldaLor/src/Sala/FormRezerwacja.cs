@@ -41,6 +41,9 @@ public sealed class FormRezerwacja : Form
         _osob.Width = 70;
         _uwagi.MaxLength = 200;
         var stoliki = Ui.Bezpiecznie(this, () => k.Rezerwacje.Stoliki(), "Odczyt danych") ?? new List<StolikRezerwacji>();
+        // Własny BindingContext: lista wypełnia się od razu (Mono dopiero przy tworzeniu uchwytu), więc
+        // SelectedValue ustawiane niżej wybiera stolik rezerwacji.
+        _stolik.BindingContext = new BindingContext();
         _stolik.DisplayMember = "Opis";
         // Items are anonymous objects, so the selected value is the Indeks string and the table
         // name is shown only when non-empty and different from it, e.g. "12 – Okno   (Taras)".

@@ -114,7 +114,8 @@ public sealed class FormStoliki : Form
         KeyPreview = true;
         // Layout units are designed for 96 DPI. At 120 DPI the scale is 1.25 and a 90-unit key is
         // 112 px wide.
-        _skala = DeviceDpi / 96f;
+        // DPI z Graphics: Mono nie ma Control.DeviceDpi.
+        using (var g = CreateGraphics()) _skala = g.DpiX / 96f;
         _nazwyDan = k.Parametry.NazwyDan();
 
         var pasek = new FlowLayoutPanel
@@ -234,7 +235,7 @@ public sealed class FormStoliki : Form
         var prac = k.Pracownik;
         if (!prac.StartZeStolikow)
         {
-            using var l = new FormLogowanie(k, zobowiazujace: true);
+            using var l = new FormLogowanie(k, trybHasla: true);
             if (l.ShowDialog(w) != DialogResult.OK || l.Pracownik == null) return null;
             prac = l.Pracownik;
             k.UstawPracownika(prac);
@@ -1018,7 +1019,7 @@ public sealed class FormStoliki : Form
 
     private void SzukajPotrawy()
     {
-        using var f = FormSlownik.Potrawy(_k, zSali: true);
+        using var f = FormSlownik.Potrawy(_k, wybor: true);
         if (f.ShowDialog(this) != DialogResult.OK) return;
         if (_k.Sala.PotrawaPoId(f.WybraneId) is { } p)
         {
@@ -1160,7 +1161,7 @@ public sealed class FormStoliki : Form
 
     private void KartaKlienta()
     {
-        using var f = FormSlownik.Goscie(_k, zSali: true);
+        using var f = FormSlownik.Goscie(_k, wybor: true);
         if (f.ShowDialog(this) != DialogResult.OK) return;
         if (_k.Slowniki.Pobierz(SlownikiRepo.Goscie, f.WybraneId) is not { } r) return;
         _k.Sala.UstawGoscia(_zam!.Id, r.Long("kod"));
@@ -1589,7 +1590,7 @@ public sealed class FormStoliki : Form
     {
         // An open order is finished and tickets are printed before another waiter logs in.
         if (_tryb == TrybEkranu.Potrawy) DoStolikow(drukuj: true); // drukuje bony, wraca do sali
-        using var f = new FormLogowanie(_k, zobowiazujace: true);
+        using var f = new FormLogowanie(_k, trybHasla: true);
         if (f.ShowDialog(this) != DialogResult.OK || f.Pracownik == null)
         {
             // A cancelled login closes the tables screen instead of leaving it with the old
@@ -1929,7 +1930,7 @@ public sealed class FormStoliki : Form
         if (typ == "S") kl.Nazwa = "Stół " + kl.Indeks;
         if (typ == "P") // nowy klawisz potrawy – od razu wybór potrawy ze słownika
         {
-            using var w = FormSlownik.Potrawy(_k, zSali: true);
+            using var w = FormSlownik.Potrawy(_k, wybor: true);
             // Cancelling the dish choice adds no key.
             if (w.ShowDialog(this) != DialogResult.OK) return;
             if (_k.Sala.PotrawaPoId(w.WybraneId) is not { } p) return;

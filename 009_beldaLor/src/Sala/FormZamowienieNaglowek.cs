@@ -163,7 +163,7 @@ public sealed class FormZamowienieNaglowek : Form
 
     private void ZmienKlienta()
     {
-        using var f = FormSlownik.Goscie(_k, widokWszystkich: true);
+        using var f = FormSlownik.Goscie(_k, wybor: true);
         if (f.ShowDialog(this) != DialogResult.OK) return;
         // The chosen guest record is read again from the dictionary. If it has gone missing, the
         // order is left unchanged.

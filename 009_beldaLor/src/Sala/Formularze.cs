@@ -1,4 +1,3 @@
-using beldaLor.Core.Util;
 using beldaLor.Wspolne;
 
 namespace beldaLor.Sala;
@@ -24,6 +23,22 @@ internal static class Dotyk
         b.FlatAppearance.BorderColor = Color.FromArgb(180, 186, 196);
         b.Click += klik;
         return b;
+    }
+
+    private static readonly Dictionary<string, string> _teksty = new();
+
+    /// <summary>
+    /// Tekst na ekranie dotykowym do podmiany w oblavik.ini ([NET] klucz=tekst); bez wpisu – domyślny.
+    /// Plik czytany raz na klucz.
+    /// </summary>
+    public static string Tekst(string klucz, string domyslny)
+    {
+        if (!_teksty.TryGetValue(klucz, out var tekst))
+        {
+            tekst = new Core.Konfiguracja.IniFile(Program.SciezkaIni).Czytaj("NET", klucz, "").Trim();
+            _teksty[klucz] = tekst;
+        }
+        return tekst.Length > 0 ? tekst : domyslny;
     }
 
     public static void Ustaw(Form f, string tytul, Size rozmiar)
@@ -266,7 +281,9 @@ public sealed class FormWybor : Form
         // Size and position are computed here in device pixels, so automatic centring is turned
         // off.
         StartPosition = FormStartPosition.Manual;
-        float dpi = DeviceDpi / 96f;
+        // DPI z Graphics: Mono nie ma Control.DeviceDpi.
+        float dpi;
+        using (var g = CreateGraphics()) dpi = g.DpiX / 96f;
         int szer = (int)(_szer * dpi);
         int marg = (int)(16 * dpi);
         int wys = (int)(_wys * dpi);

@@ -130,8 +130,13 @@ public sealed class FormularzPol
         return new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd   dddd", ShowCheckBox = zPustym };
     }
 
-    public static ComboBox Lista(bool edytowalna = false)
+    /// <summary>
+    /// <paramref name="pusta"/> – pusta pierwsza pozycja (pole niewymagane); pozycje dopisuje wołający.
+    /// </summary>
+    public static ComboBox Lista(bool edytowalna = false, bool pusta = false)
     {
-        return new ComboBox { DropDownStyle = edytowalna ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList };
+        var c = new ComboBox { DropDownStyle = edytowalna ? ComboBoxStyle.DropDown : ComboBoxStyle.DropDownList };
+        if (pusta) c.Items.Add("");
+        return c;
     }
 }

@@ -101,7 +101,7 @@ public static class Gridy
         catch { return null; }
     }
 
-    public static long IdBiezacego(DataGridView g)
+    public static long IdBiezacego(this DataGridView g)
     {
         // Returns 0 when there is no current row, no "id" column or a DBNull id; callers read 0 as
         // no record.

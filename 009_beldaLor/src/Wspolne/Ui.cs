@@ -55,7 +55,7 @@ public static class Ui
         // On error the generic version returns default(T), so callers cannot tell a failure from a
         // real default value.
         var wynik = default(T);
-        Bezpiecznie(w, () => wynik = f(), kontekst);
+        Bezpiecznie(w, () => { wynik = f(); }, kontekst);
         return wynik;
     }
 
