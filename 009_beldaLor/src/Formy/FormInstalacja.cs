@@ -384,7 +384,7 @@ public sealed class FormInstalacja : Form
             IniFile ini = new(_ini);
             if (ini.Czytaj("Root", "sciezka").Trim().Length == 0)
             {
-                ini.Ustaw("Root", "sciezka", vfp.TrimEnd('\\') + "\\");
+                ini.Ustaw("Root", "sciezka", vfp.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
                 ini.Zapisz();
             }
 
