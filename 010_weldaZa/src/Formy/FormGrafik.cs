@@ -46,7 +46,8 @@ public sealed partial class FormGrafik : Form
     /// it again.
     /// </summary>
     private bool _filtrWyposazeniaGotowy;
-    private readonly ToolStripTextBox _szukaj = new() { Width = 160, ToolTipText = "Szukaj gościa na grafiku (Enter)" };
+    /// <summary>Pole szukania; minimalna szerokość pola, bo pod Mono pasek daje mu szerokość 0 (pole niewidoczne).</summary>
+    private readonly ToolStripTextBox _szukaj = new() { Width = 160, TextBox = { MinimumSize = new Size(160, 0) }, ToolTipText = "Szukaj gościa na grafiku (Enter)" };
     private readonly StatusStrip _status = new();
     private readonly ToolStripStatusLabel _lblStan = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStripStatusLabel _lblFraza = new()
@@ -387,7 +388,7 @@ public sealed partial class FormGrafik : Form
                 // Unchecking a value hides rooms with that value. The set is shared with the room
                 // filter in Odswiez.
                 if (it.Checked) ukryte.Remove(w); else ukryte.Add(w);
-                OpisFiltra(przycisk, nazwa, lista.Count, ukryte.Count);
+                OpisFiltra(przycisk, nazwa, lista.Count, ukryte.Count(lista.Contains));
                 Odswiez(tylkoPokoje: true);
             };
             przycisk.DropDownItems.Add(it);
@@ -401,7 +402,7 @@ public sealed partial class FormGrafik : Form
             foreach (var it in przycisk.DropDownItems.OfType<ToolStripMenuItem>())
                 if (it.Tag != null) it.Checked = true;
         });
-        OpisFiltra(przycisk, nazwa, lista.Count, ukryte.Count);
+        OpisFiltra(przycisk, nazwa, lista.Count, ukryte.Count(lista.Contains));
     }
 
     private static void OpisFiltra(ToolStripDropDownButton b, string nazwa, int wszystkie, int ukryte)
