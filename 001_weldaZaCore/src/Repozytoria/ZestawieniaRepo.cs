@@ -744,7 +744,7 @@ public sealed class ZestawieniaRepo
     public DataTable UslugiOczekujace(DateTime od, DateTime @do)
     {
         var dt = nj.Zapytanie(
-            "SELECT 'pobyt' AS pozycja, r.id, p.pokoj, r.data, r.ilosc_dni AS ilosc, r.cena, p.cena AS cena0, p.cena1, p.cena2, " +
+            "SELECT 'pobyt' AS pozycja, r.id, p.pokoj, r.data, CAST(r.ilosc_dni AS DECIMAL(10,3)) AS ilosc, r.cena, p.cena AS cena0, p.cena1, p.cena2, " +
             "CONCAT('Pobyt do ', DATE_FORMAT(DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY),'%Y-%m-%d')) AS nazwa, " +
             "TRIM(CONCAT(IFNULL(g.kto,''),' ',IFNULL(g.kto1,''))) AS gosc, TRIM(CONCAT(IFNULL(pl.kto,''),' ',IFNULL(pl.kto1,''))) AS platnik " +
             "FROM rezerwacje r LEFT JOIN slpoko p ON p.id=r.pokoj_id LEFT JOIN slowodb g ON g.id=r.gosc_id LEFT JOIN slowodb pl ON pl.id=r.platnik_id " +
@@ -774,8 +774,9 @@ public sealed class ZestawieniaRepo
         {
             var maGoscCol = nj.MaKolumne("uslczeka", "gosc");
             var uslugi = nj.Zapytanie(
-                "SELECT u.id, p.pokoj, u.data, u.ilosc, u.cena, u.upust, u.nazwa, " + (maGoscCol ? "u.gosc" : "''") + " AS gosc " +
-                "FROM uslczeka u LEFT JOIN slpoko p ON p.id=u.pokoj_id WHERE u.data BETWEEN @od AND @do ORDER BY p.pokoj, u.data",
+                "SELECT u.id, p.pokoj, u.data, u.ilosc, u.cena, u.upust, u.nazwa, " + (maGoscCol ? string.Format(Osoba, "g") : "''") + " AS gosc " +
+                "FROM uslczeka u LEFT JOIN slpoko p ON p.id=u.pokoj_id " + (maGoscCol ? "LEFT JOIN slowodb g ON g.id=u.gosc " : "") +
+                "WHERE u.data BETWEEN @od AND @do ORDER BY p.pokoj, u.data",
                 new
                 {
                     od = od.Date,
@@ -795,7 +796,7 @@ public sealed class ZestawieniaRepo
                 w["platnik"] = "";
                 // The discount is applied to the unit price and rounded before multiplying by
                 // quantity, same as the document line value.
-                w["wartosc"] = Math.Round(u.Dec("ilosc") * Math.Round(u.Dec("cena") * (100 - u.Dec("upust")) / 100, 2), 2);
+                w["wartosc"] = Math.Round(u.Dec("ilosc") * Math.Round(u.Dec("cena") * (100 - u.Dec("upust")) / 100, 2, MidpointRounding.AwayFromZero), 2, MidpointRounding.AwayFromZero);
                 dt.Rows.Add(w);
             }
         }

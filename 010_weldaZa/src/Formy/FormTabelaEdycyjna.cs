@@ -174,9 +174,10 @@ public class FormTabelaEdycyjna : Form
                 continue;
             }
             var v = r[c];
-            // DBNull becomes an empty string for text columns and null for others, so saving never
-            // receives DBNull.
-            d[c.ColumnName] = v is DBNull ? (c.DataType == typeof(string) ? "" : null) : v;
+            // DBNull becomes an empty string for text columns; other empty columns are left out
+            // (the table's default applies), so saving never receives DBNull or NULL.
+            if (v is DBNull && c.DataType != typeof(string)) continue;
+            d[c.ColumnName] = v is DBNull ? "" : v;
         }
         return d;
     }
