@@ -233,6 +233,9 @@ public sealed class FormDokumenty : Form
         }
         var dt = Ui.Bezpiecznie(this, () => _k.Dokumenty.Lista(warunek, od, @do, Status), "Wyszukiwanie dokumentów");
         if (dt == null) return;
+        // Pole wyboru pod Mono pokazuje i przełącza tylko wartości bool (int 1 widzi jako puste).
+        dt.Columns.Remove("zaznacz");
+        dt.Columns.Add(new DataColumn("zaznacz", typeof(bool)) { DefaultValue = false });
         _ladowanie = true;
         _dokumenty = dt;
         _gridDokumenty.DataSource = dt;

@@ -59,7 +59,8 @@ public sealed class FormRachunek : Form
     ((Control)pasekPlatnika).Controls.Add(wybierz);
 
     // meldunki płatnika
-    _tMeldunki.Columns.Add("zaznacz", typeof(int));
+    // bool: pole wyboru pod Mono pokazuje i przełącza tylko wartości bool (int 1 widzi jako puste)
+    _tMeldunki.Columns.Add("zaznacz", typeof(bool));
     _tMeldunki.Columns.Add("id", typeof(long));
     _tMeldunki.Columns.Add("pokoj", typeof(string));
     _tMeldunki.Columns.Add("rodzaj", typeof(string));
@@ -90,7 +91,9 @@ public sealed class FormRachunek : Form
     _gMeldunki.CurrentCellDirtyStateChanged += (_, _) => { if (_gMeldunki.IsCurrentCellDirty) _gMeldunki.CommitEdit(DataGridViewDataErrorContexts.Commit); };
     // Prepayments are recalculated only when the user ticks a stay. Bulk changes made while
     // _ladowanie is set skip this, and their callers run PrzeliczPrzedplate once afterwards.
-    _tMeldunki.ColumnChanged += (_, e) => { if (!_ladowanie && e.Column?.ColumnName == "zaznacz") PrzeliczPrzedplate(); };
+    // Przeliczenie dopiero po zatwierdzeniu komórki: EndEdit z ZaznaczoneMeldunki wołany w trakcie
+    // CommitEdit (Mono) zatwierdzałby ją od nowa bez końca (przepełnienie stosu).
+    _tMeldunki.ColumnChanged += (_, e) => { if (!_ladowanie && e.Column?.ColumnName == "zaznacz") BeginInvoke(new Action(PrzeliczPrzedplate)); };
 
     var panelMeldunki = new FlowLayoutPanel
     {
@@ -614,7 +617,7 @@ public sealed class FormRachunek : Form
   {
     _gMeldunki.EndEdit();
     var ids = _tMeldunki.Rows.Cast<DataRow>()
-      .Where(r => r["zaznacz"] is 1)
+      .Where(r => r["zaznacz"] is true)
       .Select(r => (long)r["id"]).ToHashSet();
     return _meldunki.Where(m => ids.Contains(m.Id)).ToList();
   }
