@@ -122,7 +122,9 @@ public sealed class FormularzPol
 
     public static NumericUpDown Liczba(decimal min, decimal max, int miejsca = 0)
     {
-        return new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = miejsca, ThousandsSeparator = miejsca > 0, TextAlign = HorizontalAlignment.Right };
+        return new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = miejsca, ThousandsSeparator = miejsca > 0,
+            // Mono rysuje tekst wyrównany do prawej pod strzałkami pola, więc tam zostaje wyrównanie do lewej.
+            TextAlign = Type.GetType("Mono.Runtime") is null ? HorizontalAlignment.Right : HorizontalAlignment.Left };
     }
 
     public static DateTimePicker Data(bool zPustym = false)

@@ -98,7 +98,8 @@ public sealed class FormularzPol
         Maximum = max,
         DecimalPlaces = miejsca,
         ThousandsSeparator = miejsca > 0,
-        TextAlign = HorizontalAlignment.Right,
+        // Mono rysuje tekst wyrównany do prawej pod strzałkami pola, więc tam zostaje wyrównanie do lewej.
+        TextAlign = Type.GetType("Mono.Runtime") is null ? HorizontalAlignment.Right : HorizontalAlignment.Left,
     };
 
     /// <summary>Pole daty w formacie yyyy-MM-dd z nazwą dnia tygodnia.</summary>
