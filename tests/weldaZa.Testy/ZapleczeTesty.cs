@@ -350,12 +350,20 @@ public sealed class ZapleczeTesty
             dt.Rows.Add(nowy);
             dt.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Czechy")["waluta"] = "EUR";
             dt.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Niemcy").Delete();
+            // nowy wiersz wpisany w wiersz „*” siatki i przejście do następnej komórki (Mono bez obejścia: ArgumentOutOfRangeException)
+            var siatka = StartProgramuTesty.Kontrolki<DataGridView>(f).Single();
+            siatka.CurrentCell = siatka[siatka.Columns["nazwa"].Index, siatka.NewRowIndex];
+            siatka.BeginEdit(true);
+            siatka.EditingControl.Text = "Hiszpania";
+            siatka.NotifyCurrentCellDirty(true);
+            siatka.CurrentCell = siatka[siatka.Columns["nazwa_skr"].Index, siatka.CurrentCellAddress.Y];
             Assert.Equal(["Nie można usunąć – państwo ma 1 gości w słowniku."], Komunikaty(() => Kliknij(f, "Zapisz")));
             DataTable panstwa = t.K.Administracja.Panstwa();
-            Assert.Equal(("AT", "EUR", 1), (panstwa.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Austria").Str("nazwa_skr"),
+            Assert.Equal(("AT", "EUR", 1, 1), (panstwa.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Austria").Str("nazwa_skr"),
                 panstwa.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Czechy").Str("waluta"),
-                panstwa.Rows.Cast<DataRow>().Count(r => r.Str("nazwa") == "Niemcy")));
-            Assert.Equal(11, ((DataTable)StartProgramuTesty.Kontrolki<DataGridView>(f).Single().DataSource).Rows.Count);
+                panstwa.Rows.Cast<DataRow>().Count(r => r.Str("nazwa") == "Niemcy"),
+                panstwa.Rows.Cast<DataRow>().Count(r => r.Str("nazwa") == "Hiszpania")));
+            Assert.Equal(12, ((DataTable)StartProgramuTesty.Kontrolki<DataGridView>(f).Single().DataSource).Rows.Count);
         }
 
         // 705 Rodzaje dokumentów: nowy rodzaj z samą nazwą i symbolem; rodzaj z dokumentami – odmowa

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Reflection;
 using weldaZa.Core.Logika;
 using weldaZa.Wspolne;
 
@@ -67,6 +68,29 @@ public class FormTabelaEdycyjna : Form
                 e.Cancel = true;
             }
         };
+        // Mono 6.8 dodaje nowy wiersz tabeli (AddNew) już przy wejściu w wiersz „*”, a gdy komórka
+        // bieżąca zmienia się, zanim wiersz zostanie zatwierdzony, anuluje go i kończy program
+        // (ArgumentOutOfRangeException, którego nie łapie Application.ThreadException). Dlatego pod Mono
+        // komórka bieżąca przed wejściem w wiersz „*” cofa się o wiersz wyżej (wtedy Mono przy dodawaniu
+        // nie anuluje wiersza), a dodany wiersz jest od razu zatwierdzany w tabeli; pusty wiersz, który
+        // Mono dopisuje przy zatwierdzeniu, staje się nowym wierszem „*” (pola prywatne siatki Mono).
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            Grid.RowEnter += (_, e) =>
+            {
+                if (e.RowIndex == Grid.NewRowIndex && Grid.Rows[e.RowIndex].DataBoundItem is null)
+                {
+                    Grid.CurrentCell = e.RowIndex > 0 ? Grid[e.ColumnIndex, e.RowIndex - 1] : null;
+                }
+            };
+            Grid.UserAddedRow += (_, _) =>
+            {
+                Grid.BindingContext[Grid.DataSource].EndCurrentEdit();
+                const BindingFlags pola = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(DataGridView).GetField("new_row_editing", pola)?.SetValue(Grid, false);
+                typeof(DataGridView).GetField("editing_row", pola)?.SetValue(Grid, Grid.Rows[Grid.Rows.Count - 1]);
+            };
+        }
 
         var opisPanel = new FlowLayoutPanel
         {
