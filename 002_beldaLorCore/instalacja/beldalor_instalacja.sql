@@ -709,6 +709,10 @@ INSERT INTO `slpotraw` (`id`, `ind_typ`, `nazw_mat`, `nazwa`, `grupa`, `vat`, `j
 (3, '000003', 'Kawa', 'Kawa', '3', 'B', 'szt', 9.00, 9.00, 'B', 1.000, 1.000, 100.00, 'N', 'N', 'N'),
 (4, '000004', 'Piwo 0,5 l', 'Piwo', '3', 'A', 'szt', 12.00, 12.00, 'B', 1.000, 1.000, 100.00, 'N', 'N', 'N');
 
+-- Serwis (klawisz 1048 dopisuje pozycjê o indeksie „Serwis” – rachunek przyjmuje tylko pozycje ze s³ownika).
+INSERT INTO `slpotraw` (`id`, `ind_typ`, `nazw_mat`, `nazwa`, `vat`, `jm`, `magazyn`, `maxupust`) VALUES
+(6, 'Serwis', 'Serwis', 'Serwis', 'B', 'szt', 'K', 0.00);
+
 -- Ekran stolików 01 (klawisze S, numer stolika w ind_typ) i ekran potraw 01 (klawisze P).
 INSERT INTO `klawisze` (`typ`, `idt`, `ind_typ`, `nazwa`, `nazw_mat`, `poziomx`, `poziomy`, `poziomz`, `poziomgo`,
   `label1c`, `label2c`, `label1f`, `label2f`, `tloc`) VALUES

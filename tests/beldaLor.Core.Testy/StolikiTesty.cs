@@ -93,8 +93,7 @@ public class StolikiTesty
         Assert.Equal(("3", 3, true), (zam.Stolik, zam.Osob, zam.UpustSpecjalny));
         Assert.Single(k.Sala.ZamowieniaStolika("3", "0", prac).Rows);
 
-        // 1048 serwis 10% wartości po upustach (27 + 9,50) jako pozycja „Serwis”; rachunek wymaga jej w słowniku potraw
-        b.Baza.Wstaw("slpotraw", new Dictionary<string, object?> { ["ind_typ"] = "Serwis", ["nazw_mat"] = "Serwis", ["vat"] = "B", ["magazyn"] = "K", ["maxupust"] = 0 });
+        // 1048 serwis 10% wartości po upustach (27 + 9,50) jako pozycja „Serwis” (w słowniku potraw z bazy startowej)
         k.Sala.DodajPozycje(zam.Id, "Serwis", 0, "Serwis", 1, Math.Round(36.50m * 10 / 100, 2), "K", "", 1, "4");
         // 1045 zamknij na kwotę: ceny ×2, a na rachunku (po upustach pozycji) dokładnie kwota klienta
         k.Sala.UstawKwoteZamowienia(zam.Id, 80.30m);
