@@ -432,7 +432,7 @@ namespace CustomGrid
             }
 
 
-            dataGridView1.Rows.Clear();
+            Warunek.Clear(); PrzeladujWiersze();
 
 
 
@@ -485,7 +485,16 @@ namespace CustomGrid
 
             }
 
+            PrzeladujWiersze();
+        }
+
+        // Pod Mono odświeżenie listy, gdy bieżąca komórka stoi w wierszu nowym, dodaje pusty warunek
+        // i rzuca ArgumentOutOfRangeException (DataGridView.MoveCurrentCell): wiersz nowy wyłączony na ten czas.
+        private void PrzeladujWiersze()
+        {
+            dataGridView1.AllowUserToAddRows = false;
             Bs.ResetBindings(false);
+            dataGridView1.AllowUserToAddRows = !CzyStatyczny;
         }
         private void UstawWarunekStatyczny(string warunek)
         {
@@ -620,7 +629,7 @@ namespace CustomGrid
             {
                 FiltryUtworzMenu();
 
-                using (var sw = new StreamWriter(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "csscan\\filtry.txt"), false, Encoding.GetEncoding(1250)))
+                using (var sw = new StreamWriter(Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "csscan", "filtry.txt"), false, Encoding.GetEncoding(1250)))
                 {
 
                     foreach (string key in OstatnieFiltry.Keys)

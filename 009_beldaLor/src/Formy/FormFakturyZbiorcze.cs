@@ -122,7 +122,7 @@ public sealed class FormFakturyZbiorcze : Form
     {
         long id = Gridy.IdBiezacego(_fak);
         if (id == 0 || !Ui.Pytanie(this, "Zmieniasz płatnika?", "Zmiana odbiorcy faktury")) return;
-        using var f = FormSlownik.Goscie(_k);
+        using var f = FormSlownik.Goscie(_k, true);
         // Cancelling the picker or choosing nothing (id 0) leaves the invoice unchanged.
         if (f.ShowDialog(this) != DialogResult.OK || f.WybraneId == 0) return;
         // The payer is changed before the reprint, so the new printout carries the new payer; if
