@@ -846,7 +846,7 @@ namespace CustomGrid
                         iTmpWidth = (int)(Math.Floor(((double)counter * ((double)e.MarginBounds.Width / (double)iTotalWidth))));
 
                         iHeaderHeight = (int)(e.Graphics.MeasureString(gridCol.HeaderText,
-                                    gridCol.InheritedStyle.Font, iTmpWidth).Height) + 11;
+                                    gridCol.InheritedStyle.Font ?? Font, iTmpWidth).Height) + 11;
 
                         // Save width and height of headers
                         arrColumnLefts.Add(iLeftMargin);
@@ -921,7 +921,7 @@ namespace CustomGrid
                                         new Rectangle((int)arrColumnLefts[iCount], iTopMargin,
                                         (int)arrColumnWidths[iCount], iHeaderHeight));
 
-                                    e.Graphics.DrawString(GridCol.HeaderText, GridCol.InheritedStyle.Font,
+                                    e.Graphics.DrawString(GridCol.HeaderText, GridCol.InheritedStyle.Font ?? Font,
                                     new SolidBrush(GridCol.InheritedStyle.ForeColor), new RectangleF((int)arrColumnLefts[iCount], iTopMargin,
                                     (int)arrColumnWidths[iCount], iHeaderHeight), strFormat);
                                 }
@@ -961,7 +961,7 @@ namespace CustomGrid
                                         }
                                     // Cell text is printed at a fixed size of 6 in the cell's font
                                     // family, regardless of the on-screen font size.
-                                    Font font = new(cell.InheritedStyle.Font.FontFamily, 6);
+                                    Font font = new((cell.InheritedStyle.Font ?? Font).FontFamily, 6);
 
                                     if (cell.ValueType == typeof(short) ||
                                         cell.ValueType == typeof(int) ||

@@ -441,11 +441,11 @@ public sealed class RaportyRepo
         int lp = 0;
         void Dodaj(string nazwa, decimal wartosc) => dt.Rows.Add(++lp, nazwa, wartosc);
         decimal sumaZakupu = zakupy.Sum(z => z.wartosc);
-        Dodaj("", poczatek);
-        Dodaj("", sumaZakupu);
+        Dodaj("Stan początkowy", poczatek);
+        Dodaj("Zakupy", sumaZakupu);
         foreach (var z in zakupy) Dodaj(z.nazwa, z.wartosc);
         Dodaj("Zużycie surowca (sprzedaż)", Math.Round(zuzycie, 2));
-        Dodaj("", koniec);
+        Dodaj("Stan końcowy", koniec);
         Dodaj("Różnica podliczeń (pocz. + zakupy − zużycie − końc.)",
               poczatek + sumaZakupu - Math.Round(zuzycie, 2) - koniec);
         return dt;
