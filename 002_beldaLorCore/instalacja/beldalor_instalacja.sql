@@ -725,4 +725,12 @@ INSERT INTO `klawisze` (`typ`, `idt`, `ind_typ`, `nazwa`, `nazw_mat`, `poziomx`,
 ('P', 3, '000003', 'Kawa', 'Kawa', '02', '01', '01', '00', 65000, 65000, 9, 9, 32768),
 ('P', 4, '000004', 'Piwo 0,5 l', 'Piwo 0,5 l', '03', '01', '01', '00', 65000, 65000, 9, 9, 32768);
 
+-- Klawisze funkcyjne ekranu potraw 01 (typ K, numer procedury w proc): iloœæ, kasuj pozycjê, kasuj zamówienie, rachunek.
+INSERT INTO `klawisze` (`typ`, `idt`, `ind_typ`, `nazwa`, `nazw_mat`, `poziomx`, `poziomy`, `poziomz`, `poziomgo`,
+  `label1c`, `label2c`, `label1f`, `label2f`, `tloc`, `proc`) VALUES
+('K', 0, '', 'Iloœæ', 'Iloœæ', '00', '03', '01', '00', 65000, 65000, 9, 9, 8421504, '1009'),
+('K', 0, '', 'Kasuj pozycjê', 'Kasuj pozycjê', '01', '03', '01', '00', 65000, 65000, 9, 9, 8421504, '1018'),
+('K', 0, '', 'Kasuj zamówienie', 'Kasuj zamówienie', '02', '03', '01', '00', 65000, 65000, 9, 9, 8421504, '1019'),
+('K', 0, '', 'Rachunek', 'Rachunek', '03', '03', '01', '00', 65000, 65000, 9, 9, 8421504, '1015');
+
 INSERT INTO `poziomy` (`poziom`, `tryb`, `rozmiar`, `margines`) VALUES ('01', 'S', 90, 150), ('01', 'P', 90, 150);
