@@ -60,6 +60,8 @@ public sealed class FormUprawnieniaRezerwacji : Form
         if (_dane == null) return;
         // EndEdit pushes a pending edit into the table before changed rows are collected.
         _grid.EndEdit();
+        // Koniec edycji bieżącego wiersza – bez tego jego zmiana nie ma stanu Modified i nie jest zapisywana.
+        BindingContext[_dane].EndCurrentEdit();
         var zmienione = _dane.Rows.Cast<DataRow>().Where(r => r.RowState == DataRowState.Modified).ToList();
         // If saving fails the form stays open and the session is not refreshed.
         if (!Ui.Bezpiecznie(this, () =>
