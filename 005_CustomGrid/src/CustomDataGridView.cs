@@ -818,7 +818,7 @@ namespace CustomGrid
         /// </summary>
         private IEnumerable<DataGridViewColumn> KolumnyWydruku()
         {
-            return Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).SkipWhile(c => !c.Displayed);
+            return ExcelClass.Columns(this, true).SkipWhile(c => !c.Displayed);
         }
 
         private void printDocument1_PrintPage(object? sender, PrintPageEventArgs e) // The method that calls the drawing routines

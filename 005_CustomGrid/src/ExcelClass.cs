@@ -26,7 +26,7 @@ namespace CustomGrid
             return path;
         }
 
-        static IEnumerable<DataGridViewColumn> Columns(DataGridView dgv, bool tylkoWidoczne)
+        internal static IEnumerable<DataGridViewColumn> Columns(DataGridView dgv, bool tylkoWidoczne)
         {
             // Kolejność wg DisplayIndex, nie kolejności kolekcji Columns (GetFirstColumn/GetNextColumn
             // pod Mono zwracają null).

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using beldaLor.Api;
 using beldaLor.Core.Dane;
 using beldaLor.Core.Konfiguracja;
@@ -8,7 +7,6 @@ using beldaLor.Druk;
 
 // beldaLorSerwer – serwer telefonów obsługi. Plik oblavik.ini jak w programie: pierwszy argument
 // będący istniejącym plikiem, inaczej obok programu. --podglad / --podglad-pelny: podgląd ruchu.
-Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);          // CP1250 na net10
 CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.GetCultureInfo("pl-PL");
 Action<string> log = s => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {s}");
 

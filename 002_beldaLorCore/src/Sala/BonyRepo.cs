@@ -9,7 +9,7 @@ public sealed class WynikBonow
     public int Wydrukowane { get; set; }
     public int Oczekujace { get; set; }
     public List<string> Bledy { get; } = new();
-    /// <summary>Fałsz, gdy którykolwiek bon się nie wydrukował.</summary>
+    /// <summary>Fałsz, gdy wydruk któregoś bonu skończył się błędem (bony oczekujące się nie liczą).</summary>
     public bool Ok => Bledy.Count == 0;
 }
 

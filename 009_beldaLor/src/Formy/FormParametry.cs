@@ -123,13 +123,14 @@ public sealed partial class FormParametry : Form
     private void Wczytaj()
     {
         ParametryRepo par = _k.Parametry;
-        if (!Ui.Bezpiecznie(this, () =>
+        Ui.Bezpiecznie(this, () =>
         {
             par.Odswiez();
             _parStan.Text = par.ParametryStanowiska(_stanowisko);
             _fiskal.Text = par.DrukarkaFiskalnaStanowiska(_stanowisko);
             _adres.Text = par.AdresDrukarkiFiskalnej(_stanowisko);
-            _opisFiskalnej.Text = _k.KonfiguracjaFiskalna().Opis;
+            var konf = _k.KonfiguracjaFiskalna();
+            _opisFiskalnej.Text = konf.Opis;
             _bony.Rows.Clear();
             var drukarki = par.DrukarkiBonow(_stanowisko).ToDictionary(d => d.Numer);
             // Dziewięć miejsc na drukarki (numer 1–9); puste miejsce = brak drukarki.
@@ -140,10 +141,10 @@ public sealed partial class FormParametry : Form
             }
             var vat = par.StawkiVat();
             for (int i = 0; i < 6; i++) _stawki[i].Value = Math.Clamp(vat.Stawka("ABCDEF"[i].ToString()), 0, 99.99M);
-            var litery = _k.KonfiguracjaFiskalna().StawkiDrukarki;
+            var litery = konf.StawkiDrukarki;
             for (int i = 0; i < StawkiDokumentu.Length; i++)
                 _litery[i].Text = litery.TryGetValue(StawkiDokumentu[i], out var l) ? l.ToString().Trim() : "";
-        }, "Odczyt parametrów")) return;
+        }, "Odczyt parametrów");
     }
 
     private void Zapisz()
@@ -168,7 +169,6 @@ public sealed partial class FormParametry : Form
                 .Where(i => _litery[i].Text.Trim().Length > 0)
                 .ToDictionary(i => StawkiDokumentu[i], i => _litery[i].Text.Trim()[0]));
         }, "Zapis parametrów")) return;
-        _k.Parametry.Odswiez();
         Wczytaj();
         Ui.Info(this, "Parametry zapisane. Część ustawień zadziała po ponownym uruchomieniu programu.");
     }

@@ -73,9 +73,9 @@ public sealed class FormDokumenty : Form
         Controls.Add(BudujPasekDolny());
 
         var menu = new ContextMenuStrip();
-        menu.Items.Add("Zaznacz wszystkie", null, (_, _) => Zaznacz(_ => 1));
-        menu.Items.Add("Odznacz wszystkie", null, (_, _) => Zaznacz(_ => 0));
-        menu.Items.Add("Odwróć zaznaczenie", null, (_, _) => Zaznacz(v => v == 1 ? 0 : 1));
+        menu.Items.Add("Zaznacz wszystkie", null, (_, _) => Zaznacz(_ => true));
+        menu.Items.Add("Odznacz wszystkie", null, (_, _) => Zaznacz(_ => false));
+        menu.Items.Add("Odwróć zaznaczenie", null, (_, _) => Zaznacz(v => !v));
         if (!trybWyboru)
         {
             menu.Items.Add(new ToolStripSeparator());
@@ -118,7 +118,7 @@ public sealed class FormDokumenty : Form
             if (e.KeyCode == Keys.Enter && _trybWyboru) { Wybierz(); e.Handled = true; }
             if (e.KeyCode == Keys.Space && _gridDokumenty.CurrentRow?.DataBoundItem is DataRowView drv)
             {
-                drv.Row["zaznacz"] = Convert.ToInt32(drv.Row["zaznacz"]) == 1 ? 0 : 1;
+                drv.Row["zaznacz"] = drv.Row["zaznacz"] is not true;
                 Podsumuj();
                 e.Handled = true;
             }
@@ -264,13 +264,13 @@ public sealed class FormDokumenty : Form
     }
 
     private IEnumerable<DataRow> Zaznaczone() => _dokumenty?.Rows.Cast<DataRow>()
-        .Where(r => r.RowState != DataRowState.Deleted && Convert.ToInt32(r["zaznacz"]) == 1) ?? [];
+        .Where(r => r.RowState != DataRowState.Deleted && r["zaznacz"] is true) ?? [];
 
-    private void Zaznacz(Func<int, int> zmiana)
+    private void Zaznacz(Func<bool, bool> zmiana)
     {
         if (_dokumenty == null) return;
         _gridDokumenty.EndEdit();
-        foreach (DataRow r in _dokumenty.Rows) r["zaznacz"] = zmiana(Convert.ToInt32(r["zaznacz"]));
+        foreach (DataRow r in _dokumenty.Rows) r["zaznacz"] = zmiana(r["zaznacz"] is true);
         Podsumuj();
     }
 

@@ -252,7 +252,7 @@ public sealed class GrafikControl : Control
 
     // ======================= rysowanie =======================
 
-    public static Color KolorPozycji(Rezerwacja r)
+    private static Color KolorPozycji(Rezerwacja r)
     {
         if (r.JestMeldunkiem)
             return r.PokojZwolniony ? KolorZwolnionego : r.Rozliczona ? KolorRozliczonej : KolorMeldunku;
