@@ -1,13 +1,11 @@
 using System.Data;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using beldaLor.Core.Dane;
 using beldaLor.Core.Instalacja;
 using beldaLor.Core.Konfiguracja;
 using beldaLor.Core.Repozytoria;
 using MySql.Data.MySqlClient;
+using Testy;
 using Xunit;
 
 namespace beldaLor.Core.Testy;
@@ -90,46 +88,17 @@ public sealed class InstalacjaTesty
 /// <summary>
 /// Aktualizacja programu drogą AktualizacjaProgramu (009): plik wersji z [NET] AdresAktualizacji, porównanie
 /// z wersją programu, pobranie i sprawdzenie. Pliki zastępnika stubs/aktualizacje podaje po HTTP na 127.0.0.1
-/// prosty serwer w procesie testów.
+/// prosty serwer w procesie testów (tests/wspolne/SerwerAktualizacji.cs).
 /// </summary>
 public sealed class AktualizacjeTesty : IDisposable
 {
-    private readonly TcpListener _serwer = new(IPAddress.Loopback, 0);
-    private readonly string _adres;
+    private readonly SerwerAktualizacji _serwer = new();
     private readonly string _katalog = Path.Combine(Path.GetTempPath(), "t_bl_akt_" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-    public AktualizacjeTesty()
-    {
-        _serwer.Start();
-        _adres = $"http://127.0.0.1:{((IPEndPoint)_serwer.LocalEndpoint).Port}/";
-        var pliki = Path.Combine(AppContext.BaseDirectory, "aktualizacje");
-        new Thread(() =>
-        {
-            while (true)
-            {
-                TcpClient k;
-                try { k = _serwer.AcceptTcpClient(); } catch { return; }
-                using (k)
-                using (var s = k.GetStream())
-                {
-                    var czytnik = new StreamReader(s, Encoding.ASCII);
-                    var zadanie = czytnik.ReadLine() ?? "";
-                    while (czytnik.ReadLine() is { Length: > 0 }) { }
-                    var plik = Path.Combine(pliki, Path.GetFileName(new Uri(new Uri(_adres), zadanie.Split(' ')[1]).LocalPath));
-                    var tresc = File.Exists(plik) ? File.ReadAllBytes(plik) : [];
-                    var naglowek = Encoding.ASCII.GetBytes($"HTTP/1.1 {(File.Exists(plik) ? "200 OK" : "404 Not Found")}\r\n" +
-                        $"Content-Length: {tresc.Length}\r\nConnection: close\r\n\r\n");
-                    s.Write(naglowek, 0, naglowek.Length);
-                    s.Write(tresc, 0, tresc.Length);
-                }
-            }
-        }) { IsBackground = true }.Start();
-    }
 
     [Fact]
     public async Task Sprawdz_NowszaWersja_PobranaISprawdzona()
     {
-        var wersje = await Aktualizacje.Sprawdz(_adres + "wersja.json", TimeSpan.FromSeconds(20));
+        var wersje = await Aktualizacje.Sprawdz(_serwer.Adres + "wersja.json", TimeSpan.FromSeconds(20));
         var nowa = wersje.BeldaLor!;
         // 1.0.0 – wersja, którą podaje zbudowany beldaLor.exe (AktualizacjaProgramu.Zainstalowana)
         Assert.True(Aktualizacje.Nowsza(nowa.Wersja, "1.0.0"));
@@ -144,7 +113,7 @@ public sealed class AktualizacjeTesty : IDisposable
     [Fact]
     public async Task Pobierz_ZlaSumaKontrolna_OdrzuconyZKomunikatem()
     {
-        var nowa = (await Aktualizacje.Sprawdz(_adres + "wersja.json", TimeSpan.FromSeconds(20))).BeldaLor!;
+        var nowa = (await Aktualizacje.Sprawdz(_serwer.Adres + "wersja.json", TimeSpan.FromSeconds(20))).BeldaLor!;
         nowa.Sha256 = new string('0', 64);
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => Aktualizacje.Pobierz(nowa, _katalog));
         Assert.StartsWith("Suma kontrolna pobranego pliku się nie zgadza", e.Message);
@@ -153,7 +122,7 @@ public sealed class AktualizacjeTesty : IDisposable
 
     public void Dispose()
     {
-        _serwer.Stop();
+        _serwer.Dispose();
         if (Directory.Exists(_katalog)) Directory.Delete(_katalog, true);
     }
 }

@@ -9,6 +9,7 @@ using beldaLor.Core.Testy;
 using beldaLor.Formy;
 using InKsef;
 using Xunit;
+using static beldaLor.Testy.OknaTestu;
 
 // Testy okien obsługują okna modalne przez Application.OpenForms (wspólne dla wątków): klasy testów po kolei.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,19 +25,8 @@ public class DokumentyTesty
 {
     // ------------------------------------------------ dane i okna
 
-    private static WynikRachunku Wystaw(Kontekst k, string symbol, long kod)
-    {
-        long idz = k.Sala.NoweZamowienie("1", 1, "0", 1);
-        var p = k.Sala.Potrawa("000001")!;
-        k.Sala.DodajPozycje(idz, "000001", p.Long("id"), p.Str("nazw_mat").Trim(), 2m, p.Dec("cena"), p.Str("magazyn").Trim(), "", 1);
-        var rodzaj = k.Rozliczenie.RodzajeDokumentow("0").Single(r => r.Symbol == symbol);
-        return k.Rozliczenie.Wystaw(new DaneRachunku { IdZamowienia = idz, Rodzaj = rodzaj, KodGoscia = kod, Pracownik = 1, DataSprzedazy = DateTime.Today });
-    }
-
-    private static void Kontrahent(Baza b) => b.Wstaw("slowodb", new Dictionary<string, object?>
-    {
-        ["kod"] = 2L, ["kto"] = "Firma Żak", ["ulica"] = "Długa 1", ["kodpocz"] = "00-001", ["miasto"] = "Łódź", ["nip"] = "1234563218",
-    });
+    /// <summary>Rachunek stolika: 2 × zupa (000001) z karty.</summary>
+    private static WynikRachunku Wystaw(Kontekst k, string symbol, long kod) => RaportyTesty.Wystaw(k, symbol, kod, null, "G", ("000001", 2, null));
 
     /// <summary>Kontekst jak po zalogowaniu pracownika 1 (administrator).</summary>
     private static Kontekst Zalogowany(Baza b, UstawieniaProgramu u)
@@ -46,15 +36,7 @@ public class DokumentyTesty
         return k;
     }
 
-    private static IEnumerable<Control> Wszystkie(Control c) => c.Controls.Cast<Control>().SelectMany(x => Wszystkie(x).Prepend(x));
-
-    private static void Kliknij(Control f, string tekst) => Wszystkie(f).OfType<Button>().First(b => b.Text == tekst).PerformClick();
-
     private static T Pole<T>(object o, string nazwa) => (T)o.GetType().GetField(nazwa, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
-
-    private static string Tekst(Form f) => f.GetType().Name == "MessageBoxForm"
-        ? (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!
-        : f.Text;
 
     /// <summary>
     /// Wykonuje akcję, obsługując okna, które otwiera: komunikaty (Tak na pytania), słownik gości (wybór kodu),
@@ -81,7 +63,7 @@ public class DokumentyTesty
             switch (o.GetType().Name)
             {
                 case "MessageBoxForm":
-                    teksty.Add(Tekst(o));
+                    teksty.Add(Tresc(o));
                     o.DialogResult = Wszystkie(o).OfType<Button>().Any(b => b.Text == "Yes") ? DialogResult.Yes : DialogResult.OK;
                     break;
                 case "FormSlownik":
@@ -134,7 +116,7 @@ public class DokumentyTesty
     public void FakturyZbiorcze_ZmianaOdbiorcy()
     {
         using var b = BazaTestowa.Nowa("dkz");
-        Kontrahent(b.Baza);
+        RaportyTesty.Kontrahent(b.Baza, 2, "Firma Żak");
         var k = Zalogowany(b.Baza, new UstawieniaProgramu());
         var docs = new[] { Wystaw(k, "PA", 2).IdDokumentu, Wystaw(k, "PA", 2).IdDokumentu };
         long idSlowodb = b.Baza.SkalarLong("SELECT id FROM slowodb WHERE kod=2");
@@ -221,7 +203,7 @@ public class DokumentyTesty
         using var b = BazaTestowa.Nowa("dkk");
         using var u = new UslugaInKsef(0, b.Ustawienia.ConnectionString());
         u.Start();
-        Kontrahent(b.Baza);
+        RaportyTesty.Kontrahent(b.Baza, 2, "Firma Żak");
         var k = Zalogowany(b.Baza, new UstawieniaProgramu { Ksef = new UstawieniaKsef(Port: u.Port, Tryb: 1) });
         var teksty = new List<string>();
         using (var f = new FormFakturaZaliczkowa(k))

@@ -5,16 +5,13 @@ using beldaLor.Core.Testy;
 using beldaLor.Formy;
 using beldaLor.Sala;
 using Xunit;
+using static beldaLor.Testy.OknaTestu;
 
 namespace beldaLor.Testy;
 
 /// <summary>Start programu: logowanie hasłem, okno główne i okna, które z niego otwiera.</summary>
 public class ProgramTesty
 {
-    private static IEnumerable<Control> Wszystkie(Control c) => c.Controls.Cast<Control>().SelectMany(x => Wszystkie(x).Prepend(x));
-
-    private static void Kliknij(Form f, string tekst) => Wszystkie(f).OfType<Button>().First(b => b.Text == tekst).PerformClick();
-
     [Fact]
     public void Logowanie_OknoGlowne_Stoliki_Rezerwacje_Parametry()
     {

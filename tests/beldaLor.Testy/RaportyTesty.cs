@@ -8,6 +8,7 @@ using beldaLor.Core.Testy;
 using beldaLor.Raporty;
 using CustomGrid;
 using Xunit;
+using static beldaLor.Testy.OknaTestu;
 
 namespace beldaLor.Testy;
 
@@ -20,7 +21,7 @@ public class RaportyTesty
     // ------------------------------------------------ dane jak z programu (za testami beldaLor.Core)
 
     /// <summary>Rachunek stolika: zamówienie, pozycje (cena z karty albo zmieniona), Rozliczenie.Wystaw.</summary>
-    private static WynikRachunku Wystaw(Kontekst k, string symbol, long kod, decimal? zaplata, string forma, params (string indeks, decimal ilosc, decimal? cena)[] pozycje)
+    internal static WynikRachunku Wystaw(Kontekst k, string symbol, long kod, decimal? zaplata, string forma, params (string indeks, decimal ilosc, decimal? cena)[] pozycje)
     {
         long idz = k.Sala.NoweZamowienie("1", 1, "0", 2);
         foreach (var (indeks, ilosc, cena) in pozycje)
@@ -35,7 +36,7 @@ public class RaportyTesty
         });
     }
 
-    private static long Kontrahent(Baza b, long kod, string nazwa) => b.Wstaw("slowodb", new Dictionary<string, object?>
+    internal static long Kontrahent(Baza b, long kod, string nazwa) => b.Wstaw("slowodb", new Dictionary<string, object?>
     {
         ["kod"] = kod, ["kto"] = nazwa, ["ulica"] = "Długa 1", ["kodpocz"] = "00-001", ["miasto"] = "Łódź", ["nip"] = "1234563218",
     });
@@ -287,7 +288,7 @@ public class RaportyTesty
                 foreach (var c in Wszystkie(f).OfType<CheckBox>()) c.Checked = true;
                 Wszystkie(f).OfType<Button>().Single(x => x.Text == "Zmień ceny").PerformClick();
             }
-            else { komunikaty.Add(Tekst(f)); f.DialogResult = f.GetType().Name == "MessageBoxForm" && Tekst(f).StartsWith("Zmienić") ? DialogResult.Yes : DialogResult.OK; }
+            else { komunikaty.Add(Tresc(f)); f.DialogResult = f.GetType().Name == "MessageBoxForm" && Tresc(f).StartsWith("Zmienić") ? DialogResult.Yes : DialogResult.OK; }
         });
         Assert.True(wynik);
         Assert.Equal(["Zmienić", "Zmieniono ceny 1 potraw."], komunikaty.Select(x => x.StartsWith("Zmienić") ? "Zmienić" : x));
@@ -322,7 +323,7 @@ public class RaportyTesty
 
         // akcja „Zamknij raport kasowy”: pytanie „Tak”, potem informacja; kolejne wpisy w raporcie nr 2
         var komunikaty = new List<string>();
-        Okna(() => d.Akcja!.Value.Wykonaj(null!, k, p), f => { komunikaty.Add(Tekst(f)); f.DialogResult = komunikaty.Count == 1 ? DialogResult.Yes : DialogResult.OK; });
+        Okna(() => d.Akcja!.Value.Wykonaj(null!, k, p), f => { komunikaty.Add(Tresc(f)); f.DialogResult = komunikaty.Count == 1 ? DialogResult.Yes : DialogResult.OK; });
         Assert.Equal("Raport kasowy nr 1 został zamknięty. Bieżący raport: nr 2.", komunikaty.Last());
         Assert.Equal(2, k.Raporty.NumerRaportuKasowego());
         var p2 = new ParametryRaportu { NumerRaportu = 2 };
@@ -476,18 +477,12 @@ public class RaportyTesty
 
     // ------------------------------------------------ okna
 
-    private static IEnumerable<Control> Wszystkie(Control c) => c.Controls.Cast<Control>().SelectMany(x => Wszystkie(x).Prepend(x));
-
-    private static string Tekst(Form f) => f.GetType().Name == "MessageBoxForm"
-        ? (string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f)
-        : f.Text;
-
     /// <summary>Zamyka nieoczekiwane okno (komunikat: OK), zapisując jego treść.</summary>
     private static void Zamknij(Form o, List<string> teksty)
     {
         // okno główne testu i okno postępu wydruku Mono (zamyka się samo)
         if (o is FormRaport || o.GetType().Name == "PrintingDialog") return;
-        teksty.Add(o.GetType().Name + ": " + Tekst(o));
+        teksty.Add(o.GetType().Name + ": " + Tresc(o));
         if (o.GetType().Name == "MessageBoxForm") o.DialogResult = DialogResult.OK; else o.Close();
     }
 

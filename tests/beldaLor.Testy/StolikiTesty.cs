@@ -9,6 +9,7 @@ using beldaLor.Core.Testy;
 using beldaLor.Formy;
 using beldaLor.Sala;
 using Xunit;
+using static beldaLor.Testy.OknaTestu;
 
 namespace beldaLor.Testy;
 
@@ -19,10 +20,6 @@ namespace beldaLor.Testy;
 /// </summary>
 public class StolikiTesty
 {
-    private static IEnumerable<Control> Wszystkie(Control c) => c.Controls.Cast<Control>().SelectMany(x => Wszystkie(x).Prepend(x));
-
-    private static void Kliknij(Control f, string tekst) => Wszystkie(f).OfType<Button>().First(b => b.Text == tekst).PerformClick();
-
     /// <summary>Dotknięcie klawisza ekranu: MouseClick kontrolki, potem akcja z kolejki okna (BeginInvoke w FormStoliki).</summary>
     private static void Dotknij(FormStoliki f, Func<Klawisz, bool> ktory)
     {

@@ -1,4 +1,3 @@
-using System.Reflection;
 using beldaLor.Core.Konfiguracja;
 using beldaLor.Core.Logika;
 using beldaLor.Core.Sala;
@@ -6,19 +5,13 @@ using beldaLor.Core.Testy;
 using beldaLor.Formy;
 using beldaLor.Sala;
 using Xunit;
+using static beldaLor.Testy.OknaTestu;
 
 namespace beldaLor.Testy;
 
 /// <summary>Zaplecze z okien programu: narzędzia pod hasłem, parametry z przebudową menu głównego, grafik rezerwacji.</summary>
 public class ZapleczeTesty
 {
-    private static IEnumerable<Control> Wszystkie(Control c) => c.Controls.Cast<Control>().SelectMany(x => Wszystkie(x).Prepend(x));
-
-    private static void Kliknij(Control f, string tekst) => Wszystkie(f).OfType<Button>().First(b => b.Text == tekst).PerformClick();
-
-    /// <summary>Treść okna: komunikat (w Mono trzymany w polu msgbox_text okna komunikatu) albo tytuł okna.</summary>
-    private static string Tresc(Form f) => f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string ?? f.Text;
-
     /// <summary>
     /// Wykonuje akcję, a okna modalne, które się przy tym otwierają (także komunikaty), obsługuje po kolei
     /// podanymi krokami; okno ponad listę kroków jest zamykane. Zwraca treści obsłużonych okien.

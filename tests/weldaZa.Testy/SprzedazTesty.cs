@@ -12,6 +12,7 @@ using weldaZa.Formy;
 using weldaZa.Wspolne;
 using weldaZa.Wydruki;
 using Xunit;
+using static weldaZa.Testy.ZapleczeTesty;
 
 namespace weldaZa.Testy;
 
@@ -26,12 +27,6 @@ public sealed class SprzedazTesty(BazaTestowa b) : IClassFixture<BazaTestowa>, I
     private readonly string _ini = Path.Combine(Path.GetTempPath(), "weldaza_" + Guid.NewGuid().ToString("N") + ".ini");
 
     public void Dispose() => File.Delete(_ini);
-
-    private static T Pole<T>(Form f, string nazwa) =>
-        (T)f.GetType().GetField(nazwa, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
-
-    private static void Kliknij(Control okno, string tekst) =>
-        StartProgramuTesty.Kontrolki<Button>(okno).First(p => p.Text == tekst).PerformClick();
 
     /// <summary>Wciśnięcie i zwolnienie lewego przycisku myszy na środku pola wyboru „zaznacz” w wierszu tabeli.</summary>
     private static void KliknijPoleWyboru(DataGridView g, int wiersz)

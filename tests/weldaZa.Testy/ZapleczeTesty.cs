@@ -95,7 +95,7 @@ public sealed class ZapleczeTesty
         return dt.Rows.Cast<DataRow>().ToList();
     }
 
-    private static void Kliknij(Control okno, string tekst) =>
+    internal static void Kliknij(Control okno, string tekst) =>
         StartProgramuTesty.Kontrolki<Button>(okno).First(p => p.Text == tekst).PerformClick();
 
     /// <summary>
@@ -276,7 +276,7 @@ public sealed class ZapleczeTesty
         g.CurrentCell = w.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
     }
 
-    private static T Pole<T>(Form f, string nazwa) =>
+    internal static T Pole<T>(Form f, string nazwa) =>
         (T)f.GetType().GetField(nazwa, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
 
     [Fact]
