@@ -42,6 +42,28 @@ namespace CustomGrid
             ColumnLacznik.DataPropertyName = nameof(WarunekLinia.LacznikX);
             ColumnLacznik.DisplayMember = nameof(Kolumna.Header);
             ColumnLacznik.ValueMember = nameof(Kolumna.Self);
+            if (JestMono)
+            {
+                // Mono: komórka combo nie zamienia wyświetlanego tekstu z powrotem na obiekt (wpisuje napis do
+                // LacznikX/Kolumna), a z DataSource pokazuje pozycję wspólnego CurrencyManager zamiast wartości;
+                // wiersz nowy siatki dodaje dwa puste warunki i przenosi edycję do drugiego. Kolumny combo niosą
+                // więc nagłówki (Lacznik/Zmienna), mapowane na obiekty po edycji, a zamiast wiersza nowego lista
+                // kończy się jednym pustym warunkiem. Mono wiąże kolumnę tylko wg DataPropertyName z chwili
+                // przypisania DataSource, więc obie kolumny dostają ją tutaj.
+                NaglowkiWCombo(ColumnLacznik, Lacznik, nameof(WarunekLinia.Lacznik));
+                NaglowkiWCombo(ColumnKolumna, Kolumny, nameof(WarunekLinia.Zmienna));
+                dataGridView1.AllowUserToAddRows = false;
+                dataGridView1.EditingControlShowing += (_, e) =>
+                {
+                    if (e.Control is ComboBox cb)
+                    {
+                        // -1 (pusta komórka) Mono przyjmuje dopiero za drugim razem
+                        int pozycja = cb.Items.IndexOf(dataGridView1.CurrentCell.Value ?? "");
+                        cb.SelectedIndex = pozycja;
+                        cb.SelectedIndex = pozycja;
+                    }
+                };
+            }
 
             ColumnWartosc.DataPropertyName = nameof(WarunekLinia.Wartosc);
 
@@ -65,8 +87,26 @@ namespace CustomGrid
             var rc = dataGridView1.Rows[e.RowIndex].Cells;
             if (rc[ColumnKolumna.Index].Value != null && rc[ColumnLacznik.Index].Value == null)
             {
-                rc[ColumnLacznik.Index].Value = Lacznik[0];
+                rc[ColumnLacznik.Index].Value = JestMono ? Lacznik[0].Header : Lacznik[0];
             }
+            if (JestMono && e.RowIndex < Bs.Count && Bs[e.RowIndex] is WarunekLinia w)
+            {
+                w.Kolumna = Kolumny.FirstOrDefault(k => k.Header == w.Kolumna?.Header);
+                w.LacznikX = Lacznik.FirstOrDefault(l => l.Header == w.LacznikX?.Header);
+                if (w == Warunek.Last() && w.Kolumna != null)
+                {
+                    Bs.Add(new WarunekLinia());
+                }
+            }
+        }
+
+        private static readonly bool JestMono = Type.GetType("Mono.Runtime") != null;
+
+        private static void NaglowkiWCombo(DataGridViewComboBoxColumn kolumna, Kolumna[] lista, string pole)
+        {
+            kolumna.DisplayMember = kolumna.ValueMember = "";
+            kolumna.DataSource = lista.Select(k => k.Header).ToArray();
+            kolumna.DataPropertyName = pole;
         }
         private void DataGridView1_CellEnter(object? sender, DataGridViewCellEventArgs e)
         {
@@ -84,6 +124,13 @@ namespace CustomGrid
 
                 if (e.ColumnIndex == ColumnDelete.Index && dataGridView1.CurrentRow.IsNewRow == false)
                 {
+                    if (JestMono)
+                    {
+                        // Mono: usunięcie wiersza związanej siatki nie usuwa warunku z listy.
+                        Warunek.Remove((WarunekLinia)dataGridView1.CurrentRow.DataBoundItem);
+                        PrzeladujWiersze();
+                    }
+                    else
                     dataGridView1.Rows.Remove(dataGridView1.CurrentRow);
                 }
 
@@ -350,7 +397,7 @@ namespace CustomGrid
                 }
                 Warunek.AddRange(ze);
 
-                Bs.ResetBindings(false);
+                PrzeladujWiersze();
             }
         }
         public Dictionary<string, string>? WarunekStatyczny
@@ -382,6 +429,10 @@ namespace CustomGrid
             ColumnKolumna.DataPropertyName = "Kolumna";
             ColumnKolumna.DisplayMember = nameof(Kolumna.Header);
             ColumnKolumna.ValueMember = nameof(Kolumna.Self);
+            if (JestMono)
+            {
+                NaglowkiWCombo(ColumnKolumna, Kolumny, nameof(WarunekLinia.Zmienna));
+            }
 
             if (CzyStatyczny)
             {
@@ -407,7 +458,7 @@ namespace CustomGrid
                 }
 
             }
-            Bs.ResetBindings(false);
+            PrzeladujWiersze();
         }
 
         public void AddColumns(IEnumerable<Kolumna> kolumny)
@@ -489,12 +540,20 @@ namespace CustomGrid
         }
 
         // Pod Mono odświeżenie listy, gdy bieżąca komórka stoi w wierszu nowym, dodaje pusty warunek
-        // i rzuca ArgumentOutOfRangeException (DataGridView.MoveCurrentCell): wiersz nowy wyłączony na ten czas.
+        // i rzuca ArgumentOutOfRangeException (DataGridView.MoveCurrentCell): wiersz nowy wyłączony na ten czas
+        // (pod Mono na stałe; jego miejsce zajmuje pusty warunek na końcu listy).
         private void PrzeladujWiersze()
         {
             dataGridView1.AllowUserToAddRows = false;
+            if (JestMono && !CzyStatyczny)
+            {
+                // Mono: edytowana komórka zapisałaby swój stary tekst do nowej listy
+                dataGridView1.CancelEdit();
+                Warunek.RemoveAll(w => w.Kolumna == null);
+                Warunek.Add(new WarunekLinia());
+            }
             Bs.ResetBindings(false);
-            dataGridView1.AllowUserToAddRows = !CzyStatyczny;
+            dataGridView1.AllowUserToAddRows = !CzyStatyczny && !JestMono;
         }
         private void UstawWarunekStatyczny(string warunek)
         {

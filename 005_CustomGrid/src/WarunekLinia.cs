@@ -117,10 +117,10 @@ namespace CustomGrid
     /// <summary>
     /// Nazwa kolumny z Headerem np. [dokument], używana  w Json
     /// </summary>
-    public string Zmienna { get { return Kolumna.Header; } set { Kolumna = new Kolumna { Header = value }; } }
+    public string Zmienna { get { return Kolumna?.Header; } set { Kolumna = new Kolumna { Header = value }; } }
     /// <summary>
     /// Nazwa lancznika (i/lub) z Headerem jak powyżej
     /// </summary>
-    public string Lacznik { get { return LacznikX.Header; } set { LacznikX = new Kolumna { Header = value }; } }
+    public string Lacznik { get { return LacznikX?.Header; } set { LacznikX = new Kolumna { Header = value }; } }
   }
 }
