@@ -741,6 +741,7 @@ namespace CustomGrid
                 }
                 // The document is printed only through the preview window; the print dialog's OK
                 // just selects the printer.
+                PodgladBezDrukarki();
                 var pp = new System.Windows.Forms.PrintPreviewDialog()
                 {
                     Document = _PrintDocument1
@@ -760,11 +761,25 @@ namespace CustomGrid
                 {
                     return;
                 }
+                PodgladBezDrukarki();
                 var pp = new System.Windows.Forms.PrintPreviewDialog()
                 {
                     Document = _PrintDocument1
                 };
                 pp.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// Mono: po OK w oknie drukowania PrintDialog owija PrintController dokumentu w
+        /// PrintControllerWithStatusDialog, a podgląd zostawia takie opakowanie zamiast własnego – strona idzie
+        /// na drukarkę, a podgląd zostaje pusty. Powrót do domyślnego kontrolera przywraca podgląd.
+        /// </summary>
+        private void PodgladBezDrukarki()
+        {
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                _PrintDocument1.PrintController = new StandardPrintController();
             }
         }
         #endregion MenuClick
@@ -819,6 +834,15 @@ namespace CustomGrid
         private IEnumerable<DataGridViewColumn> KolumnyWydruku()
         {
             return ExcelClass.Columns(this, true).SkipWhile(c => !c.Displayed);
+        }
+
+        /// <summary>
+        /// Mono: styl kolumny nie dziedziczy koloru siatki (Color.Empty, czyli pędzel przezroczysty) – wtedy kolor
+        /// komórek siatki.
+        /// </summary>
+        private Color KolorTekstu(DataGridViewColumn kolumna)
+        {
+            return kolumna.InheritedStyle.ForeColor.IsEmpty ? DefaultCellStyle.ForeColor : kolumna.InheritedStyle.ForeColor;
         }
 
         private void printDocument1_PrintPage(object? sender, PrintPageEventArgs e) // The method that calls the drawing routines
@@ -903,10 +927,12 @@ namespace CustomGrid
                                 sc,
                                 new Font(Font, FontStyle.Bold),
                                 Brushes.Black, e.MarginBounds.Left + (e.MarginBounds.Width - e.Graphics.MeasureString(sc, new Font(Font, FontStyle.Bold), e.MarginBounds.Width).Width),
-                                e.MarginBounds.Top - e.Graphics.MeasureString(sc, new Font(new Font(Font, FontStyle.Bold), FontStyle.Bold), e.MarginBounds.Width).Height - 13);
+                                e.MarginBounds.Top);
 
                             //Draw Columns
-                            iTopMargin = e.MarginBounds.Top;
+                            // Tytuł na górze obszaru wydruku, tabela pod nim (nad obszarem, przy zerowych marginesach,
+                            // wypadał poza stronę).
+                            iTopMargin = e.MarginBounds.Top + (int)e.Graphics.MeasureString(sc, new Font(new Font(Font, FontStyle.Bold), FontStyle.Bold), e.MarginBounds.Width).Height + 13;
                             // Columns are walked in the same order as when arrColumnLefts was
                             // filled, so iCount indexes the matching left and width entries.
                             foreach (DataGridViewColumn GridCol in KolumnyWydruku())
@@ -922,7 +948,7 @@ namespace CustomGrid
                                         (int)arrColumnWidths[iCount], iHeaderHeight));
 
                                     e.Graphics.DrawString(GridCol.HeaderText, GridCol.InheritedStyle.Font ?? Font,
-                                    new SolidBrush(GridCol.InheritedStyle.ForeColor), new RectangleF((int)arrColumnLefts[iCount], iTopMargin,
+                                    new SolidBrush(KolorTekstu(GridCol)), new RectangleF((int)arrColumnLefts[iCount], iTopMargin,
                                     (int)arrColumnWidths[iCount], iHeaderHeight), strFormat);
                                 }
                                 // iCount advances for every column, displayed or not, to stay in
@@ -948,7 +974,7 @@ namespace CustomGrid
                             }
                             else
                             {
-                                if (cell.Value != null)
+                                if (cell.Value != null && cell.Value != DBNull.Value)
                                 {
                                     string text = cell.Value.ToString();
                                     // With numbering on, the running row number is prefixed only
@@ -1050,7 +1076,7 @@ namespace CustomGrid
                                     if (i == 0)
                                     {
                                         e.Graphics.DrawString("∑", sumFont,
-                                                new SolidBrush(GridCol.InheritedStyle.ForeColor), new RectangleF((int)arrColumnLefts[i], iTopMargin,
+                                                new SolidBrush(KolorTekstu(GridCol)), new RectangleF((int)arrColumnLefts[i], iTopMargin,
                                                 (int)arrColumnWidths[i], iCellHeight), strFormat);
                                     }
                                     if (GridCol.ValueType == typeof(short) ||
@@ -1062,7 +1088,7 @@ namespace CustomGrid
                                         StringFormat stf = (StringFormat)strFormat.Clone();
                                         stf.Alignment = StringAlignment.Far; // prawe wyrównanie wartości liczbowych
                                         e.Graphics.DrawString(_Podsuma[i].ToString(), sumFont,
-                                        new SolidBrush(GridCol.InheritedStyle.ForeColor), new RectangleF((int)arrColumnLefts[i], iTopMargin,
+                                        new SolidBrush(KolorTekstu(GridCol)), new RectangleF((int)arrColumnLefts[i], iTopMargin,
                                         (int)arrColumnWidths[i], iCellHeight), stf);
                                     }
                                     e.Graphics.DrawRectangle(Pens.Black,
@@ -1168,6 +1194,7 @@ namespace CustomGrid
         /// </summary>
         protected override void OnDataSourceChanged(EventArgs e)
         {
+            TypyKolumnZDanych();
             base.OnDataSourceChanged(e);
             ColumnHeaderMouseClick -= CustomDataGridView_ColumnHeaderMouseClick;
             // Sorting is wired only for IBindingList sources, which excludes a plain DataTable
@@ -1176,6 +1203,28 @@ namespace CustomGrid
             {
                 ColumnHeaderMouseClick += CustomDataGridView_ColumnHeaderMouseClick;
 
+            }
+        }
+
+        /// <summary>
+        /// Mono: wiązanie nie ustawia ValueType kolumny związanej (zostaje puste), a wyrównanie, wydruk z sumami
+        /// i eksport do Excela wybierają po nim postać wartości: kolumna dostaje typ swojego pola danych.
+        /// </summary>
+        private void TypyKolumnZDanych()
+        {
+            if (Type.GetType("Mono.Runtime") == null || DataSource == null) return;
+            var pola = ListBindingHelper.GetListItemProperties(ListBindingHelper.GetList(DataSource, DataMember));
+            foreach (DataGridViewColumn c in Columns)
+            {
+                if ((c.ValueType == null || c.ValueType == typeof(object)) && !string.IsNullOrEmpty(c.DataPropertyName) && pola.Find(c.DataPropertyName, true) is { } pole)
+                {
+                    // komórki (także z szablonu) mają pod Mono własny ValueType object
+                    c.ValueType = c.CellTemplate.ValueType = Nullable.GetUnderlyingType(pole.PropertyType) ?? pole.PropertyType;
+                    foreach (DataGridViewRow r in Rows)
+                    {
+                        r.Cells[c.Index].ValueType = c.ValueType;
+                    }
+                }
             }
         }
 

@@ -52,9 +52,9 @@ public class EksportExcelTesty
     [Fact]
     public void Eksport_widocznych_kolumn_do_excela_czyta_sie_z_powrotem()
     {
-        // Pod Mono kolumny związane bez AutoGenerateColumns nie dostają ValueType, więc ExcelClass zapisuje
-        // daty i liczby jako tekst w bieżącej kulturze; na Windows jako daty i liczby. Data ma odczytać się tak samo.
-        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+        // Liczby i daty zapisane jako liczby i daty wracają w postaci niezmiennej; zapisane jako tekst (pod Mono kolumna bez
+        // ValueType z danych) miałyby postać bieżącej kultury: „12,5”, „01.05.2026 00:00:00”.
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("pl-PL");
         var g = Tabela(Dane());
         var folder = Path.Combine(Application.StartupPath, "Excel");
         var przed = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xlsx") : new string[0];
@@ -79,8 +79,7 @@ public class EksportExcelTesty
             Assert.Equal(new object[] { "Żurek \"domowy\"", "12.5", "3" }, t.Rows[0].ItemArray.Take(3));
             Assert.Equal(new object[] { "Schabowy", "31.99", "1" }, t.Rows[1].ItemArray.Take(3));
             Assert.Equal(new object[] { "", "", "0", DBNull.Value }, t.Rows[2].ItemArray);
-            Assert.Equal(new DateTime(2026, 5, 1), DateTime.Parse((string)t.Rows[0]["Data"], CultureInfo.InvariantCulture));
-            Assert.Equal(new DateTime(2026, 5, 2, 13, 45, 0), DateTime.Parse((string)t.Rows[1]["Data"], CultureInfo.InvariantCulture));
+            Assert.Equal(new object[] { "2026-05-01", "2026-05-02 13:45:00" }, new[] { t.Rows[0]["Data"], t.Rows[1]["Data"] });
         }
         finally { File.Delete(plik); }
     }
