@@ -338,6 +338,20 @@ public sealed class ZapleczeTesty
             Assert.Null(t.K.Pokoje.Pobierz(t.P3.Id));
         }
 
+        // 9003 Pokojowe, „Pokojowe i PIN-y”: nowa pokojowa bez PIN-u (aktywna) – wyłączenie; włączenie bez PIN-u – odmowa
+        var anna = new Gosc { Nazwisko = "Nowicka", Imie = "Anna", Plec = "P" };
+        t.K.Goscie.Zapisz(anna);
+        using (var f = new FormPokojowe(t.K))
+        {
+            f.Show();
+            StartProgramuTesty.Kontrolki<TabControl>(f).Single().SelectedIndex = 3;
+            Zaznacz(Pole<CustomDataGridView>(f, "_gOsoby"), anna.Id);
+            Assert.Empty(Komunikaty(() => Kliknij(f, "Aktywna / nieaktywna")));
+            Zaznacz(Pole<CustomDataGridView>(f, "_gOsoby"), anna.Id);
+            Assert.Equal(["Najpierw ustaw PIN."], Komunikaty(() => Kliknij(f, "Aktywna / nieaktywna")));
+            Assert.False(Assert.Single(t.K.Pokojowe.Pokojowe()).Aktywna);
+        }
+
         // 505 Państwa: dopisanie i zmiana w tabeli, „Zapisz”; państwo z gośćmi – odmowa
         using (var f = FormTabelaEdycyjna.Panstwa(null!, t.K))
         {

@@ -443,7 +443,10 @@ public sealed class FormPokojowe : Form
         if (p == null) return;
         // A housekeeper without a PIN who is inactive cannot be activated; one who is active can
         // always be deactivated. They log in with a PIN, so activation requires one.
-        if (!p.MaPin && p.Aktywna) { Ui.Info(this, "Najpierw ustaw PIN."); return; }
+        if (!p.MaPin && !p.Aktywna) { Ui.Info(this, "Najpierw ustaw PIN."); return; }
+        // Pokojowa bez PIN-u może nie mieć jeszcze wiersza w pokojowe_osoby (lista pokazuje ją jako
+        // aktywną), więc UstawPin go dopisuje (pusty PIN, nieaktywna), zanim UPDATE niżej go zmieni.
+        if (!p.MaPin) Ui.Bezpiecznie(this, () => _k.Pokojowe.UstawPin(p.Id, "", false));
         // The flag is flipped from the value loaded into _pokojowe, so a stale list writes the
         // opposite of what was shown.
         Ui.Bezpiecznie(this, () => _k.Baza.Wykonaj("UPDATE pokojowe_osoby SET aktywna=@a WHERE id=@id",
