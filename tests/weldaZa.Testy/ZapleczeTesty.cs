@@ -276,6 +276,18 @@ public sealed class ZapleczeTesty
         g.CurrentCell = w.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
     }
 
+    /// <summary>Kliknięcie nagłówka wiersza tabeli edycyjnej o danej wartości kolumny i klawisz Delete
+    /// (pytanie – Tak); zwraca komunikaty.</summary>
+    private static List<string> UsunWiersz(DataGridView g, string kolumna, string wartosc)
+    {
+        void Wyslij(string metoda, EventArgs e) =>
+            typeof(Control).GetMethod(metoda, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(g, [e]);
+        var w = g.GetRowDisplayRectangle(g.Rows.Cast<DataGridViewRow>().First(r => r.DataBoundItem is DataRowView v && v.Row.Str(kolumna) == wartosc).Index, false);
+        Wyslij("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, w.Y + w.Height / 2, 0));
+        Wyslij("OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, w.Y + w.Height / 2, 0));
+        return Komunikaty(() => Wyslij("OnKeyDown", new KeyEventArgs(Keys.Delete)), DialogResult.Yes);
+    }
+
     internal static T Pole<T>(Form f, string nazwa) =>
         (T)f.GetType().GetField(nazwa, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
 
@@ -352,20 +364,20 @@ public sealed class ZapleczeTesty
             Assert.False(Assert.Single(t.K.Pokojowe.Pokojowe()).Aktywna);
         }
 
-        // 505 Państwa: dopisanie i zmiana w tabeli, „Zapisz”; państwo z gośćmi – odmowa
+        // 505 Państwa: dopisanie, zmiana i usunięcie (nagłówek wiersza, Delete) w tabeli, „Zapisz”; państwo z gośćmi – odmowa
         using (var f = FormTabelaEdycyjna.Panstwa(null!, t.K))
         {
             f.Show();
             Application.DoEvents();
-            var dt = (DataTable)StartProgramuTesty.Kontrolki<DataGridView>(f).Single().DataSource;
+            var siatka = StartProgramuTesty.Kontrolki<DataGridView>(f).Single();
+            var dt = (DataTable)siatka.DataSource;
             DataRow nowy = dt.NewRow();
             nowy["nazwa"] = "Austria";
             nowy["nazwa_skr"] = "AT";
             dt.Rows.Add(nowy);
             dt.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Czechy")["waluta"] = "EUR";
-            dt.Rows.Cast<DataRow>().Single(r => r.Str("nazwa") == "Niemcy").Delete();
+            Assert.Equal(["Usunąć zaznaczony wiersz (po zapisie)?"], UsunWiersz(siatka, "nazwa", "Niemcy"));
             // nowy wiersz wpisany w wiersz „*” siatki i przejście do następnej komórki (Mono bez obejścia: ArgumentOutOfRangeException)
-            var siatka = StartProgramuTesty.Kontrolki<DataGridView>(f).Single();
             siatka.CurrentCell = siatka[siatka.Columns["nazwa"].Index, siatka.NewRowIndex];
             siatka.BeginEdit(true);
             siatka.EditingControl.Text = "Hiszpania";
@@ -378,21 +390,29 @@ public sealed class ZapleczeTesty
                 panstwa.Rows.Cast<DataRow>().Count(r => r.Str("nazwa") == "Niemcy"),
                 panstwa.Rows.Cast<DataRow>().Count(r => r.Str("nazwa") == "Hiszpania")));
             Assert.Equal(12, ((DataTable)StartProgramuTesty.Kontrolki<DataGridView>(f).Single().DataSource).Rows.Count);
+            // państwo dopisane wyżej: usunięte z tabeli po zapisie
+            UsunWiersz(siatka, "nazwa", "Austria");
+            Assert.Empty(Komunikaty(() => Kliknij(f, "Zapisz")));
+            Assert.DoesNotContain(t.K.Administracja.Panstwa().Rows.Cast<DataRow>(), r => r.Str("nazwa") == "Austria");
         }
 
-        // 705 Rodzaje dokumentów: nowy rodzaj z samą nazwą i symbolem; rodzaj z dokumentami – odmowa
+        // 705 Rodzaje dokumentów: nowy rodzaj z samą nazwą i symbolem, potem usunięty; rodzaj z dokumentami – odmowa
         using (var f = FormTabelaEdycyjna.RodzajeDokumentow(t.K))
         {
             f.Show();
             Application.DoEvents();
-            var dt = (DataTable)StartProgramuTesty.Kontrolki<DataGridView>(f).Single().DataSource;
+            var siatka = StartProgramuTesty.Kontrolki<DataGridView>(f).Single();
+            var dt = (DataTable)siatka.DataSource;
             DataRow nowy = dt.NewRow();
             nowy["nazwa"] = "Rachunek";
             nowy["symbol"] = "RA";
             dt.Rows.Add(nowy);
-            dt.Rows.Cast<DataRow>().Single(r => r.Str("symbol") == "PA").Delete();
+            UsunWiersz(siatka, "symbol", "PA");
             Assert.Equal(["Nie można usunąć – istnieje 1 dokumentów tego rodzaju."], Komunikaty(() => Kliknij(f, "Zapisz")));
             Assert.Equal(["PA", "FV", "FK", "FZB", "RA"], t.K.Administracja.RodzajeDokumentow().Rows.Cast<DataRow>().Select(r => r.Str("symbol")));
+            UsunWiersz(siatka, "symbol", "RA");
+            Assert.Empty(Komunikaty(() => Kliknij(f, "Zapisz")));
+            Assert.Equal(["PA", "FV", "FK", "FZB"], t.K.Administracja.RodzajeDokumentow().Rows.Cast<DataRow>().Select(r => r.Str("symbol")));
         }
     }
 

@@ -23,7 +23,7 @@ public class FormTabelaEdycyjna : Form
         AutoGenerateColumns = true,
         AllowUserToAddRows = true,
         AllowUserToDeleteRows = true,
-        SelectionMode = DataGridViewSelectionMode.CellSelect,
+        SelectionMode = DataGridViewSelectionMode.RowHeaderSelect,
         BackgroundColor = SystemColors.Window,
         RowHeadersWidth = 28
     };
@@ -89,6 +89,15 @@ public class FormTabelaEdycyjna : Form
                 const BindingFlags pola = BindingFlags.NonPublic | BindingFlags.Instance;
                 typeof(DataGridView).GetField("new_row_editing", pola)?.SetValue(Grid, false);
                 typeof(DataGridView).GetField("editing_row", pola)?.SetValue(Grid, Grid.Rows[Grid.Rows.Count - 1]);
+            };
+            // Mono: klawisz Delete usuwa zaznaczone wiersze bez zdarzenia UserDeletingRow, więc pytanie
+            // zadaje KeyDown (przed usunięciem), a odpowiedź „Nie” wyłącza usuwanie na to naciśnięcie.
+            Grid.KeyDown += (_, e) =>
+            {
+                if (e.KeyCode == Keys.Delete && Grid.SelectedRows.Count > 0)
+                {
+                    Grid.AllowUserToDeleteRows = Ui.Pytanie(this, "Usunąć zaznaczony wiersz (po zapisie)?", "weldaZa");
+                }
             };
         }
 
