@@ -218,7 +218,8 @@ public class SprzedazTesty
         DataRow d = t.Dokument(id);
         Assert.Equal((-100m, -100m, nrFv, fv), (d.Dec("kwota"), d.Dec("zaplata"), d.Str("nrorig"), d.Long("idk")));
         Assert.Equal([-2m, 1m], t.K.Dokumenty.Pozycje(id).Rows.Cast<DataRow>().Select(x => x.Dec("ilosc")));
-        Assert.Equal("KW     1", t.K.Kasa.DokumentyKasoweDoDokumentu(id).Rows[0].Str("nr"));
+        DataRow kw = t.K.Kasa.DokumentyKasoweDoDokumentu(id).Rows[0];
+        Assert.Equal(("KW     1", $"Zwrot do 1/FK z dnia {Dzis:yyyy-MM-dd}"), (kw.Str("nr"), kw.Str("cynk")));
     }
 
     [Fact]

@@ -223,7 +223,7 @@ public sealed class RachunkiRepo
             rb.Wykonaj("UPDATE rezerwacje SET idem=@id WHERE id IN (" + string.Join(",", meldunki) + ")", new { id });
 
         foreach (Platnosc p in r.Platnosci.Where(p => p.Kwota != 0))
-            WystawDokumentKasowy(id, r.PlatnikId, p.Forma, p.Kwota, $"Wpłata do {numer} z dnia {DateTime.Today:yyyy-MM-dd}", idPracownika, p.Numer);
+            WystawDokumentKasowy(id, r.PlatnikId, p.Forma, p.Kwota, $"{(p.Kwota < 0 ? "Zwrot" : "Wpłata")} do {numer} z dnia {DateTime.Today:yyyy-MM-dd}", idPracownika, p.Numer);
         return (id, numer);
     }
 
