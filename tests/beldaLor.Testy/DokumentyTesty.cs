@@ -19,7 +19,7 @@ namespace beldaLor.Testy;
 /// <summary>
 /// Dokumenty z okien programu (§2.3, §2.4): filtr przeglądu z „Ostatnimi filtrami”, zmiana odbiorcy faktury zbiorczej (313),
 /// rodzaje dokumentów (705), test drukarki fiskalnej na symulacji (902), faktura zaliczkowa wysłana do KSeF po wystawieniu
-/// (trybksef) i duplikat dokumentu w podglądzie wydruku. Reszta zadań dokumentów – w testach beldaLor.Core.
+/// (trybksef), duplikat dokumentu w podglądzie wydruku i potwierdzenie KSeF. Reszta zadań dokumentów – w testach beldaLor.Core.
 /// </summary>
 public class DokumentyTesty
 {
@@ -195,7 +195,7 @@ public class DokumentyTesty
         Assert.StartsWith("Wydrukować RAPORT DOBOWY FISKALNY", Assert.Single(teksty));
     }
 
-    // ------------------------------------------------ 107 + trybksef: zaliczka wysłana po wystawieniu; duplikat (104)
+    // ------------------------------------------------ 107 + trybksef: zaliczka wysłana po wystawieniu; duplikat (104); potwierdzenie KSeF (312)
 
     [Fact]
     public void Zaliczka_WyslanaDoKsefPoWystawieniu_Duplikat()
@@ -227,5 +227,18 @@ public class DokumentyTesty
         teksty.Clear();
         Okna(() => Kliknij(dok, "Duplikat"), teksty);
         Assert.Contains("Faktura zaliczkowa nr " + numer, Assert.Single(teksty));
+
+        // potwierdzenie KSeF z menu listy: czas przesłania zapisany w tabeli ksef
+        string? wyslano = null;
+        Okna(() => Pole<DataGridView>(dok, "_gridDokumenty").ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Potwierdzenie KSeF (kod QR)…").PerformClick(),
+            teksty, inne: o =>
+            {
+                if (o.GetType().Name != "FormPotwierdzenieKsef") return false;
+                wyslano = ((IEnumerable<(string Pole, string Wartosc)>)o.GetType().GetMethod("Pola", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, null)!)
+                    .Single(p => p.Pole == "Przesłano do KSeF").Wartosc;
+                o.Close();
+                return true;
+            });
+        Assert.Equal($"{b.Baza.Skalar("SELECT data FROM ksef"):yyyy-MM-dd HH:mm}", wyslano);
     }
 }

@@ -59,7 +59,7 @@ internal sealed class FormPotwierdzenieKsef : Form
     if (adres.Length > 0) yield return ("", adres);
     if (_r.Str("nip").Trim().Length > 0) yield return ("NIP", _r.Str("nip").Trim());
     yield return ("Numer KSeF", _r.Str("ksefenumber").Trim());
-    DateTime? kdt = _r.Data("ksef_data");
+    DateTime? kdt = _r["ksef_data"] as DateTime?;
     // Years up to 2000 are treated as no send time, so an unset or placeholder date adds no row.
     if (kdt is { Year: > 2000 } wyslano) yield return ("Przesłano do KSeF", wyslano.ToString("yyyy-MM-dd HH:mm"));
   }
