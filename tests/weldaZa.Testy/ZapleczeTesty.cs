@@ -421,9 +421,6 @@ public sealed class ZapleczeTesty
     {
         using var t = new Stan();
         var adm = t.K.Administracja;
-        adm.UstawParametr(1001, "Recepcja");
-        adm.UstawParametr(1101, "Grafik");
-        adm.UstawParametr(1102, "Rezerwacja grupowa");
 
         // 706: nagłówek, stawka B 5%, forma płatności C usunięta i B dopisana z pytaniem, flaga osobodnia
         using (var f = new FormParametry(t.K))
@@ -469,16 +466,27 @@ public sealed class ZapleczeTesty
             Assert.Contains(Wiersze(prac), r => r.Long("id") == u.Id);
 
             Zaznacz(prac, u.Id);
+            List<string> opcje = [];
             Komunikaty(() => Kliknij(f, "Popraw"), okno: p =>
             {
                 var menu = StartProgramuTesty.Kontrolki<CheckedListBox>(p).Single();
-                Assert.Equal(["Recepcja › Grafik", "Recepcja › Rezerwacja grupowa"], menu.Items.Cast<string>());
-                menu.SetItemChecked(0, true);
+                opcje = menu.Items.Cast<string>().ToList();
+                if (opcje.Count > 0) menu.SetItemChecked(0, true);
                 Kliknij(p, "Zapisz");
             });
-            Assert.Equal([(1101, true), (1102, false)], adm.DostepDoMenu(u.Id).Select(m => (m.Pomeg, m.Dostep)));
+            Assert.Equal(["Recepcja › Grafik", "Recepcja › Pokojowe"], opcje.Take(2));
+            Assert.Equal([(1101, true), (1102, false)], adm.DostepDoMenu(u.Id).Take(2).Select(m => (m.Pomeg, m.Dostep)));
             par.Odswiez();
-            Assert.Equal([true, false], par.Menu().Single().Opcje.Select(o => o.Dostepna(u.Id)));
+            Assert.Equal([true, false], par.Menu()[0].Opcje.Take(2).Select(o => o.Dostepna(u.Id)));
+            // menu główne z bazy nowego pracownika: „Parametry programu” wyłączone, kafelek „Goście” – odmowa
+            using (var glowna = new FormGlowna(new Kontekst(t.B.Baza) { Pracownik = u }))
+            {
+                glowna.Show();
+                Assert.False(glowna.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == "Narzędzia")
+                    .DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Parametry programu").Enabled);
+                Assert.Equal(["Funkcja \"Goście\" nie jest dostępna dla zalogowanego pracownika."],
+                    Komunikaty(() => StartProgramuTesty.Kontrolki<Button>(glowna).First(p => p.Text.StartsWith("Goście")).PerformClick()));
+            }
             Assert.Equal("abcd", adm.Pracownicy().Rows.Cast<DataRow>().Single(r => r.Long("id") == u.Id).Str("haslo"));
 
             // login zajęty i konto administratora – odmowy z komunikatem
@@ -495,6 +503,20 @@ public sealed class ZapleczeTesty
                 Komunikaty(() => Kliknij(f, "Usuń"), DialogResult.Yes));
             Assert.Equal(2, adm.Pracownicy().Rows.Count);
         }
+
+        // administrator: menu z bazy ma wszystkie pozycje włączone i te same co menu domyślne (bez wierszy menu w bazie)
+        // oraz „Narzędzia .NET”
+        List<string> Menu()
+        {
+            using var glowna = new FormGlowna(t.K);
+            glowna.Show();
+            return glowna.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.Cast<ToolStripItem>()
+                .Select(i => $"{m.Text} › {(i is ToolStripSeparator ? "-" : i.Text)}{(i.Enabled ? "" : " (wyłączone)")}")).ToList();
+        }
+        List<string> zBazy = Menu();
+        t.B.Baza.Wykonaj("DELETE FROM startmag WHERE pomeg BETWEEN 1001 AND 1999");
+        par.Odswiez();
+        Assert.Equal(Menu(), zBazy.Where(m => !m.StartsWith("Narzędzia .NET")));
     }
 
     [Fact]
