@@ -160,15 +160,17 @@ namespace CustomGrid
                     {
                         if (!string.IsNullOrEmpty(warunek.Wartosc) && warunek.Kolumna != null)
                         {
+                            // Pierwszy warunek bez swojego „lub” (jak w WarunekTekstowy) – inaczej „1=1 OR …” zwraca wszystko.
+                            var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn;
                             if (warunek.Kolumna.CzyWarunekProsty)
                             {
                                 var ss = warunek.Wartosc.Split('|');
                                 string svalues = string.Join(",", ss.Select(s => "'" + s.Replace("'", "''") + "'"));
-                                sql += $" {warunek.LacznikX.SqlColumn} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
+                                sql += $" {lacznik} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
                             }
                             else
                             {
-                                sql += $" {warunek.LacznikX.SqlColumn} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
+                                sql += $" {lacznik} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
                             }
                         }
                     }

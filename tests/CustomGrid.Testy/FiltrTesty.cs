@@ -41,6 +41,8 @@ public class FiltrTesty
         typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(g, new object[] { new DataGridViewCellEventArgs(g.CurrentCell.ColumnIndex, 0) });
         Assert.Equal("[Typ dokumentu]RW", filtr.WarunekTekstowy);
+        // pierwszy pozostały warunek z „lub” zawęża jak z „Ostatnich filtrów”, nie daje wszystkich wierszy
+        Assert.Equal("1=1 AND (t.symbol ='RW')", filtr.WarunekSql);
 
         // warunek z „Ostatnich filtrów”, potem kolejny dopisany w siatce
         filtr.UstawWarunek("[Numer]PA*[lub][Typ dokumentu]RW");
