@@ -138,7 +138,7 @@ namespace CustomGrid
                 _NaglowekAktualizuj,
                 _NaglowekPobierzDomyslne,
                 _NaglowekPobierzInternet,
-                
+                _NaglowekZeruj,
                 _NaglowekOdczytajPlik,
                 _NaglowekDoPliku,
             });
@@ -263,6 +263,25 @@ namespace CustomGrid
                 e.Column.HeaderCell.ContextMenuStrip = _GridMenu;
             }
             base.OnColumnAdded(e);
+        }
+
+        /// <summary>
+        /// Mono: DataGridView nigdy nie pokazuje menu komórki nagłówka, a po puszczeniu prawego przycisku
+        /// (WM_CONTEXTMENU, punkt ekranowy) tylko menu samej siatki – na nagłówku kolumny pokazujemy więc jego menu.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x7B && Type.GetType("Mono.Runtime") != null)
+            {
+                var p = PointToClient(new Point((short)(m.LParam.ToInt64() & 0xFFFF), (short)((m.LParam.ToInt64() >> 16) & 0xFFFF)));
+                var hit = HitTest(p.X, p.Y);
+                if (hit.Type == DataGridViewHitTestType.ColumnHeader && Columns[hit.ColumnIndex].HeaderCell.ContextMenuStrip is ContextMenuStrip menu)
+                {
+                    menu.Show(this, p);
+                    return;
+                }
+            }
+            base.WndProc(ref m);
         }
 
         /// <summary>
