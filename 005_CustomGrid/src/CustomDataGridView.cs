@@ -1477,6 +1477,10 @@ namespace CustomGrid
                     }
                 }
             }
+            // Mono: wysokość wiersza nagłówków nie rośnie sama (także przy AutoSize), a tekst (łamany wg szerokości kolumny)
+            // stoi u góry – bez tego widać tylko pierwszą linię nagłówka, bez sumy.
+            if (Type.GetType("Mono.Runtime") != null)
+                ColumnHeadersHeight = Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => TextRenderer.MeasureText(c.HeaderText, ColumnHeadersDefaultCellStyle.Font ?? Font, new Size(c.Width, 0), TextFormatFlags.WordBreak).Height) + 8;
         }
 
         /// <summary>
