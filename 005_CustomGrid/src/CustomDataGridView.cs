@@ -56,6 +56,7 @@ namespace CustomGrid
         private int _RowCount = 0;
         private ArrayList arrColumnWidths = new ArrayList();//Used to save column widths
         private decimal[]? _Podsuma = null;
+        internal static readonly bool JestMono = Type.GetType("Mono.Runtime") != null;
         #endregion Fields
 
         /// <summary>
@@ -271,7 +272,7 @@ namespace CustomGrid
         /// </summary>
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 0x7B && Type.GetType("Mono.Runtime") != null)
+            if (m.Msg == 0x7B && JestMono)
             {
                 var p = PointToClient(new Point((short)(m.LParam.ToInt64() & 0xFFFF), (short)((m.LParam.ToInt64() >> 16) & 0xFFFF)));
                 var hit = HitTest(p.X, p.Y);
@@ -796,7 +797,7 @@ namespace CustomGrid
         /// </summary>
         private void PodgladBezDrukarki()
         {
-            if (Type.GetType("Mono.Runtime") != null)
+            if (JestMono)
             {
                 _PrintDocument1.PrintController = new StandardPrintController();
             }
@@ -1231,7 +1232,7 @@ namespace CustomGrid
         /// </summary>
         private void TypyKolumnZDanych()
         {
-            if (Type.GetType("Mono.Runtime") == null || DataSource == null) return;
+            if (!JestMono || DataSource == null) return;
             var pola = ListBindingHelper.GetListItemProperties(ListBindingHelper.GetList(DataSource, DataMember));
             foreach (DataGridViewColumn c in Columns)
             {
@@ -1479,7 +1480,7 @@ namespace CustomGrid
             }
             // Mono: wysokość wiersza nagłówków nie rośnie sama (także przy AutoSize), a tekst (łamany wg szerokości kolumny)
             // stoi u góry – bez tego widać tylko pierwszą linię nagłówka, bez sumy.
-            if (Type.GetType("Mono.Runtime") != null)
+            if (JestMono)
                 ColumnHeadersHeight = Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => TextRenderer.MeasureText(c.HeaderText, ColumnHeadersDefaultCellStyle.Font ?? Font, new Size(c.Width, 0), TextFormatFlags.WordBreak).Height) + 8;
         }
 

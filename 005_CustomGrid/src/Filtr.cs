@@ -42,7 +42,7 @@ namespace CustomGrid
             ColumnLacznik.DataPropertyName = nameof(WarunekLinia.LacznikX);
             ColumnLacznik.DisplayMember = nameof(Kolumna.Header);
             ColumnLacznik.ValueMember = nameof(Kolumna.Self);
-            if (JestMono)
+            if (CustomDataGridView.JestMono)
             {
                 // Mono: komórka combo nie zamienia wyświetlanego tekstu z powrotem na obiekt (wpisuje napis do
                 // LacznikX/Kolumna), a z DataSource pokazuje pozycję wspólnego CurrencyManager zamiast wartości;
@@ -87,9 +87,9 @@ namespace CustomGrid
             var rc = dataGridView1.Rows[e.RowIndex].Cells;
             if (rc[ColumnKolumna.Index].Value != null && rc[ColumnLacznik.Index].Value == null)
             {
-                rc[ColumnLacznik.Index].Value = JestMono ? Lacznik[0].Header : Lacznik[0];
+                rc[ColumnLacznik.Index].Value = CustomDataGridView.JestMono ? Lacznik[0].Header : Lacznik[0];
             }
-            if (JestMono && e.RowIndex < Bs.Count && Bs[e.RowIndex] is WarunekLinia w)
+            if (CustomDataGridView.JestMono && e.RowIndex < Bs.Count && Bs[e.RowIndex] is WarunekLinia w)
             {
                 w.Kolumna = Kolumny.FirstOrDefault(k => k.Header == w.Kolumna?.Header);
                 w.LacznikX = Lacznik.FirstOrDefault(l => l.Header == w.LacznikX?.Header);
@@ -99,8 +99,6 @@ namespace CustomGrid
                 }
             }
         }
-
-        private static readonly bool JestMono = Type.GetType("Mono.Runtime") != null;
 
         private static void NaglowkiWCombo(DataGridViewComboBoxColumn kolumna, Kolumna[] lista, string pole)
         {
@@ -124,7 +122,7 @@ namespace CustomGrid
 
                 if (e.ColumnIndex == ColumnDelete.Index && dataGridView1.CurrentRow.IsNewRow == false)
                 {
-                    if (JestMono)
+                    if (CustomDataGridView.JestMono)
                     {
                         // Mono: usunięcie wiersza związanej siatki nie usuwa warunku z listy.
                         Warunek.Remove((WarunekLinia)dataGridView1.CurrentRow.DataBoundItem);
@@ -431,7 +429,7 @@ namespace CustomGrid
             ColumnKolumna.DataPropertyName = "Kolumna";
             ColumnKolumna.DisplayMember = nameof(Kolumna.Header);
             ColumnKolumna.ValueMember = nameof(Kolumna.Self);
-            if (JestMono)
+            if (CustomDataGridView.JestMono)
             {
                 NaglowkiWCombo(ColumnKolumna, Kolumny, nameof(WarunekLinia.Zmienna));
             }
@@ -547,7 +545,7 @@ namespace CustomGrid
         private void PrzeladujWiersze()
         {
             dataGridView1.AllowUserToAddRows = false;
-            if (JestMono && !CzyStatyczny)
+            if (CustomDataGridView.JestMono && !CzyStatyczny)
             {
                 // Mono: edytowana komórka zapisałaby swój stary tekst do nowej listy
                 dataGridView1.CancelEdit();
@@ -555,7 +553,7 @@ namespace CustomGrid
                 Warunek.Add(new WarunekLinia());
             }
             Bs.ResetBindings(false);
-            dataGridView1.AllowUserToAddRows = !CzyStatyczny && !JestMono;
+            dataGridView1.AllowUserToAddRows = !CzyStatyczny && !CustomDataGridView.JestMono;
         }
         private void UstawWarunekStatyczny(string warunek)
         {
