@@ -190,10 +190,11 @@ internal sealed class FormCzekaj : Form
         Shown += async (_, _) =>
         {
             UseWaitCursor = true;
-            // The form closes itself when the task ends; a null task closes it right after
-            // showing.
+            // The form ends itself when the task ends; a null task ends it right after showing.
+            // DialogResult ends the modal form on both hosts (Mono: Close() here, with the task
+            // already done, is often lost under a window manager and the form stays open).
             if (Zadanie is not null) await Zadanie;
-            Close();
+            DialogResult = DialogResult.OK;
         };
     }
 }
