@@ -421,6 +421,7 @@ namespace CustomGrid
                     Columns.Add(c);
                 }
             }
+            TypyKolumnZDanych(); // kolumny zbudowane przy związanym źródle też dostają typy pól
         }
 
         public IEnumerable<GridColumnDO> GetColumns()
@@ -1479,9 +1480,13 @@ namespace CustomGrid
                 }
             }
             // Mono: wysokość wiersza nagłówków nie rośnie sama (także przy AutoSize), a tekst (łamany wg szerokości kolumny)
-            // stoi u góry – bez tego widać tylko pierwszą linię nagłówka, bez sumy.
+            // stoi u góry – bez tego widać tylko pierwszą linię nagłówka, bez sumy. Zmiana tekstu nagłówka nie odrysowuje go,
+            // więc przy niezmienionej wysokości siatka jest odrysowywana wprost.
             if (JestMono)
+            {
                 ColumnHeadersHeight = Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Max(c => TextRenderer.MeasureText(c.HeaderText, ColumnHeadersDefaultCellStyle.Font ?? Font, new Size(c.Width, 0), TextFormatFlags.WordBreak).Height) + 8;
+                Invalidate();
+            }
         }
 
         /// <summary>

@@ -188,15 +188,16 @@ namespace CustomGrid
                 {
                     if (warunek.Kolumna != null && warunek.Kolumna.SqlColumn.Contains(alias + ".") && !string.IsNullOrEmpty(warunek.Wartosc))
                     {
+                        var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn; // pierwszy bez „lub”, jak w WarunekSql
                         if (warunek.Kolumna.CzyWarunekProsty)
                         {
                             var ss = warunek.Wartosc.Split('|');
                             string svalues = string.Join(",", ss.Select(s => "'" + s.Replace("'", "''") + "'"));
-                            sql += $" {warunek.LacznikX.SqlColumn} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
+                            sql += $" {lacznik} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
                         }
                         else
                         {
-                            sql += $" {warunek.LacznikX.SqlColumn} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
+                            sql += $" {lacznik} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
                         }
                     }
                 }
@@ -214,15 +215,16 @@ namespace CustomGrid
                 {
                     if (warunek.Kolumna != null && alias.Contains(warunek.Kolumna.SqlColumn.Split('.')[0]) && !string.IsNullOrEmpty(warunek.Wartosc))
                     {
+                        var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn; // pierwszy bez „lub”, jak w WarunekSql
                         if (warunek.Kolumna.CzyWarunekProsty)
                         {
                             var ss = warunek.Wartosc.Split('|');
                             string svalues = string.Join(",", ss.Select(s => "'" + s.Replace("'", "''") + "'"));
-                            sql += $" {warunek.LacznikX.SqlColumn} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
+                            sql += $" {lacznik} ({warunek.Kolumna.SqlColumn} IN ({svalues}))";
                         }
                         else
                         {
-                            sql += $" {warunek.LacznikX.SqlColumn} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
+                            sql += $" {lacznik} ({PytaniaSQL.ObliczWarunek(warunek.Kolumna.SqlColumn, warunek.Wartosc)})";
                         }
                     }
                 }

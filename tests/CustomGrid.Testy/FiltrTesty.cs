@@ -43,6 +43,7 @@ public class FiltrTesty
         Assert.Equal("[Typ dokumentu]RW", filtr.WarunekTekstowy);
         // pierwszy pozostały warunek z „lub” zawęża jak z „Ostatnich filtrów”, nie daje wszystkich wierszy
         Assert.Equal("1=1 AND (t.symbol ='RW')", filtr.WarunekSql);
+        Assert.Equal("1=1 AND (t.symbol ='RW')", filtr.WarunekSqlAlias("t"));
 
         // warunek z „Ostatnich filtrów”, potem kolejny dopisany w siatce
         filtr.UstawWarunek("[Numer]PA*[lub][Typ dokumentu]RW");

@@ -48,5 +48,9 @@ public class UkladKolumnTesty
         Assert.Equal(
             zapisane.Select(k => (k.Name, k.Header, k.DataMember, k.Width, k.Visible, k.DisplayIndex)),
             nowa.CustomColumnsGet().Select(k => (k.Name, k.Header, k.DataMember, k.Width, k.Visible, k.DisplayIndex)));
+
+        // Ten sam układ odbudowany w związanej tabeli (Zeruj, Pobierz domyślny, Odczytaj z pliku): kolumna ma typ pola, więc sumy i Excel liczą.
+        g.ColumnsSet(JsonConvert.DeserializeObject<List<CustomGridColumnDO>>(json!), true);
+        Assert.Equal(typeof(decimal), g.Columns["cena"].ValueType);
     }
 }

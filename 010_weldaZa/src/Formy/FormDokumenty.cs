@@ -147,7 +147,7 @@ public sealed class FormDokumenty : Form
     {
         var panel = new TableLayoutPanel
         {
-            Dock = DockStyle.Bottom, Height = 118, ColumnCount = 3, RowCount = 1,
+            Dock = DockStyle.Bottom, Height = 136, ColumnCount = 3, RowCount = 1,
             BackColor = Ui.TloPaska, Padding = new Padding(6, 4, 6, 4),
         };
         panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
