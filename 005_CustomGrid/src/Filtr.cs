@@ -158,8 +158,7 @@ namespace CustomGrid
                     {
                         if (!string.IsNullOrEmpty(warunek.Wartosc) && warunek.Kolumna != null)
                         {
-                            // Pierwszy warunek bez swojego „lub” (jak w WarunekTekstowy) – inaczej „1=1 OR …” zwraca wszystko.
-                            var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn;
+                            var lacznik = LacznikSql(sql, warunek);
                             if (warunek.Kolumna.CzyWarunekProsty)
                             {
                                 var ss = warunek.Wartosc.Split('|');
@@ -177,6 +176,14 @@ namespace CustomGrid
             }
         }
 
+        /// <summary>
+        /// Pierwszy warunek bez swojego „lub” (jak w WarunekTekstowy) – inaczej „1=1 OR …” zwraca wszystko.
+        /// </summary>
+        private static string LacznikSql(string sql, WarunekLinia warunek)
+        {
+            return sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn;
+        }
+
         public string WarunekSqlAlias(string alias)
         {
 
@@ -188,7 +195,7 @@ namespace CustomGrid
                 {
                     if (warunek.Kolumna != null && warunek.Kolumna.SqlColumn.Contains(alias + ".") && !string.IsNullOrEmpty(warunek.Wartosc))
                     {
-                        var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn; // pierwszy bez „lub”, jak w WarunekSql
+                        var lacznik = LacznikSql(sql, warunek);
                         if (warunek.Kolumna.CzyWarunekProsty)
                         {
                             var ss = warunek.Wartosc.Split('|');
@@ -215,7 +222,7 @@ namespace CustomGrid
                 {
                     if (warunek.Kolumna != null && alias.Contains(warunek.Kolumna.SqlColumn.Split('.')[0]) && !string.IsNullOrEmpty(warunek.Wartosc))
                     {
-                        var lacznik = sql == "1=1" && warunek.LacznikX.SqlColumn == "OR" ? "AND" : warunek.LacznikX.SqlColumn; // pierwszy bez „lub”, jak w WarunekSql
+                        var lacznik = LacznikSql(sql, warunek);
                         if (warunek.Kolumna.CzyWarunekProsty)
                         {
                             var ss = warunek.Wartosc.Split('|');
