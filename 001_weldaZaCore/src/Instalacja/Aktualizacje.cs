@@ -47,7 +47,7 @@ public sealed class WersjeNaSerwerze
 public static class Aktualizacje
 {
     /// <summary>Domyślne źródło pliku wersji.</summary>
-    public const string AdresDomyslny = "http://stats.oblavik.com.pl/beldalor/wersja.json";
+    public const string AdresDomyslny = "https://stats.oblavik.com.pl/beldalor/wersja.json";
 
     public static async Task<WersjeNaSerwerze> Sprawdz(string adres, TimeSpan czas,
                                                        CancellationToken ct = default)

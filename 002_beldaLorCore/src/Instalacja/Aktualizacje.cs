@@ -35,7 +35,7 @@ public static class Aktualizacje
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan }; // limit robimy timeoutem totalnym (CancelAfter), nie per-operacja
 
     /// <summary>Domyślny adres pliku <c>wersja.json</c>.</summary>
-    public const string AdresDomyslny = "http://stats.oblavik.com.pl/beldalor/wersja.json";
+    public const string AdresDomyslny = "https://stats.oblavik.com.pl/beldalor/wersja.json";
 
     /// <summary>
     /// Pobiera i parsuje <c>wersja.json</c> spod podanego adresu. Do adresu dokleja cache-buster, żeby nie
