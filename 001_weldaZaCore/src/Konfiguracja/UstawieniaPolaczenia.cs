@@ -78,6 +78,6 @@ public sealed class UstawieniaPolaczenia
             ? $"DRIVER={{{OdbcDriverName}}};SERVER={Host};PORT={Port};DATABASE={Baza};UID={Uzytkownik};PWD={Haslo};"
               + $"OPTION={(Kompresja ? 2048 : 0) + 3};"
             : $"Server={Host};Port={Port};Database={Baza};Uid={Uzytkownik};Pwd={Haslo};CharSet={CharSet};"
-              + "Convert Zero Datetime=True;SslMode=Disabled;AllowPublicKeyRetrieval=True;Pooling=True;"
+              + "Convert Zero Datetime=True;SslMode=Preferred;AllowPublicKeyRetrieval=False;Pooling=True;"
               + $"Default Command Timeout={TimeoutPolecen};{(Kompresja ? "UseCompression=True;" : "")}";
 }

@@ -92,8 +92,8 @@ public sealed class UstawieniaPolaczenia
         ini.Zapisz();
     }
 
-    /// <summary>Connection string dla wybranego sterownika; szyfrowanie
-    /// wyłączone (SslMode=Disabled).</summary>
+    /// <summary>Connection string dla wybranego sterownika; szyfrowanie,
+    /// gdy serwer je obsługuje (SslMode=Preferred).</summary>
     public string ConnectionString()
     {
         if (Sterownik == RodzajSterownika.Odbc)
@@ -104,7 +104,7 @@ public sealed class UstawieniaPolaczenia
                 + (CharSet.Length > 0 ? $"CHARSET={CharSet};" : "") + $"OPTION={opcja};";
         }
         string baza = $"Server={Host};Port={Port};Database={Baza};Uid={Uzytkownik};Pwd={Haslo};CharSet={CharSet};";
-        string bezp = "Convert Zero Datetime=True;Allow Zero Datetime=False;SslMode=Disabled;AllowPublicKeyRetrieval=True;Pooling=True;";
+        string bezp = "Convert Zero Datetime=True;Allow Zero Datetime=False;SslMode=Preferred;AllowPublicKeyRetrieval=False;Pooling=True;";
         return baza + bezp + $"Default Command Timeout={TimeoutPolecen};" + (Kompresja ? "UseCompression=True;" : "");
     }
 }
