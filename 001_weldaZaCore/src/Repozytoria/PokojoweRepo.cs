@@ -105,7 +105,7 @@ public sealed class PokojoweRepo
             .Select(PokojeRepo.Mapuj).Where(p => !p.Wylaczony).ToList();
         var rezerwacje = mv.Zapytanie(
             "SELECT r.pokoj_id, r.rodzaj, r.data, r.ilosc_dni, r.godzina, r.sniadanie, r.rezinfo, r.zajety FROM rezerwacje r " +
-            "WHERE r.rodzaj IN ('R','Z','G','M') AND r.data<=@dzien AND DATE_ADD(r.data, INTERVAL GREATEST(r.ilosc_dni,0) DAY)>=@dzien", new { dzien })
+            "WHERE r.rodzaj IN ('R','Z','G','M') AND r.data<=@dzien AND DATE_ADD(r.data, INTERVAL GREATEST(r.ilosc_dni,1) DAY)>=@dzien", new { dzien })
             .Rows.Cast<DataRow>().ToList();
         var przydzial = mv.Zapytanie("SELECT p.pokoj_id, p.pokojowa_id, p.kolejnosc, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS nazwa FROM pokojowe_przydzial p LEFT JOIN slowodb g ON g.id=p.pokojowa_id WHERE p.data=@dzien", new { dzien })
             .Rows.Cast<DataRow>().GroupBy(r => r.Long("pokoj_id")).ToDictionary(g => g.Key, g => g.First());
