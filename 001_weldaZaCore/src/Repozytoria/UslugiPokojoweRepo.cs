@@ -42,12 +42,18 @@ public sealed class UslugiOczekujaceRepo
                 + $"WHERE {gdzie} ORDER BY u.data, u.id", new { pokojId, goscId }).Rows.Cast<DataRow>().Select(Mapuj).ToList();
     }
 
-    public long Dopisz(UslugaOczekujaca u) => mt.Wstaw("uslczeka", new Dictionary<string, object>
+    public long Dopisz(UslugaOczekujaca u)
     {
-        ["pokoj_id"] = (u.GoscId > 0 && NaGoscia) ? 0L : u.PokojId, ["gosc"] = u.GoscId, ["usluga_id"] = u.UslugaId, ["nazwa"] = u.Nazwa,
-        ["ilosc"] = u.Ilosc, ["cena"] = u.Cena, ["upust"] = u.Upust, ["data"] = u.Data.Date,
-        ["godzina"] = string.IsNullOrEmpty(u.Godzina) ? DateTime.Now.ToString("HH:mm") : u.Godzina, ["prac"] = u.Pracownik,
-    });
+        var naGoscia = NaGoscia;
+        var w = new Dictionary<string, object>
+        {
+            ["pokoj_id"] = (u.GoscId > 0 && naGoscia) ? 0L : u.PokojId, ["usluga_id"] = u.UslugaId, ["nazwa"] = u.Nazwa,
+            ["ilosc"] = u.Ilosc, ["cena"] = u.Cena, ["upust"] = u.Upust, ["data"] = u.Data.Date,
+            ["godzina"] = string.IsNullOrEmpty(u.Godzina) ? DateTime.Now.ToString("HH:mm") : u.Godzina, ["prac"] = u.Pracownik,
+        };
+        if (naGoscia) w["gosc"] = u.GoscId;
+        return mt.Wstaw("uslczeka", w);
+    }
 
     public void Popraw(UslugaOczekujaca u) => mt.Aktualizuj("uslczeka", u.Id, new Dictionary<string, object>
     {
