@@ -415,7 +415,7 @@ namespace weldaZa.Core.Dane
             object? v = Pole(r, kol);
             if (v is null) return 0m;
             if (v is string s)
-                return decimal.TryParse(s.Trim(), NumberStyles.Any,
+                return decimal.TryParse(s.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands,
                     CultureInfo.InvariantCulture, out decimal wynik) ? wynik : 0m;
             try { return Convert.ToDecimal(v, CultureInfo.InvariantCulture); }
             catch { return 0m; }

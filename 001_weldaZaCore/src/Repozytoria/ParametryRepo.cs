@@ -101,7 +101,7 @@ public sealed class ParametryRepo
         {
             // Invariant culture means a comma decimal does not parse as a fraction, and an
             // unparsable slice keeps the default rate.
-            if (decimal.TryParse(wiersz.Substring(i * 5, 5).Trim(), System.Globalization.NumberStyles.Any,
+            if (decimal.TryParse(wiersz.Substring(i * 5, 5).Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out var stawka))
                 wynik[litery[i].ToString()] = stawka;
         }

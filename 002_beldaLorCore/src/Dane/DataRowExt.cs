@@ -39,8 +39,8 @@ public static class DataRowExt
     {
         var v = Pole(r, kol);
         if (v is null) return 0m;
-        // NumberStyles.Any with the invariant culture means "1,5" is not read as 1.5.
-        if (v is string s) return decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Any,
+        // NumberStyles.Any without thousands separators, with the invariant culture, means "1,5" is not read as 1.5.
+        if (v is string s) return decimal.TryParse(s.Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                                                     System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
         try { return Convert.ToDecimal(v, System.Globalization.CultureInfo.InvariantCulture); }
         catch { return 0m; }
