@@ -140,6 +140,10 @@ public static class PosnetRamka
             {
                 token = para[1..];
             }
+            else if (para.StartsWith("?c", StringComparison.Ordinal))
+            {
+                pola.TryAdd("?c", para[2..]);
+            }
             else if (para[0] == '?')
             {
                 // Only the first error-code field is kept.
