@@ -245,6 +245,7 @@ public sealed class RezerwacjeRepo
             r.IdZamowienia = poprzednia.IdZamowienia;
             r.Filia = poprzednia.Filia;     // nie przepinamy rezerwacji między filiami przy edycji
         }
+        else r.Filia = r.Filia.Length > 0 ? r.Filia[..1] : "0";
         // Only active bookings are checked for collisions; a cancelled or no-show booking can be
         // edited onto an occupied table without a warning.
         if (r.Aktywna && !mimoKolizji)
