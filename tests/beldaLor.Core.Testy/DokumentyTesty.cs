@@ -111,6 +111,8 @@ public class DokumentyTesty
         Assert.Equal([-2m, -1m], k.Dokumenty.Pozycje(st).Rows.Cast<DataRow>().Select(r => r.Dec("ilosc")));
         // storno storna – komunikat programu
         Assert.Equal("To jest już dokument storna.", Assert.Throws<InvalidOperationException>(() => k.Rozliczenie.Storno(st, 1)).Message);
+        // drugie storno tego samego paragonu – komunikat, bez drugiego dokumentu storna
+        Assert.Equal("Ten dokument został już wystornowany.", Assert.Throws<InvalidOperationException>(() => k.Rozliczenie.Storno(pa.IdDokumentu, 1)).Message);
 
         // paragon na fakturę: numer rodzaju FP z gwiazdką, nowy płatnik; faktury już się nie zmienia
         Assert.Equal($"FP1/{Sprzedaz.Miesiac}*", k.Rozliczenie.ZmienNaFakture(pa.IdDokumentu, 2, "0", "0"));

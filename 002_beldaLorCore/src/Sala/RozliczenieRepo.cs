@@ -519,6 +519,8 @@ public sealed class RozliczenieRepo
             string symbol = d.Str("sdow").Trim();
             // A reversal cannot be reversed again. The check is done on the symbol suffix.
             if (symbol.EndsWith("-STORNO", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("To jest już dokument storna.");
+            if (pt.SkalarLong("SELECT COUNT(*) FROM dokument WHERE sdow=@s", new { s = symbol + "-STORNO" }) > 0)
+                throw new InvalidOperationException("Ten dokument został już wystornowany.");
             // The original is logged before the reversal is inserted, and the reversal after, so
             // syslog holds both complete records.
             Dziennik(kto, 6_000_103, "Storno sprzedaży:", d);
@@ -538,6 +540,8 @@ public sealed class RozliczenieRepo
                 if (d.Table.Columns.Contains(k)) poz[k] = -d.Dec(k);
             long nowy = pt.Wstaw("dokument", poz);
             Dziennik(kto, 6_000_104, "Storno sprzedaży:", Dokument(nowy));
+            pt.Wykonaj("UPDATE slowodb SET punkty=punkty-(SELECT IFNULL(SUM(punkty),0) FROM obroty WHERE idd=@id) WHERE kod=@k",
+                new { id = idDokumentu, k = d.Long("kod") });
             foreach (DataRow o in pt.Zapytanie("SELECT * FROM obroty WHERE idd=@id ORDER BY id", new { id = idDokumentu }).Rows)
                 pt.Wstaw("obroty", new Dictionary<string, object?>
                 {
@@ -551,6 +555,7 @@ public sealed class RozliczenieRepo
                     ["cena1"] = o.Dec("cena1"),
                     ["magazyn"] = o.Str("magazyn"),
                     ["kaucja"] = o.Table.Columns.Contains("kaucja") ? -o.Dec("kaucja") : 0m,
+                    ["punkty"] = o.Table.Columns.Contains("punkty") ? -o.Dec("punkty") : 0m,
                 });
             return nowy;
         });
