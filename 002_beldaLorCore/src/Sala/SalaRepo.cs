@@ -532,7 +532,7 @@ public sealed class SalaRepo
     {
         // maxupust potraw trzyma górną granicę rabatu jednej potrawy: rabat z paska nie może go przekroczyć.
         if (_baza.MaKolumne("slpotraw", "maxupust"))
-            _baza.Wykonaj("UPDATE zamowie1 z LEFT JOIN slpotraw s ON z.ind_typ=s.ind_typ SET z.upust = IF(@p < s.maxupust, @p, s.maxupust) WHERE z.ind_typ NOT LIKE 'ZAL%' AND z.idz=@id", new { p = procent, id = idZamowienia });
+            _baza.Wykonaj("UPDATE zamowie1 z LEFT JOIN slpotraw s ON z.ind_typ=s.ind_typ SET z.upust = IF(s.maxupust IS NULL OR @p < s.maxupust, @p, s.maxupust) WHERE z.ind_typ NOT LIKE 'ZAL%' AND z.idz=@id", new { p = procent, id = idZamowienia });
         else
             _baza.Wykonaj("UPDATE zamowie1 SET upust=@p WHERE ind_typ NOT LIKE 'ZAL%' AND idz=@id", new { p = procent, id = idZamowienia });
     }
