@@ -94,6 +94,8 @@ public sealed class ZmianaRepo {
 						if (dok[i].sp == "G") dok[i] = dok[i] with { zaplata = dok[i].zaplata - k };
 						else if (dok[i].sp == "K") dok[i] = dok[i] with { zaplata = dok[i].zaplata + k };
 					}
+			foreach (var kv in kartami) if (kv.Value != 0 && dok.Any(x => x.prac == kv.Key && x.sp == "G") && !dok.Any(x => x.prac == kv.Key && x.sp == "K"))
+				dok.Add((kv.Key, "K", 0m, kv.Value));
 		}
 		foreach (var r in dok) Dodaj(r.prac, 200, L("Posiada", r.zaplata) + " " + r.sp);
 		foreach (var g in dok.OrderBy(x => x.sp).GroupBy(x => x.sp)) Dodaj(long.MaxValue, 200, L("Posiada", g.Sum(x => x.zaplata)) + " " + g.Key);
