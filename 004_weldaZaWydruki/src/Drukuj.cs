@@ -94,7 +94,7 @@ namespace weldaZa.Wydruki
                     {
                         lp++;
                         Lp++;
-                        if (koniecTabeli1)
+                        if (koniecTabeli1 || wierszTabeli1 + 1 >= dt.Rows.Count)
                         {
                             wierszTabeli1 = 0;
                             koniecTabeli1 = false;
