@@ -322,9 +322,9 @@ namespace weldaZa.Wydruki.Edytor
             }
 
             //  fantomowa ramka zmiany szerokości
-            if (_tryb == Tryb.ZmianaSzerokosci && _zaznaczone.Count == 1)
+            if (_tryb == Tryb.ZmianaSzerokosci && _zmieniany != null)
             {
-                var r = _prostokaty[_zaznaczone[0]];
+                var r = _prostokaty[_zmieniany];
                 r.Width = _nowaSzerokosc * _kw;
                 using (var pen = new Pen(Color.RoyalBlue) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
                     g.DrawRectangle(pen, r);
@@ -480,6 +480,7 @@ namespace weldaZa.Wydruki.Edytor
         private Rectangle _ramka;
         private bool _pisanie;
         private ElementWzoru _podMysza;
+        private ElementWzoru _zmieniany;
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
@@ -510,6 +511,7 @@ namespace weldaZa.Wydruki.Edytor
             if (trafiony != null && NaUchwycie(trafiony, e.Location))
             {
                 _tryb = Tryb.ZmianaSzerokosci;
+                _zmieniany = trafiony;
                 _nowaSzerokosc = trafiony.Szerokosc;
                 Capture = true;
                 return;
@@ -573,7 +575,7 @@ namespace weldaZa.Wydruki.Edytor
                 case Tryb.ZmianaSzerokosci:
                     // The new width runs from the element's column to the nearest column boundary
                     // under the mouse, and is at least 1.
-                    _nowaSzerokosc = Math.Max(1, Kolumna(e.X) - _zaznaczone[0].Kolumna);
+                    _nowaSzerokosc = Math.Max(1, Kolumna(e.X) - _zmieniany.Kolumna);
                     Invalidate();
                     break;
                 case Tryb.Zaznaczanie:
@@ -612,7 +614,7 @@ namespace weldaZa.Wydruki.Edytor
                         Przesun(_zaznaczone.ToList(), _dx, _dy);
                     break;
                 case Tryb.ZmianaSzerokosci:
-                    var el = _zaznaczone[0];
+                    var el = _zmieniany;
                     if (_nowaSzerokosc != el.Szerokosc)
                         ZamienElement(el, Wzor.ZmienSzerokosc(el, _nowaSzerokosc));
                     break;
