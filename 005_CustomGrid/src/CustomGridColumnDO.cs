@@ -41,6 +41,7 @@ namespace CustomGrid
 		/// </summary>
 		public static string HeaderBezPodsuma(string header) { if (header.Contains(NAGLOWEK_LINIA_SUMY)) { return header.Substring(0, header.IndexOf(NAGLOWEK_LINIA_SUMY)); } return header; }
 
+		[field: NonSerialized]
 		public event PropertyChangedEventHandler? PropertyChanged;
         /// <summary>
         /// Raised after every set, even when the new value equals the old one.

@@ -198,6 +198,7 @@ namespace CustomGrid
 			}
 		}
 
+		[field: System.NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
 		
 		private void NotifyProertyChanged(string property)
