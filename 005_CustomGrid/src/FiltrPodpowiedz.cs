@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Reflection;
 using System.Windows.Forms;
@@ -35,13 +36,15 @@ namespace CustomGrid
       {
         // An item without the ValueMember property, or used when no ValueMember is set, is
         // returned whole; otherwise only that property's value is returned.
-        if (String.IsNullOrEmpty(K.PodpowiedzValueMember) || item.GetType().GetProperty(K.PodpowiedzValueMember) == null)
+        PropertyDescriptor pd = String.IsNullOrEmpty(K.PodpowiedzValueMember) ? null
+          : TypeDescriptor.GetProperties(item).Find(new BindingMemberInfo(K.PodpowiedzValueMember).BindingField, true);
+        if (pd == null)
         {
           lista.Add(item);
         }
         else
         {
-          lista.Add(item.GetType().GetProperty(K.PodpowiedzValueMember)?.GetValue(item));
+          lista.Add(pd.GetValue(item));
         }
       }
       // Set only on OK; after Cancel it keeps its earlier value.
