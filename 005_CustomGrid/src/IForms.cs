@@ -82,6 +82,7 @@ namespace CustomGrid
           /// </summary>
           public async Task WykonajDlugieZadanie(DataGridView grid, Func<Task> a = null)
           {
+               CzyAnulowacDlugieZadanie = false;
                bool g1f = false;
                bool g2f = false;
                if (CzyBlokowacPanelePrzyObliczeniach)
@@ -155,7 +156,7 @@ namespace CustomGrid
           private void buttonAnuluj_Click(object sender, EventArgs e)
           {
                // This only sets a flag. The running task must poll CzyAnulowacDlugieZadanie and
-               // stop on its own. Nothing here resets the flag to false.
+               // stop on its own. WykonajDlugieZadanie resets the flag when the next task starts.
                CzyAnulowacDlugieZadanie = true;
                ProgressBarMarque();
                labelPostep.Text = "Czekaj na dokończenie zadania.";
