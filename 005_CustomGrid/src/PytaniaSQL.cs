@@ -61,6 +61,7 @@ namespace CustomGrid
                         przedzial = "";
                         lacznik = " or ";
                     }
+                    CzyPrzedział = false;
                 }
                 else if (s == "," || s == " ")
                 {
@@ -185,11 +186,8 @@ namespace CustomGrid
                         if (lacznik.Length > 0)
                         {
                             // This needs a previous expression: a link before the first column
-                            // makes Substring fail on the empty string.
-                            if (sql_wyrazenie.Substring(0, 1) != "(")
-                            {
-                                sql_wyrazenie = "(" + sql_wyrazenie + ")";
-                            }
+                            // leaves an empty pair of brackets.
+                            sql_wyrazenie = "(" + sql_wyrazenie + ")";
                             string x = ObliczWarunek(tekst, wyrazenie);
                             // "i" gives "and", "lub" gives "or", and any other link, such as
                             // "bez", gives "and not".

@@ -50,5 +50,9 @@ public class FiltrTesty
         Wpisz(g, g.Rows.Count - 1, "ColumnKolumna", "Numer");
         Wpisz(g, 2, "ColumnWartosc", "FV*");
         Assert.Equal("1=1 AND (d.sdow like 'PA%') OR (t.symbol ='RW') AND (d.sdow like 'FV%')", filtr.WarunekSql);
+
+        // zakres, a po nim pojedyncza wartość – ta wartość jest równością, nie górną granicą
+        filtr.UstawWarunek("[Numer]1-5,7");
+        Assert.Equal("1=1 AND (d.sdow >='1' and d.sdow <='5' or d.sdow ='7')", filtr.WarunekSql);
     }
 }
