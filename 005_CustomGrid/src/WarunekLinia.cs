@@ -72,10 +72,11 @@ namespace CustomGrid
         var wycinek = Wartosc.Replace(@"__", @"/_").Replace(@"??", @"/?").Replace(@"%%", @"/%").Replace(@"**", @"/*");
         if (Regex.IsMatch(wycinek, @"(?<!/)[_\?%\*]"))
         {
-          wycinek = Wartosc.Replace(@"/_", "_").Replace(@"/?", "?").Replace(@"/%", "%").Replace(@"/*", "*");
-          return " LIKE '" + wycinek.Replace("?", "_").Replace("*", "%").Replace("'", "''") + "'";
+          wycinek = Regex.Replace(Regex.Replace(wycinek, @"(?<!/)\?", "_"), @"(?<!/)\*", "%");
+          wycinek = Regex.Replace(wycinek.Replace(@"/?", "?").Replace(@"/*", "*"), @"/(?![_%])", "//");
+          return " LIKE '" + wycinek.Replace("'", "''") + "' ESCAPE '/'";
         }
-        wycinek = Wartosc.Replace(@"/_", "_").Replace(@"/?", "?").Replace(@"/%", "%").Replace(@"/*", "*");
+        wycinek = wycinek.Replace(@"/_", "_").Replace(@"/?", "?").Replace(@"/%", "%").Replace(@"/*", "*");
         wycinek = wycinek.Replace(@",,", @"/,");
         if (Regex.IsMatch(wycinek, @"(?<!/),"))
         {
