@@ -379,7 +379,7 @@ public sealed class FormInstalacja : Form
 
         try
         {
-            File.Copy(Path.Combine(vfp, "oblavik.ini"), _ini, overwrite: false);
+            File.Copy(Path.Combine(vfp, "oblavik.ini"), _ini, overwrite: true);
 
             IniFile ini = new(_ini);
             if (ini.Czytaj("Root", "sciezka").Trim().Length == 0)
