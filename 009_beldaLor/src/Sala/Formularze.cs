@@ -126,7 +126,7 @@ public sealed class FormLiczby : Form
             {
                 Klawisz(e.KeyChar.ToString());
             }
-            else if (e.KeyChar is ',' or '.')
+            else if (e.KeyChar is ',' or '.' && _miejsca > 0)
             {
                 Klawisz(",");
             }
@@ -134,7 +134,7 @@ public sealed class FormLiczby : Form
             {
                 Klawisz("⌫");
             }
-            else if (e.KeyChar == '-')
+            else if (e.KeyChar == '-' && _miejsca > 0)
             {
                 Klawisz("±");
             }
