@@ -83,6 +83,7 @@ internal sealed class FormAktualizacjaProgramu : Form
             Ui.Blad(this, "Nie udało się pobrać aktualizacji:\n\n" + ex.Message, "Aktualizacja programu");
             return;
         }
+        if (_anuluj.IsCancellationRequested) return;
         _stan.Text = "Uruchamianie instalatora…";
         try
         {
@@ -100,5 +101,11 @@ internal sealed class FormAktualizacjaProgramu : Form
         }
         // Exit only after the installer has started, so the files it replaces are released.
         Application.Exit();
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        _anuluj?.Cancel();
+        base.OnFormClosed(e);
     }
 }

@@ -180,6 +180,8 @@ internal sealed class FormAktualizacjaProgramu : Form
             return;
         }
 
+        if (_anuluj.IsCancellationRequested)
+            return;
         _stan.Text = "Uruchamianie instalatora…";
         var argumenty = "/SILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS /PROGRAM=weldaza";
         try
@@ -194,5 +196,11 @@ internal sealed class FormAktualizacjaProgramu : Form
             return;
         }
         Application.Exit();
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        _anuluj?.Cancel();
+        base.OnFormClosed(e);
     }
 }
