@@ -39,7 +39,7 @@ public sealed class FormCennik : Form
         kolumny.Add(new Kol("upind", "Upust ind.", 75));
         kolumny.Add(new Kol("upgr", "Upust grup.", 75));
         _grid = Gridy.Nowy("grdCennik", "Cennik pokoi", kolumny.ToArray());
-        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Popraw(); };
+        _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && (k.Pracownik?.MozeEdytowac ?? true)) Popraw(); };
 
         // With no Pracownik in the context, editing is allowed.
         var edytuje = k.Pracownik?.MozeEdytowac ?? true;
@@ -47,7 +47,7 @@ public sealed class FormCennik : Form
         var btDodajWg = Ui.Przycisk("Dodaj wg bieżącego…", (_, _) => DodajWgBiezacego(), 150);
         var btPopraw = Ui.Przycisk("Popraw…", (_, _) => Popraw(), 100);
         var btUsun = Ui.Przycisk("Usuń", (_, _) => Usun(), 100);
-        btDodaj.Enabled = btDodajWg.Enabled = btUsun.Enabled = edytuje;
+        btDodaj.Enabled = btDodajWg.Enabled = btPopraw.Enabled = btUsun.Enabled = edytuje;
         Controls.Add(_grid);
         Controls.Add(Ui.PasekPrzyciskow(Ui.Przycisk("Zamknij", (_, _) => Close()), btUsun, btPopraw, btDodajWg, btDodaj));
         Shown += (_, _) => Odswiez();
