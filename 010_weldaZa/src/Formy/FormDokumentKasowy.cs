@@ -103,9 +103,10 @@ public sealed class FormDokumentKasowy : Form
             case TrybKasy.ZwrotPrzedplaty:
                 _wplacono.Enabled = false;
                 // A refund may arrive as a negative amount, so Abs turns it into a positive
-                // payout. ReadOnly keeps the refund amount fixed to what the caller gave.
+                // payout. ReadOnly and a zero step keep the refund amount fixed to what the caller gave.
                 _pobrano.Value = Math.Clamp(Math.Abs(kwota), 0, _pobrano.Maximum);
                 _pobrano.ReadOnly = true;
+                _pobrano.Increment = 0;
                 _tresc.Text = string.IsNullOrEmpty(tresc) ? "Zwrot przedpłaty" : tresc;
                 break;
             case TrybKasy.Doplata:
