@@ -424,7 +424,7 @@ public sealed class FormInstalacja : Form
         Krok("Przenoszenie ustawień z programu weldaZa (VFP)…", "Znaleziono program w folderze " + vfp + ".");
         try
         {
-            File.Copy(Path.Combine(vfp, "weldaza.ini"), _ini, overwrite: false);
+            File.Copy(Path.Combine(vfp, "weldaza.ini"), _ini, overwrite: true);
             var ini = new Core.Konfiguracja.IniFile(_ini);
             var u = Core.Konfiguracja.UstawieniaPolaczenia.ZPlikuIni(ini);
             Log($"Baza {u.Baza} na {u.Host}:{u.Port}");
