@@ -364,6 +364,8 @@ public sealed class FormRachunek : Form
   private bool _naliczono;
   private bool _ladowanie;
   private decimal _przedplata;
+  private decimal _przedplataNaliczona;
+  private List<MeldunekDoRozliczenia> _meldunkiNaliczone = new();
   private readonly Label _lblPlatnik = new()
   {
     AutoSize = true,
@@ -660,6 +662,10 @@ public sealed class FormRachunek : Form
       return;
     _pozycje = poz;
     _naliczono = true;
+    _meldunkiNaliczone = zaznaczone;
+    // ColumnChanged liczy przedpłatę dopiero po BeginInvoke, więc tu od nowa dla naliczonych meldunków.
+    PrzeliczPrzedplate();
+    _przedplataNaliczona = _przedplata;
     PokazPozycje();
     // Room lines priced at 0 are listed first among the warnings, because they usually point to
     // missing price data.
@@ -993,14 +999,14 @@ public sealed class FormRachunek : Form
           Kwota = w.Kwota.Value,
           Numer = w.Numer.Visible ? w.Numer.Text.Trim() : "",
         }).ToList(),
-      Przedplata = _naliczono ? _przedplata : 0,
+      Przedplata = _naliczono ? _przedplataNaliczona : 0,
       NrOryginalu = rodzaj.Korekta ? _nrOrig.Text.Trim() : "",
       DataOryginalu = rodzaj.Korekta ? _dataOrig.Value.Date : null,
       Dopisy1 = _dopisy1.Text.Trim(),
       Dopisy2 = _dopisy2.Text.Trim(),
       NumerReczny = _numer.Value != rodzaj.Numer + 1 ? (long)_numer.Value : null,
       ZapamietajNumer = _numerNaStale.Visible && _numerNaStale.Checked,
-      Meldunki = _naliczono ? ZaznaczoneMeldunki() : [],
+      Meldunki = _naliczono ? _meldunkiNaliczone : [],
     };
 
     var wynik = Ui.Bezpiecznie(this, () => _k.Rachunki.Sprawdz(rach, _platnik));
