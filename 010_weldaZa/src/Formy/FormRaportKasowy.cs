@@ -18,6 +18,7 @@ public sealed class FormRaportKasowy : Form
     private DataTable? _dane;
     private decimal _stanPoprzedni;
     private long _biezacy;
+    private long _nrDanych;
 
     public FormRaportKasowy(Core.Logika.Kontekst k)
     {
@@ -91,6 +92,7 @@ public sealed class FormRaportKasowy : Form
         // and balance for printing.
         _dane = dt;
         _stanPoprzedni = stan;
+        _nrDanych = nr;
         _grid.DataSource = dt;
 
         // The Bezpiecznie call returned true, so RaportKasowy ran and dt is set; summing both
@@ -109,7 +111,7 @@ public sealed class FormRaportKasowy : Form
         {
             return;
         }
-        Ui.Bezpiecznie(this, () => WydrukiDokumentow.DrukujRaportKasowy(this, _k, (long)_nr.Value, _dane, _stanPoprzedni),
+        Ui.Bezpiecznie(this, () => WydrukiDokumentow.DrukujRaportKasowy(this, _k, _nrDanych, _dane, _stanPoprzedni),
             "Wydruk raportu kasowego");
     }
 
