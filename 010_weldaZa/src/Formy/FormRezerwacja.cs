@@ -319,8 +319,11 @@ public sealed class FormRezerwacja : Form
     private void UstawTryb()
     {
         bool dobowa = _dobowa.Checked;
-        _doby.Enabled = _wyjazd.Enabled = dobowa;
-        _odGodz.Enabled = _godziny.Enabled = !dobowa;
+        // Once paid, the stay's length cannot be changed in either mode.
+        bool zaplacona = _r.Idem > 0;
+        _doby.Enabled = _wyjazd.Enabled = dobowa && !zaplacona;
+        _odGodz.Enabled = !dobowa;
+        _godziny.Enabled = !dobowa && !zaplacona;
         PrzeliczWartosc();
     }
 
