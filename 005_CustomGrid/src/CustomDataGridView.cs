@@ -530,12 +530,12 @@ namespace CustomGrid
         }
         #endregion SaveLoad
         #region Eventy
-        public event EventHandler? UlkadDomyslnyClicked
+        public event EventHandler? UkladDomyslnyClicked
         {
             add { _NaglowekPobierzDomyslne.Click += value; }
             remove { _NaglowekPobierzDomyslne.Click -= value; }
         }
-        public event EventHandler? UlkadZerujClicked
+        public event EventHandler? UkladZerujClicked
         {
             add { _NaglowekZeruj.Click += value; }
             remove { _NaglowekZeruj.Click -= value; }
@@ -888,7 +888,7 @@ namespace CustomGrid
                         double counter = ((double)gridCol.Width / (double)iTotalWidth) * iTotalWidth;
                         // Flooring each width means the printed columns can fall a few units short
                         // of the full margin width.
-                        iTmpWidth = (int)(Math.Floor(((double)counter * ((double)e.MarginBounds.Width / (double)iTotalWidth))));
+                        iTmpWidth = (int)(Math.Floor((counter * ((double)e.MarginBounds.Width / (double)iTotalWidth))));
 
                         iHeaderHeight = (int)(e.Graphics.MeasureString(gridCol.HeaderText,
                                     gridCol.InheritedStyle.Font ?? Font, iTmpWidth).Height) + 11;

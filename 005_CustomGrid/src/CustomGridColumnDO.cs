@@ -16,18 +16,18 @@ namespace CustomGrid
 		/// style are only recognized when the platform uses the same one.
 		/// </summary>
 		public static string NAGLOWEK_LINIA_SUMY { get => Environment.NewLine+ "-------------" + Environment.NewLine + "Σ "; }
-        public int DisplayIndex { get => displayIndex; set { displayIndex = value; NotifyProertyChanged("DisplayIndex"); } }
-        public string Name { get => name; set { name = value; NotifyProertyChanged("Name"); } }
-        public string Header { get => header; set { header = value; NotifyProertyChanged("Header"); } }
-        public string DataMember { get => dataMember; set { dataMember = value; NotifyProertyChanged("DataMember"); } }
-        int width = 50; public int Width { get => width; set { width = value; NotifyProertyChanged("Width"); } }
-        int foreColor; public int ForeColor { get => foreColor; set { foreColor = value; NotifyProertyChanged("ForeColor"); } }
-        int backColor; public int BackColor { get => backColor; set { backColor = value; NotifyProertyChanged("BackColor"); } }
-        bool visible = true; public bool Visible { get => visible; set { visible = value; NotifyProertyChanged("Visible"); } }
-        string type; public string Type { get => type; set { type = value; NotifyProertyChanged("Type"); } }
-        string[] comboData; public string[] ComboData { get => comboData; set { comboData = value; NotifyProertyChanged("ComboData"); } }
-        bool readOnly = true; public bool ReadOnly { get => readOnly; set { readOnly = value; NotifyProertyChanged("ReadOnly"); } }
-        string format = ""; public string Format { get => format; set { format = value; NotifyProertyChanged("Format"); } }
+        public int DisplayIndex { get => displayIndex; set { displayIndex = value; NotifyPropertyChanged("DisplayIndex"); } }
+        public string Name { get => name; set { name = value; NotifyPropertyChanged("Name"); } }
+        public string Header { get => header; set { header = value; NotifyPropertyChanged("Header"); } }
+        public string DataMember { get => dataMember; set { dataMember = value; NotifyPropertyChanged("DataMember"); } }
+        int width = 50; public int Width { get => width; set { width = value; NotifyPropertyChanged("Width"); } }
+        int foreColor; public int ForeColor { get => foreColor; set { foreColor = value; NotifyPropertyChanged("ForeColor"); } }
+        int backColor; public int BackColor { get => backColor; set { backColor = value; NotifyPropertyChanged("BackColor"); } }
+        bool visible = true; public bool Visible { get => visible; set { visible = value; NotifyPropertyChanged("Visible"); } }
+        string type; public string Type { get => type; set { type = value; NotifyPropertyChanged("Type"); } }
+        string[] comboData; public string[] ComboData { get => comboData; set { comboData = value; NotifyPropertyChanged("ComboData"); } }
+        bool readOnly = true; public bool ReadOnly { get => readOnly; set { readOnly = value; NotifyPropertyChanged("ReadOnly"); } }
+        string format = ""; public string Format { get => format; set { format = value; NotifyPropertyChanged("Format"); } }
 
 		/// <summary>
 		/// Appends the separator and the sum to the header stripped of any earlier subtotal, so
@@ -46,7 +46,7 @@ namespace CustomGrid
         /// <summary>
         /// Raised after every set, even when the new value equals the old one.
         /// </summary>
-        private void NotifyProertyChanged(string property) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property)); }
+        private void NotifyPropertyChanged(string property) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property)); }
 
     }
     public delegate void ColumnSaveEventHandler(object sender, ColumnSaveEventArgs e);

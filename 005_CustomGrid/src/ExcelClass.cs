@@ -11,7 +11,7 @@ namespace CustomGrid
 {
     public class ExcelClass
     {
-        public static int _MAX_DATA = 100000; public static int _MAX_LENGHT = 3000;
+        public static int _MAX_DATA = 100000; public static int _MAX_LENGTH = 3000;
     
         static ExcelClass()
         {
@@ -51,9 +51,9 @@ namespace CustomGrid
             // DBNull and null both become null so writers emit an empty cell instead of the text
             // of DBNull.
             if (v == null || v == DBNull.Value) { return null; }
-            // Strings of _MAX_LENGHT characters or more are cut to exactly _MAX_LENGHT; other
+            // Strings of _MAX_LENGTH characters or more are cut to exactly _MAX_LENGTH; other
             // types pass through untouched.
-            return v is string s && s.Length >= _MAX_LENGHT ? s.Substring(0, _MAX_LENGHT) : v;
+            return v is string s && s.Length >= _MAX_LENGTH ? s.Substring(0, _MAX_LENGTH) : v;
         }
 
         static int RowCount(DataGridView dgv)
@@ -129,12 +129,12 @@ namespace CustomGrid
             // Doubling embedded quotes keeps semicolons, quotes and newlines inside one field.
             return "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
         }
-        public static string DataTableToCsv(DataTable table, string folder, string fileSufix = "", bool open = false)
+        public static string DataTableToCsv(DataTable table, string folder, string fileSuffix = "", bool open = false)
         {
             try
             {
                 string now = DateTime.Now.ToString("yyyyMMddHHmmss");
-                string file = Path.Combine(ExportFolder(folder), now + fileSufix + ".csv");
+                string file = Path.Combine(ExportFolder(folder), now + fileSuffix + ".csv");
                 using (StreamWriter sw = new StreamWriter(file, false, Encoding.GetEncoding(1250)))
                 {
                     sw.WriteLine(string.Join(";", table.Columns.Cast<DataColumn>().Select(c => Quote(c.ColumnName))));
@@ -144,7 +144,7 @@ namespace CustomGrid
                         {
                             // DBNull converts to an empty string here, so nulls are written as "".
                             string value = row[c].ToString();
-                            return Quote(value.Length >= _MAX_LENGHT ? value.Substring(0, _MAX_LENGHT) : value);
+                            return Quote(value.Length >= _MAX_LENGTH ? value.Substring(0, _MAX_LENGTH) : value);
                         })));
                     }
                 }
@@ -163,7 +163,7 @@ namespace CustomGrid
             // UseShellExecute is required to open a data file with its associated application;
             // without it Process.Start tries to run the file itself.
             try { Process.Start(new ProcessStartInfo(file) { UseShellExecute = true }); }
-            catch (Exception exa) { MessageBox.Show("Plik zapisano: " + file + Environment.NewLine + exa.Message); }
+            catch (Exception ex) { MessageBox.Show("Plik zapisano: " + file + Environment.NewLine + ex.Message); }
         }
         public DataTable ExcelToDataTable(string file, string worksheet)
         {

@@ -331,10 +331,10 @@ namespace CustomGrid
             }
         }
 
-        public string WarunekPoTabeli(char coFiltrowacc)
+        public string WarunekPoTabeli(char coFiltrowac)
         {
 
-            string co = (coFiltrowacc).ToString();
+            string co = (coFiltrowac).ToString();
 
             string gotowy = "";
             char[] zzdania = (WarunekSql + " ").ToCharArray();
@@ -664,14 +664,14 @@ namespace CustomGrid
             {
 
 
-                string Komputer = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "csscan");
-                if (Directory.Exists(Komputer) == false)
+                string katalog = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "csscan");
+                if (Directory.Exists(katalog) == false)
                 {
-                    Directory.CreateDirectory(Komputer);
+                    Directory.CreateDirectory(katalog);
                 }
 
 
-                using (var sr = new StreamReader(new FileStream(Path.Combine(Komputer, "filtry.txt"), FileMode.OpenOrCreate), Encoding.GetEncoding(1250)))
+                using (var sr = new StreamReader(new FileStream(Path.Combine(katalog, "filtry.txt"), FileMode.OpenOrCreate), Encoding.GetEncoding(1250)))
                 {
 
                     string? linia;

@@ -74,7 +74,7 @@ namespace CustomGrid
 			set
 			{
 				_Order = value;
-				NotifyProertyChanged("order");
+				NotifyPropertyChanged("order");
 			}
 		}
 		public string columnName
@@ -86,7 +86,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnName = value;
-				NotifyProertyChanged("columnName");
+				NotifyPropertyChanged("columnName");
 			}
 		}
 		public string columnHeader
@@ -98,7 +98,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnHeader = value;
-				NotifyProertyChanged("columnHeader");
+				NotifyPropertyChanged("columnHeader");
 			}
 		}
 		public string dataMember
@@ -110,7 +110,7 @@ namespace CustomGrid
 			set
 			{
 				_DataMember = value;
-				NotifyProertyChanged("dataMember");
+				NotifyPropertyChanged("dataMember");
 			}
 		}
 		public int columnWidth
@@ -122,7 +122,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnWidth = value;
-				NotifyProertyChanged("columnWidth");
+				NotifyPropertyChanged("columnWidth");
 			}
 		}
 		public int columnForeColor
@@ -134,7 +134,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnForeColor = value;
-				NotifyProertyChanged("columnForeColor");
+				NotifyPropertyChanged("columnForeColor");
 			}
 		}
 		public int columnBackColor
@@ -146,7 +146,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnBackColor = value;
-				NotifyProertyChanged("columnBackColor");
+				NotifyPropertyChanged("columnBackColor");
 			}
 		}
 		public bool columnVisible
@@ -158,7 +158,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnVisible = value;
-				NotifyProertyChanged("columnVisible");
+				NotifyPropertyChanged("columnVisible");
 			}
 		}
 		public string columnType
@@ -170,7 +170,7 @@ namespace CustomGrid
 			set
 			{
 				_ColumnType = value;
-				NotifyProertyChanged("columnType");
+				NotifyPropertyChanged("columnType");
 			}
 		}
 		public string[] comboData
@@ -182,7 +182,7 @@ namespace CustomGrid
 			set
 			{
 				_ComboData = value;
-				NotifyProertyChanged("comboData");
+				NotifyPropertyChanged("comboData");
 			}
 		}
 		public bool columnReadOnly
@@ -194,14 +194,14 @@ namespace CustomGrid
 			set
 			{
 				_ColumnReadOnly = value;
-				NotifyProertyChanged("columnReadOnly");
+				NotifyPropertyChanged("columnReadOnly");
 			}
 		}
 
 		[field: System.NonSerialized]
 		public event PropertyChangedEventHandler PropertyChanged;
 		
-		private void NotifyProertyChanged(string property)
+		private void NotifyPropertyChanged(string property)
 		{
 			// Raises nothing when no handler is attached.
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));

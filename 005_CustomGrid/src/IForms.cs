@@ -83,14 +83,14 @@ namespace CustomGrid
           public async Task WykonajDlugieZadanie(DataGridView grid, Func<Task> a = null)
           {
                CzyAnulowacDlugieZadanie = false;
-               bool g1f = false;
-               bool g2f = false;
+               bool fokusGrid1 = false;
+               bool fokusGrid2 = false;
                if (CzyBlokowacPanelePrzyObliczeniach)
                {
                     // Focus is recorded before disabling, because disabling the panels takes focus
                     // away. It is restored in finally.
-                    g1f = customDataGridView1.Focused;
-                    g2f = customDataGridView2.Focused;
+                    fokusGrid1 = customDataGridView1.Focused;
+                    fokusGrid2 = customDataGridView2.Focused;
                     panelFiltr.Enabled = splitContainer1.Enabled = false;
                }
 
@@ -120,7 +120,7 @@ namespace CustomGrid
                     // was turned off.
                     ProgressVisible(false, 100);
                     panelFiltr.Enabled = splitContainer1.Enabled = true;
-                    if (g1f) { customDataGridView1.Focus(); } if (g2f) { customDataGridView2.Focus(); }
+                    if (fokusGrid1) { customDataGridView1.Focus(); } if (fokusGrid2) { customDataGridView2.Focus(); }
                }
           }
 

@@ -45,18 +45,18 @@ namespace CustomGrid
           {
             return " IN (" + string.Join(",", index.Select(s => "'" + s.Replace("'", "''") + "'")) + ")";
           }
-          var strumieX = Regex.Split(wyrazenie.Trim(), @"(?<!/)-");
-          if (strumieX.Length > 1)
+          var zakres = Regex.Split(wyrazenie.Trim(), @"(?<!/)-");
+          if (zakres.Length > 1)
           {
-            if (string.IsNullOrWhiteSpace(strumieX[0]))
+            if (string.IsNullOrWhiteSpace(zakres[0]))
             {
-              return $" <= '" + strumieX[1].Replace("'", "''") + "'";
+              return $" <= '" + zakres[1].Replace("'", "''") + "'";
             }
-            if (string.IsNullOrWhiteSpace(strumieX[1]))
+            if (string.IsNullOrWhiteSpace(zakres[1]))
             {
-              return $" >= '" + strumieX[0].Replace("'", "''") + "'";
+              return $" >= '" + zakres[0].Replace("'", "''") + "'";
             }
-            return $" BETWEEN '{strumieX[0].Replace("'", "''")}' AND '{strumieX[1].Replace("'", "''")}'";
+            return $" BETWEEN '{zakres[0].Replace("'", "''")}' AND '{zakres[1].Replace("'", "''")}'";
           }
         }
         return " = '" + Wartosc.Replace("'", "''") + "'";
@@ -87,16 +87,16 @@ namespace CustomGrid
         wycinek = wycinek.Replace(@"--", @"/-");
         if (Regex.IsMatch(wycinek.Trim(), @"(?<!/)-"))
         {        
-            var strumieX = Regex.Split(wycinek.Trim(), @"(?<!/)-");
-          if (string.IsNullOrWhiteSpace(strumieX[0]))
+            var zakres = Regex.Split(wycinek.Trim(), @"(?<!/)-");
+          if (string.IsNullOrWhiteSpace(zakres[0]))
           {
-            return $" <= '" + strumieX[1].Replace(@"/-",@"-").Replace("'", "''") + "'";
+            return $" <= '" + zakres[1].Replace(@"/-",@"-").Replace("'", "''") + "'";
           }
-          if (string.IsNullOrWhiteSpace(strumieX[1]))
+          if (string.IsNullOrWhiteSpace(zakres[1]))
           {
-            return $" >= '" + strumieX[0].Replace(@"/-", @"-").Replace("'", "''") + "'";
+            return $" >= '" + zakres[0].Replace(@"/-", @"-").Replace("'", "''") + "'";
           }
-          return $" BETWEEN '{strumieX[0].Replace(@"/-", @"-").Replace("'", "''")}' AND '{strumieX[1].Replace(@"/-", @"-").Replace("'", "''")}'";
+          return $" BETWEEN '{zakres[0].Replace(@"/-", @"-").Replace("'", "''")}' AND '{zakres[1].Replace(@"/-", @"-").Replace("'", "''")}'";
         }
         wycinek = wycinek.Replace(@"/-", @"-");
         if (wycinek.Contains(" "))

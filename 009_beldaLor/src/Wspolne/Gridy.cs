@@ -69,10 +69,10 @@ public static class Gridy
             }
             catch (Exception ex) { Ui.Blad(g.FindForm(), "Nie udało się zapisać układu: " + ex.Message); }
         };
-        g.UlkadDomyslnyClicked += (_, _) => act(domyslne);
+        g.UkladDomyslnyClicked += (_, _) => act(domyslne);
         // A failed delete is ignored; the defaults are still applied on screen, though the file
         // may load again at next start.
-        g.UlkadZerujClicked += (_, _) => { try { File.Delete(Plik(nazwa)); } catch { } act(domyslne); };
+        g.UkladZerujClicked += (_, _) => { try { File.Delete(Plik(nazwa)); } catch { } act(domyslne); };
         return g;
     }
 

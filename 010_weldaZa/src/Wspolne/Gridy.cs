@@ -126,8 +126,8 @@ public static class Gridy
         };
         // "Default layout" resets only the view; the saved file stays and loads again next time.
         // "Reset" below also deletes the file.
-        g.UlkadDomyslnyClicked += (_, _) => UstawUklad(domyslne);
-        g.UlkadZerujClicked += (_, _) =>
+        g.UkladDomyslnyClicked += (_, _) => UstawUklad(domyslne);
+        g.UkladZerujClicked += (_, _) =>
         {
             try { File.Delete(Plik(nazwa)); } catch { }
             UstawUklad(domyslne);
