@@ -11,7 +11,7 @@ namespace beldaLor.Core.Repozytoria;
 /// </summary>
 public sealed class DokumentyRepo(Baza baza)
 {
-    private readonly Baza rb = baza;
+    private readonly Baza _baza = baza;
 
     /// <summary>Górny limit wierszy listy (gdy nie ma paginacji po protokole).</summary>
     public const int LimitWierszy = 20000;
@@ -40,19 +40,19 @@ public sealed class DokumentyRepo(Baza baza)
         };
         // Optional columns are offered only when the database has them, so filters never reference
         // a missing column; sale date goes right after the date entry.
-        if (rb.MaKolumne("dokument", "datasp"))
+        if (_baza.MaKolumne("dokument", "datasp"))
             kolumny.Insert(4, new KolumnaFiltra("Data sprzedaży", "d.datasp"));
-        if (rb.MaKolumne("dokument", "osob"))
+        if (_baza.MaKolumne("dokument", "osob"))
             kolumny.Add(new KolumnaFiltra("Liczba osób", "d.osob"));
-        if (rb.MaKolumne("dokument", "zafiskalizowany"))
+        if (_baza.MaKolumne("dokument", "zafiskalizowany"))
             kolumny.Add(new KolumnaFiltra("Zafiskalizowany (1/0)", "d.zafiskalizowany"));
-        if (rb.MaKolumne("dokument", "impreza"))
+        if (_baza.MaKolumne("dokument", "impreza"))
             kolumny.Add(new KolumnaFiltra("Impreza (1/0)", "d.impreza"));
-        if (rb.MaKolumne("dokument", "rola"))
+        if (_baza.MaKolumne("dokument", "rola"))
             kolumny.Add(new KolumnaFiltra("Rodzaj wydania (S/W/O)", "d.rola"));
-        if (rb.MaKolumne("dokument", "dopisy1"))
+        if (_baza.MaKolumne("dokument", "dopisy1"))
             kolumny.Add(new KolumnaFiltra("Dopisy", "d.dopisy1"));
-        if (rb.MaKolumne("dokument", "stanowisko"))
+        if (_baza.MaKolumne("dokument", "stanowisko"))
             kolumny.Add(new KolumnaFiltra("Stanowisko", "d.stanowisko"));
         return kolumny;
     }
@@ -74,10 +74,10 @@ public sealed class DokumentyRepo(Baza baza)
         if (status == StatusZaplaty.Niezaplacone) warunek.Dodaj("d.kwota <> d.zaplata");
         // The branch filter is skipped when the string is blank or the column is absent, which
         // then lists every branch.
-        if (filie.Trim().Length > 0 && rb.MaKolumne("dokument", "filia"))
+        if (filie.Trim().Length > 0 && _baza.MaKolumne("dokument", "filia"))
             warunek.W("d.filia", filie.Trim().Select(c => c.ToString()).Distinct());
 
-        bool jestKsef = rb.TabelaIstnieje("ksef");
+        bool jestKsef = _baza.TabelaIstnieje("ksef");
         string sql =
             "SELECT d.*, d.kwota - d.zaplata AS pozostalo, t.symbol AS typ_symbol, t.nazwa AS typ_nazwa, " +
             "TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, " +
@@ -92,7 +92,7 @@ public sealed class DokumentyRepo(Baza baza)
             "WHERE " + warunek.Sql +
             $" ORDER BY d.data DESC, d.id DESC LIMIT {LimitWierszy}";
 
-        var tabela = rb.Zapytanie(sql, warunek.Parametry);
+        var tabela = _baza.Zapytanie(sql, warunek.Parametry);
         var kolumnaZaznaczenia = new DataColumn("zaznacz", typeof(int)) { DefaultValue = 0 };
         tabela.Columns.Add(kolumnaZaznaczenia);
         // The selection column goes first so it shows as the leftmost grid column.
@@ -116,17 +116,17 @@ public sealed class DokumentyRepo(Baza baza)
     public int UstawImpreza(IEnumerable<long> idDokumentow, bool impreza)
     {
         // Without the column nothing is updated and zero is returned rather than failing.
-        if (!rb.MaKolumne("dokument", "impreza")) return 0;
+        if (!_baza.MaKolumne("dokument", "impreza")) return 0;
         int n = 0;
         // One UPDATE per id; the result is the number of rows changed, so unknown ids add nothing
         // and duplicate ids are counted again.
         foreach (long id in idDokumentow)
-            n += rb.Wykonaj("UPDATE dokument SET impreza=@v WHERE id=@id", new { v = impreza ? 1 : 0, id });
+            n += _baza.Wykonaj("UPDATE dokument SET impreza=@v WHERE id=@id", new { v = impreza ? 1 : 0, id });
         return n;
     }
 
     /// <summary>Pozycje dokumentu (z aktualnym cennikiem do porównania ceny).</summary>
-    public DataTable Pozycje(long idDokumentu) => rb.Zapytanie(
+    public DataTable Pozycje(long idDokumentu) => _baza.Zapytanie(
         "SELECT o.id, o.ind_typ, o.usluga, p.nazw_mat AS nazwa, o.ilosc, p.jm, o.cena, o.upust, " +
         "ROUND(o.ilosc * o.cena, 2) AS wartosc, p.cena AS cena_cennik, p.vat, p.grupa, o.magazyn, o.cena1, o.idt " +
         "FROM obroty o LEFT JOIN slpotraw p ON o.ind_typ = p.ind_typ WHERE o.idd = @id ORDER BY o.id",
@@ -134,8 +134,8 @@ public sealed class DokumentyRepo(Baza baza)
 
     /// <summary>Podpięte dokumenty pochodne (id_zal).</summary>
     public DataTable Powiazane(long idDokumentu) =>
-        rb.MaKolumne("dokument", "id_zal")
-            ? rb.Zapytanie(
+        _baza.MaKolumne("dokument", "id_zal")
+            ? _baza.Zapytanie(
                 "SELECT id, sdow, data, kwota, zaplata, spzaplaty FROM dokument WHERE id_zal=@id ORDER BY data",
                 new { id = idDokumentu })
             : new DataTable();

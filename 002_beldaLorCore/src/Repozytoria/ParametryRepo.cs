@@ -18,10 +18,10 @@ public sealed class ParametryRepo
     /// Maksymalna długość pola jaka.
     public const int DlugoscJaka = 52;
 
-    public ParametryRepo(Baza baza) => tm = baza;
+    public ParametryRepo(Baza baza) => _baza = baza;
 
-    /// tm — warstwa danych.
-    private Baza tm;
+    /// _baza — warstwa danych.
+    private Baza _baza;
 
     private List<(int pomeg, string tresc, string nrtpor, string jaka)>? _cache;
 
@@ -29,7 +29,7 @@ public sealed class ParametryRepo
     public void Odswiez() => _cache = null;
 
     private List<(int pomeg, string tresc, string nrtpor, string jaka)> Wszystkie()
-        => _cache ??= tm.Zapytanie("SELECT pomeg, tresc, nrtpor, jaka FROM startmag ORDER BY pomeg")
+        => _cache ??= _baza.Zapytanie("SELECT pomeg, tresc, nrtpor, jaka FROM startmag ORDER BY pomeg")
             .Rows.Cast<DataRow>()
             .Select(r => (r.Int("pomeg"), r.Str("tresc"), r.Str("nrtpor"), r.Str("jaka"))).ToList();
 
@@ -224,10 +224,10 @@ public sealed class ParametryRepo
         if (wartosc.Length > maks) wartosc = wartosc[..maks];
         // Checks whether the row exists, then updates it or inserts it. On insert, the columns not
         // being written are stored as "".
-        if (tm.SkalarLong("SELECT COUNT(*) FROM startmag WHERE pomeg=@p", new { p = pomeg }) > 0)
-            tm.Wykonaj($"UPDATE startmag SET {kolumna}=@w WHERE pomeg=@p", new { w = wartosc, p = pomeg });
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM startmag WHERE pomeg=@p", new { p = pomeg }) > 0)
+            _baza.Wykonaj($"UPDATE startmag SET {kolumna}=@w WHERE pomeg=@p", new { w = wartosc, p = pomeg });
         else
-            tm.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = pomeg, ["tresc"] = kolumna == "tresc" ? wartosc : "", ["nrtpor"] = "", ["jaka"] = kolumna == "jaka" ? wartosc : "" });
+            _baza.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = pomeg, ["tresc"] = kolumna == "tresc" ? wartosc : "", ["nrtpor"] = "", ["jaka"] = kolumna == "jaka" ? wartosc : "" });
         // Writes go straight to the database, so the cache has to be dropped or reads would return
         // old values.
         Odswiez();
@@ -336,8 +336,8 @@ public sealed class ParametryRepo
             .ToDictionary(g => g.Znak, g => g.Naglowek);
         // Older tables may lack these columns, so a constant with the same alias is selected
         // instead and the result shape stays the same.
-        string K(string kol, string zast) => tm.MaKolumne("slpotraw", kol) ? kol : zast + " AS " + kol;
-        var dt = tm.Zapytanie($"SELECT ind_typ, nazw_mat, {K("nazwa", "''")}, cena, jm, {K("gram", "0")}, grupa, {K("nieakt", "''")} FROM slpotraw ORDER BY grupa, nazw_mat");
+        string K(string kol, string zast) => _baza.MaKolumne("slpotraw", kol) ? kol : zast + " AS " + kol;
+        var dt = _baza.Zapytanie($"SELECT ind_typ, nazw_mat, {K("nazwa", "''")}, cena, jm, {K("gram", "0")}, grupa, {K("nieakt", "''")} FROM slpotraw ORDER BY grupa, nazw_mat");
         dt.Columns.Add("naglowek", typeof(string));
         // A snapshot copy is taken because rows are removed from dt.Rows inside the loop.
         foreach (var r in dt.Rows.Cast<DataRow>().ToList())
@@ -358,7 +358,7 @@ public sealed class ParametryRepo
     }
 
     /// Menu kelnerskie (pomeg 1001–1899) do edycji; sort po pomeg.
-    public DataTable MenuEdycja() => tm.Zapytanie(
+    public DataTable MenuEdycja() => _baza.Zapytanie(
         "SELECT id, pomeg, tresc, nrtpor, jaka FROM startmag WHERE pomeg BETWEEN 1001 AND 1899 ORDER BY pomeg");
 
     /// Zapisuje edytowaną pozycję (treść, procedura, dostępy); procedura
@@ -374,7 +374,7 @@ public sealed class ParametryRepo
         if (dostep.Length > DlugoscJaka) dostep = dostep[..DlugoscJaka];
         tresc = (tresc ?? "").Trim();
         if (tresc.Length > DlugoscTresci) tresc = tresc[..DlugoscTresci];
-        tm.Wykonaj("UPDATE startmag SET tresc=@t, nrtpor=@p, jaka=@j WHERE id=@id",
+        _baza.Wykonaj("UPDATE startmag SET tresc=@t, nrtpor=@p, jaka=@j WHERE id=@id",
             new { t = tresc, p = procedura, j = dostep, id });
         Odswiez();
     }
@@ -387,7 +387,7 @@ public sealed class ParametryRepo
         // relies on.
         var nowy = Enumerable.Range(1001, 8).FirstOrDefault(x => !zajete.Contains(x));
         if (nowy == 0) throw new InvalidOperationException("Menu może mieć najwyżej 8 pozycji głównych (1001–1008).");
-        tm.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = nowy, ["tresc"] = tekst, ["nrtpor"] = "", ["jaka"] = "" });
+        _baza.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = nowy, ["tresc"] = tekst, ["nrtpor"] = "", ["jaka"] = "" });
         Odswiez();
         return nowy;
     }
@@ -403,7 +403,7 @@ public sealed class ParametryRepo
         // Option numbers stay within od+1..od+99 so the hundreds digit keeps pointing at the same
         // main item.
         if (max >= od + 99) throw new InvalidOperationException("Menu ma już 99 opcji.");
-        tm.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = max + 1, ["tresc"] = tekst, ["nrtpor"] = procedura, ["jaka"] = dostep });
+        _baza.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = max + 1, ["tresc"] = tekst, ["nrtpor"] = procedura, ["jaka"] = dostep });
         Odswiez();
         return max + 1;
     }
@@ -411,15 +411,15 @@ public sealed class ParametryRepo
     /// Usuwa pozycję; pozycję główną tylko wtedy, gdy nie ma opcji.
     public void UsunPozycjeMenu(long id)
     {
-        var dt = tm.Zapytanie("SELECT pomeg FROM startmag WHERE id=@id", new { id });
+        var dt = _baza.Zapytanie("SELECT pomeg FROM startmag WHERE id=@id", new { id });
         if (dt.Rows.Count == 0) return;
         var pomeg = dt.Rows[0].Int("pomeg");
         // For main item 1003, the options checked are 1301..1399.
-        if (pomeg is >= 1001 and <= 1008 && tm.SkalarLong(
+        if (pomeg is >= 1001 and <= 1008 && _baza.SkalarLong(
                 "SELECT COUNT(*) FROM startmag WHERE pomeg BETWEEN @od AND @do",
                 new { od = 1000 + (pomeg - 1000) * 100 + 1, @do = 1000 + (pomeg - 1000) * 100 + 99 }) > 0)
             throw new InvalidOperationException("Najpierw usuń opcje tego menu.");
-        tm.Wykonaj("DELETE FROM startmag WHERE id=@id", new { id });
+        _baza.Wykonaj("DELETE FROM startmag WHERE id=@id", new { id });
         Odswiez();
     }
 
@@ -434,8 +434,8 @@ public sealed class ParametryRepo
         // another main item's block.
         if (cel < 0 || cel >= wiersze.Count || wiersze[cel].pomeg < 1100 || wiersze[cel].pomeg / 100 != wiersze[idx].pomeg / 100) return false;
         // The two rows swap their pomeg values, and the cache is dropped only after both updates.
-        tm.Wykonaj("UPDATE startmag SET pomeg=@p WHERE id=@id", new { p = wiersze[cel].pomeg, id = wiersze[idx].id });
-        tm.Wykonaj("UPDATE startmag SET pomeg=@p WHERE id=@id", new { p = wiersze[idx].pomeg, id = wiersze[cel].id });
+        _baza.Wykonaj("UPDATE startmag SET pomeg=@p WHERE id=@id", new { p = wiersze[cel].pomeg, id = wiersze[idx].id });
+        _baza.Wykonaj("UPDATE startmag SET pomeg=@p WHERE id=@id", new { p = wiersze[idx].pomeg, id = wiersze[cel].id });
         Odswiez();
         return true;
     }
@@ -457,13 +457,13 @@ public sealed class ParametryRepo
         if (idPracownika is < 1 or > DlugoscJaka) throw new InvalidOperationException($"Dostęp do menu zapisywany jest dla pracowników nr 1–{DlugoscJaka}.");
         foreach (DataRow r in MenuEdycja().Rows)
             if (opcje.TryGetValue(r.Long("id"), out var v))
-                tm.Wykonaj("UPDATE startmag SET jaka=@j WHERE id=@id",
+                _baza.Wykonaj("UPDATE startmag SET jaka=@j WHERE id=@id",
                     new { j = UstawZnak(r.Str("jaka"), (int)idPracownika, v), id = r.Long("id") });
         Odswiez();
     }
 
     /// Rodzaje dokumentów (dokseth); fiskal i zakup = „1” lub „T”.
-    public List<RodzajDokumentu> RodzajeDokumentow() => tm.Zapytanie("SELECT * FROM dokseth ORDER BY id").Rows.Cast<DataRow>().Select(r =>
+    public List<RodzajDokumentu> RodzajeDokumentow() => _baza.Zapytanie("SELECT * FROM dokseth ORDER BY id").Rows.Cast<DataRow>().Select(r =>
     {
         var id = r.Long("id"); var sym = r.Str("symbol").Trim(); var naz = r.Str("nazwa").Trim();
         var fis = r.Str("fiskal").Trim(); var fiskalny = fis == "1" || fis == "T";

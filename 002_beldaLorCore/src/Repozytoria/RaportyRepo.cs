@@ -10,9 +10,9 @@ namespace beldaLor.Core.Repozytoria;
 /// </summary>
 public sealed class RaportyRepo
 {
-    private readonly Baza vd;
-    private readonly ParametryRepo ve;
-    public RaportyRepo(Baza baza, ParametryRepo parametry) { vd = baza; ve = parametry; }
+    private readonly Baza _baza;
+    private readonly ParametryRepo _parametry;
+    public RaportyRepo(Baza baza, ParametryRepo parametry) { _baza = baza; _parametry = parametry; }
 
     /// <summary>Maksymalna liczba wierszy zwracanych przez raport.</summary>
     public const int LimitWierszy = 200000;
@@ -26,7 +26,7 @@ public sealed class RaportyRepo
     /// <summary>Pole z dokumentu, jeśli kolumna jest w bazie; w przeciwnym razie wartość
     /// zastępcza - dla starszych wersji bazy.</summary>
     private string D(string kolumna, string alias, string brak = "NULL")
-        => vd.MaKolumne("dokument", kolumna) ? "d." + kolumna + " AS " + alias : brak + " AS " + alias;
+        => _baza.MaKolumne("dokument", kolumna) ? "d." + kolumna + " AS " + alias : brak + " AS " + alias;
 
     /// <summary>Kolumny do filtra dokumentów sprzedaży - etykieta i wyrażenie SQL;
     /// kolumny opcjonalne tylko wtedy, gdy są w bazie.</summary>
@@ -50,13 +50,13 @@ public sealed class RaportyRepo
             new KolumnaFiltra("Grupa kontrahenta", "k.grupa"),
             new KolumnaFiltra("Nr oryginału (korekta)", "d.nrorig"),
         };
-        if (vd.MaKolumne("dokument", "osob"))
+        if (_baza.MaKolumne("dokument", "osob"))
             kk.Add(new KolumnaFiltra("Liczba osób", "d.osob"));
-        if (vd.MaKolumne("dokument", "stanowisko"))
+        if (_baza.MaKolumne("dokument", "stanowisko"))
             kk.Add(new KolumnaFiltra("Stanowisko", "d.stanowisko"));
-        if (vd.MaKolumne("dokument", "dopisy1"))
+        if (_baza.MaKolumne("dokument", "dopisy1"))
             kk.Add(new KolumnaFiltra("Dopisy", "d.dopisy1"));
-        if (vd.MaKolumne("dokument", "zafiskalizowany"))
+        if (_baza.MaKolumne("dokument", "zafiskalizowany"))
             kk.Add(new KolumnaFiltra("Zafiskalizowany (1/0)", "d.zafiskalizowany"));
         return kk;
     }
@@ -87,7 +87,7 @@ public sealed class RaportyRepo
     /// <summary>Dokumenty sprzedaży z płatnikiem, pracownikiem i rozbiciem VAT.</summary>
     public DataTable DokumentySprzedazy(ParametryRaportu p)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p, formy: true, rodzaje: true);
+        WarunekSql zap = WarunekSql.Dokumenty(_baza, p, formy: true, rodzaje: true);
         if (!p.CaleGrupy) zap.Grupa(p, "k.grupa");
         string sql = "SELECT d.id, d.sdow, d.typ, t.symbol AS typ_symbol, t.nazwa AS typ_nazwa, d.data, "
                    + D("datasp", "datasp", "NULL") + ", d.kod, "
@@ -107,7 +107,7 @@ public sealed class RaportyRepo
                    + "LEFT JOIN alsah a ON a.id = d.prac "
                    + "WHERE " + zap.Sql
                    + $" ORDER BY d.data, d.id LIMIT {LimitWierszy}";
-        DataTable dt = vd.Zapytanie(sql, zap.Parametry);
+        DataTable dt = _baza.Zapytanie(sql, zap.Parametry);
         DodajVat(dt);
         DodajOpisFormy(dt, "spzaplaty", "forma");
         if (dt.Columns.Contains("rola"))
@@ -121,7 +121,7 @@ public sealed class RaportyRepo
 
     private void DodajVat(DataTable dt)
     {
-        StawkiVat v = ve.StawkiVat();
+        StawkiVat v = _parametry.StawkiVat();
         const string litery = "ABCDEFZ0";
         for (int kol = 0; kol < litery.Length; kol++)
         {
@@ -151,7 +151,7 @@ public sealed class RaportyRepo
 
     private void DodajOpisFormy(DataTable dt, string kolumna, string nowa)
     {
-        var formy = ve.FormyPlatnosci().ToDictionary(f => f.Symbol, f => f.Nazwa);
+        var formy = _parametry.FormyPlatnosci().ToDictionary(f => f.Symbol, f => f.Nazwa);
         dt.Columns.Add(nowa, typeof(string));
         foreach (DataRow r in dt.Rows)
         {
@@ -161,7 +161,7 @@ public sealed class RaportyRepo
     }
 
     /// <summary>Pozycje dokumentu sprzedaży z danymi potrawy z cennika.</summary>
-    public DataTable PozycjeDokumentu(long idDokumentu) => vd.Zapytanie(
+    public DataTable PozycjeDokumentu(long idDokumentu) => _baza.Zapytanie(
         "SELECT o.id, o.ind_typ, o.usluga, p.nazw_mat AS nazwa, o.ilosc, p.jm, o.cena, o.upust, "
       + "ROUND(o.ilosc * o.cena, 2) AS wartosc, p.cena AS cena_cennik, o.cena1, p.vat, p.grupa, o.magazyn, o.idt "
       + "FROM obroty o LEFT JOIN slpotraw p ON p.ind_typ = o.ind_typ WHERE o.idd = @id ORDER BY o.id",
@@ -170,7 +170,7 @@ public sealed class RaportyRepo
     /// <summary>Pozycje sprzedaży do raportu - z dokumentem, płatnikiem, netto, VAT i marżą.</summary>
     public DataTable PozycjeSprzedazy(ParametryRaportu p, string dodatkowyWarunek = null)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p, formy: true,
+        WarunekSql zap = WarunekSql.Dokumenty(_baza, p, formy: true,
                                               rodzaje: true)
             .Magazyny(p.Magazyny, "o.magazyn").Grupa(p, "p.grupa");
         if (dodatkowyWarunek != null) zap.Dodaj(dodatkowyWarunek);
@@ -189,13 +189,13 @@ public sealed class RaportyRepo
                    + "LEFT JOIN dokseth t ON t.id = d.typ "
                    + "LEFT JOIN alsah a ON a.id = d.prac WHERE " + zap.Sql
                    + $" ORDER BY d.data, d.id, o.id LIMIT {LimitWierszy}";
-        DataTable dt = vd.Zapytanie(sql, zap.Parametry);
-        StawkiVat v = ve.StawkiVat();
+        DataTable dt = _baza.Zapytanie(sql, zap.Parametry);
+        StawkiVat v = _parametry.StawkiVat();
         dt.Columns.Add("netto", typeof(decimal));
         dt.Columns.Add("vat_kwota", typeof(decimal));
         dt.Columns.Add("marza", typeof(decimal));
         dt.Columns.Add("grupa_nazwa", typeof(string));
-        var grupy = ve.NazwyGrup();
+        var grupy = _parametry.NazwyGrup();
         foreach (DataRow r in dt.Rows)
         {
             string grupa = r.Str("grupa").Trim();
@@ -229,11 +229,11 @@ public sealed class RaportyRepo
     /// <summary>Faktury zbiorcze w okresie, opcjonalnie dla zakresu płatników.</summary>
     public DataTable FakturyZbiorcze(ParametryRaportu p)
     {
-        if (!vd.TabelaIstnieje("faktury")) return new DataTable();
+        if (!_baza.TabelaIstnieje("faktury")) return new DataTable();
         WarunekSql zap = new WarunekSql().Filtr(p.WarunekFiltra);
         zap.Dodaj("f.data BETWEEN " + zap.Param(p.Od.Date, "p") + " AND " + zap.Param(p.Do.Date, "p"));
         if (!p.CaliPlatnicy) zap.Dodaj("f.kod BETWEEN " + zap.Param(p.PlatnikOd, "p") + " AND " + zap.Param(p.PlatnikDo, "p"));
-        return vd.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT f.id, f.dokument, f.data, f.termin, f.kod, "
           + "TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, k.miasto AS k_miasto, "
           + "k.nip AS k_nip, f.kwotan, f.vat, f.kwota, f.zaplata, f.kwota - f.zaplata AS pozostalo, "
@@ -244,8 +244,8 @@ public sealed class RaportyRepo
     /// <summary>Dokumenty ujęte na fakturze - bez kolumny idf pusta tabela.</summary>
     public DataTable DokumentyFaktury(long idFaktury)
     {
-        if (!vd.MaKolumne("dokument", "idf")) return new DataTable();
-        return vd.Zapytanie(
+        if (!_baza.MaKolumne("dokument", "idf")) return new DataTable();
+        return _baza.Zapytanie(
             "SELECT d.id, d.sdow, d.data, d.kwota, d.zaplata, d.spzaplaty, d.prac "
           + "FROM dokument d WHERE d.idf=@id ORDER BY d.data", new { id = idFaktury });
     }
@@ -257,14 +257,14 @@ public sealed class RaportyRepo
     /// <summary>Numer aktualnego raportu kasowego - zmienia się po zamknięciu raportu.</summary>
     public long NumerRaportuKasowego()
     {
-        if (!vd.TabelaIstnieje("stkasy")) return 0;
-        return vd.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
+        if (!_baza.TabelaIstnieje("stkasy")) return 0;
+        return _baza.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
     }
 
     /// <summary>Wpisy raportu kasowego o podanym numerze, w kolejności wpisów.</summary>
     public DataTable RaportKasowy(long numer)
     {
-        return vd.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT r.id, r.nrpoz, r.nr, r.data, r.cynk AS tresc, r.kod, r.dokument_id, "
           + "CASE WHEN r.kwota >= 0 THEN r.kwota ELSE 0 END AS przychod, "
           + "CASE WHEN r.kwota < 0 THEN -r.kwota ELSE 0 END AS rozchod, r.kwota, r.prac "
@@ -276,7 +276,7 @@ public sealed class RaportyRepo
     /// od podanego oraz o numerach powyżej 20000.</summary>
     public decimal StanPoprzedniKasy(long numer)
     {
-        object wynik = vd.Skalar(
+        object wynik = _baza.Skalar(
             "SELECT SUM(kwota) FROM raport WHERE rodzaj='G' AND (nrrap > 20000 OR nrrap < @numer)",
             new { numer });
         return wynik == null ? 0 : Convert.ToDecimal(wynik);
@@ -284,7 +284,7 @@ public sealed class RaportyRepo
 
     /// <summary>Zamknięcie raportu kasowego - zwiększa numer bieżącego raportu.</summary>
     public void ZamknijRaportKasowy()
-        => vd.Wykonaj("UPDATE stkasy SET nrrap = nrrap + 1");
+        => _baza.Wykonaj("UPDATE stkasy SET nrrap = nrrap + 1");
 
     // =============================================================
     // --- Kalkulacje potraw ------------------------------------------
@@ -296,7 +296,7 @@ public sealed class RaportyRepo
     /// <summary>Składniki kalkulacji potraw z surowcem i potrawą, z opisem błędów kalkulacji.</summary>
     public DataTable Kalkulacje()
     {
-        DataTable dt = vd.Zapytanie(
+        DataTable dt = _baza.Zapytanie(
             "SELECT zs.id, zs.ind_typ, zs.ind_mat, ss.nazwasur, ss.jm AS jm_sur, zs.zuzycie, sp.nazw_mat, sp.jm, "
           + "sp.wydaj, sp.gram, sp.grupa FROM zesurow zs LEFT JOIN slsurow ss ON ss.ind_mat = zs.ind_mat "
           + "LEFT JOIN slpotraw sp ON zs.ind_typ = sp.ind_typ ORDER BY zs.ind_mat, zs.ind_typ");
@@ -319,13 +319,13 @@ public sealed class RaportyRepo
     /// rozwijane do dwóch poziomów.</summary>
     public DataTable NormyZuzycia()
     {
-        if (!vd.MaKolumne("zesurow", "receptura"))
-            return vd.Zapytanie(
+        if (!_baza.MaKolumne("zesurow", "receptura"))
+            return _baza.Zapytanie(
                 "SELECT z.ind_typ, z.ind_mat, zs.nazwasur, "
               + "z.zuzycie*p.gram/p.wydaj AS zuzjedn, zs.cenazak, zs.cenagas, zs.jm, zs.vat "
               + "FROM zesurow z JOIN slpotraw p ON z.ind_typ = p.ind_typ "
               + "LEFT JOIN slsurow zs ON z.ind_mat = zs.ind_mat");
-        return vd.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT z.ind_typ, "
           + "IF(z2.ind_mat IS NULL, IF(z1.ind_mat IS NULL, z.ind_mat, z1.ind_mat), z2.ind_mat) AS ind_mat, "
           + "IF(z2.ind_mat IS NULL, IF(z1.ind_mat IS NULL, zs.nazwasur, CONCAT(z1s.nazwasur,'(',z.nazw_mat,')')), "
@@ -355,7 +355,7 @@ public sealed class RaportyRepo
             .Rows.Cast<DataRow>().GroupBy(r => r.Str("ind_typ").Trim())
             .ToDictionary(g => g.Key, g => (g.Sum(r => r.Dec("cenazak") * r.Dec("zuzjedn")),
                                             g.Sum(r => r.Dec("cenagas") * r.Dec("zuzjedn"))));
-        DataTable dt = vd.Zapytanie(
+        DataTable dt = _baza.Zapytanie(
             "SELECT id, ind_typ, nazw_mat, jm, wydaj, gram, cenaza, cenagas FROM slpotraw ORDER BY ind_typ");
         dt.Columns.Add("wzak", typeof(decimal));
         dt.Columns.Add("wgas", typeof(decimal));
@@ -390,7 +390,7 @@ public sealed class RaportyRepo
             var sets = new Dictionary<string, object>();
             if (popCenaZak) sets["cenaza"] = zakupu;
             if (popCenaGas) sets["cenagas"] = gast;
-            vd.Aktualizuj("slpotraw", r.Long("id"), sets);
+            _baza.Aktualizuj("slpotraw", r.Long("id"), sets);
             dziennik.Zapisz(prac, 100500, 0, "Aut. zmiana cen (c.g.s./c.g.n./c.z.s./c.z.n.):"
                           + r.Str("ind_typ").Trim() + "-" + r.Dec("cenagas").ToString("0.00") + ","
                           + gast.ToString("0.00") + "," + r.Dec("cenaza").ToString("0.00") + ","
@@ -419,14 +419,14 @@ public sealed class RaportyRepo
         decimal koniec = Stan(p.Do);
         decimal zuzycie = ZuzycieSurowcow(p).Rows.Cast<DataRow>().Sum(r => r.Dec("wartosc_gas"));
         var zakupy = new List<(string nazwa, decimal wartosc)>();
-        if (vd.TabelaIstnieje("obrpz") && vd.TabelaIstnieje("dokupz"))
+        if (_baza.TabelaIstnieje("obrpz") && _baza.TabelaIstnieje("dokupz"))
         {
             WarunekSql zap = new();
             zap.Dodaj("z.data BETWEEN " + zap.Param(p.Od, "p") + " AND " + zap.Param(p.Do, "p"));
-            if (vd.MaKolumne("dokupz", "filia") && p.Filie.Trim().Length > 0)
+            if (_baza.MaKolumne("dokupz", "filia") && p.Filie.Trim().Length > 0)
                 zap.W("z.filia", p.Filie.Trim().Select(c => c.ToString()).Distinct());
             zap.Magazyny(p.Magazyny, "o.magazyn");
-            foreach (DataRow r in vd.Zapytanie(
+            foreach (DataRow r in _baza.Zapytanie(
                 "SELECT o.magazyn, LEFT(z.sdow,2) AS typ, SUM(o.ilosc*o.cena1) AS wartosc "
               + "FROM obrpz o JOIN dokupz z ON z.id=o.idd WHERE " + zap.Sql + " GROUP BY o.magazyn, LEFT(z.sdow,2) ORDER BY o.magazyn, typ",
                 zap.Parametry).Rows)
@@ -458,7 +458,7 @@ public sealed class RaportyRepo
     /// <summary>Przyjęcie i wydanie surowca z dokumentów zakupu i sprzedaży.</summary>
     public DataTable KartotekaSurowca(string indMat, string filie = "", string magazyny = "")
     {
-        DateTime bilansOtwarcia = ve.DataBilansuOtwarcia();
+        DateTime bilansOtwarcia = _parametry.DataBilansuOtwarcia();
         var dt = new DataTable();
         foreach (var kol in new[] { ("data", typeof(DateTime)), ("dokument", typeof(string)),
                                      ("potrawa", typeof(string)), ("zestaw", typeof(string)),
@@ -471,12 +471,12 @@ public sealed class RaportyRepo
 
         WarunekSql zap = new();
         zap.Dodaj("d.data > " + zap.Param(bilansOtwarcia, "p"));
-        if (vd.MaKolumne("dokument", "filia") && filie.Trim().Length > 0)
+        if (_baza.MaKolumne("dokument", "filia") && filie.Trim().Length > 0)
             zap.W("d.filia", filie.Trim().Select(c => c.ToString()).Distinct());
         zap.Magazyny(magazyny, "o.magazyn");
         string sur = zap.Param(indMat, "p");
         // pozycje potrawy + pozycje zestawu rozkładane na składniki z receptury
-        foreach (DataRow r in vd.Zapytanie(
+        foreach (DataRow r in _baza.Zapytanie(
             "SELECT d.data, d.sdow, o.ind_typ, '' AS zestaw, o.magazyn, o.ilosc, "
           + "o.ilosc*z.zuzycie/p.wydaj*p.gram AS zs "
           + "FROM obroty o JOIN dokument d ON d.id=o.idd JOIN zesurow z ON z.ind_typ=o.ind_typ "
@@ -489,14 +489,14 @@ public sealed class RaportyRepo
             zap.Parametry).Rows)
             dt.Rows.Add(r["data"], r.Str("sdow").Trim(), r.Str("ind_typ").Trim(), r.Str("zestaw").Trim(),
                         r.Str("magazyn").Trim(), r.Dec("ilosc"), 0m, Math.Round(r.Dec("zs"), 4), 0m, 0m);
-        if (vd.TabelaIstnieje("obrpz") && vd.TabelaIstnieje("dokupz"))
+        if (_baza.TabelaIstnieje("obrpz") && _baza.TabelaIstnieje("dokupz"))
         {
             WarunekSql z2 = new();
             z2.Dodaj("z.data > " + z2.Param(bilansOtwarcia, "p"));
-            if (vd.MaKolumne("dokupz", "filia") && filie.Trim().Length > 0)
+            if (_baza.MaKolumne("dokupz", "filia") && filie.Trim().Length > 0)
                 z2.W("z.filia", filie.Trim().Select(c => c.ToString()).Distinct());
             z2.Magazyny(magazyny, "o.magazyn");
-            foreach (DataRow r in vd.Zapytanie(
+            foreach (DataRow r in _baza.Zapytanie(
                 "SELECT z.data, z.sdow, o.magazyn, o.ilosc, o.cena FROM obrpz o JOIN dokupz z ON z.id=o.idd "
               + "WHERE " + z2.Sql + " AND o.ind_typ=" + z2.Param(indMat, "p"),
                 z2.Parametry).Rows)
@@ -527,7 +527,7 @@ public sealed class RaportyRepo
     /// <summary>Powiązuje pozycje sprzedaży z partiami dostaw.</summary>
     public DataTable SprzedazWCenieZakupu(ParametryRaportu p)
     {
-        DateTime bilansOtwarcia = ve.DataBilansuOtwarcia();
+        DateTime bilansOtwarcia = _parametry.DataBilansuOtwarcia();
         var dt = new DataTable();
         foreach (var kol in new[] { ("idp", typeof(long)), ("data", typeof(DateTime)), ("dokument", typeof(string)),
                                      ("ind_typ", typeof(string)), ("usluga", typeof(string)),
@@ -539,35 +539,35 @@ public sealed class RaportyRepo
 
         WarunekSql zap = new();
         zap.Dodaj("d.data BETWEEN " + zap.Param(bilansOtwarcia, "p") + " AND " + zap.Param(p.Do, "p"));
-        if (vd.MaKolumne("dokument", "filia") && p.Filie.Trim().Length > 0)
+        if (_baza.MaKolumne("dokument", "filia") && p.Filie.Trim().Length > 0)
             zap.W("d.filia", p.Filie.Trim().Select(c => c.ToString()).Distinct());
         zap.Magazyny(p.Magazyny, "o.magazyn");
-        DataTable sprzedaz = vd.Zapytanie(
+        DataTable sprzedaz = _baza.Zapytanie(
             "SELECT o.id AS idp, d.data, d.sdow, o.ind_typ, o.ilosc, o.cena, o.usluga, p.zestaw "
           + "FROM obroty o JOIN dokument d ON d.id=o.idd JOIN slpotraw p ON p.ind_typ=o.ind_typ "
           + "WHERE o.idd>0 AND " + zap.Sql + " ORDER BY d.data, o.id", zap.Parametry);
 
-        var skladyZestawu = vd.TabelaIstnieje("slzestaw")
-            ? vd.Zapytanie("SELECT ind_typ, ind_typ1, ilosc FROM slzestaw").Rows.Cast<DataRow>()
+        var skladyZestawu = _baza.TabelaIstnieje("slzestaw")
+            ? _baza.Zapytanie("SELECT ind_typ, ind_typ1, ilosc FROM slzestaw").Rows.Cast<DataRow>()
                 .GroupBy(r => r.Str("ind_typ").Trim()).ToDictionary(g => g.Key, g => g.Select(r => (skl: r.Str("ind_typ1").Trim(), il: r.Dec("ilosc"))).ToList())
             : new Dictionary<string, List<(string skl, decimal il)>>();
-        Dictionary<string, List<(string mat, decimal zuzjedn)>> normy = vd.Zapytanie(
+        Dictionary<string, List<(string mat, decimal zuzjedn)>> normy = _baza.Zapytanie(
             "SELECT z.ind_typ, z.ind_mat, SUM(z.zuzycie/p.wydaj*p.gram) AS zuzjedn "
           + "FROM zesurow z JOIN slpotraw p ON p.ind_typ=z.ind_typ WHERE p.wydaj<>0 GROUP BY z.ind_typ, z.ind_mat")
             .Rows.Cast<DataRow>().GroupBy(r => r.Str("ind_typ").Trim())
             .ToDictionary(g => g.Key, g => g.Select(r => (r.Str("ind_mat").Trim(), r.Dec("zuzjedn"))).ToList());
-        Dictionary<string, string> nazwySurow = vd.Zapytanie(
+        Dictionary<string, string> nazwySurow = _baza.Zapytanie(
             "SELECT ind_mat, nazwasur FROM slsurow").Rows.Cast<DataRow>().GroupBy(r => r.Str("ind_mat").Trim())
             .ToDictionary(g => g.Key, g => g.First().Str("nazwasur").Trim());
 
         // kolejne dostawy na indeks surowca: sdow, cena zakupu, ilość pozostała
         var dostawy = new Dictionary<string, List<(string sdow, decimal cena, decimal pozostalo)>>();
-        if (vd.TabelaIstnieje("obrpz") && vd.TabelaIstnieje("dokupz"))
+        if (_baza.TabelaIstnieje("obrpz") && _baza.TabelaIstnieje("dokupz"))
         {
             WarunekSql zd = new();
             zd.Dodaj("z.data BETWEEN " + zd.Param(bilansOtwarcia, "p") + " AND " + zd.Param(p.Do, "p"));
             zd.Magazyny(p.Magazyny, "o.magazyn");
-            foreach (DataRow r in vd.Zapytanie(
+            foreach (DataRow r in _baza.Zapytanie(
                 "SELECT o.ind_typ, z.sdow, o.cena, o.ilosc FROM obrpz o JOIN dokupz z ON z.id=o.idd "
               + "WHERE " + zd.Sql + " ORDER BY z.data, o.id", zd.Parametry).Rows)
             {
@@ -628,15 +628,15 @@ public sealed class RaportyRepo
     /// <summary>Ilości sprzedanych potraw w okresie, zestawy rozłożone na składniki.</summary>
     public Dictionary<string, decimal> SprzedanePotrawy(ParametryRaportu p)
     {
-        WarunekSql zap = WarunekSql.Dokumenty(vd, p,
+        WarunekSql zap = WarunekSql.Dokumenty(_baza, p,
                                               formy: p.RodzajeDokumentow.Count > 0, rodzaje: false)
             .Magazyny(p.Magazyny, "o.magazyn");
-        DataTable potrawy = vd.Zapytanie(
+        DataTable potrawy = _baza.Zapytanie(
             "SELECT o.ind_typ, SUM(o.ilosc) AS ilosc, MAX(p.zestaw) AS zestaw "
           + "FROM dokument d JOIN obroty o ON o.idd = d.id JOIN slpotraw p ON p.ind_typ = o.ind_typ "
           + "WHERE o.idd > 0 AND " + zap.Sql + " GROUP BY o.ind_typ", zap.Parametry);
-        var skladyZestawu = vd.TabelaIstnieje("slzestaw")
-            ? vd.Zapytanie("SELECT ind_typ, ind_typ1, ilosc FROM slzestaw").Rows.Cast<DataRow>()
+        var skladyZestawu = _baza.TabelaIstnieje("slzestaw")
+            ? _baza.Zapytanie("SELECT ind_typ, ind_typ1, ilosc FROM slzestaw").Rows.Cast<DataRow>()
                 .GroupBy(r => r.Str("ind_typ").Trim())
                 .ToDictionary(g => g.Key, g => g.Select(r => (skl: r.Str("ind_typ1").Trim(), il: r.Dec("ilosc"))).ToList())
             : new Dictionary<string, List<(string skl, decimal il)>>();
@@ -709,26 +709,26 @@ public sealed class RaportyRepo
     /// otwarcia minus zużycie w sprzedaży.</summary>
     public DataTable StanySurowcow(ParametryRaportu p)
     {
-        DateTime bilansOtwarcia = ve.DataBilansuOtwarcia();
+        DateTime bilansOtwarcia = _parametry.DataBilansuOtwarcia();
         ParametryRaportu kopia = p.Kopia();
         kopia.Od = bilansOtwarcia;
         Dictionary<string, decimal> zuzycie = ZuzycieSurowcow(kopia).Rows.Cast<DataRow>()
             .ToDictionary(r => r.Str("ind_mat").Trim(), r => r.Dec("rozch"));
-        string S(string kol) => vd.MaKolumne("slsurow", kol) ? kol : "0 AS " + kol;
+        string S(string kol) => _baza.MaKolumne("slsurow", kol) ? kol : "0 AS " + kol;
         var przyjecia = new Dictionary<string, decimal>();
-        if (vd.TabelaIstnieje("obrpz") && vd.TabelaIstnieje("dokupz"))
+        if (_baza.TabelaIstnieje("obrpz") && _baza.TabelaIstnieje("dokupz"))
         {
             WarunekSql w = new();
             w.Dodaj("z.data BETWEEN " + w.Param(bilansOtwarcia, "p") + " AND " + w.Param(p.Do, "p"));
-            if (vd.MaKolumne("dokupz", "filia") && p.Filie.Trim().Length > 0)
+            if (_baza.MaKolumne("dokupz", "filia") && p.Filie.Trim().Length > 0)
                 w.W("z.filia", p.Filie.Trim().Select(c => c.ToString()).Distinct());
             w.Magazyny(p.Magazyny, "o.magazyn");
-            foreach (DataRow r in vd.Zapytanie(
+            foreach (DataRow r in _baza.Zapytanie(
                 "SELECT o.ind_typ AS ind_mat, SUM(o.ilosc) AS przych FROM obrpz o JOIN dokupz z ON z.id = o.idd "
               + "WHERE " + w.Sql + " GROUP BY o.ind_typ", w.Parametry).Rows)
                 przyjecia[r.Str("ind_mat").Trim()] = r.Dec("przych");
         }
-        DataTable dt = vd.Zapytanie(
+        DataTable dt = _baza.Zapytanie(
             "SELECT id, ind_mat, nazwasur, jm, grupa, vat, cenazak, cenagas, "
           + S("minstan") + ", " + S("maxstan") + " FROM slsurow ORDER BY ind_mat");
         dt.Columns.Add("przych", typeof(decimal));
@@ -767,15 +767,15 @@ public sealed class RaportyRepo
     private DataTable Zamowienia(string tabela, string pozycje, ParametryRaportu p)
     {
         string Z(string kol, string alias, string brak)
-            => vd.MaKolumne(tabela, kol) ? "z." + kol + " AS " + alias : brak + " AS " + alias;
-        if (!vd.TabelaIstnieje(tabela)) return new DataTable();
+            => _baza.MaKolumne(tabela, kol) ? "z." + kol + " AS " + alias : brak + " AS " + alias;
+        if (!_baza.TabelaIstnieje(tabela)) return new DataTable();
         WarunekSql zap = new WarunekSql().Filtr(p?.WarunekFiltra);
         if (p != null)
         {
             zap.Dodaj("z.data BETWEEN " + zap.Param(p.Od, "p") + " AND " + zap.Param(p.Do, "p"));
             if (!p.CaliPracownicy) zap.Dodaj("z.kelner BETWEEN " + zap.Param(p.PracownikOd, "p") + " AND " + zap.Param(p.PracownikDo, "p"));
         }
-        DataTable dt = vd.Zapytanie(
+        DataTable dt = _baza.Zapytanie(
             "SELECT z.id, z.numer, z.stolik, z.data, z.datao, z.kelner, "
           + "TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS kelner_nazwa, "
           + Z("osob", "osob", "0") + ", z.rodzaj, z.opis, " + Z("formapl", "formapl", "''")
@@ -795,9 +795,9 @@ public sealed class RaportyRepo
     {
         string t = archiwum ? "zamarch1" : "zamowie1";
         string Ksztalt(string kol, string brak = "''")
-            => vd.MaKolumne(t, kol) ? "x." + kol : brak + " AS " + kol;
-        if (!vd.TabelaIstnieje(t)) return new DataTable();
-        return vd.Zapytanie(
+            => _baza.MaKolumne(t, kol) ? "x." + kol : brak + " AS " + kol;
+        if (!_baza.TabelaIstnieje(t)) return new DataTable();
+        return _baza.Zapytanie(
             "SELECT x.id, x.poz, x.ind_typ, x.usluga, x.ilosc, x.cena, ROUND(x.ilosc * x.cena, 2) AS wartosc, "
           + "x.upust, x.magazyn, x.godz, x.opsi, x.wydruk, " + Ksztalt("stan", "''") + ", " + Ksztalt("datagotowe", "NULL")
           + " FROM " + t + " x WHERE x.idz = @id ORDER BY x.poz, x.id", new { id = idZamowienia });

@@ -12,12 +12,12 @@ namespace beldaLor.Core.Repozytoria;
 /// </summary>
 public sealed class ZakupyRepo
 {
-    private readonly Baza wx;
-    private readonly ParametryRepo wy;
-    private readonly DziennikRepo wz;
+    private readonly Baza _baza;
+    private readonly ParametryRepo _parametry;
+    private readonly DziennikRepo _dziennik;
 
     public ZakupyRepo(Baza baza, ParametryRepo parametry, DziennikRepo dziennik)
-    { wx = baza; wy = parametry; wz = dziennik; }
+    { _baza = baza; _parametry = parametry; _dziennik = dziennik; }
 
     /// <summary>
     /// When set, the purchase price is updated as each line is saved; otherwise it is updated for
@@ -27,19 +27,19 @@ public sealed class ZakupyRepo
 
     public DataTable RodzajeDokumentow(string filia)
     {
-        var dt = wx.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' AND filia=@f ORDER BY id", new { f = filia });
+        var dt = _baza.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' AND filia=@f ORDER BY id", new { f = filia });
         // Fallback order: exact branch, then the first character of the branch, then document
         // types from all branches.
         if (dt.Rows.Count == 0 && filia.Length > 0)
-            dt = wx.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' AND filia=@f ORDER BY id", new { f = filia[..1] });
+            dt = _baza.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' AND filia=@f ORDER BY id", new { f = filia[..1] });
         if (dt.Rows.Count == 0)
-            dt = wx.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' ORDER BY id");
+            dt = _baza.Zapytanie("SELECT id, symbol, nazwa FROM dokseth WHERE zakup='1' ORDER BY id");
         return dt;
     }
 
     // ---- zamówienia ------------------------------------------------------
 
-    public DataTable Zamowienia() => wx.Zapytanie(
+    public DataTable Zamowienia() => _baza.Zapytanie(
         "SELECT z.id, z.data, z.czas, z.kod, " + NazwaKontrahenta("z") + " AS kontrahent, "
       + "(SELECT COUNT(*) FROM zamobrpz p WHERE p.idd=z.id) AS pozycji, "
       + "(SELECT IFNULL(SUM(p.ilosc*p.cena),0) FROM zamobrpz p WHERE p.idd=z.id) AS netto "
@@ -48,7 +48,7 @@ public sealed class ZakupyRepo
     private static string NazwaKontrahenta(string alias) =>
         "(SELECT TRIM(CONCAT(IFNULL(o.kto,''),' ',IFNULL(o.kto1,''))) FROM slowodb o WHERE o.kod=" + alias + ".kod ORDER BY o.id LIMIT 1)";
 
-    public long NoweZamowienie(long prac) => wx.Wstaw("zamdokupz", new Dictionary<string, object?>
+    public long NoweZamowienie(long prac) => _baza.Wstaw("zamdokupz", new Dictionary<string, object?>
     {
         ["sdow"] = "PZ", ["typ"] = 1, ["data"] = DateTime.Today, ["czas"] = DateTime.Now.ToString("HH:mm"),
         ["prac"] = prac, ["kod"] = 1, ["termin"] = DateTime.Today, ["spzaplaty"] = "G",
@@ -56,24 +56,24 @@ public sealed class ZakupyRepo
 
     public void UsunZamowienie(long id)
     {
-        wx.Transakcja(() =>
+        _baza.Transakcja(() =>
         {
-            wx.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id });
-            wx.Wykonaj("DELETE FROM zamdokupz WHERE id=@id", new { id });
+            _baza.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id });
+            _baza.Wykonaj("DELETE FROM zamdokupz WHERE id=@id", new { id });
         });
     }
 
     /// <summary>Usuwa pozycje zamówienia.</summary>
-    public int Zeruj(long id) => wx.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id });
+    public int Zeruj(long id) => _baza.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id });
 
     public void UstawKontrahenta(long id, long kod) =>
-        wx.Wykonaj("UPDATE zamdokupz SET kod=@kod WHERE id=@id", new { kod, id });
+        _baza.Wykonaj("UPDATE zamdokupz SET kod=@kod WHERE id=@id", new { kod, id });
 
-    public long KontrahentZamowienia(long id) => wx.SkalarLong("SELECT kod FROM zamdokupz WHERE id=@id", new { id });
+    public long KontrahentZamowienia(long id) => _baza.SkalarLong("SELECT kod FROM zamdokupz WHERE id=@id", new { id });
 
     // ---- pozycje ----------------------------------------------------------
 
-    public List<PozycjaPZ> Pozycje(long idZamowienia) => wx.Zapytanie(
+    public List<PozycjaPZ> Pozycje(long idZamowienia) => _baza.Zapytanie(
         "SELECT z.*, IFNULL(s.vat, s2.vat) AS s_vat, IFNULL(s.cenagas, s2.cenagas) AS s_cenagas, IFNULL(s.jm, s2.jm) AS s_jm "
       + "FROM zamobrpz z LEFT JOIN slsurow s ON s.id=z.ids LEFT JOIN slsurow s2 ON s.id IS NULL AND s2.ind_mat=z.ind_typ WHERE z.idd=@id ORDER BY z.id",
         new { id = idZamowienia }).Rows.Cast<DataRow>().Select(r => new PozycjaPZ
@@ -87,7 +87,7 @@ public sealed class ZakupyRepo
     public DataTable Surowce(string filtr)
     {
         var like = "%" + filtr.Trim() + "%";
-        return wx.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT id, ind_mat, nazwasur, jm, cenazak, vat, cenagas FROM slsurow WHERE UPPER(nazwasur) LIKE UPPER(@f) OR UPPER(ind_mat) LIKE UPPER(@f) ORDER BY nazwasur LIMIT 500",
             new { f = like });
     }
@@ -99,7 +99,7 @@ public sealed class ZakupyRepo
         if (p.Indeks.Length == 0) throw new InvalidOperationException("Nie wybrano surowca.");
         // A positive stored id takes priority over the index; the saved line always takes the id
         // and index from the dictionary row found.
-        var surowiec = wx.Zapytanie("SELECT id, ind_mat, nazwasur, cenazak FROM slsurow WHERE " + (p.IdSurowca > 0 ? "id=@id" : "ind_mat=@ind"),
+        var surowiec = _baza.Zapytanie("SELECT id, ind_mat, nazwasur, cenazak FROM slsurow WHERE " + (p.IdSurowca > 0 ? "id=@id" : "ind_mat=@ind"),
             new { id = p.IdSurowca, ind = p.Indeks });
         if (surowiec.Rows.Count == 0) throw new InvalidOperationException("Nie ma surowca " + p.Indeks + " w słowniku.");
         var s = surowiec.Rows[0];
@@ -111,13 +111,13 @@ public sealed class ZakupyRepo
             ["cena1"] = 0m, ["magazyn"] = p.Magazyn.Length > 0 ? p.Magazyn[..1] : "",
         };
         long id = p.Id;
-        if (id == 0) id = wx.Wstaw("zamobrpz", rekord); else wx.Aktualizuj("zamobrpz", id, rekord);
+        if (id == 0) id = _baza.Wstaw("zamobrpz", rekord); else _baza.Aktualizuj("zamobrpz", id, rekord);
         if (ZmianaCenyPrzyDopisaniu && s.Dec("cenazak") != Math.Round(p.Cena, 2))
-            wx.Wykonaj("UPDATE slsurow SET cenazak=@c WHERE id=@id", new { c = Math.Round(p.Cena, 2), id = s.Long("id") });
+            _baza.Wykonaj("UPDATE slsurow SET cenazak=@c WHERE id=@id", new { c = Math.Round(p.Cena, 2), id = s.Long("id") });
         return id;
     }
 
-    public void UsunPozycje(long id) => wx.Wykonaj("DELETE FROM zamobrpz WHERE id=@id", new { id });
+    public void UsunPozycje(long id) => _baza.Wykonaj("DELETE FROM zamobrpz WHERE id=@id", new { id });
 
     /// <summary>
     /// Przelicza opakowania: ilość = opakowania × gramatura; cena = cena netto opakowania
@@ -136,7 +136,7 @@ public sealed class ZakupyRepo
         return (opakowania * gramatura, Math.Round(cenaNettoKg / gramatura, 2, MidpointRounding.AwayFromZero));
     }
 
-    public SumyPZ Sumy(IEnumerable<PozycjaPZ> pozycje) => SumyPZ.Licz(pozycje, wy.StawkiVat());
+    public SumyPZ Sumy(IEnumerable<PozycjaPZ> pozycje) => SumyPZ.Licz(pozycje, _parametry.StawkiVat());
 
     // ---- wystawienie dokumentu --------------------------------------------
 
@@ -153,7 +153,7 @@ public sealed class ZakupyRepo
         // Parts follow the order of the configured warehouses. Warehouse symbols not in that list
         // sort after them (index 999) and then alphabetically, and the empty symbol is grouped
         // like any other.
-        var kolej = wy.Magazyny().Select(m => m.Symbol).ToList();
+        var kolej = _parametry.Magazyny().Select(m => m.Symbol).ToList();
         return pozycje.GroupBy(p => p.Magazyn)
             .OrderBy(g => { int i = kolej.IndexOf(g.Key); return i < 0 ? 999 : i; }).ThenBy(g => g.Key)
             .Select(g => new CzescPZ(g.Key, g.ToList(), Sumy(g))).ToList();
@@ -182,11 +182,11 @@ public sealed class ZakupyRepo
         // Parts with no lines are skipped below; at least one part must have lines.
         if (czesci.Count == 0 || czesci.All(c => c.Pozycje.Count == 0)) throw new InvalidOperationException("Zamówienie nie ma pozycji.");
 
-        var rodzaj = wx.Zapytanie("SELECT id, symbol FROM dokseth WHERE id=@id", new { id = d.IdRodzaju });
+        var rodzaj = _baza.Zapytanie("SELECT id, symbol FROM dokseth WHERE id=@id", new { id = d.IdRodzaju });
         if (rodzaj.Rows.Count == 0) throw new InvalidOperationException("Nie wybrano rodzaju dokumentu.");
-        var numeracja = new RozliczenieRepo(wx, wy);
+        var numeracja = new RozliczenieRepo(_baza, _parametry);
 
-        return wx.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             var wynik = new List<long>();
             foreach (var czesc in czesci.Where(c => c.Pozycje.Count > 0))
@@ -196,7 +196,7 @@ public sealed class ZakupyRepo
                 // consecutive numbers. ZwiekszNumer already gives the full symbol (pattern of the
                 // type, or symbol + number), e.g. symbol "PZ" with number 17 gives "PZ17".
                 string nr = numeracja.ZwiekszNumer(d.IdRodzaju, d.Filia, DateTime.Today);
-                long idd = wx.Wstaw("dokupz", new Dictionary<string, object?>
+                long idd = _baza.Wstaw("dokupz", new Dictionary<string, object?>
                 {
                     ["sdow"] = nr, ["typ"] = d.IdRodzaju,
                     ["data"] = new DateTime(d.DataPrzyjecia.Year, d.DataPrzyjecia.Month, d.DataPrzyjecia.Day, d.DataPrzyjecia.Hour, d.DataPrzyjecia.Minute, 0),
@@ -212,21 +212,21 @@ public sealed class ZakupyRepo
                 });
                 foreach (var p in czesc.Pozycje)
                 {
-                    wx.Wstaw("obrpz", new Dictionary<string, object?>
+                    _baza.Wstaw("obrpz", new Dictionary<string, object?>
                     {
                         ["idd"] = idd, ["ids"] = p.IdSurowca, ["ind_typ"] = p.Indeks, ["ilosc"] = p.Ilosc, ["cena"] = p.Cena, ["cena1"] = Math.Round(p.CenaGas, 2), ["usluga"] = p.Nazwa, ["magazyn"] = p.Magazyn,
                     });
                     // When the price was not already updated while adding lines, the purchase
                     // price is updated here for every line. This matches by index, so every
                     // dictionary row with that index is updated.
-                    if (!ZmianaCenyPrzyDopisaniu) wx.Wykonaj("UPDATE slsurow SET cenazak=@c WHERE ind_mat=@i", new { c = p.Cena, i = p.Indeks });
+                    if (!ZmianaCenyPrzyDopisaniu) _baza.Wykonaj("UPDATE slsurow SET cenazak=@c WHERE ind_mat=@i", new { c = p.Cena, i = p.Indeks });
                 }
                 wynik.Add(idd);
             }
             // The order and its lines are deleted only after all documents are written, in the
             // same transaction, so a failure leaves the order intact.
-            wx.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id = d.IdZamowienia });
-            wx.Wykonaj("DELETE FROM zamdokupz WHERE id=@id", new { id = d.IdZamowienia });
+            _baza.Wykonaj("DELETE FROM zamobrpz WHERE idd=@id", new { id = d.IdZamowienia });
+            _baza.Wykonaj("DELETE FROM zamdokupz WHERE id=@id", new { id = d.IdZamowienia });
             return wynik;
         });
     }
@@ -242,8 +242,8 @@ public sealed class ZakupyRepo
         // Each branch is a single letter or digit. Other characters and duplicates are dropped,
         // e.g. "1, 2,2" gives "12", and the filter is skipped when the table has no filia column.
         var fil = new string((filie ?? "").Where(char.IsLetterOrDigit).Distinct().ToArray());
-        if (fil.Length > 0 && wx.MaKolumne("dokupz", "filia")) w.W("d.filia", fil.Select(c => c.ToString()));
-        return wx.Zapytanie(
+        if (fil.Length > 0 && _baza.MaKolumne("dokupz", "filia")) w.W("d.filia", fil.Select(c => c.ToString()));
+        return _baza.Zapytanie(
             "SELECT d.id, d.sdow, d.dokument, d.data, d.datasp, d.kod, " + NazwaKontrahenta("d") + " AS kontrahent, "
           + "d.kwota, d.br0+d.brz+d.bra+d.brb+d.brc+d.brd+d.bre+d.brf AS netto, d.zaplata, d.spzaplaty, d.wargas, d.dekret, d.prac, d.filia "
           + $"FROM dokupz d WHERE {w.Sql} ORDER BY d.id", w.Parametry);
@@ -253,27 +253,27 @@ public sealed class ZakupyRepo
     {
         // The supplier data comes from the lowest-id dictionary row with the document's code, the
         // same choice NazwaKontrahenta makes.
-        var dt = wx.Zapytanie("SELECT d.*, o.kto, o.kto1, o.ulica, o.kodpocz, o.miasto, o.nip FROM dokupz d LEFT JOIN slowodb o ON o.id=(SELECT MIN(x.id) FROM slowodb x WHERE x.kod=d.kod) WHERE d.id=@id",
+        var dt = _baza.Zapytanie("SELECT d.*, o.kto, o.kto1, o.ulica, o.kodpocz, o.miasto, o.nip FROM dokupz d LEFT JOIN slowodb o ON o.id=(SELECT MIN(x.id) FROM slowodb x WHERE x.kod=d.kod) WHERE d.id=@id",
             new { id });
         return dt.Rows.Count > 0 ? dt.Rows[0] : null;
     }
 
-    public DataTable PozycjeDokumentu(long idd) => wx.Zapytanie(
+    public DataTable PozycjeDokumentu(long idd) => _baza.Zapytanie(
         "SELECT o.id, o.ind_typ, o.usluga, o.ilosc, s.jm, o.cena, ROUND(o.ilosc*o.cena,2) AS wartosc, s.vat, o.magazyn, o.cena1 "
       + "FROM obrpz o LEFT JOIN slsurow s ON s.ind_mat=o.ind_typ WHERE o.idd=@idd ORDER BY o.id", new { idd });
 
     public void UsunDokument(long id, long prac)
     {
         var d = Dokument(id) ?? throw new InvalidOperationException("Nie ma takiego dokumentu.");
-        wx.Transakcja(() =>
+        _baza.Transakcja(() =>
         {
             // Every line is logged before the lines are deleted, because afterwards they can no
             // longer be read; all of this happens in one transaction.
             foreach (var p in PozycjeDokumentu(id).Rows.Cast<DataRow>())
-                wz.Zapisz(prac, SyslogUsunPozycje, p.Long("id"), $"Skasowany pz: {d.Str("sdow").Trim()} {p.Str("ind_typ").Trim()} {p.Dec("ilosc"):0.###} x {p.Dec("cena"):0.00}");
-            wx.Wykonaj("DELETE FROM obrpz WHERE idd=@id", new { id });
-            wz.Zapisz(prac, SyslogUsunDokument, id, $"Skasowany pz: {d.Str("sdow").Trim()} kwota {d.Dec("kwota"):0.00}");
-            wx.Wykonaj("DELETE FROM dokupz WHERE id=@id", new { id });
+                _dziennik.Zapisz(prac, SyslogUsunPozycje, p.Long("id"), $"Skasowany pz: {d.Str("sdow").Trim()} {p.Str("ind_typ").Trim()} {p.Dec("ilosc"):0.###} x {p.Dec("cena"):0.00}");
+            _baza.Wykonaj("DELETE FROM obrpz WHERE idd=@id", new { id });
+            _dziennik.Zapisz(prac, SyslogUsunDokument, id, $"Skasowany pz: {d.Str("sdow").Trim()} kwota {d.Dec("kwota"):0.00}");
+            _baza.Wykonaj("DELETE FROM dokupz WHERE id=@id", new { id });
         });
     }
 
@@ -286,7 +286,7 @@ public sealed class ZakupyRepo
         // Storno copies every column of the original row except id, so the reversing document
         // keeps the same sdow, typ, kod and dates; Stornowany relies on that shared sdow to find
         // it.
-        var dt = wx.Zapytanie("SELECT * FROM dokupz WHERE id=@id", new { id });
+        var dt = _baza.Zapytanie("SELECT * FROM dokupz WHERE id=@id", new { id });
         if (dt.Rows.Count == 0) throw new InvalidOperationException("Nie ma takiego dokumentu.");
         var r = dt.Rows[0];
         // A reversing document cannot itself be reversed. Nothing in this method stops a document
@@ -295,11 +295,11 @@ public sealed class ZakupyRepo
             throw new InvalidOperationException("To jest dokument stornujący – nie można go stornować.");
         var pola = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "kwota", "zaplata", "wargas", "va", "vb", "vc", "vd", "ve" };
-        return wx.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             // The log entry is written inside the transaction, so a failed insert rolls it back
             // with the data.
-            wz.Zapisz(prac, SyslogStorno, id, $"Storno pz: {r.Str("sdow").Trim()} kwota {r.Dec("kwota"):0.00}");
+            _dziennik.Zapisz(prac, SyslogStorno, id, $"Storno pz: {r.Str("sdow").Trim()} kwota {r.Dec("kwota"):0.00}");
             var stornujacy = new Dictionary<string, object?>();
             foreach (DataColumn kol in dt.Columns)
             {
@@ -316,9 +316,9 @@ public sealed class ZakupyRepo
                 if (kol.ColumnName.Equals("dokument", StringComparison.OrdinalIgnoreCase)) wart = "STORNO";
                 stornujacy[kol.ColumnName] = wart == DBNull.Value ? null : wart;
             }
-            long idd = wx.Wstaw("dokupz", stornujacy);
-            wz.Zapisz(prac, SyslogStornoNowy, idd, $"Storno pz: {r.Str("sdow").Trim()} -> dokument id {idd}");
-            var poz = wx.Zapytanie("SELECT * FROM obrpz WHERE idd=@id ORDER BY id", new { id });
+            long idd = _baza.Wstaw("dokupz", stornujacy);
+            _dziennik.Zapisz(prac, SyslogStornoNowy, idd, $"Storno pz: {r.Str("sdow").Trim()} -> dokument id {idd}");
+            var poz = _baza.Zapytanie("SELECT * FROM obrpz WHERE idd=@id ORDER BY id", new { id });
             foreach (var p in poz.Rows.Cast<DataRow>())
             {
                 var s = new Dictionary<string, object?>();
@@ -333,7 +333,7 @@ public sealed class ZakupyRepo
                     else if (kol.ColumnName.Equals("ilosc", StringComparison.OrdinalIgnoreCase) && wart is decimal dz) wart = -dz;
                     s[kol.ColumnName] = wart == DBNull.Value ? null : wart;
                 }
-                wx.Wstaw("obrpz", s);
+                _baza.Wstaw("obrpz", s);
             }
             return idd;
         });
@@ -341,7 +341,7 @@ public sealed class ZakupyRepo
 
     /// <summary>Czy dokument ma już storno? (istnieje dokument stornujący z tym samym nr).</summary>
     public bool Stornowany(long id) =>
-        wx.SkalarLong("SELECT COUNT(*) FROM dokupz s JOIN dokupz d ON d.id=@id AND s.sdow=d.sdow AND s.id<>d.id WHERE s.dokument='STORNO'", new { id }) > 0;
+        _baza.SkalarLong("SELECT COUNT(*) FROM dokupz s JOIN dokupz d ON d.id=@id AND s.sdow=d.sdow AND s.id<>d.id WHERE s.dokument='STORNO'", new { id }) > 0;
 
     // ---- wydruk -----------------------------------------------------------
 
@@ -349,7 +349,7 @@ public sealed class ZakupyRepo
     public List<string> Wydruk(long id, IEnumerable<string> naglowekFirmy, bool duplikat = false)
     {
         var d = Dokument(id) ?? throw new InvalidOperationException("Nie znaleziono dokumentu id=" + id);
-        var rodzaj = wx.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id = d.Long("typ") });
+        var rodzaj = _baza.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id = d.Long("typ") });
         string nazwa = rodzaj.Rows.Count > 0 ? rodzaj.Rows[0].Str("nazwa").Trim() : "Przyjęcie surowców";
         // When the document type has wyd1grup = 1, lines with the same index and price are merged
         // on the printout with their quantities summed; name, unit, VAT and warehouse come from
@@ -361,7 +361,7 @@ public sealed class ZakupyRepo
             : pozycje.GroupBy(p => (Ind: p.Str("ind_typ").Trim(), Cena: p.Dec("cena")))
                 .Select(g => (Ind: g.Key.Ind, Nazwa: g.First().Str("usluga").Trim(), Jm: g.First().Str("jm").Trim(), Ilosc: g.Sum(x => x.Dec("ilosc")), Cena: g.Key.Cena, Vat: g.First().Str("vat").Trim(), Mag: g.First().Str("magazyn").Trim())).ToList();
 
-        var stawki = wy.StawkiVat();
+        var stawki = _parametry.StawkiVat();
         var pl = CultureInfo.GetCultureInfo("pl-PL");
         string kw(decimal v) => v.ToString("N2", pl);
 

@@ -13,16 +13,16 @@ public sealed class RezerwacjeRepo
     static readonly HashSet<string> Przygotowane = new();
     static readonly CultureInfo Pl = CultureInfo.GetCultureInfo("pl-PL");
 
-    readonly Baza pc;
-    readonly DziennikRepo pd;
+    readonly Baza _baza;
+    readonly DziennikRepo _dziennik;
 
     public const int SyslogDodanie = 630, SyslogZmiana = 631, SyslogOdwolanie = 632, SyslogPrzyszli = 633,
                      SyslogNiePrzyszli = 634, SyslogPrzywrocenie = 635;
 
     public RezerwacjeRepo(Baza baza, DziennikRepo dziennik)
     {
-        pc = baza;
-        pd = dziennik;
+        _baza = baza;
+        _dziennik = dziennik;
     }
 
     /// <summary>Tabele rezstol/rezstollog; idempotentne (CREATE TABLE IF NOT EXISTS).</summary>
@@ -34,7 +34,7 @@ public sealed class RezerwacjeRepo
     /// (CREATE ... IF NOT EXISTS).</summary>
     public void Przygotuj()
     {
-        string klucz = pc.Ustawienia.Host + "|" + pc.Ustawienia.Baza;
+        string klucz = _baza.Ustawienia.Host + "|" + _baza.Ustawienia.Baza;
         // The lock covers the DDL too, so two threads for the same host and database never both
         // run the CREATE statements; the key is added only after every statement succeeded, so a
         // failure retries on the next call.
@@ -45,7 +45,7 @@ public sealed class RezerwacjeRepo
             // after its semicolon, so TrimEnd strips it. Each statement is run separately rather
             // than as one multi-statement batch.
             foreach (string czesc in SqlTabel.Split(";\n", StringSplitOptions.RemoveEmptyEntries))
-                pc.Wykonaj(czesc.TrimEnd(';'));
+                _baza.Wykonaj(czesc.TrimEnd(';'));
             Przygotowane.Add(klucz);
         }
     }
@@ -57,7 +57,7 @@ public sealed class RezerwacjeRepo
     {
         // nazwa sali = nazwa klawisza typu T, który przechodzi na jej ekran
         var sale = new Dictionary<string, string>();
-        foreach (DataRow t in pc.Zapytanie("SELECT poziomgo, nazwa, proc FROM klawisze WHERE typ='T' ORDER BY poziomz, poziomy, poziomx").Rows)
+        foreach (DataRow t in _baza.Zapytanie("SELECT poziomgo, nazwa, proc FROM klawisze WHERE typ='T' ORDER BY poziomz, poziomy, poziomx").Rows)
         {
             string proc = t.Str("proc").Trim().Trim('\'');
             string ekran = t.Str("poziomgo").Trim();
@@ -72,7 +72,7 @@ public sealed class RezerwacjeRepo
                 if (nazwa.Length > 0) sale.TryAdd(ekran, nazwa);
             }
         }
-        return pc.Zapytanie("SELECT ind_typ, nazwa, poziomz FROM klawisze WHERE typ='S' AND TRIM(ind_typ)<>'' ORDER BY poziomz, poziomy, poziomx")
+        return _baza.Zapytanie("SELECT ind_typ, nazwa, poziomz FROM klawisze WHERE typ='S' AND TRIM(ind_typ)<>'' ORDER BY poziomz, poziomy, poziomx")
             .Rows.Cast<DataRow>()
             .Select(r => new
             {
@@ -130,7 +130,7 @@ public sealed class RezerwacjeRepo
 
     List<Rezerwacja> Lista(string warunek, object parametry)
     {
-        return pc.Zapytanie("SELECT r.*, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS kto_nazwa FROM rezstol r LEFT JOIN alsah a ON a.id=r.kto WHERE " + warunek + " ORDER BY r.dataod, r.stolik", parametry)
+        return _baza.Zapytanie("SELECT r.*, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS kto_nazwa FROM rezstol r LEFT JOIN alsah a ON a.id=r.kto WHERE " + warunek + " ORDER BY r.dataod, r.stolik", parametry)
             .Rows.Cast<DataRow>().Select(Mapuj).ToList();
     }
 
@@ -178,7 +178,7 @@ public sealed class RezerwacjeRepo
     public DataTable DziennikTabela(DateTime od, DateTime @do)
     {
         Przygotuj();
-        return pc.Zapytanie("SELECT l.id, l.data, l.idrez, l.kto, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik, l.skad, l.akcja, l.opis, r.stolik, r.dataod, r.nazwisko FROM rezstollog l LEFT JOIN alsah a ON a.id=l.kto LEFT JOIN rezstol r ON r.id=l.idrez WHERE l.data BETWEEN @od AND @do ORDER BY l.id DESC LIMIT 20000",
+        return _baza.Zapytanie("SELECT l.id, l.data, l.idrez, l.kto, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik, l.skad, l.akcja, l.opis, r.stolik, r.dataod, r.nazwisko FROM rezstollog l LEFT JOIN alsah a ON a.id=l.kto LEFT JOIN rezstol r ON r.id=l.idrez WHERE l.data BETWEEN @od AND @do ORDER BY l.id DESC LIMIT 20000",
             new { od, @do });
     }
 
@@ -186,7 +186,7 @@ public sealed class RezerwacjeRepo
     public DataTable ListaTabela(DateTime od, DateTime @do)
     {
         Przygotuj();
-        var t = pc.Zapytanie("SELECT r.id, r.dataod, r.datado, r.stolik, r.osob, r.nazwisko, r.telefon, r.uwagi, r.stan, r.idz, r.utworzono, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik FROM rezstol r LEFT JOIN alsah a ON a.id=r.kto WHERE r.dataod BETWEEN @od AND @do ORDER BY r.dataod, r.stolik",
+        var t = _baza.Zapytanie("SELECT r.id, r.dataod, r.datado, r.stolik, r.osob, r.nazwisko, r.telefon, r.uwagi, r.stan, r.idz, r.utworzono, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik FROM rezstol r LEFT JOIN alsah a ON a.id=r.kto WHERE r.dataod BETWEEN @od AND @do ORDER BY r.dataod, r.stolik",
             new { od, @do });
         t.Columns.Add("stan_nazwa", typeof(string));
         foreach (DataRow r in t.Rows) r["stan_nazwa"] = StanRezerwacji.Nazwa(r.Str("stan").Trim());
@@ -195,7 +195,7 @@ public sealed class RezerwacjeRepo
 
     List<WpisRezerwacji> Wpisy(string warunek, object parametry)
     {
-        return pc.Zapytanie("SELECT l.*, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik FROM rezstollog l LEFT JOIN alsah a ON a.id=l.kto WHERE " + warunek, parametry)
+        return _baza.Zapytanie("SELECT l.*, TRIM(CONCAT(IFNULL(a.nazwisko,''),' ',IFNULL(a.imie,''))) AS pracownik FROM rezstollog l LEFT JOIN alsah a ON a.id=l.kto WHERE " + warunek, parametry)
             .Rows.Cast<DataRow>().Select(r => new WpisRezerwacji(r.Long("id"), r.Long("idrez"), Czas(r, "data"), r.Long("kto"),
                 r.Str("pracownik").Trim(), r.Str("skad").Trim(), r.Str("akcja").Trim(), r.Str("opis").Trim())).ToList();
     }
@@ -211,7 +211,7 @@ public sealed class RezerwacjeRepo
         if (r.Stolik.Length == 0) throw new InvalidOperationException("Wybierz stolik.");
         // The table must exist as a table key; the lookup runs after trimming so surrounding
         // spaces do not fail it.
-        if (pc.SkalarLong("SELECT COUNT(*) FROM klawisze WHERE typ='S' AND ind_typ=@s", new { s = r.Stolik }) == 0)
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM klawisze WHERE typ='S' AND ind_typ=@s", new { s = r.Stolik }) == 0)
             throw new InvalidOperationException("Nie ma stolika „" + r.Stolik + "”.");
         if (r.Nazwisko.Length == 0) throw new InvalidOperationException("Podaj nazwisko (na kogo rezerwacja).");
         if (r.Do <= r.Od) throw new InvalidOperationException("Godzina końca musi być późniejsza niż godzina początku.");
@@ -266,7 +266,7 @@ public sealed class RezerwacjeRepo
             dane["idz"] = 0;
             // The column holds one character; an empty branch is stored as "0".
             dane["filia"] = r.Filia.Length > 0 ? r.Filia[..1] : "0";
-            r.Id = pc.Wstaw("rezstol", dane);
+            r.Id = _baza.Wstaw("rezstol", dane);
             r.Stan = "R";
             ZapiszDziennik(r.Id, kto, skad, "dodanie", r.Opis + (mimoKolizji ? " (mimo innej rezerwacji stolika)" : ""), SyslogDodanie, r);
             return r.Id;
@@ -275,7 +275,7 @@ public sealed class RezerwacjeRepo
         // Roznice compares only the fields it lists, so a change that touches none of them is not
         // saved at all.
         if (zmiany.Length == 0) return r.Id;            // nic się nie zmieniło — bez zapisu i wpisu w dzienniku
-        pc.Aktualizuj("rezstol", r.Id, dane);
+        _baza.Aktualizuj("rezstol", r.Id, dane);
         ZapiszDziennik(r.Id, kto, skad, "zmiana", zmiany + (mimoKolizji ? " (mimo innej rezerwacji stolika)" : ""), SyslogZmiana, r);
         return r.Id;
     }
@@ -301,7 +301,7 @@ public sealed class RezerwacjeRepo
         if (stan == "P" && idZamowienia != 0) dane["idz"] = idZamowienia;
         // Restoring clears the order link so a later P starts with no order.
         if (stan == "R") dane["idz"] = 0;
-        pc.Aktualizuj("rezstol", id, dane);
+        _baza.Aktualizuj("rezstol", id, dane);
         // Every state not matched here, that is R, is logged as a restore.
         var (st, syslog) = stan switch { "P" => ("przyszli", SyslogPrzyszli), "N" => ("nie przyszli", SyslogNiePrzyszli), "O" => ("odwołanie", SyslogOdwolanie), _ => ("przywrócenie", SyslogPrzywrocenie) };
         string powZ = r.Stan;
@@ -315,7 +315,7 @@ public sealed class RezerwacjeRepo
     {
         // The log column is varchar(400): 397 characters plus the ellipsis give exactly 400.
         if (opis.Length > 400) opis = opis[..397] + "…";
-        pc.Wstaw("rezstollog", new Dictionary<string, object?> {
+        _baza.Wstaw("rezstollog", new Dictionary<string, object?> {
             ["idrez"] = id, ["data"] = DateTime.Now, ["kto"] = kto,
             ["skad"] = skad.Length > 40 ? skad[..40] : skad, ["akcja"] = akcja, ["opis"] = opis });
         // Only edits add the change details to the journal line; other actions log just the action
@@ -323,7 +323,7 @@ public sealed class RezerwacjeRepo
         string wDzienniku = $"Rez.{id} st.{r.Stolik} {r.Od:dd.MM HH:mm} {r.Nazwisko}: {akcja}";
         if (akcja == "zmiana") wDzienniku += " – " + opis;
         // Staff journal text is capped at 100 characters, 99 plus the ellipsis.
-        pd.Zapisz(kto, co, id, wDzienniku.Length > 100 ? wDzienniku[..99] + "…" : wDzienniku);
+        _dziennik.Zapisz(kto, co, id, wDzienniku.Length > 100 ? wDzienniku[..99] + "…" : wDzienniku);
     }
 
     public static string Roznice(Rezerwacja a, Rezerwacja b)

@@ -6,13 +6,13 @@ namespace beldaLor.Core.Sala;
 
 public sealed class RozliczenieRepo
 {
-    private Baza pt;
-    private ParametryRepo pu;
+    private Baza _baza;
+    private ParametryRepo _parametry;
 
     public RozliczenieRepo(Baza baza, ParametryRepo parametry)
     {
-        pt = baza;
-        pu = parametry;
+        _baza = baza;
+        _parametry = parametry;
     }
 
     private static readonly string[] PolaRodzaju = { "symbol", "nazwa", "numer", "fiskal", "koryg", "zakup", "drukarka1", "drukarka2", "drukarka3",
@@ -26,11 +26,11 @@ public sealed class RozliczenieRepo
     {
         var w = new WarunekSql();
         w.Dodaj("(zakup='0' OR zakup='' OR zakup IS NULL)");
-        if (pt.MaKolumne("dokseth", "filia")) w.Dodaj("filia=" + w.Param(filia, "p"));
-        bool ma_prior = pt.MaKolumne("dokseth", "prior");
+        if (_baza.MaKolumne("dokseth", "filia")) w.Dodaj("filia=" + w.Param(filia, "p"));
+        bool ma_prior = _baza.MaKolumne("dokseth", "prior");
         // prior=-1 hides a type from the sales list, but RodzajeDokumentowEdycja still shows it.
         if (ma_prior) w.Dodaj("prior<>-1");
-        return pt.Zapytanie("SELECT * FROM dokseth WHERE " + w.Sql + (ma_prior ? " ORDER BY prior, id" : " ORDER BY id"), w.Parametry)
+        return _baza.Zapytanie("SELECT * FROM dokseth WHERE " + w.Sql + (ma_prior ? " ORDER BY prior, id" : " ORDER BY id"), w.Parametry)
             .Rows.Cast<DataRow>().Select(Mapuj)
             .Where(r => blokada.Trim().Length == 0 || !blokada.Contains(r.Symbol, StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -38,29 +38,29 @@ public sealed class RozliczenieRepo
 
     public RodzajSprzedazy? Rodzaj(long id)
     {
-        var t = pt.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
+        var t = _baza.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
         return t.Rows.Count == 0 ? null : Mapuj(t.Rows[0]);
     }
 
     /// <summary>Rodzaje dokumentów (pełne pola dokseth) do ekranu edycji. Jeżeli danej filii nie ma jeszcze rodzajów – skopiuj je z filii "0".</summary>
     public DataTable RodzajeDokumentowEdycja(string filia)
     {
-        bool ma_filia = pt.MaKolumne("dokseth", "filia");
+        bool ma_filia = _baza.MaKolumne("dokseth", "filia");
         // On first use a branch gets copies of the types from branch "0", with counters and
         // printer settings reset to 0 so that numbering starts over.
-        if (ma_filia && filia != "0" && pt.SkalarLong("SELECT COUNT(*) FROM dokseth WHERE filia=@f", new { f = filia }) == 0)
+        if (ma_filia && filia != "0" && _baza.SkalarLong("SELECT COUNT(*) FROM dokseth WHERE filia=@f", new { f = filia }) == 0)
         {
-            foreach (DataRow r in pt.Zapytanie("SELECT * FROM dokseth WHERE filia='0' ORDER BY id").Rows)
+            foreach (DataRow r in _baza.Zapytanie("SELECT * FROM dokseth WHERE filia='0' ORDER BY id").Rows)
             {
                 var pola = PolaRodzaju.Where(r.Table.Columns.Contains).ToDictionary(k => k, k => (object?)(r[k] == DBNull.Value ? null : r[k]));
                 foreach (var k in new[] { "numer", "drukarka1", "drukarka2", "drukarka3", "wyd1", "wyd2", "wyd3", "wyd1grup", "wyd2grup", "wyd3grup" })
                     if (pola.ContainsKey(k)) pola[k] = 0;
                 pola["filia"] = filia;
-                pt.Wstaw("dokseth", pola);
+                _baza.Wstaw("dokseth", pola);
             }
         }
-        return pt.Zapytanie("SELECT * FROM dokseth" + (ma_filia ? " WHERE filia=@f" : "") + " ORDER BY "
-            + (pt.MaKolumne("dokseth", "prior") ? "prior, id" : "id"), new { f = filia });
+        return _baza.Zapytanie("SELECT * FROM dokseth" + (ma_filia ? " WHERE filia=@f" : "") + " ORDER BY "
+            + (_baza.MaKolumne("dokseth", "prior") ? "prior, id" : "id"), new { f = filia });
     }
 
     /// <summary>Dodaje (id=0) albo aktualizuje rodzaj dokumentu w dokseth; zwraca jego id. Liczniki (numer, drukarki) zachowuje, gdy ich nie podano.</summary>
@@ -75,15 +75,15 @@ public sealed class RozliczenieRepo
         if (nazwa.Length == 0) throw new InvalidOperationException("Nazwa dokumentu nie może być pusta.");
         p["symbol"] = symbol;
         p["nazwa"] = nazwa;
-        bool ma_filia = pt.MaKolumne("dokseth", "filia");
+        bool ma_filia = _baza.MaKolumne("dokseth", "filia");
         // The symbol must be unique within the branch (or the whole table with no filia column).
         // id<>@id lets a record keep its own symbol.
-        if (pt.SkalarLong("SELECT COUNT(*) FROM dokseth WHERE symbol=@s AND id<>@id" + (ma_filia ? " AND filia=@f" : ""), new { s = symbol, id, f = filia }) > 0)
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM dokseth WHERE symbol=@s AND id<>@id" + (ma_filia ? " AND filia=@f" : ""), new { s = symbol, id, f = filia }) > 0)
             throw new InvalidOperationException("Dokument o takim symbolu już istnieje.");
         if (ma_filia) p["filia"] = filia;
         if (id == 0)
-            return pt.Wstaw("dokseth", p);
-        pt.Aktualizuj("dokseth", id, p);
+            return _baza.Wstaw("dokseth", p);
+        _baza.Aktualizuj("dokseth", id, p);
         return id;
     }
 
@@ -91,10 +91,10 @@ public sealed class RozliczenieRepo
     public void UsunRodzajDokumentu(long id)
     {
         // Types used in purchase documents (dokupz) are blocked too, when that table exists.
-        long uzyte = pt.SkalarLong("SELECT COUNT(*) FROM dokument WHERE typ=@id", new { id })
-            + (pt.TabelaIstnieje("dokupz") ? pt.SkalarLong("SELECT COUNT(*) FROM dokupz WHERE typ=@id", new { id }) : 0);
+        long uzyte = _baza.SkalarLong("SELECT COUNT(*) FROM dokument WHERE typ=@id", new { id })
+            + (_baza.TabelaIstnieje("dokupz") ? _baza.SkalarLong("SELECT COUNT(*) FROM dokupz WHERE typ=@id", new { id }) : 0);
         if (uzyte > 0) throw new InvalidOperationException("Nie można usunąć tego dokumentu, gdyż istnieją wystawione dokumenty tego typu.");
-        pt.Wykonaj("DELETE FROM dokseth WHERE id=@id", new { id });
+        _baza.Wykonaj("DELETE FROM dokseth WHERE id=@id", new { id });
     }
 
     // ---------- Płatności z wystawionych dokumentów (F5 z rozliczenia) ----------
@@ -102,7 +102,7 @@ public sealed class RozliczenieRepo
     /// <summary>Wystawione dokumenty kontrahenta: nr, data, kwota, zapłata, do zapłaty, termin, forma, po terminie (dni).</summary>
     public DataTable DokumentyKontrahenta(long kod, bool tylkoNiezaplacone)
     {
-        var t = pt.Zapytanie("SELECT id, sdow, data, kwota, zaplata, kwota-zaplata AS pozostalo, termin, spzaplaty FROM dokument WHERE kod=@k"
+        var t = _baza.Zapytanie("SELECT id, sdow, data, kwota, zaplata, kwota-zaplata AS pozostalo, termin, spzaplaty FROM dokument WHERE kod=@k"
             + (tylkoNiezaplacone ? " AND kwota<>zaplata" : "") + " ORDER BY id", new { k = kod });
         t.Columns.Add("po_terminie", typeof(int));
         foreach (DataRow row in t.Rows)
@@ -124,7 +124,7 @@ public sealed class RozliczenieRepo
 
     /// <summary>Dotychczasowe wpłaty/wypłaty do dokumentu.</summary>
     public DataTable WplatyDoDokumentu(long idDokumentu)
-        => pt.Zapytanie("SELECT id, nr, data, IF(rodzaj='G', ABS(kwota), kwota) AS kwota, rodzaj, nrrap, nrpoz, cynk AS tresc FROM raport"
+        => _baza.Zapytanie("SELECT id, nr, data, IF(rodzaj='G', ABS(kwota), kwota) AS kwota, rodzaj, nrrap, nrpoz, cynk AS tresc FROM raport"
             + " WHERE dokument_id=@id ORDER BY id", new { id = idDokumentu });
 
     /// <summary>Dopłata do istniejącego dokumentu: wystawia dokument kasowy KP(+) albo KW(−) i uzupełnia „zaplata” dokumentu.
@@ -132,16 +132,16 @@ public sealed class RozliczenieRepo
     public long Doplata(long idDokumentu, decimal kwota, string forma, long prac)
     {
         if (kwota == 0) throw new InvalidOperationException("Nie można wystawić dokumentu – kwota jest równa 0.");
-        var dok = pt.Zapytanie("SELECT id, kod, sdow, data, kwota, zaplata FROM dokument WHERE id=@id", new { id = idDokumentu });
+        var dok = _baza.Zapytanie("SELECT id, kod, sdow, data, kwota, zaplata FROM dokument WHERE id=@id", new { id = idDokumentu });
         if (dok.Rows.Count == 0) throw new InvalidOperationException("Nie ma takiego dokumentu.");
         var d = dok.Rows[0];
-        return pt.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             long id_kasowego = WystawDokumentKasowy(idDokumentu, d.Long("kod"), forma, kwota,
                 $"Dopłata do {d.Str("sdow").Trim()} z dnia {d.Data("data"):yyyy-MM-dd}", DateTime.Today, prac);
             // The paid amount on the document changes in the same transaction as the cash
             // document. A negative amount lowers 'zaplata'.
-            pt.Wykonaj("UPDATE dokument SET zaplata=zaplata+@k WHERE id=@id", new { k = kwota, id = idDokumentu });
+            _baza.Wykonaj("UPDATE dokument SET zaplata=zaplata+@k WHERE id=@id", new { k = kwota, id = idDokumentu });
             return id_kasowego;
         });
     }
@@ -157,14 +157,14 @@ public sealed class RozliczenieRepo
         if ((tresc ?? "").Trim().Length == 0) throw new InvalidOperationException("Nie podano treści dokumentu (pole „Dotyczy”).");
         // 999_999 in dokument_id marks a deposit with no linked sales document. A payout goes in
         // as a negative amount, so it becomes a KW.
-        return pt.Transakcja(() => WystawDokumentKasowy(999_999, kod, forma, wplacono != 0 ? wplacono : -pobrano,
+        return _baza.Transakcja(() => WystawDokumentKasowy(999_999, kod, forma, wplacono != 0 ? wplacono : -pobrano,
             tresc.Trim(), DateTime.Today, prac));
     }
 
     /// <summary>Dokument kasowy (raport) wraz z danymi kontrahenta – do wydruku KP/KW.</summary>
     public DataRow? DokumentKasowy(long id)
     {
-        var t = pt.Zapytanie("SELECT r.*, k.kto, k.kto1, k.ulica, k.kodpocz, k.miasto, k.nip FROM raport r"
+        var t = _baza.Zapytanie("SELECT r.*, k.kto, k.kto1, k.ulica, k.kodpocz, k.miasto, k.nip FROM raport r"
             + " LEFT JOIN slowodb k ON k.kod=r.kod WHERE r.id=@id", new { id });
         return t.Rows.Count > 0 ? t.Rows[0] : null;
     }
@@ -174,8 +174,8 @@ public sealed class RozliczenieRepo
     public RodzajSprzedazy Paragon()
     {
         // The id=2 fallback does not check the zakup column, unlike the search by symbol.
-        var t = pt.Zapytanie("SELECT * FROM dokseth WHERE symbol='PA' AND (zakup='0' OR zakup='' OR zakup IS NULL) ORDER BY id LIMIT 1");
-        if (t.Rows.Count == 0) t = pt.Zapytanie("SELECT * FROM dokseth WHERE id=2");
+        var t = _baza.Zapytanie("SELECT * FROM dokseth WHERE symbol='PA' AND (zakup='0' OR zakup='' OR zakup IS NULL) ORDER BY id LIMIT 1");
+        if (t.Rows.Count == 0) t = _baza.Zapytanie("SELECT * FROM dokseth WHERE id=2");
         if (t.Rows.Count == 0) throw new InvalidOperationException("Brak rodzaju dokumentu „Paragon” (dokseth: symbol PA albo id 2).");
         return Mapuj(t.Rows[0]);
     }
@@ -196,8 +196,8 @@ public sealed class RozliczenieRepo
     public List<PozycjaRachunku> Pozycje(long idZamowienia)
     {
         var pola = string.Join(", ", new[] { "z.id", "z.idt", "z.ind_typ", "z.usluga", "z.ilosc", "z.cena", "z.upust", "z.magazyn" });
-        return pt.Zapytanie($"SELECT {pola}, s.id AS sid, IFNULL(s.vat,'') AS vat, "
-            + $"{pv("cenagas", "0")} AS cenagas, {pv("punkty", "0")} AS punkty, {pv("kaucja", "0")} AS kaucja "
+        return _baza.Zapytanie($"SELECT {pola}, s.id AS sid, IFNULL(s.vat,'') AS vat, "
+            + $"{KolumnaPotrawy("cenagas", "0")} AS cenagas, {KolumnaPotrawy("punkty", "0")} AS punkty, {KolumnaPotrawy("kaucja", "0")} AS kaucja "
             + "FROM zamowie1 z LEFT JOIN slpotraw s ON s.ind_typ=z.ind_typ WHERE z.idz=@id ORDER BY z.id", new { id = idZamowienia })
             .Rows.Cast<DataRow>().Select(r => new PozycjaRachunku
             {
@@ -223,7 +223,7 @@ public sealed class RozliczenieRepo
         // Positions outside the dictionary are skipped in every sum. Wystaw and WystawZPozycji
         // reject them earlier, so this only matters for the preview.
         var poz = pozycje.Where(p => p.WSlowniku).ToList();
-        var stawki = pu.StawkiVat();
+        var stawki = _parametry.StawkiVat();
         var vat = new Dictionary<char, decimal>();
         foreach (var p in poz)
         {
@@ -249,17 +249,17 @@ public sealed class RozliczenieRepo
 
     /// <summary>Upust gościa na wszystkie pozycje zamówienia (oprócz pozycji zaliczek).</summary>
     public void UstawUpustGoscia(long idZamowienia, decimal upust)
-        => pt.Wykonaj("UPDATE zamowie1 SET upust=@u WHERE ind_typ NOT LIKE 'ZAL%' AND idz=@id", new { u = upust, id = idZamowienia });
+        => _baza.Wykonaj("UPDATE zamowie1 SET upust=@u WHERE ind_typ NOT LIKE 'ZAL%' AND idz=@id", new { u = upust, id = idZamowienia });
 
     /// <summary>Zastępuje ceny pozycji zamówienia (oprócz zaliczek) cenami ze słownika potraw i zeruje upust: kolumna wg
     /// <paramref name="autocena"/> (2 – cenagas, 3 – cenahh, 4 – cenad, 5 – cena2, 6 – cenaza, inaczej cena). Zwraca liczbę zmienionych pozycji.</summary>
     public int CenySpecjalne(long idZamowienia, int autocena)
     {
         string kolumna = autocena switch { 2 => "cenagas", 3 => "cenahh", 4 => "cenad", 5 => "cena2", 6 => "cenaza", _ => "cena" };
-        if (!pt.MaKolumne("slpotraw", kolumna)) kolumna = "cena";
+        if (!_baza.MaKolumne("slpotraw", kolumna)) kolumna = "cena";
         // Prices are replaced only for positions found in slpotraw (the JOIN). Deposits ('ZAL…')
         // keep both price and discount.
-        return pt.Wykonaj($"UPDATE zamowie1 z JOIN slpotraw s ON s.ind_typ=z.ind_typ SET z.upust=0, z.cena=s.{kolumna}, z.wartosc=ROUND(s.{kolumna}*z.ilosc,2) "
+        return _baza.Wykonaj($"UPDATE zamowie1 z JOIN slpotraw s ON s.ind_typ=z.ind_typ SET z.upust=0, z.cena=s.{kolumna}, z.wartosc=ROUND(s.{kolumna}*z.ilosc,2) "
             + "WHERE z.ind_typ NOT LIKE 'ZAL%' AND z.idz=@id", new { id = idZamowienia });
     }
 
@@ -271,16 +271,16 @@ public sealed class RozliczenieRepo
         // Types that share a counter (wspolne_id > 0) increment and read the row they point to.
         // The symbol and pattern therefore come from that row, not from idRodzaju.
         long id = idRodzaju;
-        if (pt.MaKolumne("dokseth", "wspolne_id"))
+        if (_baza.MaKolumne("dokseth", "wspolne_id"))
         {
-            long wspolne = pt.SkalarLong("SELECT wspolne_id FROM dokseth WHERE id=@id", new { id });
+            long wspolne = _baza.SkalarLong("SELECT wspolne_id FROM dokseth WHERE id=@id", new { id });
             if (wspolne > 0) id = wspolne;
         }
         // The counter is incremented before it is read, so the first document after numer=0 gets
         // number 1. Callers run this inside a transaction, so the increment and the insert of the
         // document commit together.
-        pt.Wykonaj("UPDATE dokseth SET numer=numer+1 WHERE id=@id", new { id });
-        var t = pt.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
+        _baza.Wykonaj("UPDATE dokseth SET numer=numer+1 WHERE id=@id", new { id });
+        var t = _baza.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
         // The check comes after the UPDATE because an UPDATE on a missing id changes nothing. Only
         // the SELECT shows the missing row.
         if (t.Rows.Count == 0) throw new InvalidOperationException($"Brak rodzaju dokumentu id={idRodzaju} w dokseth.");
@@ -321,7 +321,7 @@ public sealed class RozliczenieRepo
     /// po czym archiwizuje i usuwa zamówienie.</summary>
     public WynikRachunku Wystaw(DaneRachunku d)
     {
-        return pt.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             var poz = Pozycje(d.IdZamowienia);
             if (poz.Count == 0) throw new InvalidOperationException("Zamówienie nie ma pozycji – zostało już rozliczone albo usunięte na innym stanowisku.");
@@ -338,7 +338,7 @@ public sealed class RozliczenieRepo
         if (poz.Count == 0) throw new InvalidOperationException("Brak pozycji do wystawienia dokumentu.");
         var nieznane = poz.Where(p => !p.WSlowniku).Select(p => p.Indeks + " " + p.Nazwa).ToList();
         if (nieznane.Count > 0) throw new InvalidOperationException("Pozycji nie ma w słowniku potraw:\n" + string.Join("\n", nieznane));
-        return pt.Transakcja(() => Zapisz(d, poz, poZapisie));
+        return _baza.Transakcja(() => Zapisz(d, poz, poZapisie));
     }
 
     private WynikRachunku Zapisz(DaneRachunku d, List<PozycjaRachunku> poz, Action poZapisie)
@@ -356,9 +356,9 @@ public sealed class RozliczenieRepo
         // Points go to the guest's account together with the document. Negative totals (e.g.
         // returns) subtract points.
         if (sumy.Punkty != 0)
-            pt.Wykonaj("UPDATE slowodb SET punkty=punkty+@p WHERE kod=@k", new { p = sumy.Punkty, k = d.KodGoscia });
+            _baza.Wykonaj("UPDATE slowodb SET punkty=punkty+@p WHERE kod=@k", new { p = sumy.Punkty, k = d.KodGoscia });
 
-        long id_dok = pt.Wstaw("dokument", new Dictionary<string, object?>
+        long id_dok = _baza.Wstaw("dokument", new Dictionary<string, object?>
         {
             ["sdow"] = symbol,
             ["filia"] = d.Filia,
@@ -394,7 +394,7 @@ public sealed class RozliczenieRepo
             // PodmianaMagazynow maps a source warehouse to a replacement. Warehouses that are not
             // in the map are kept unchanged.
             string magazyn = d.PodmianaMagazynow != null && d.PodmianaMagazynow.TryGetValue(p.Magazyn, out var podm) ? podm : p.Magazyn;
-            pt.Wstaw("obroty", new Dictionary<string, object?>
+            _baza.Wstaw("obroty", new Dictionary<string, object?>
             {
                 ["idd"] = id_dok,
                 ["idt"] = p.Idt,
@@ -412,7 +412,7 @@ public sealed class RozliczenieRepo
             // The syslog entry records only positive points per line. Negative points reach obroty
             // but get no entry here.
             if (p.Punkty > 0)
-                pt.Wstaw("syslog", new Dictionary<string, object?>
+                _baza.Wstaw("syslog", new Dictionary<string, object?>
                 {
                     ["idx"] = id_dok,
                     ["data"] = teraz,
@@ -440,7 +440,7 @@ public sealed class RozliczenieRepo
     private void ArchiwizujIUsun(long idZamowienia)
     {
         // zamówienie nieoznaczone jako zrealizowane idzie do zamarch
-        bool zmien_status = pt.MaKolumne("zamowie", "zrealizowane") && pt.SkalarLong("SELECT zrealizowane FROM zamowie WHERE id=@id", new { id = idZamowienia }) != 0;
+        bool zmien_status = _baza.MaKolumne("zamowie", "zrealizowane") && _baza.SkalarLong("SELECT zrealizowane FROM zamowie WHERE id=@id", new { id = idZamowienia }) != 0;
         if (!zmien_status)
         {
             Kopiuj("zamowie", "zamarch", "id=@id", idZamowienia);
@@ -448,8 +448,8 @@ public sealed class RozliczenieRepo
         }
         // Deleting the order is what later lets Wystaw detect double settlement: a second call
         // finds no positions and stops.
-        pt.Wykonaj("DELETE FROM zamowie WHERE id=@id", new { id = idZamowienia });
-        pt.Wykonaj("DELETE FROM zamowie1 WHERE idz=@id", new { id = idZamowienia });
+        _baza.Wykonaj("DELETE FROM zamowie WHERE id=@id", new { id = idZamowienia });
+        _baza.Wykonaj("DELETE FROM zamowie1 WHERE idz=@id", new { id = idZamowienia });
     }
 
     /// <summary>Kopiuje wiersze po kolumnach wspólnych obu tabel (końcówka archiwizacji).</summary>
@@ -457,13 +457,13 @@ public sealed class RozliczenieRepo
     {
         // When the archive table is missing, the rows are not copied, yet ArchiwizujIUsun still
         // deletes them.
-        if (!pt.TabelaIstnieje(doTabeli)) return;
-        var kol = pt.Kolumny(z).Where(k => pt.MaKolumne(doTabeli, k)).Select(k => "`" + k + "`").ToList();
+        if (!_baza.TabelaIstnieje(doTabeli)) return;
+        var kol = _baza.Kolumny(z).Where(k => _baza.MaKolumne(doTabeli, k)).Select(k => "`" + k + "`").ToList();
         if (kol.Count == 0) return;
         string lista = string.Join(",", kol);
         // REPLACE overwrites an archive row with the same key, so archiving the same order twice
         // does not duplicate it.
-        pt.Wykonaj($"REPLACE INTO `{doTabeli}` ({lista}) SELECT {lista} FROM `{z}` WHERE {warunek}", new { id });
+        _baza.Wykonaj($"REPLACE INTO `{doTabeli}` ({lista}) SELECT {lista} FROM `{z}` WHERE {warunek}", new { id });
     }
 
     /// <summary>Wystawia dokument kasowy (<c>raport</c>) związany z dokumentem sprzedaży – gotówkowy KP/KW wraz z licznikiem i pozycją w raporcie zmiany.</summary>
@@ -479,13 +479,13 @@ public sealed class RozliczenieRepo
             // The sign decides the counter: a negative amount is a KW payout (nkw), a positive one
             // a KP receipt (nkp). PadLeft(6) gives e.g. "KP    42".
             string licznik = kwota < 0 ? "nkw" : "nkp";
-            pt.Wykonaj($"UPDATE stkasy SET {licznik}={licznik}+1");
-            nr = (kwota < 0 ? "KW" : "KP") + pt.SkalarLong($"SELECT {licznik} FROM stkasy LIMIT 1").ToString().PadLeft(6);
+            _baza.Wykonaj($"UPDATE stkasy SET {licznik}={licznik}+1");
+            nr = (kwota < 0 ? "KW" : "KP") + _baza.SkalarLong($"SELECT {licznik} FROM stkasy LIMIT 1").ToString().PadLeft(6);
         }
         // The current shift report number is read from stkasy. The document joins the open shift,
         // not one chosen by date.
-        long nrrap = pt.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
-        long id_r = pt.Wstaw("raport", new Dictionary<string, object?>
+        long nrrap = _baza.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
+        long id_r = _baza.Wstaw("raport", new Dictionary<string, object?>
         {
             ["dokument_id"] = idDokumentu,
             ["kod"] = kod,
@@ -501,11 +501,11 @@ public sealed class RozliczenieRepo
         {
             // The position is the number of cash entries in this report with id <= the new one, so
             // it is 1, 2, 3… in insertion order.
-            long pozycja = pt.SkalarLong("SELECT COUNT(*) FROM raport WHERE nrrap=@n AND rodzaj='G' AND id<=@id", new { n = nrrap, id = id_r });
-            pt.Wykonaj("UPDATE raport SET nrpoz=@p WHERE id=@id", new { p = pozycja, id = id_r });
+            long pozycja = _baza.SkalarLong("SELECT COUNT(*) FROM raport WHERE nrrap=@n AND rodzaj='G' AND id<=@id", new { n = nrrap, id = id_r });
+            _baza.Wykonaj("UPDATE raport SET nrpoz=@p WHERE id=@id", new { p = pozycja, id = id_r });
             // Math.Abs with a separate SQL for the sign keeps the parameter non-negative: kwota
             // -50 gives stkasy-50.
-            pt.Wykonaj(kwota >= 0 ? "UPDATE stkasy SET stkasy=stkasy+@k" : "UPDATE stkasy SET stkasy=stkasy-@k", new { k = Math.Abs(kwota) });
+            _baza.Wykonaj(kwota >= 0 ? "UPDATE stkasy SET stkasy=stkasy+@k" : "UPDATE stkasy SET stkasy=stkasy-@k", new { k = Math.Abs(kwota) });
         }
         return id_r;
     }
@@ -513,13 +513,13 @@ public sealed class RozliczenieRepo
     /// <summary>Storno sprzedaży: wystawia dokument-odwrócenie (<c>-STORNO</c>) z ujemnymi kwotami, kopiując pozycje ujemnymi ilościami i zapisuje wpisy do <c>syslog</c>.</summary>
     public long Storno(long idDokumentu, long kto)
     {
-        return pt.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             var d = Dokument(idDokumentu) ?? throw new InvalidOperationException("Dokument został usunięty.");
             string symbol = d.Str("sdow").Trim();
             // A reversal cannot be reversed again. The check is done on the symbol suffix.
             if (symbol.EndsWith("-STORNO", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("To jest już dokument storna.");
-            if (pt.SkalarLong("SELECT COUNT(*) FROM dokument WHERE sdow=@s", new { s = symbol + "-STORNO" }) > 0)
+            if (_baza.SkalarLong("SELECT COUNT(*) FROM dokument WHERE sdow=@s", new { s = symbol + "-STORNO" }) > 0)
                 throw new InvalidOperationException("Ten dokument został już wystornowany.");
             // The original is logged before the reversal is inserted, and the reversal after, so
             // syslog holds both complete records.
@@ -538,12 +538,12 @@ public sealed class RozliczenieRepo
             // discount stay positive, so the value is negative.
             foreach (var k in new[] { "bra", "brb", "brc", "brd", "bre", "brf", "br0", "brz", "kwota", "wargas", "kaucja" })
                 if (d.Table.Columns.Contains(k)) poz[k] = -d.Dec(k);
-            long nowy = pt.Wstaw("dokument", poz);
+            long nowy = _baza.Wstaw("dokument", poz);
             Dziennik(kto, 6_000_104, "Storno sprzedaży:", Dokument(nowy));
-            pt.Wykonaj("UPDATE slowodb SET punkty=punkty-(SELECT IFNULL(SUM(punkty),0) FROM obroty WHERE idd=@id) WHERE kod=@k",
+            _baza.Wykonaj("UPDATE slowodb SET punkty=punkty-(SELECT IFNULL(SUM(punkty),0) FROM obroty WHERE idd=@id) WHERE kod=@k",
                 new { id = idDokumentu, k = d.Long("kod") });
-            foreach (DataRow o in pt.Zapytanie("SELECT * FROM obroty WHERE idd=@id ORDER BY id", new { id = idDokumentu }).Rows)
-                pt.Wstaw("obroty", new Dictionary<string, object?>
+            foreach (DataRow o in _baza.Zapytanie("SELECT * FROM obroty WHERE idd=@id ORDER BY id", new { id = idDokumentu }).Rows)
+                _baza.Wstaw("obroty", new Dictionary<string, object?>
                 {
                     ["idd"] = nowy,
                     ["idt"] = o["idt"],
@@ -564,16 +564,16 @@ public sealed class RozliczenieRepo
     /// <summary>Usuwanie wystawionego dokumentu: zapisuje jego pozycje do syslog i usuwa dokument wraz z pozycjami obrotu.</summary>
     public void Usun(long idDokumentu, long kto)
     {
-        pt.Transakcja(() =>
+        _baza.Transakcja(() =>
         {
             var d = Dokument(idDokumentu) ?? throw new InvalidOperationException("Dokument został już usunięty.");
             // The lines are logged before deleting, because after the DELETE nothing else is left
             // to reconstruct them from.
-            foreach (DataRow o in pt.Zapytanie("SELECT * FROM obroty WHERE idd=@id ORDER BY id", new { id = idDokumentu }).Rows)
+            foreach (DataRow o in _baza.Zapytanie("SELECT * FROM obroty WHERE idd=@id ORDER BY id", new { id = idDokumentu }).Rows)
                 Dziennik(kto, 6_000_102, "Skasowano sprzedaż:", o);
             Dziennik(kto, 6_000_101, "Skasowano sprzedaż:", d);
-            pt.Wykonaj("DELETE FROM obroty WHERE idd=@id", new { id = idDokumentu });
-            pt.Wykonaj("DELETE FROM dokument WHERE id=@id", new { id = idDokumentu });
+            _baza.Wykonaj("DELETE FROM obroty WHERE idd=@id", new { id = idDokumentu });
+            _baza.Wykonaj("DELETE FROM dokument WHERE id=@id", new { id = idDokumentu });
         });
     }
 
@@ -587,16 +587,16 @@ public sealed class RozliczenieRepo
             throw new InvalidOperationException("Zmienić na fakturę można tylko RW lub paragon!");
         var w = new WarunekSql();
         w.Dodaj("symbol='FP'");
-        if (pt.MaKolumne("dokseth", "filia")) w.Dodaj("filia=" + w.Param(filia, "p"));
-        var r = pt.Zapytanie("SELECT id FROM dokseth WHERE " + w.Sql + " ORDER BY id LIMIT 1", w.Parametry);
+        if (_baza.MaKolumne("dokseth", "filia")) w.Dodaj("filia=" + w.Param(filia, "p"));
+        var r = _baza.Zapytanie("SELECT id FROM dokseth WHERE " + w.Sql + " ORDER BY id LIMIT 1", w.Parametry);
         // With no FP type on the branch it falls back to type id=1.
         long typ = r.Rows.Count > 0 ? r.Rows[0].Long("id") : 1;
-        return pt.Transakcja(() =>
+        return _baza.Transakcja(() =>
         {
             // The '*' suffix marks a number that came from converting a receipt. The old number is
             // lost; only the new one is stored.
             string nowy_numer = ZwiekszNumer(typ, filiaNumeru) + "*";
-            pt.Wykonaj("UPDATE dokument SET data=@t, sdow=@n, typ=@typ, kod=@kod WHERE id=@id",
+            _baza.Wykonaj("UPDATE dokument SET data=@t, sdow=@n, typ=@typ, kod=@kod WHERE id=@id",
                 new { t = DateTime.Now, n = nowy_numer, typ, kod = kodKontrahenta, id = idDokumentu });
             return nowy_numer;
         });
@@ -619,7 +619,7 @@ public sealed class RozliczenieRepo
                 _ => r[c].ToString()?.Trim(),
             };
             if (wartosc is null) continue;
-            pt.Wstaw("syslog", new Dictionary<string, object?>
+            _baza.Wstaw("syslog", new Dictionary<string, object?>
             {
                 ["idx"] = idx,
                 ["kto"] = kto,
@@ -634,26 +634,26 @@ public sealed class RozliczenieRepo
 
     public DataRow? Dokument(long id)
     {
-        var t = pt.Zapytanie("SELECT * FROM dokument WHERE id=@id", new { id });
+        var t = _baza.Zapytanie("SELECT * FROM dokument WHERE id=@id", new { id });
         return t.Rows.Count > 0 ? t.Rows[0] : null;
     }
 
     public DataRow? Kontrahent(long kod)
     {
-        var t = pt.Zapytanie("SELECT * FROM slowodb WHERE kod=@kod ORDER BY id LIMIT 1", new { kod });
+        var t = _baza.Zapytanie("SELECT * FROM slowodb WHERE kod=@kod ORDER BY id LIMIT 1", new { kod });
         return t.Rows.Count > 0 ? t.Rows[0] : null;
     }
 
     // ---------- Dokument kasowofiskalny: dane źródłowe ----------
 
-    private string pv(string kol, string brak = "0") => pt.MaKolumne("slpotraw", kol) ? $"IFNULL(s.{kol},{brak})" : brak;
+    private string KolumnaPotrawy(string kol, string brak = "0") => _baza.MaKolumne("slpotraw", kol) ? $"IFNULL(s.{kol},{brak})" : brak;
 
     /// <summary>Pozycje wystawionego dokumentu (tabela <c>obroty</c>) dołączone do słownika potraw – nazwa, stawka VAT,
     /// sztuki na opakowaniu zbiorczym (<c>opak</c>) i kaucja.</summary>
     public List<beldaLor.Core.Fiskalne.PozycjaFiskalna> PozycjeFiskalne(long idDokumentu)
     {
-        string S(string kol) => pt.MaKolumne("slpotraw", kol) ? "IFNULL(sl." + kol + ",0)" : "0";
-        return pt.Zapytanie("SELECT obr.ind_typ, sl.nazw_mat AS nazwa, sl.vat, obr.cena, obr.ilosc, "
+        string S(string kol) => _baza.MaKolumne("slpotraw", kol) ? "IFNULL(sl." + kol + ",0)" : "0";
+        return _baza.Zapytanie("SELECT obr.ind_typ, sl.nazw_mat AS nazwa, sl.vat, obr.cena, obr.ilosc, "
             + $"{S("opak")} AS opak, {S("kaucja")} AS kaucja "
             + "FROM obroty obr JOIN slpotraw sl ON sl.ind_typ=obr.ind_typ WHERE obr.idd=@id ORDER BY obr.id", new { id = idDokumentu })
             .Rows.Cast<DataRow>().Select(r => new beldaLor.Core.Fiskalne.PozycjaFiskalna(
@@ -684,27 +684,27 @@ public sealed class RozliczenieRepo
     {
         string s = symbol.Trim();
         // An empty symbol or one not found gives an empty name; case is ignored.
-        return s.Length == 0 ? "" : pu.FormyPlatnosci().FirstOrDefault(f => f.Symbol.Equals(s, StringComparison.OrdinalIgnoreCase))?.Nazwa.Trim() ?? "";
+        return s.Length == 0 ? "" : _parametry.FormyPlatnosci().FirstOrDefault(f => f.Symbol.Equals(s, StringComparison.OrdinalIgnoreCase))?.Nazwa.Trim() ?? "";
     }
 
     /// <summary>Zapisuje stan fiskalizacji dokumentu (kolumna <c>zafiskalizowany</c>) i stanowisko, na którym go fiskalizowano.
     /// Bez kolumny <c>zafiskalizowany</c> nic nie robi.</summary>
     public void OznaczFiskalizacje(long idDokumentu, int stan, int stanowisko)
     {
-        if (!pt.MaKolumne("dokument", "zafiskalizowany")) return;
-        pt.Wykonaj("UPDATE dokument SET zafiskalizowany=@z" + (pt.MaKolumne("dokument", "stanowisko") ? ", stanowisko=@s" : "") + " WHERE id=@id",
+        if (!_baza.MaKolumne("dokument", "zafiskalizowany")) return;
+        _baza.Wykonaj("UPDATE dokument SET zafiskalizowany=@z" + (_baza.MaKolumne("dokument", "stanowisko") ? ", stanowisko=@s" : "") + " WHERE id=@id",
             new { z = stan, s = stanowisko, id = idDokumentu });
     }
 
     /// <summary>Ostatni wystawiony dokument fiskalny (z rodzajem dokseth o fiskal>0) na danym stanowisku; gdy go brak – ostatni w ogóle.</summary>
     public DataRow? OstatniDokumentFiskalny(int stanowisko)
     {
-        if (pt.MaKolumne("dokument", "stanowisko"))
+        if (_baza.MaKolumne("dokument", "stanowisko"))
         {
-            var t = pt.Zapytanie("SELECT d.*, t.symbol, t.fiskal FROM dokument d JOIN dokseth t ON t.id=d.typ WHERE t.fiskal>0 AND d.stanowisko=@s ORDER BY d.id DESC LIMIT 1", new { s = stanowisko });
+            var t = _baza.Zapytanie("SELECT d.*, t.symbol, t.fiskal FROM dokument d JOIN dokseth t ON t.id=d.typ WHERE t.fiskal>0 AND d.stanowisko=@s ORDER BY d.id DESC LIMIT 1", new { s = stanowisko });
             if (t.Rows.Count > 0) return t.Rows[0];
         }
-        var t2 = pt.Zapytanie("SELECT d.*, t.symbol, t.fiskal FROM dokument d JOIN dokseth t ON t.id=d.typ WHERE t.fiskal>0 ORDER BY d.id DESC LIMIT 1");
+        var t2 = _baza.Zapytanie("SELECT d.*, t.symbol, t.fiskal FROM dokument d JOIN dokseth t ON t.id=d.typ WHERE t.fiskal>0 ORDER BY d.id DESC LIMIT 1");
         return t2.Rows.Count > 0 ? t2.Rows[0] : null;
     }
 }
