@@ -39,8 +39,8 @@ public sealed class AktualizacjaBazy
 	private static readonly Lazy<IReadOnlyList<TabelaWzorca>> _wzorzec = new(() => Parsuj(CzytajZasob()));
 	public static IReadOnlyList<TabelaWzorca> Wzorzec => _wzorzec.Value;
 
-	private Baza pc;
-	public AktualizacjaBazy(Baza baza) => pc = baza;
+	private Baza _baza;
+	public AktualizacjaBazy(Baza baza) => _baza = baza;
 
 	private static string CzytajZasob()
 	{
@@ -101,11 +101,11 @@ public sealed class AktualizacjaBazy
 		var tabele = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		// Keyed case-insensitively but keeps the server's spelling, which is later used in ALTER
 		// statements.
-		foreach (DataRow r in pc.Zapytanie("SELECT TABLE_NAME AS t FROM information_schema.TABLES WHERE TABLE_SCHEMA=DATABASE()").Rows)
+		foreach (DataRow r in _baza.Zapytanie("SELECT TABLE_NAME AS t FROM information_schema.TABLES WHERE TABLE_SCHEMA=DATABASE()").Rows)
 			tabele[r.Str("t")] = r.Str("t");
 
 		var kolumny = new Dictionary<string, Dictionary<string, KolumnaBazy>>(StringComparer.OrdinalIgnoreCase);
-		foreach (DataRow r in pc.Zapytanie(
+		foreach (DataRow r in _baza.Zapytanie(
 			"SELECT TABLE_NAME AS t, COLUMN_NAME AS c, DATA_TYPE AS typ, COLUMN_DEFAULT AS d, "
 			+ "CHARACTER_MAXIMUM_LENGTH AS dl, COLUMN_TYPE AS ct "
 			+ "FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() ORDER BY TABLE_NAME, ORDINAL_POSITION").Rows)
@@ -120,7 +120,7 @@ public sealed class AktualizacjaBazy
 		}
 
 		var indeksy = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-		foreach (DataRow r in pc.Zapytanie(
+		foreach (DataRow r in _baza.Zapytanie(
 			"SELECT TABLE_NAME AS t, INDEX_NAME AS i, GROUP_CONCAT(LOWER(COLUMN_NAME) ORDER BY SEQ_IN_INDEX SEPARATOR ',') AS k "
 			+ "FROM information_schema.STATISTICS WHERE TABLE_SCHEMA=DATABASE() GROUP BY TABLE_NAME, INDEX_NAME").Rows)
 		{
@@ -239,7 +239,7 @@ public sealed class AktualizacjaBazy
 		void Wykonaj1(string opis, string sql)
 		{
 			postep?.Invoke(opis);
-			try { pc.Wykonaj(sql); ok.Add(opis); }
+			try { _baza.Wykonaj(sql); ok.Add(opis); }
 			catch (Exception e) { bledy.Add(opis + ": " + e.Message); }
 		}
 
@@ -262,7 +262,7 @@ public sealed class AktualizacjaBazy
 			try
 			{
 				// One statement per table keeps the table rebuilt once instead of once per change.
-				pc.Wykonaj("ALTER TABLE `" + grupa.Key + "` " + string.Join(", ", zm.Select(z => z.Sql)));
+				_baza.Wykonaj("ALTER TABLE `" + grupa.Key + "` " + string.Join(", ", zm.Select(z => z.Sql)));
 				ok.Add(opis);
 				udane.AddRange(zm);
 			}
@@ -272,7 +272,7 @@ public sealed class AktualizacjaBazy
 				{
 					try
 					{
-						pc.Wykonaj("ALTER TABLE `" + grupa.Key + "` " +
+						_baza.Wykonaj("ALTER TABLE `" + grupa.Key + "` " +
 								   (z.Rodzaj == RodzajZmianyBazy.Kolumna ? Regex.Replace(z.Sql, @" (AFTER `\w+`|FIRST)$", "") : z.Sql));
 						ok.Add(grupa.Key + ": " + Etykieta(z));
 						udane.Add(z);
@@ -286,7 +286,7 @@ public sealed class AktualizacjaBazy
 				// After the column becomes DATE, dates earlier than 1900-01-01 are raised to it; a
 				// failure here is ignored and does not undo the change.
 				if (z.Rodzaj == RodzajZmianyBazy.Poprawka && z.Sql.Contains(" DATE NOT NULL DEFAULT '1900-01-01'"))
-					try { pc.Wykonaj($"UPDATE `{grupa.Key}` SET `{z.Nazwa}`='1900-01-01' WHERE `{z.Nazwa}`<'1900-01-01'"); } catch { }
+					try { _baza.Wykonaj($"UPDATE `{grupa.Key}` SET `{z.Nazwa}`='1900-01-01' WHERE `{z.Nazwa}`<'1900-01-01'"); } catch { }
 			}
 		}
 
@@ -296,7 +296,7 @@ public sealed class AktualizacjaBazy
 
 		// Called after all changes so later reads of the structure do not use what was cached
 		// before them.
-		pc.WyczyscStrukture();
+		_baza.WyczyscStrukture();
 		return new WynikAktualizacji(ok, bledy);
 	}
 

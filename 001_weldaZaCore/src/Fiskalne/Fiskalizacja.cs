@@ -17,12 +17,12 @@ namespace weldaZa.Core.Fiskalne;
 public sealed class Fiskalizacja
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private readonly Baza os;
+    private readonly Baza _baza;
     private Dictionary<string, string>? _nazwyForm;
 
     public Fiskalizacja(Baza baza, UstawieniaFiskalne ustawienia)
     {
-        os = baza;
+        _baza = baza;
         Ustawienia = ustawienia;
         Polaczenie = () => new PosnetTcp(ustawienia);
     }
@@ -52,7 +52,7 @@ public sealed class Fiskalizacja
     /// </summary>
     public ParagonFiskalny ZDokumentu(long idDokumentu)
     {
-        DataTable hd = os.Zapytanie(
+        DataTable hd = _baza.Zapytanie(
             "SELECT d.sdow, d.kwota, d.spzaplaty, k.nip FROM dokument d LEFT JOIN slowodb k ON k.id=d.kod WHERE d.id=@idDokumentu",
             new { idDokumentu });
         if (hd.Rows.Count == 0)
@@ -62,7 +62,7 @@ public sealed class Fiskalizacja
             Numer = hd.Rows[0].Str("sdow").Trim(),
             Nip = Ustawienia.NipNaParagonie ? CzystyNip(hd.Rows[0].Str("nip")) : "",
         };
-        foreach (DataRow r in os.Zapytanie(
+        foreach (DataRow r in _baza.Zapytanie(
             "SELECT o.ind_typ, o.usluga, o.ilosc, o.cena, o.upust, IFNULL(s.vat,'A') AS vat FROM obroty o LEFT JOIN slusl s ON s.ind_typ=o.ind_typ WHERE o.idd=@idDokumentu ORDER BY o.id",
             new { idDokumentu }).Rows)
         {
@@ -80,8 +80,8 @@ public sealed class Fiskalizacja
             });
         }
         // Platnosci - z raport.dokument_id, zsumowane wg rodzaju.
-        if (os.TabelaIstnieje("raport"))
-            foreach (DataRow r in os.Zapytanie(
+        if (_baza.TabelaIstnieje("raport"))
+            foreach (DataRow r in _baza.Zapytanie(
                 "SELECT rodzaj, SUM(kwota) AS kwota FROM raport WHERE dokument_id=@idDokumentu GROUP BY rodzaj",
                 new { idDokumentu }).Rows)
             {
@@ -142,7 +142,7 @@ public sealed class Fiskalizacja
     private string NazwaFormy(string forma)
     {
         // Form names are loaded once per instance and reused for every later receipt.
-        _nazwyForm ??= new ParametryRepo(os).FormyPlatnosci();
+        _nazwyForm ??= new ParametryRepo(_baza).FormyPlatnosci();
         string nazwa = _nazwyForm.TryGetValue(forma.Trim(), out string? n) ? n : forma;
         // Payment names are cut to 25 characters.
         return nazwa.Length <= 25 ? nazwa : nazwa[..25];
@@ -246,7 +246,7 @@ public sealed class Fiskalizacja
     /// </summary>
     public Dictionary<string, char> PrzypisaniaStawek()
     {
-        string txt = os.Skalar("SELECT tresc FROM startmag WHERE pomeg=111112", null)?.ToString() ?? "";
+        string txt = _baza.Skalar("SELECT tresc FROM startmag WHERE pomeg=111112", null)?.ToString() ?? "";
         var wynik = new Dictionary<string, char>(StringComparer.OrdinalIgnoreCase);
         // Reads the text as character pairs: program rate, then printer letter. A trailing odd
         // character is ignored, and a pair with a blank program rate or a letter outside A..G is
@@ -285,7 +285,7 @@ public sealed class Fiskalizacja
     /// </summary>
     public Dictionary<string, int> MapaStawek(IReadOnlyList<StawkaDrukarki> drukarka, IEnumerable<string> potrzebne)
     {
-        Dictionary<string, decimal> stawkiVat = new ParametryRepo(os).StawkiVat();
+        Dictionary<string, decimal> stawkiVat = new ParametryRepo(_baza).StawkiVat();
         Dictionary<string, char> przypisania = PrzypisaniaStawek();
         var mapa = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (string s in potrzebne.Distinct(StringComparer.OrdinalIgnoreCase))

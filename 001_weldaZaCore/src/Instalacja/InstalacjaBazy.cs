@@ -81,20 +81,20 @@ public static class InstalacjaBazy
         if (Istnieje(u, nazwa))
             throw new InvalidOperationException($"Baza „{nazwa}” już istnieje na serwerze {u.Host} – podaj inną nazwę.");
 
-        void nu(string sql)
+        void Wykonaj(string sql)
         {
             using var cmd = c.CreateCommand();
             cmd.CommandText = sql;
             cmd.ExecuteNonQuery();
         }
-        nu("CREATE DATABASE `" + nazwa + "` DEFAULT CHARACTER SET latin1");
+        Wykonaj("CREATE DATABASE `" + nazwa + "` DEFAULT CHARACTER SET latin1");
         try
         {
             c.ChangeDatabase(nazwa);
-            nu("SET SESSION sql_mode=''");
+            Wykonaj("SET SESSION sql_mode=''");
             for (var i = 0; i < skrypt.Count; i++)
             {
-                nu(Kodowanie.DoLatin1(skrypt[i]));
+                Wykonaj(Kodowanie.DoLatin1(skrypt[i]));
                 if (postep is not null && (i % 10 == 0 || i == skrypt.Count - 1))
                     postep.Report((i + 1, skrypt.Count));
             }
@@ -102,7 +102,7 @@ public static class InstalacjaBazy
         catch
         {
             // Wpół zainstalowanej bazy nie zostawiamy.
-            try { nu("DROP DATABASE `" + nazwa + "`"); } catch { }
+            try { Wykonaj("DROP DATABASE `" + nazwa + "`"); } catch { }
             throw;
         }
     }

@@ -13,7 +13,7 @@ namespace weldaZa.Core.Logika
     /// </summary>
     public sealed class Recepcja
     {
-        private readonly Kontekst ns;
+        private readonly Kontekst _k;
 
         public const int KodZapisuRezerwacji = 101100;
         public const int KodUsunieciaRezerwacji = 101200;
@@ -21,7 +21,7 @@ namespace weldaZa.Core.Logika
         public const int KodOdwolaniaGrupowego = 100100;
         public const int KodOperacjiGrupowej = 100200;
 
-        public Recepcja(Kontekst k) { ns = k; }
+        public Recepcja(Kontekst k) { _k = k; }
 
         public int MozliwaRezDni { get; set; }
 
@@ -44,7 +44,7 @@ namespace weldaZa.Core.Logika
             if (r.IloscDni < 1)
                 return WynikOperacji.Blad(r.JestGodzinowa ? "Liczba godzin musi być większa od zera." : "Liczba dób musi być większa od zera.");
 
-            Pokoj? pok = ns.Pokoje.Pobierz(r.PokojId);
+            Pokoj? pok = _k.Pokoje.Pobierz(r.PokojId);
             if (pok is null)
                 return WynikOperacji.Blad("Pokój nie istnieje w bazie danych.");
 
@@ -54,7 +54,7 @@ namespace weldaZa.Core.Logika
                 // The end date is inclusive, so a stay of N nights covers Data to Data+N-1. The
                 // booking's own id is passed so it is not counted against itself when it is
                 // already a check-in.
-                int zajete = ns.Rezerwacje.IloscZameldowanych(r.PokojId, r.Data, r.Data.AddDays(r.IloscDni - 1), r.Id);
+                int zajete = _k.Rezerwacje.IloscZameldowanych(r.PokojId, r.Data, r.Data.AddDays(r.IloscDni - 1), r.Id);
                 if (zajete >= pok.LiczbaMiejsc)
                     return WynikOperacji.Blad($"W pokoju {pok.Numer} w wybranym okresie nie można zameldować gościa z powodu braku miejsca ({zajete}/{pok.LiczbaMiejsc}).");
             }
@@ -66,7 +66,7 @@ namespace weldaZa.Core.Logika
             // kolizje z innymi wpisami w grafiku (bez godzinówki)
             if (!RodzajRezerwacji.JestGodzinowa(rodzajDocelowy))
             {
-                var kol = ns.Rezerwacje.Kolizje(r.PokojId, r.Data, r.IloscDni, r.Id);
+                var kol = _k.Rezerwacje.Kolizje(r.PokojId, r.Data, r.IloscDni, r.Id);
                 // In a room with no set capacity (LiczbaMiejsc 0) any other entry is reported.
                 // Otherwise it is reported only once the entries fill every place. This is a
                 // warning only and never blocks saving.
@@ -77,7 +77,7 @@ namespace weldaZa.Core.Logika
                 }
             }
 
-            Gosc? goscObj = ns.Goscie.Pobierz(r.GoscId);
+            Gosc? goscObj = _k.Goscie.Pobierz(r.GoscId);
             if (goscObj?.Blokada == true)
                 w.Ostrzezenia.Add($"Gość {goscObj.NazwaPelna} ma ustawioną blokadę.");
 
@@ -89,7 +89,7 @@ namespace weldaZa.Core.Logika
         {
             // Settled bookings may be changed only by a user with the right to change settled
             // stays. With no signed-in user this counts as no right.
-            if (r.Rozliczona && !(ns.Pracownik?.MozeModyfikowacRozliczone ?? false))
+            if (r.Rozliczona && !(_k.Pracownik?.MozeModyfikowacRozliczone ?? false))
                 return WynikOperacji.Blad("Nie można modyfikować pobytów rozliczonych. Skontaktuj się z przełożonym.");
 
             var wynik = Sprawdz(r, rodzaj);
@@ -98,8 +98,8 @@ namespace weldaZa.Core.Logika
             // The type is set only after validation passes, so Sprawdz judges the booking against
             // the target type and not the stored one.
             r.Rodzaj = rodzaj;
-            ns.Rezerwacje.Zapisz(r);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji,
+            _k.Rezerwacje.Zapisz(r);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodZapisuRezerwacji,
                 $"{r.Data:yyyy.MM.dd}|{r.IloscDni}|{r.PokojId}|{r.GoscId}|{r.PlatnikId}|{r.Godzina}|{r.Cena:0.00}|{r.WaznaDoDnia:yyyy.MM.dd}|{r.WaznaDoGodz}|{r.PotwierdzonaGodz}|{rodzaj}|net");
             return wynik;
         }
@@ -125,10 +125,10 @@ namespace weldaZa.Core.Logika
                 return wynik;
             }
 
-            ns.Pokoje.UstawPosprzatany(r.PokojId, false);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZameldowania, "zameldowanie|net");
+            _k.Pokoje.UstawPosprzatany(r.PokojId, false);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodZameldowania, "zameldowanie|net");
 
-            int uslugi = ns.Rezerwacje.IloscUslugOczekujacych(r.PokojId);
+            int uslugi = _k.Rezerwacje.IloscUslugOczekujacych(r.PokojId);
             if (uslugi > 0)
                 wynik.Ostrzezenia.Add($"Do tego pokoju są przypisane usługi ({uslugi}) – sprawdź, czy są przypisane prawidłowo.");
             return wynik;
@@ -142,7 +142,7 @@ namespace weldaZa.Core.Logika
 
             var w = WynikOperacji.Sukces();
             if (r.Rekasy != 0) w.Ostrzezenia.Add("Do tej rezerwacji jest przypisana przedpłata.");
-            int uslugi = ns.Rezerwacje.IloscUslugOczekujacych(r.PokojId);
+            int uslugi = _k.Rezerwacje.IloscUslugOczekujacych(r.PokojId);
             if (uslugi > 0) w.Ostrzezenia.Add($"Do tego pokoju są przypisane usługi ({uslugi}).");
             return w;
         }
@@ -157,7 +157,7 @@ namespace weldaZa.Core.Logika
         /// </summary>
         public OcenaZmiany OcenZmiane(Rezerwacja r, long nowyPokojId, DateTime nowaData, int noweDni)
         {
-            Uzytkownik? u = ns.Pracownik;
+            Uzytkownik? u = _k.Pracownik;
             bool uprawnienia = u?.MozeModyfikowacRozliczone ?? false;
 
             bool zmianaPokoju = nowyPokojId != r.PokojId;
@@ -227,11 +227,11 @@ namespace weldaZa.Core.Logika
             // copy, reflects the new room and dates.
             if (!wynik.Ok) return wynik;
 
-            ns.Rezerwacje.ZmienTermin(r.Id, nowyPokojId, probna.Data, noweDni, r.Godzina);
+            _k.Rezerwacje.ZmienTermin(r.Id, nowyPokojId, probna.Data, noweDni, r.Godzina);
 
             // Only a check-in marks the new room as not cleaned.
             if (r.JestMeldunkiem && nowyPokojId != r.PokojId)
-                ns.Pokoje.UstawPosprzatany(nowyPokojId, false);
+                _k.Pokoje.UstawPosprzatany(nowyPokojId, false);
 
             Loguj(r.Id, "zmiana z grafiku", probna);
             return wynik;
@@ -240,8 +240,8 @@ namespace weldaZa.Core.Logika
         /// <summary>Tylko zmiana liczby dób meldunku.</summary>
         public void ZmienDlugosc(Rezerwacja r, int noweDni)
         {
-            ns.Rezerwacje.ZmienIloscDni(r.Id, noweDni);
-            ns.Pokoje.UstawPosprzatany(r.PokojId, false);
+            _k.Rezerwacje.ZmienIloscDni(r.Id, noweDni);
+            _k.Pokoje.UstawPosprzatany(r.PokojId, false);
             r.IloscDni = noweDni;
             Loguj(r.Id, "zmiana liczby dob z grafiku", r);
         }
@@ -253,7 +253,7 @@ namespace weldaZa.Core.Logika
         /// </summary>
         public WynikOperacji PrzeniesMeldunek(Rezerwacja r, long nowyPokojId)
         {
-            Pokoj? poj = ns.Pokoje.Pobierz(nowyPokojId);
+            Pokoj? poj = _k.Pokoje.Pobierz(nowyPokojId);
             if (poj is null) return WynikOperacji.Blad("Pokój nie istnieje.");
 
             DateTime dzis = DateTime.Today;
@@ -266,34 +266,34 @@ namespace weldaZa.Core.Logika
 
             // sprawdź miejsca w docelowym pokoju
             if (r.PokojZajety && poj.LiczbaMiejsc > 0 &&
-                ns.Rezerwacje.IloscZameldowanych(nowyPokojId, nowaData, nowaData.AddDays(pozostaloDni - 1), r.Id) >= poj.LiczbaMiejsc)
+                _k.Rezerwacje.IloscZameldowanych(nowyPokojId, nowaData, nowaData.AddDays(pozostaloDni - 1), r.Id) >= poj.LiczbaMiejsc)
                 return WynikOperacji.Blad($"W pokoju {poj.Numer} w wybranym okresie nie można zameldować gościa z powodu braku miejsca.");
 
             if (r.Data > dzis)
             {
                 // przyszły meldunek – po prostu zmiana pokoju bez zmiany dat
-                ns.Rezerwacje.ZmienTermin(r.Id, nowyPokojId, r.Data, r.IloscDni, r.Godzina);
-                ns.Pokoje.UstawPosprzatany(nowyPokojId, false);
+                _k.Rezerwacje.ZmienTermin(r.Id, nowyPokojId, r.Data, r.IloscDni, r.Godzina);
+                _k.Pokoje.UstawPosprzatany(nowyPokojId, false);
             }
             else
             {
                 // kopia w nowym pokoju, oryginał przycięty
-                long nowyId = ns.Rezerwacje.Kopiuj(r.Id);
-                ns.Rezerwacje.ZmienTermin(nowyId, nowyPokojId, dzis, pozostaloDni, r.Godzina);
+                long nowyId = _k.Rezerwacje.Kopiuj(r.Id);
+                _k.Rezerwacje.ZmienTermin(nowyId, nowyPokojId, dzis, pozostaloDni, r.Godzina);
 
                 // Nights the original keeps before today; e.g. start Mar 1, today Mar 3 gives 2.
                 // When it is zero (stay starts today) the original is deleted, because the copy
                 // now holds the whole stay.
                 int dniStary = (int)(dzis - r.Data).TotalDays;
                 if (dniStary <= 0)
-                    ns.Rezerwacje.Usun(r.Id);
+                    _k.Rezerwacje.Usun(r.Id);
                 else
-                    ns.Rezerwacje.ZmienIloscDni(r.Id, dniStary);
+                    _k.Rezerwacje.ZmienIloscDni(r.Id, dniStary);
 
-                ns.Pokoje.UstawPosprzatany(nowyPokojId, false);
-                ns.Pokoje.UstawPosprzatany(r.PokojId, false);
+                _k.Pokoje.UstawPosprzatany(nowyPokojId, false);
+                _k.Pokoje.UstawPosprzatany(r.PokojId, false);
 
-                ns.Dziennik.Zapisz(nowyId, nowyPokojId, ns.IdPracownika, KodZapisuRezerwacji,
+                _k.Dziennik.Zapisz(nowyId, nowyPokojId, _k.IdPracownika, KodZapisuRezerwacji,
                     $"przeniesienie z rez. {r.Id}|{dzis:yyyy.MM.dd}|{pozostaloDni}|net");
             }
 
@@ -303,7 +303,7 @@ namespace weldaZa.Core.Logika
         }
 
         private void Loguj(long id, string opis, Rezerwacja r) =>
-            ns.Dziennik.Zapisz(id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji,
+            _k.Dziennik.Zapisz(id, r.PokojId, _k.IdPracownika, KodZapisuRezerwacji,
                 $"{r.Data:yyyy.MM.dd}|{r.IloscDni}|{r.Godzina}|{r.PokojId}|{r.GoscId}|{r.PlatnikId}|{r.Rodzaj}|{opis}|net");
 
         // ==================================================================
@@ -311,7 +311,7 @@ namespace weldaZa.Core.Logika
         // ==================================================================
 
         public List<Rezerwacja> RezerwacjeGrupowe(Rezerwacja r) =>
-            ns.Rezerwacje.TegoSamegoPlatnika(r)
+            _k.Rezerwacje.TegoSamegoPlatnika(r)
                 .Where(x => x.Rodzaj is "R" or "G")
                 .ToList();
 
@@ -322,8 +322,8 @@ namespace weldaZa.Core.Logika
             var lista = RezerwacjeGrupowe(r).Where(x => x.Idem == 0).ToList();
             foreach (var x in lista)
             {
-                ns.Rezerwacje.Usun(x.Id);
-                ns.Dziennik.Zapisz(x.Id, x.PokojId, ns.IdPracownika, KodOdwolaniaGrupowego,
+                _k.Rezerwacje.Usun(x.Id);
+                _k.Dziennik.Zapisz(x.Id, x.PokojId, _k.IdPracownika, KodOdwolaniaGrupowego,
                     $"Odwołanie rezerwacji płatnika {x.PlatnikId} od dnia {x.Data:yyyy.MM.dd} {x.Godzina}|net");
             }
             return lista.Count;
@@ -337,8 +337,8 @@ namespace weldaZa.Core.Logika
             DateTime teraz = DateTime.Now;
             foreach (var x in lista)
             {
-                ns.Rezerwacje.UstawPotwierdzenie(x.Id, teraz);
-                ns.Dziennik.Zapisz(x.Id, x.PokojId, ns.IdPracownika, KodOperacjiGrupowej,
+                _k.Rezerwacje.UstawPotwierdzenie(x.Id, teraz);
+                _k.Dziennik.Zapisz(x.Id, x.PokojId, _k.IdPracownika, KodOperacjiGrupowej,
                     $"Potwierdzenie grupowe płatnika {x.PlatnikId} od dnia {x.Data:yyyy.MM.dd}|net");
             }
             return lista.Count;
@@ -358,8 +358,8 @@ namespace weldaZa.Core.Logika
                 {
                     ile++;
                     // The occupied flag is set only when the database has this column.
-                    if (ns.Baza.MaKolumne("rezerwacje", "zajety"))
-                        ns.Rezerwacje.UstawZajety(x.Id, "Z");
+                    if (_k.Baza.MaKolumne("rezerwacje", "zajety"))
+                        _k.Rezerwacje.UstawZajety(x.Id, "Z");
                 }
                 else bledy.Add($"rez. {x.Id}: {w.Komunikat}");
             }
@@ -373,8 +373,8 @@ namespace weldaZa.Core.Logika
 
             // Undoing a check-in restores the booking type that matches hourly or nightly
             // bookings and clears the occupied marker (set by a group check-in or a re-occupy).
-            ns.Rezerwacje.UstawRodzaj(r.Id, r.JestGodzinowa ? "G" : "R", "");
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji, "odwolanie zajecia|net");
+            _k.Rezerwacje.UstawRodzaj(r.Id, r.JestGodzinowa ? "G" : "R", "");
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodZapisuRezerwacji, "odwolanie zajecia|net");
             return WynikOperacji.Sukces();
         }
 
@@ -383,9 +383,9 @@ namespace weldaZa.Core.Logika
             // Each call flips the state: a room in use is released and a released room is taken
             // again. The return value tells which way it went.
             bool zwalniam = !r.PokojZwolniony;
-            ns.Rezerwacje.UstawZajety(r.Id, zwalniam ? "N" : "Z");
-            if (zwalniam) ns.Pokoje.UstawPosprzatany(r.PokojId, false);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji,
+            _k.Rezerwacje.UstawZajety(r.Id, zwalniam ? "N" : "Z");
+            if (zwalniam) _k.Pokoje.UstawPosprzatany(r.PokojId, false);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodZapisuRezerwacji,
                 (zwalniam ? "zwolnienie pokoju" : "ponowne zajecie pokoju") + "|net");
             return zwalniam;
         }
@@ -394,7 +394,7 @@ namespace weldaZa.Core.Logika
         public int Powiel(Rezerwacja r, DateTime nowaData)
         {
             int ile = 0;
-            foreach (var z in ns.Rezerwacje.PokojuOdDnia(r.PokojId, r.Data))
+            foreach (var z in _k.Rezerwacje.PokojuOdDnia(r.PokojId, r.Data))
             {
                 // Copies start as plain bookings of the matching hourly or nightly type, without
                 // check-in, settlement or validity data. All copies get the same new date whatever
@@ -406,8 +406,8 @@ namespace weldaZa.Core.Logika
                     TypRezerwacji = z.TypRezerwacji, Sniadanie = z.Sniadanie,
                     Rodzaj = z.JestGodzinowa ? "G" : "R"
                 };
-                ns.Rezerwacje.Zapisz(nowa);
-                ns.Dziennik.Zapisz(nowa.Id, nowa.PokojId, ns.IdPracownika, KodZapisuRezerwacji,
+                _k.Rezerwacje.Zapisz(nowa);
+                _k.Dziennik.Zapisz(nowa.Id, nowa.PokojId, _k.IdPracownika, KodZapisuRezerwacji,
                     $"powielenie rez. {z.Id} na {nowaData:yyyy.MM.dd}|net");
                 ile++;
             }
@@ -435,11 +435,11 @@ namespace weldaZa.Core.Logika
             // A group id stays 0 when the repository does not handle groups; bookings are then
             // saved without a group.
             long idGrupy = 0;
-            if (ns.Rezerwacje.ObslugujeGrupy)
+            if (_k.Rezerwacje.ObslugujeGrupy)
             {
                 if (p.DolaczDoGrupy > 0)
                 {
-                    if (!ns.Rezerwacje.GrupaIstnieje(p.DolaczDoGrupy))
+                    if (!_k.Rezerwacje.GrupaIstnieje(p.DolaczDoGrupy))
                         throw new InvalidOperationException($"Rezerwacja grupowa nr {p.DolaczDoGrupy} nie istnieje.");
                     idGrupy = p.DolaczDoGrupy;
                 }
@@ -447,12 +447,12 @@ namespace weldaZa.Core.Logika
                 {
                     // A new group is created before the availability check, so a room conflict
                     // below throws after that group already exists.
-                    idGrupy = ns.Rezerwacje.NowaGrupa(p.PlatnikId, p.Opis, ns.IdPracownika);
+                    idGrupy = _k.Rezerwacje.NowaGrupa(p.PlatnikId, p.Opis, _k.IdPracownika);
                 }
             }
 
             // sprawdź dostępność ponownie (pokoje mogły zostać zajęte w międzyczasie)
-            var wolne = ns.Rezerwacje.PokojeWolneWOkresie(p.Od, p.Doby);
+            var wolne = _k.Rezerwacje.PokojeWolneWOkresie(p.Od, p.Doby);
             // Rooms are checked again just before saving because they may have been taken since
             // the list was shown.
             var konflikt = p.Pokoje.Where(x => !wolne.Contains(x.Id)).Select(x => x.Numer).ToList();
@@ -474,10 +474,10 @@ namespace weldaZa.Core.Logika
                         WaznaDoDnia = p.WaznaDoDnia, WaznaDoGodz = p.WaznaDoDnia is null ? "0000" : p.WaznaDoGodz,
                         Sniadanie = p.Sniadanie
                     };
-                    ns.Rezerwacje.Zapisz(r);
-                    if (idGrupy > 0) ns.Rezerwacje.UstawGrupe(r.Id, idGrupy);
+                    _k.Rezerwacje.Zapisz(r);
+                    if (idGrupy > 0) _k.Rezerwacje.UstawGrupe(r.Id, idGrupy);
 
-                    ns.Dziennik.Zapisz(r.Id, poj.Id, ns.IdPracownika, KodZapisuRezerwacji,
+                    _k.Dziennik.Zapisz(r.Id, poj.Id, _k.IdPracownika, KodZapisuRezerwacji,
                         $"{p.Od:yyyy.MM.dd}|{p.Doby}|1|{poj.Id}|{p.PlatnikId}|{p.PlatnikId}|1600|{r.Cena:0.00}|{p.WaznaDoDnia:yyyy.MM.dd}|{r.WaznaDoGodz}| |9999|R|grupa {idGrupy}|net");
                     liczba++;
                 }
@@ -491,23 +491,23 @@ namespace weldaZa.Core.Logika
 
         public void PrzelaczGwarancje(Rezerwacja r)
         {
-            ns.Rezerwacje.PrzelaczGwarancje(r.Id);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodOperacjiGrupowej,
+            _k.Rezerwacje.PrzelaczGwarancje(r.Id);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodOperacjiGrupowej,
                 (r.Gwarantowana ? "zdjecie gwarancji" : "gwarancja rezerwacji") + "|net");
         }
 
         /// <summary>Przypisuje rezerwację do wskazanego dokumentu.</summary>
         public void PrzypiszDokument(Rezerwacja r, long idDokumentu)
         {
-            ns.Rezerwacje.PrzypiszDokument(r.Id, idDokumentu);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodZapisuRezerwacji,
+            _k.Rezerwacje.PrzypiszDokument(r.Id, idDokumentu);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodZapisuRezerwacji,
                 $"przypisanie dokumentu {idDokumentu} (bylo {r.Idem})|net");
         }
 
         public void Usun(Rezerwacja r)
         {
-            ns.Rezerwacje.Usun(r.Id);
-            ns.Dziennik.Zapisz(r.Id, r.PokojId, ns.IdPracownika, KodUsunieciaRezerwacji,
+            _k.Rezerwacje.Usun(r.Id);
+            _k.Dziennik.Zapisz(r.Id, r.PokojId, _k.IdPracownika, KodUsunieciaRezerwacji,
                 $"usuniecie|{r.Rodzaj}|{r.Data:yyyy.MM.dd}|{r.IloscDni}|net");
         }
     }

@@ -9,8 +9,8 @@ namespace weldaZa.Core.Repozytoria;
 /// </summary>
 public sealed class AdministracjaRepo
 {
-    private readonly Baza mn;
-    public AdministracjaRepo(Baza baza) => mn = baza;
+    private readonly Baza _baza;
+    public AdministracjaRepo(Baza baza) => _baza = baza;
 
     /// <summary>
     /// Dopisanie lub zmiana parametru. Przy zmianie istniejącego parametru wartość null
@@ -18,54 +18,54 @@ public sealed class AdministracjaRepo
     /// </summary>
     public void UstawParametr(int pomeg, string? tresc = null, string? jaka = null)
     {
-        if (mn.SkalarLong("SELECT COUNT(*) FROM startmag WHERE pomeg=@pomeg", new { pomeg }) == 0)
-            mn.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = pomeg, ["tresc"] = tresc ?? "",
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM startmag WHERE pomeg=@pomeg", new { pomeg }) == 0)
+            _baza.Wstaw("startmag", new Dictionary<string, object?> { ["pomeg"] = pomeg, ["tresc"] = tresc ?? "",
                 ["jaka"] = jaka ?? "", ["nrtpor"] = "" });
         else
         {
-            if (tresc != null) mn.Wykonaj("UPDATE startmag SET tresc=@tresc WHERE pomeg=@pomeg",
+            if (tresc != null) _baza.Wykonaj("UPDATE startmag SET tresc=@tresc WHERE pomeg=@pomeg",
                 new { pomeg, tresc });
-            if (jaka != null) mn.Wykonaj("UPDATE startmag SET jaka=@jaka WHERE pomeg=@pomeg",
+            if (jaka != null) _baza.Wykonaj("UPDATE startmag SET jaka=@jaka WHERE pomeg=@pomeg",
                 new { pomeg, jaka });
         }
     }
 
     public void UsunParametr(int pomeg) =>
-        mn.Wykonaj("DELETE FROM startmag WHERE pomeg=@pomeg", new { pomeg });
+        _baza.Wykonaj("DELETE FROM startmag WHERE pomeg=@pomeg", new { pomeg });
 
     /// <summary>Lista parametrów bez wpisów 1001-1999 (pozycje menu).</summary>
-    public DataTable Parametry() => mn.Zapytanie(
+    public DataTable Parametry() => _baza.Zapytanie(
         "SELECT pomeg, tresc, jaka, nrtpor FROM startmag WHERE pomeg<1001 OR pomeg>1999 ORDER BY pomeg");
 
     /// <summary>Znak nr (od 1) parametru 500000; brakująca pozycja daje "0".</summary>
     public string ZnakParametru(int nr)
     {
-        string s = mn.Skalar("SELECT tresc FROM startmag WHERE pomeg=500000")?.ToString() ?? "";
+        string s = _baza.Skalar("SELECT tresc FROM startmag WHERE pomeg=500000")?.ToString() ?? "";
         return s.Length >= nr ? s.Substring(nr - 1, 1) : "0";
     }
 
     /// <summary>Ustawia znak; pusta pozycja staje się zerem.</summary>
     public void UstawZnakParametru(int nr, char znak)
     {
-        char[] tablica = (mn.Skalar("SELECT tresc FROM startmag WHERE pomeg=500000")?.ToString()
+        char[] tablica = (_baza.Skalar("SELECT tresc FROM startmag WHERE pomeg=500000")?.ToString()
             ?? "").PadRight(Math.Max(nr, 20), '0').ToCharArray();
         tablica[nr - 1] = znak;
         UstawParametr(500000, new string(tablica).TrimEnd());
     }
     /// <summary>Rodzaje dokumentów ze wszystkimi kolumnami.</summary>
     public DataTable RodzajeDokumentow() =>
-        mn.Zapytanie("SELECT * FROM dokseth ORDER BY id");
+        _baza.Zapytanie("SELECT * FROM dokseth ORDER BY id");
 
     /// <summary>Kolumny tabeli dokseth.</summary>
-    public IReadOnlyCollection<string> KolumnyRodzajow() => mn.Kolumny("dokseth");
+    public IReadOnlyCollection<string> KolumnyRodzajow() => _baza.Kolumny("dokseth");
 
     /// <summary>
     /// Zapis rodzaju dokumentu: id &lt;= 0 dopisuje nowy rodzaj. Zwraca nowe lub aktualne id.
     /// </summary>
     public long ZapiszRodzaj(long id, IDictionary<string, object?> wartosci)
     {
-        if (id > 0) { mn.Aktualizuj("dokseth", id, wartosci); return id; }
-        return mn.Wstaw("dokseth", wartosci);
+        if (id > 0) { _baza.Aktualizuj("dokseth", id, wartosci); return id; }
+        return _baza.Wstaw("dokseth", wartosci);
     }
 
     /// <summary>
@@ -74,15 +74,15 @@ public sealed class AdministracjaRepo
     /// <returns>null gdy ok; komunikat gdy rodzaj jest w użyciu.</returns>
     public string? UsunRodzaj(long id)
     {
-        long ile = mn.SkalarLong("SELECT COUNT(*) FROM dokument WHERE typ=@id", new { id });
+        long ile = _baza.SkalarLong("SELECT COUNT(*) FROM dokument WHERE typ=@id", new { id });
         if (ile > 0)
             return $"Nie można usunąć – istnieje {ile} dokumentów tego rodzaju.";
-        mn.Wykonaj("DELETE FROM dokseth WHERE id=@id", new { id });
+        _baza.Wykonaj("DELETE FROM dokseth WHERE id=@id", new { id });
         return null;
     }
 
     /// <summary>Pracownicy (tabela alsah).</summary>
-    public DataTable Pracownicy() => mn.Zapytanie(
+    public DataTable Pracownicy() => _baza.Zapytanie(
         "SELECT id, imie, nazwisko, haslo, prawa, perm_prac FROM alsah ORDER BY id");
 
     /// <summary>
@@ -99,13 +99,13 @@ public sealed class AdministracjaRepo
         };
         if (haslo != null) wartosci["haslo"] = haslo;   // null = nie zmieniaj
 
-        if (mn.SkalarLong("SELECT COUNT(*) FROM alsah WHERE nazwisko=@login AND id<>@id",
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM alsah WHERE nazwisko=@login AND id<>@id",
             new { login = login.Trim(), id }) > 0)
             throw new InvalidOperationException($"Pracownik o loginie „{login.Trim()}” już istnieje.");
 
-        if (id > 0) { mn.Aktualizuj("alsah", id, wartosci); return id; }
+        if (id > 0) { _baza.Aktualizuj("alsah", id, wartosci); return id; }
         if (haslo == null) wartosci["haslo"] = "";
-        return mn.Wstaw("alsah", wartosci);
+        return _baza.Wstaw("alsah", wartosci);
     }
 
     /// <summary>Usunięcie pracownika; konta administratora (id=1) nie można usunąć.
@@ -113,7 +113,7 @@ public sealed class AdministracjaRepo
     public string? UsunPracownika(long id)
     {
         if (id == 1) return "Konta administratora (nr 1) nie można usunąć.";
-        mn.Wykonaj("DELETE FROM alsah WHERE id=@id", new { id });
+        _baza.Wykonaj("DELETE FROM alsah WHERE id=@id", new { id });
         return null;
     }
 
@@ -125,7 +125,7 @@ public sealed class AdministracjaRepo
     public List<(int Pomeg, string Mono, string Menu, bool Dostep)>
         DostepDoMenu(long idPracownika)
     {
-        DataTable t = mn.Zapytanie(
+        DataTable t = _baza.Zapytanie(
             "SELECT pomeg, tresc, jaka FROM startmag WHERE pomeg BETWEEN 1001 AND 1999 ORDER BY pomeg");
         var glowne = t.Rows.Cast<DataRow>().Where(r => r.Int("pomeg") <= 1008)
             .ToDictionary(r => r.Int("pomeg") - 1000, r => r.Str("tresc").Trim());
@@ -153,12 +153,12 @@ public sealed class AdministracjaRepo
         int pozycja = (int)idPracownika - 1;
         foreach ((int pomeg, bool wlacz) in dostep)
         {
-            char[] tablica = (mn.Skalar("SELECT jaka FROM startmag WHERE pomeg=@pomeg", new { pomeg })
+            char[] tablica = (_baza.Skalar("SELECT jaka FROM startmag WHERE pomeg=@pomeg", new { pomeg })
                 ?.ToString() ?? "").PadRight(pozycja + 1, '0').ToCharArray();
             if ((tablica[pozycja] == '1') != wlacz)     // zapis tylko przy zmianie
             {
                 tablica[pozycja] = wlacz ? '1' : '0';
-                mn.Wykonaj("UPDATE startmag SET jaka=@jaka WHERE pomeg=@pomeg",
+                _baza.Wykonaj("UPDATE startmag SET jaka=@jaka WHERE pomeg=@pomeg",
                     new { jaka = new string(tablica), pomeg });
             }
         }
@@ -167,26 +167,26 @@ public sealed class AdministracjaRepo
     // ----- Państwa (tabela panstwa).
 
     /// <summary>Czy baza ma tabelę państw.</summary>
-    public bool JestSlownikPanstw => mn.TabelaIstnieje("panstwa");
+    public bool JestSlownikPanstw => _baza.TabelaIstnieje("panstwa");
 
-    public DataTable Panstwa() => mn.Zapytanie("SELECT * FROM panstwa ORDER BY nazwa");
+    public DataTable Panstwa() => _baza.Zapytanie("SELECT * FROM panstwa ORDER BY nazwa");
 
     public long ZapiszPanstwo(long id, string nazwa, string skrot, string kierunkowy, string waluta)
     {
         var w = new Dictionary<string, object?> { ["nazwa"] = nazwa.Trim(), ["nazwa_skr"] = skrot.Trim(),
             ["nr_kier"] = kierunkowy.Trim(), ["waluta"] = waluta.Trim() };
-        if (id > 0) { mn.Aktualizuj("panstwa", id, w); return id; }
-        return mn.Wstaw("panstwa", w);
+        if (id > 0) { _baza.Aktualizuj("panstwa", id, w); return id; }
+        return _baza.Wstaw("panstwa", w);
     }
 
     public string? UsunPanstwo(long id)
     {
-        if (mn.MaKolumne("slowodb", "id_panstwa"))
+        if (_baza.MaKolumne("slowodb", "id_panstwa"))
         {
-            long ile = mn.SkalarLong("SELECT COUNT(*) FROM slowodb WHERE id_panstwa=@id", new { id });
+            long ile = _baza.SkalarLong("SELECT COUNT(*) FROM slowodb WHERE id_panstwa=@id", new { id });
             if (ile > 0) return $"Nie można usunąć – państwo ma {ile} gości w słowniku.";
         }
-        mn.Wykonaj("DELETE FROM panstwa WHERE id=@id", new { id });
+        _baza.Wykonaj("DELETE FROM panstwa WHERE id=@id", new { id });
         return null;
     }
 }

@@ -8,14 +8,14 @@ namespace weldaZa.Core.Repozytoria;
 /// </summary>
 public sealed class KorektyRepo
 {
-    private readonly Baza mn;
-    public KorektyRepo(Baza baza) => mn = baza;
+    private readonly Baza _baza;
+    public KorektyRepo(Baza baza) => _baza = baza;
 
     /// <summary>Gotówka wpłacona do rachunku: suma i liczba wpisów w raporcie.</summary>
     public (decimal Kwota, int Ilosc) GotowkaDoDokumentu(long idDokumentu)
     {
-        if (!mn.TabelaIstnieje("raport")) return (0, 0);    // baza bez tabeli raport
-        DataRow r = mn.Zapytanie(
+        if (!_baza.TabelaIstnieje("raport")) return (0, 0);    // baza bez tabeli raport
+        DataRow r = _baza.Zapytanie(
             "SELECT IFNULL(SUM(kwota),0) AS kwota, COUNT(*) AS ilosc FROM raport WHERE dokument_id=@idDokumentu AND rodzaj='G'",
             new { idDokumentu }).Rows[0];
         return (r.Dec("kwota"), r.Int("ilosc"));
@@ -29,13 +29,13 @@ public sealed class KorektyRepo
     /// <returns>Identyfikator dokumentu korygującego, jego numer i ewentualna korekta kasy.</returns>
     public (long Id, string Numer, DokumentKasowy? Korekta) Storno(long idDokumentu, long idPracownika, bool korygujKase)
     {
-        DataTable d = mn.Zapytanie("SELECT * FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
+        DataTable d = _baza.Zapytanie("SELECT * FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
         if (d.Rows.Count == 0) throw new InvalidOperationException("Dokument nie istnieje.");
         DataRow o = d.Rows[0];
         if (o.Str("sdow").Contains("STORNO"))
             throw new InvalidOperationException("Ten dokument jest już dokumentem storno.");
         string numer = o.Str("sdow").Trim() + " STORNO";
-        if (mn.SkalarLong("SELECT COUNT(*) FROM dokument WHERE TRIM(sdow)=@numer", new { numer }) > 0)
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM dokument WHERE TRIM(sdow)=@numer", new { numer }) > 0)
             throw new InvalidOperationException("Dokument został już wcześniej wystornowany.");
         var s = new Dictionary<string, object?>
         {
@@ -48,11 +48,11 @@ public sealed class KorektyRepo
         };
         foreach (string kol in new[] { "kwota", "bra", "brb", "brc", "brd", "bre", "brf", "br0", "brz" })
             s[kol] = -o.Dec(kol);
-        long idNowy = mn.Wstaw("dokument", s);
+        long idNowy = _baza.Wstaw("dokument", s);
 
         // pozycje kopiowane są razem z powiązaniem obroty.idt
-        foreach (DataRow p in mn.Zapytanie("SELECT * FROM obroty WHERE idd=@idDokumentu ORDER BY id", new { idDokumentu }).Rows)
-            mn.Wstaw("obroty", new Dictionary<string, object?>
+        foreach (DataRow p in _baza.Zapytanie("SELECT * FROM obroty WHERE idd=@idDokumentu ORDER BY id", new { idDokumentu }).Rows)
+            _baza.Wstaw("obroty", new Dictionary<string, object?>
             {
                 ["idd"] = idNowy, ["ind_typ"] = p.Str("ind_typ"), ["ilosc"] = -p.Dec("ilosc"),
                 ["cena"] = p.Dec("cena"), ["usluga"] = p.Str("usluga"), ["idt"] = p.Long("idt"),
@@ -63,8 +63,8 @@ public sealed class KorektyRepo
         decimal gotowka = GotowkaDoDokumentu(idDokumentu).Kwota;
         if (korygujKase && gotowka != 0)
         {
-            korekta = new KasaRepo(mn).Wystaw(idNowy, o.Long("kod"), "G", -gotowka, "Zwrot do " + numer, idPracownika);
-            mn.Wykonaj("UPDATE dokument SET zaplata=@z WHERE id=@id", new { z = -gotowka, id = idNowy });
+            korekta = new KasaRepo(_baza).Wystaw(idNowy, o.Long("kod"), "G", -gotowka, "Zwrot do " + numer, idPracownika);
+            _baza.Wykonaj("UPDATE dokument SET zaplata=@z WHERE id=@id", new { z = -gotowka, id = idNowy });
         }
         return (idNowy, numer, korekta);
     }
@@ -76,21 +76,21 @@ public sealed class KorektyRepo
     /// <returns>Korekta kasy lub null, gdy nie było gotówki do zwrotu albo bez korekty kasy.</returns>
     public DokumentKasowy? Usun(long idDokumentu, long idPracownika, bool korygujKase)
     {
-        DataTable d = mn.Zapytanie("SELECT * FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
+        DataTable d = _baza.Zapytanie("SELECT * FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
         if (d.Rows.Count == 0) throw new InvalidOperationException("Dokument nie istnieje.");
         DataRow doc = d.Rows[0];
 
         decimal gotowka = GotowkaDoDokumentu(idDokumentu).Kwota;
 
-        mn.Wykonaj("DELETE FROM obroty WHERE idd=@idDokumentu", new { idDokumentu });
-        mn.Wykonaj("DELETE FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
+        _baza.Wykonaj("DELETE FROM obroty WHERE idd=@idDokumentu", new { idDokumentu });
+        _baza.Wykonaj("DELETE FROM dokument WHERE id=@idDokumentu", new { idDokumentu });
         // rezerwacje przestają wskazywać usunięty dokument
-        mn.Wykonaj("UPDATE rezerwacje SET idem=0 WHERE idem=@idDokumentu", new { idDokumentu });
-        if (mn.MaKolumne("rezerwacje", "idemp"))
-            mn.Wykonaj("UPDATE rezerwacje SET idemp=0 WHERE idemp=@idDokumentu", new { idDokumentu });
+        _baza.Wykonaj("UPDATE rezerwacje SET idem=0 WHERE idem=@idDokumentu", new { idDokumentu });
+        if (_baza.MaKolumne("rezerwacje", "idemp"))
+            _baza.Wykonaj("UPDATE rezerwacje SET idemp=0 WHERE idemp=@idDokumentu", new { idDokumentu });
 
         if (korygujKase && gotowka != 0)
-            return new KasaRepo(mn).Wystaw(idDokumentu, doc.Long("kod"), "G", -gotowka,
+            return new KasaRepo(_baza).Wystaw(idDokumentu, doc.Long("kod"), "G", -gotowka,
                 $"Rozliczenie do {doc.Str("sdow").Trim()} z dnia {doc.Data("data"):yyyy-MM-dd}",
                 idPracownika);
         return null;
@@ -100,7 +100,7 @@ public sealed class KorektyRepo
     /// Pozycje rachunku jako pozycje korekty: ilości z przeciwnym znakiem, dane usługi ze słownika slusl.
     /// </summary>
     public List<PozycjaRachunku> PozycjeDoKorekty(long idDokumentu) =>
-        mn.Zapytanie(
+        _baza.Zapytanie(
             "SELECT o.*, s.vat, s.jm, s.pkwiu, s.grupa, s.id AS sid FROM obroty o LEFT JOIN slusl s ON s.ind_typ=o.ind_typ WHERE o.idd=@idDokumentu ORDER BY o.id",
             new { idDokumentu }).Rows.Cast<DataRow>()
             .Select(o => new PozycjaRachunku

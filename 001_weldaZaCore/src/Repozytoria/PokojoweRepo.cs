@@ -13,9 +13,9 @@ namespace weldaZa.Core.Repozytoria;
 /// Wszystkie tabele tworzone leniwie (CREATE TABLE IF NOT EXISTS).</summary>
 public sealed class PokojoweRepo
 {
-    private Baza mv;
+    private Baza _baza;
 
-    public PokojoweRepo(Baza baza) => mv = baza;
+    public PokojoweRepo(Baza baza) => _baza = baza;
 
     #region Schemat
 
@@ -35,7 +35,7 @@ public sealed class PokojoweRepo
             "CREATE TABLE IF NOT EXISTS pokojowe_praca (id INT NOT NULL AUTO_INCREMENT PRIMARY KEY, data DATE NOT NULL, pokoj_id INT NOT NULL, pokojowa_id INT NOT NULL, rodzaj CHAR(1) NOT NULL DEFAULT 'B', poczatek DATETIME NULL, koniec DATETIME NULL, KEY ix_data (data), KEY ix_pokojowa (pokojowa_id, data)) DEFAULT CHARSET=latin1",
             "CREATE TABLE IF NOT EXISTS pokojowe_zgloszenia (id INT NOT NULL AUTO_INCREMENT PRIMARY KEY, data DATETIME NOT NULL, pokoj_id INT NOT NULL DEFAULT 0, pokojowa_id INT NOT NULL DEFAULT 0, rodzaj CHAR(1) NOT NULL DEFAULT 'U', opis TEXT, status TINYINT NOT NULL DEFAULT 0, data_zalatwienia DATETIME NULL, zalatwil INT NOT NULL DEFAULT 0, odpowiedz VARCHAR(250) NOT NULL DEFAULT '', KEY ix_status (status)) DEFAULT CHARSET=latin1",
         })
-            mv.Wykonaj(sql, null);
+            _baza.Wykonaj(sql, null);
         _utworzone = true;
     }
 
@@ -47,7 +47,7 @@ public sealed class PokojoweRepo
     public List<Pokojowa> Pokojowe(bool tylkoAktywne = false)
     {
         UtworzTabele();
-        return mv.Zapytanie("SELECT g.id, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS nazwa, IFNULL(o.pin,'') AS pin, IFNULL(o.aktywna,1) AS aktywna FROM slowodb g LEFT JOIN pokojowe_osoby o ON o.id=g.id WHERE g.plec='P' ORDER BY g.kto, g.kto1", null)
+        return _baza.Zapytanie("SELECT g.id, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS nazwa, IFNULL(o.pin,'') AS pin, IFNULL(o.aktywna,1) AS aktywna FROM slowodb g LEFT JOIN pokojowe_osoby o ON o.id=g.id WHERE g.plec='P' ORDER BY g.kto, g.kto1", null)
             .Rows.Cast<DataRow>()
             .Select(r => new Pokojowa { Id = r.Long("id"), Nazwa = r.Str("nazwa").Trim(), MaPin = r.Str("pin").Length > 0, Aktywna = r.Int("aktywna") != 0 })
             .Where(p => !tylkoAktywne || p.Aktywna)
@@ -68,17 +68,17 @@ public sealed class PokojoweRepo
         // An empty or null PIN is stored as an empty string, not as a hash.
         var skrot = string.IsNullOrEmpty(pin) ? "" : Skrot(pokojowaId, pin);
         // Insert-or-update keeps exactly one pokojowe_osoby row per attendant id.
-        if (mv.SkalarLong("SELECT COUNT(*) FROM pokojowe_osoby WHERE id=@pokojowaId", new { pokojowaId }) == 0)
-            mv.Wykonaj("INSERT INTO pokojowe_osoby (id, pin, aktywna) VALUES (@pokojowaId, @skrot, @a)", new { pokojowaId, skrot, a = aktywna ? 1 : 0 });
+        if (_baza.SkalarLong("SELECT COUNT(*) FROM pokojowe_osoby WHERE id=@pokojowaId", new { pokojowaId }) == 0)
+            _baza.Wykonaj("INSERT INTO pokojowe_osoby (id, pin, aktywna) VALUES (@pokojowaId, @skrot, @a)", new { pokojowaId, skrot, a = aktywna ? 1 : 0 });
         else
-            mv.Wykonaj("UPDATE pokojowe_osoby SET pin=@skrot, aktywna=@a WHERE id=@pokojowaId", new { pokojowaId, skrot, a = aktywna ? 1 : 0 });
+            _baza.Wykonaj("UPDATE pokojowe_osoby SET pin=@skrot, aktywna=@a WHERE id=@pokojowaId", new { pokojowaId, skrot, a = aktywna ? 1 : 0 });
     }
 
     public bool SprawdzPin(long pokojowaId, string pin)
     {
         UtworzTabele();
         // ID musi kojarzyć się z działem personelu — inaczej logowanie każdym ID
-        var dt = mv.Zapytanie("SELECT o.pin, o.aktywna FROM pokojowe_osoby o JOIN slowodb g ON g.id=o.id AND g.plec='P' WHERE o.id=@pokojowaId", new { pokojowaId });
+        var dt = _baza.Zapytanie("SELECT o.pin, o.aktywna FROM pokojowe_osoby o JOIN slowodb g ON g.id=o.id AND g.plec='P' WHERE o.id=@pokojowaId", new { pokojowaId });
         // Unknown id, id not in the 'P' group, or access turned off all give false before any hash
         // is computed.
         if (dt.Rows.Count == 0 || dt.Rows[0].Int("aktywna") == 0) return false;
@@ -101,17 +101,17 @@ public sealed class PokojoweRepo
     {
         UtworzTabele();
         dzien = dzien.Date;
-        var pokoje = mv.Zapytanie("SELECT * FROM slpoko ORDER BY pokoj", null).Rows.Cast<DataRow>()
+        var pokoje = _baza.Zapytanie("SELECT * FROM slpoko ORDER BY pokoj", null).Rows.Cast<DataRow>()
             .Select(PokojeRepo.Mapuj).Where(p => !p.Wylaczony).ToList();
-        var rezerwacje = mv.Zapytanie(
+        var rezerwacje = _baza.Zapytanie(
             "SELECT r.pokoj_id, r.rodzaj, r.data, r.ilosc_dni, r.godzina, r.sniadanie, r.rezinfo, r.zajety FROM rezerwacje r " +
             "WHERE r.rodzaj IN ('R','Z','G','M') AND r.data<=@dzien AND DATE_ADD(r.data, INTERVAL GREATEST(r.ilosc_dni,1) DAY)>=@dzien", new { dzien })
             .Rows.Cast<DataRow>().ToList();
-        var przydzial = mv.Zapytanie("SELECT p.pokoj_id, p.pokojowa_id, p.kolejnosc, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS nazwa FROM pokojowe_przydzial p LEFT JOIN slowodb g ON g.id=p.pokojowa_id WHERE p.data=@dzien", new { dzien })
+        var przydzial = _baza.Zapytanie("SELECT p.pokoj_id, p.pokojowa_id, p.kolejnosc, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS nazwa FROM pokojowe_przydzial p LEFT JOIN slowodb g ON g.id=p.pokojowa_id WHERE p.data=@dzien", new { dzien })
             .Rows.Cast<DataRow>().GroupBy(r => r.Long("pokoj_id")).ToDictionary(g => g.Key, g => g.First());
-        var wTrakcie = mv.Zapytanie("SELECT id, pokoj_id FROM pokojowe_praca WHERE data=@dzien AND koniec IS NULL", new { dzien })
+        var wTrakcie = _baza.Zapytanie("SELECT id, pokoj_id FROM pokojowe_praca WHERE data=@dzien AND koniec IS NULL", new { dzien })
             .Rows.Cast<DataRow>().GroupBy(r => r.Long("pokoj_id")).ToDictionary(g => g.Key, g => g.First().Long("id"));
-        var zgloszenia = mv.Zapytanie("SELECT pokoj_id, COUNT(*) AS ile FROM pokojowe_zgloszenia WHERE status=0 GROUP BY pokoj_id", null)
+        var zgloszenia = _baza.Zapytanie("SELECT pokoj_id, COUNT(*) AS ile FROM pokojowe_zgloszenia WHERE status=0 GROUP BY pokoj_id", null)
             .Rows.Cast<DataRow>().ToDictionary(r => r.Long("pokoj_id"), r => r.Int("ile"));
 
         DateTime Poczatek(DataRow r) => r.Data("data") ?? dzien;
@@ -184,9 +184,9 @@ public sealed class PokojoweRepo
         UtworzTabele();
         // Delete-then-insert keeps at most one assignment per room and day. Passing pokojowaId 0
         // leaves only the delete.
-        mv.Wykonaj("DELETE FROM pokojowe_przydzial WHERE data=@dzien AND pokoj_id=@pokojId", new { dzien = dzien.Date, pokojId });
+        _baza.Wykonaj("DELETE FROM pokojowe_przydzial WHERE data=@dzien AND pokoj_id=@pokojId", new { dzien = dzien.Date, pokojId });
         if (pokojowaId > 0)
-            mv.Wykonaj("INSERT INTO pokojowe_przydzial (data, pokoj_id, pokojowa_id, kolejnosc, prac) VALUES (@dzien, @pokojId, @pokojowaId, @kolejnosc, @idPracownika)",
+            _baza.Wykonaj("INSERT INTO pokojowe_przydzial (data, pokoj_id, pokojowa_id, kolejnosc, prac) VALUES (@dzien, @pokojId, @pokojowaId, @kolejnosc, @idPracownika)",
                 new { dzien = dzien.Date, pokojId, pokojowaId, kolejnosc, idPracownika });
     }
 
@@ -213,7 +213,7 @@ public sealed class PokojoweRepo
     public void UsunPrzydzial(DateTime dzien)
     {
         UtworzTabele();
-        mv.Wykonaj("DELETE FROM pokojowe_przydzial WHERE data=@dzien", new { dzien = dzien.Date });
+        _baza.Wykonaj("DELETE FROM pokojowe_przydzial WHERE data=@dzien", new { dzien = dzien.Date });
     }
 
     #endregion
@@ -241,7 +241,7 @@ public sealed class PokojoweRepo
         if (ja?.WTrakcie is { } otwarta and > 0) return otwarta;
         // The kind of work is fixed at start from today's room state; a room not found in the plan
         // is treated as Wolny and gets "I".
-        return mv.Wstaw("pokojowe_praca", new Dictionary<string, object?>
+        return _baza.Wstaw("pokojowe_praca", new Dictionary<string, object?>
         {
             ["data"] = teraz.Date, ["pokoj_id"] = pokojId, ["pokojowa_id"] = pokojowaId,
             ["rodzaj"] = RodzajSprzatania(ja?.Stan ?? StanPokojuDnia.Wolny), ["poczatek"] = teraz,
@@ -257,13 +257,13 @@ public sealed class PokojoweRepo
         {
             // The attendant who stops the work is recorded even if someone else started it. A null
             // rodzaj keeps the kind set at start.
-            mv.Wykonaj("UPDATE pokojowe_praca SET koniec=@teraz, pokojowa_id=@pokojowaId" + (rodzaj != null ? ", rodzaj=@rodzaj" : "") + " WHERE id=@id",
+            _baza.Wykonaj("UPDATE pokojowe_praca SET koniec=@teraz, pokojowa_id=@pokojowaId" + (rodzaj != null ? ", rodzaj=@rodzaj" : "") + " WHERE id=@id",
                 new { teraz, pokojowaId, rodzaj, id = otwarta });
         }
         else
         {
             // pokój nie zarejestrowany jako „w trakcie" — rejestruj zamkniętą pracę od razu
-            mv.Wstaw("pokojowe_praca", new Dictionary<string, object?>
+            _baza.Wstaw("pokojowe_praca", new Dictionary<string, object?>
             {
                 ["data"] = teraz.Date, ["pokoj_id"] = pokojId, ["pokojowa_id"] = pokojowaId,
                 ["rodzaj"] = rodzaj ?? RodzajSprzatania(ja?.Stan ?? StanPokojuDnia.Wolny),
@@ -271,7 +271,7 @@ public sealed class PokojoweRepo
             });
         }
         // The room is marked clean on either path.
-        mv.Wykonaj("UPDATE slpoko SET xx13='1' WHERE id=@pokojId", new { pokojId });
+        _baza.Wykonaj("UPDATE slpoko SET xx13='1' WHERE id=@pokojId", new { pokojId });
     }
 
     /// <summary>„Do sprzątania": usuwa rozpoczętą pracę z danego dnia i ustawia pokojowi xx13='0'.</summary>
@@ -280,8 +280,8 @@ public sealed class PokojoweRepo
         UtworzTabele();
         // Only unfinished work is removed, so completed records for the day stay in the
         // statistics.
-        mv.Wykonaj("DELETE FROM pokojowe_praca WHERE pokoj_id=@pokojId AND data=@dzien AND koniec IS NULL", new { pokojId, dzien = dzien.Date });
-        mv.Wykonaj("UPDATE slpoko SET xx13='0' WHERE id=@pokojId", new { pokojId });
+        _baza.Wykonaj("DELETE FROM pokojowe_praca WHERE pokoj_id=@pokojId AND data=@dzien AND koniec IS NULL", new { pokojId, dzien = dzien.Date });
+        _baza.Wykonaj("UPDATE slpoko SET xx13='0' WHERE id=@pokojId", new { pokojId });
     }
 
     #endregion
@@ -292,7 +292,7 @@ public sealed class PokojoweRepo
     {
         UtworzTabele();
         // The timestamp is taken from the server clock here, not passed in by the caller.
-        return mv.Wstaw("pokojowe_zgloszenia", new Dictionary<string, object?>
+        return _baza.Wstaw("pokojowe_zgloszenia", new Dictionary<string, object?>
         {
             ["data"] = DateTime.Now, ["pokoj_id"] = pokojId, ["pokojowa_id"] = pokojowaId,
             ["rodzaj"] = rodzaj is "U" or "Z" ? rodzaj : "I", ["opis"] = opis.Trim(), ["status"] = 0,
@@ -308,7 +308,7 @@ public sealed class PokojoweRepo
         if (pokojowaId > 0) warunki.Add("z.pokojowa_id=@pokojowaId");
         // At most 500 rows are returned, open ones first and newest first within each status. od
         // is cut to its date, so the whole start day is included.
-        return mv.Zapytanie(
+        return _baza.Zapytanie(
                 "SELECT z.*, p.pokoj, TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS pokojowa " +
                 "FROM pokojowe_zgloszenia z LEFT JOIN slpoko p ON p.id=z.pokoj_id LEFT JOIN slowodb g ON g.id=z.pokojowa_id" +
                 (warunki.Count > 0 ? " WHERE " + string.Join(" AND ", warunki) : "") +
@@ -324,14 +324,14 @@ public sealed class PokojoweRepo
     /// <summary>Oznacza zgłoszenie jako załatwione i zapisuje odpowiedź.</summary>
     public void Zalatw(long id, long idPracownika, string odpowiedz)
     {
-        mv.Wykonaj("UPDATE pokojowe_zgloszenia SET status=1, data_zalatwienia=@teraz, zalatwil=@idPracownika, odpowiedz=@odpowiedz WHERE id=@id",
+        _baza.Wykonaj("UPDATE pokojowe_zgloszenia SET status=1, data_zalatwienia=@teraz, zalatwil=@idPracownika, odpowiedz=@odpowiedz WHERE id=@id",
             new { id, teraz = DateTime.Now, idPracownika, odpowiedz });
     }
 
     /// <summary>
     /// Reopening leaves the resolution date, resolver and answer as they were.
     /// </summary>
-    public void Otworz(long id) => mv.Wykonaj("UPDATE pokojowe_zgloszenia SET status=0 WHERE id=@id", new { id });
+    public void Otworz(long id) => _baza.Wykonaj("UPDATE pokojowe_zgloszenia SET status=0 WHERE id=@id", new { id });
 
     #endregion
 
@@ -343,7 +343,7 @@ public sealed class PokojoweRepo
         UtworzTabele();
         // BETWEEN on dates includes both end days. Only finished records are returned. minut is
         // NULL for work recorded with only a stop time.
-        var dt = mv.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT w.id, w.data, w.poczatek, w.koniec, w.rodzaj, p.pokoj, w.pokojowa_id, " +
             "TRIM(CONCAT(IFNULL(g.kto1,''),' ',IFNULL(g.kto,''))) AS pokojowa, " +
             "IF(w.poczatek IS NULL OR w.koniec IS NULL, NULL, TIMESTAMPDIFF(MINUTE, w.poczatek, w.koniec)) AS minut " +
@@ -390,7 +390,7 @@ public sealed class PokojoweRepo
         int minuty = dt.Rows.Cast<DataRow>().Where(r => r["minut"] is not DBNull).Sum(r => Math.Max(0, Convert.ToInt32(r["minut"])));
         // The report date is a DATETIME, so a half-open range from midnight to the next midnight
         // covers the whole day.
-        int zgl = (int)mv.SkalarLong("SELECT COUNT(*) FROM pokojowe_zgloszenia WHERE pokojowa_id=@pokojowaId AND data>=@dzien AND data<@jutro", new { pokojowaId, dzien = dzien.Date, jutro = dzien.Date.AddDays(1) });
+        int zgl = (int)_baza.SkalarLong("SELECT COUNT(*) FROM pokojowe_zgloszenia WHERE pokojowa_id=@pokojowaId AND data>=@dzien AND data<@jutro", new { pokojowaId, dzien = dzien.Date, jutro = dzien.Date.AddDays(1) });
         return (dt.Rows.Count, minuty, zgl);
     }
     #endregion

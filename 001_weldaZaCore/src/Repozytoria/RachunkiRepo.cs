@@ -9,13 +9,13 @@ namespace weldaZa.Core.Repozytoria;
 /// </summary>
 public sealed class RachunkiRepo
 {
-    private readonly Baza rb;
+    private readonly Baza _baza;
 
-    public RachunkiRepo(Baza baza) => rb = baza;
+    public RachunkiRepo(Baza baza) => _baza = baza;
 
     /// <summary>Niezapłacone meldunki płatnika (Z, M, a z rezerwacjami także R).</summary>
     public List<MeldunekDoRozliczenia> NiezaplaconeMeldunki(long platnikId, bool zRezerwacjami) =>
-        rb.Zapytanie(
+        _baza.Zapytanie(
             "SELECT r.*, p.pokoj, TRIM(CONCAT(IFNULL(g.kto,''),' ',IFNULL(g.kto1,''))) AS gosc FROM rezerwacje r "
             + "LEFT JOIN slpoko p ON p.id=r.pokoj_id LEFT JOIN slowodb g ON g.id=r.gosc_id "
             + $"WHERE r.platnik_id=@platnikId AND r.idem=0 AND r.rodzaj IN ({(zRezerwacjami ? "'Z','M','R'" : "'Z','M'")}) "
@@ -33,7 +33,7 @@ public sealed class RachunkiRepo
     /// <summary>Usługa ze słownika slusl o podanym symbolu.</summary>
     public DataRow? Usluga(string symbol)
     {
-        DataTable t = rb.Zapytanie("SELECT * FROM slusl WHERE ind_typ=@symbol ORDER BY id LIMIT 1", new { symbol });
+        DataTable t = _baza.Zapytanie("SELECT * FROM slusl WHERE ind_typ=@symbol ORDER BY id LIMIT 1", new { symbol });
         return t.Rows.Count > 0 ? t.Rows[0] : null;
     }
 
@@ -56,13 +56,13 @@ public sealed class RachunkiRepo
     /// <summary>Pozycja z usługi słownika o podanym id, w ilości 1; null gdy usługi nie ma.</summary>
     public PozycjaRachunku? PozycjaZeSlownika(long idUslugi)
     {
-        DataTable t = rb.Zapytanie("SELECT * FROM slusl WHERE id=@idUslugi", new { idUslugi });
+        DataTable t = _baza.Zapytanie("SELECT * FROM slusl WHERE id=@idUslugi", new { idUslugi });
         return t.Rows.Count > 0 ? PozycjaZeSlownika(t.Rows[0], 1) : null;
     }
 
     /// <summary>Meldunki (rodzaj Z) pokoju: id, rodzaj, data, ilosc_dni.</summary>
     public DataTable MeldunkiPokoju(long pokojId) =>
-        rb.Zapytanie("SELECT id, rodzaj, data, ilosc_dni FROM rezerwacje WHERE pokoj_id=@pokojId AND rodzaj='Z'", new { pokojId });
+        _baza.Zapytanie("SELECT id, rodzaj, data, ilosc_dni FROM rezerwacje WHERE pokoj_id=@pokojId AND rodzaj='Z'", new { pokojId });
 
     /// <summary>Usługi oczekujące pokoju.</summary>
     public IEnumerable<PozycjaRachunku> UslugiPokoju(long pokojId) =>
@@ -72,7 +72,7 @@ public sealed class RachunkiRepo
     public IEnumerable<PozycjaRachunku> UslugiGosci(IEnumerable<long> goscIds)
     {
         List<long> ids = goscIds.Where(id => id != 0).Distinct().ToList();
-        if (ids.Count == 0 || !rb.TabelaIstnieje("uslczeka") || !rb.MaKolumne("uslczeka", "gosc"))
+        if (ids.Count == 0 || !_baza.TabelaIstnieje("uslczeka") || !_baza.MaKolumne("uslczeka", "gosc"))
             return [];
         return UslugiOczekujace("u.gosc IN (" + string.Join(",", ids) + ")", null);
     }
@@ -85,9 +85,9 @@ public sealed class RachunkiRepo
     /// <summary>Pozycje z wpisów uslczeka spełniających warunek; dane usługi ze słownika.</summary>
     private List<PozycjaRachunku> UslugiOczekujace(string warunek, object? parametry)
     {
-        if (!rb.TabelaIstnieje("uslczeka"))
+        if (!_baza.TabelaIstnieje("uslczeka"))
             return [];
-        return rb.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT u.id, u.usluga_id, u.nazwa, u.ilosc, u.cena, u.upust, s.ind_typ, s.vat, s.jm, s.pkwiu, s.grupa, s.dopisek, s.gastro "
             + "FROM uslczeka u LEFT JOIN slusl s ON s.id=u.usluga_id WHERE " + warunek + " ORDER BY u.data, u.id",
             parametry).Rows.Cast<DataRow>()
@@ -107,15 +107,15 @@ public sealed class RachunkiRepo
         List<long> ids = rekasy.Where(id => id != 0).Distinct().ToList();
         if (ids.Count == 0)
             return 0;
-        return Convert.ToDecimal(rb.Skalar("SELECT IFNULL(SUM(kwota),0) FROM raport WHERE id IN (" + string.Join(",", ids) + ")") ?? 0m);
+        return Convert.ToDecimal(_baza.Skalar("SELECT IFNULL(SUM(kwota),0) FROM raport WHERE id IN (" + string.Join(",", ids) + ")") ?? 0m);
     }
 
     /// <summary>Faktury zaliczkowe (rezerwacje.idemp) nierozliczonych meldunków płatnika: id, sdow, data, bra, brb, brc.</summary>
     public DataTable Zaliczki(long platnikId)
     {
-        if (!rb.MaKolumne("rezerwacje", "idemp"))
+        if (!_baza.MaKolumne("rezerwacje", "idemp"))
             return new DataTable();
-        return rb.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT d.id, d.sdow, d.data, d.bra, d.brb, d.brc FROM dokument d WHERE d.id IN "
             + "(SELECT idemp FROM rezerwacje WHERE platnik_id=@platnikId AND idem=0 AND idemp<>0) ORDER BY d.id",
             new { platnikId });
@@ -123,7 +123,7 @@ public sealed class RachunkiRepo
 
     /// <summary>Id dokumentu o podanym numerze; 0 gdy brak.</summary>
     public long IdDokumentu(string numer) =>
-        rb.SkalarLong("SELECT id FROM dokument WHERE TRIM(sdow)=@numer ORDER BY id LIMIT 1", new { numer = numer.Trim() });
+        _baza.SkalarLong("SELECT id FROM dokument WHERE TRIM(sdow)=@numer ORDER BY id LIMIT 1", new { numer = numer.Trim() });
 
     /// <summary>Czy istnieje dokument o podanym numerze.</summary>
     public bool NumerZajety(string numer) => IdDokumentu(numer) != 0;
@@ -131,8 +131,8 @@ public sealed class RachunkiRepo
     /// <summary>Rodzaje dokumentów sprzedaży z dokseth (bez zakupu i faktur zbiorczych).</summary>
     public List<RodzajDokumentu> RodzajeDokumentow()
     {
-        string warunek = rb.MaKolumne("dokseth", "zakup") ? " WHERE (zakup='0' OR zakup='' OR zakup IS NULL)" : "";
-        return rb.Zapytanie("SELECT * FROM dokseth" + warunek + " ORDER BY id").Rows.Cast<DataRow>()
+        string warunek = _baza.MaKolumne("dokseth", "zakup") ? " WHERE (zakup='0' OR zakup='' OR zakup IS NULL)" : "";
+        return _baza.Zapytanie("SELECT * FROM dokseth" + warunek + " ORDER BY id").Rows.Cast<DataRow>()
             .Select(r => new RodzajDokumentu
             {
                 Id = r.Long("id"), Nazwa = r.Str("nazwa").Trim(), Symbol = r.Str("symbol").Trim(), Numer = r.Long("numer"),
@@ -169,16 +169,16 @@ public sealed class RachunkiRepo
     {
         // Rodzaje ze wspólną numeracją zwiększają i czytają licznik wskazanego rodzaju – z jego symbolem i wzorem.
         long id = r.Id;
-        if (rb.MaKolumne("dokseth", "wspolne_id"))
+        if (_baza.MaKolumne("dokseth", "wspolne_id"))
         {
-            long wspolne = rb.SkalarLong("SELECT wspolne_id FROM dokseth WHERE id=@id", new { id });
+            long wspolne = _baza.SkalarLong("SELECT wspolne_id FROM dokseth WHERE id=@id", new { id });
             if (wspolne > 0) id = wspolne;
         }
         if (numerReczny is null)
-            rb.Wykonaj("UPDATE dokseth SET numer=numer+1 WHERE id=@id", new { id });
+            _baza.Wykonaj("UPDATE dokseth SET numer=numer+1 WHERE id=@id", new { id });
         else if (zapamietaj)
-            rb.Wykonaj("UPDATE dokseth SET numer=@numer WHERE id=@id", new { numer = numerReczny.Value, id });
-        DataTable t = rb.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
+            _baza.Wykonaj("UPDATE dokseth SET numer=@numer WHERE id=@id", new { numer = numerReczny.Value, id });
+        DataTable t = _baza.Zapytanie("SELECT * FROM dokseth WHERE id=@id", new { id });
         if (t.Rows.Count == 0) throw new InvalidOperationException($"Brak rodzaju dokumentu id={r.Id} w dokseth.");
         DataRow d = t.Rows[0];
         return FormatujNumer(d.Str("wzor").Trim(), numerReczny ?? d.Long("numer"), d.Str("symbol").Trim(), data);
@@ -206,10 +206,10 @@ public sealed class RachunkiRepo
         };
         foreach ((string kol, string litera) in new[] { ("bra", "A"), ("brb", "B"), ("brc", "C"), ("brd", "D"), ("bre", "E"), ("brf", "F"), ("br0", "0"), ("brz", "Z") })
             d[kol] = Br(litera);
-        long id = rb.Wstaw("dokument", d);
+        long id = _baza.Wstaw("dokument", d);
 
         foreach (PozycjaRachunku p in r.Pozycje)
-            rb.Wstaw("obroty", new Dictionary<string, object?>
+            _baza.Wstaw("obroty", new Dictionary<string, object?>
             {
                 ["idd"] = id, ["ind_typ"] = p.IndTyp, ["usluga"] = p.Nazwa, ["ilosc"] = p.Ilosc,
                 ["cena"] = p.Cena, ["upust"] = p.Upust, ["idt"] = p.UslugaId,
@@ -217,10 +217,10 @@ public sealed class RachunkiRepo
 
         List<long> oczekujace = r.Pozycje.SelectMany(p => p.Oczekujace).Distinct().ToList();
         if (oczekujace.Count > 0)
-            rb.Wykonaj("DELETE FROM uslczeka WHERE id IN (" + string.Join(",", oczekujace) + ")");
+            _baza.Wykonaj("DELETE FROM uslczeka WHERE id IN (" + string.Join(",", oczekujace) + ")");
         List<long> meldunki = r.Meldunki.Select(m => m.Id).Distinct().ToList();
         if (meldunki.Count > 0)
-            rb.Wykonaj("UPDATE rezerwacje SET idem=@id WHERE id IN (" + string.Join(",", meldunki) + ")", new { id });
+            _baza.Wykonaj("UPDATE rezerwacje SET idem=@id WHERE id IN (" + string.Join(",", meldunki) + ")", new { id });
 
         foreach (Platnosc p in r.Platnosci.Where(p => p.Kwota != 0))
             WystawDokumentKasowy(id, r.PlatnikId, p.Forma, p.Kwota, $"{(p.Kwota < 0 ? "Zwrot" : "Wpłata")} do {numer} z dnia {DateTime.Today:yyyy-MM-dd}", idPracownika, p.Numer);
@@ -240,11 +240,11 @@ public sealed class RachunkiRepo
         {
             // znak kwoty wybiera licznik: ujemna – KW (nkw), dodatnia – KP (nkp)
             string licznik = kwota < 0 ? "nkw" : "nkp";
-            rb.Wykonaj($"UPDATE stkasy SET {licznik}={licznik}+1");
-            nr = (kwota < 0 ? "KW" : "KP") + rb.SkalarLong($"SELECT {licznik} FROM stkasy LIMIT 1").ToString().PadLeft(6);
+            _baza.Wykonaj($"UPDATE stkasy SET {licznik}={licznik}+1");
+            nr = (kwota < 0 ? "KW" : "KP") + _baza.SkalarLong($"SELECT {licznik} FROM stkasy LIMIT 1").ToString().PadLeft(6);
         }
-        long nrrap = rb.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
-        long id = rb.Wstaw("raport", new Dictionary<string, object?>
+        long nrrap = _baza.SkalarLong("SELECT nrrap FROM stkasy LIMIT 1");
+        long id = _baza.Wstaw("raport", new Dictionary<string, object?>
         {
             ["dokument_id"] = dokumentId, ["kod"] = kod, ["nr"] = nr, ["data"] = DateTime.Today, ["kwota"] = kwota,
             ["rodzaj"] = forma, ["cynk"] = tresc, ["nrrap"] = nrrap, ["prac"] = idPracownika,
@@ -252,9 +252,9 @@ public sealed class RachunkiRepo
         if (forma == "G")
         {
             // pozycja = liczba wpisów gotówkowych raportu do tego włącznie
-            long pozycja = rb.SkalarLong("SELECT COUNT(*) FROM raport WHERE nrrap=@nrrap AND rodzaj='G' AND id<=@id", new { nrrap, id });
-            rb.Wykonaj("UPDATE raport SET nrpoz=@pozycja WHERE id=@id", new { pozycja, id });
-            rb.Wykonaj("UPDATE stkasy SET stkasy=stkasy+@kwota", new { kwota });
+            long pozycja = _baza.SkalarLong("SELECT COUNT(*) FROM raport WHERE nrrap=@nrrap AND rodzaj='G' AND id<=@id", new { nrrap, id });
+            _baza.Wykonaj("UPDATE raport SET nrpoz=@pozycja WHERE id=@id", new { pozycja, id });
+            _baza.Wykonaj("UPDATE stkasy SET stkasy=stkasy+@kwota", new { kwota });
         }
         return id;
     }

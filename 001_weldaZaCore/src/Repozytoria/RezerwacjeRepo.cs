@@ -9,8 +9,8 @@ namespace weldaZa.Core.Repozytoria;
 /// <summary>Rezerwacje i grupy rezerwacji.</summary>
 public sealed class RezerwacjeRepo
 {
-    private readonly Baza nh;
-    public RezerwacjeRepo(Baza baza) { nh = baza; }
+    private readonly Baza _baza;
+    public RezerwacjeRepo(Baza baza) { _baza = baza; }
 
     /// <summary>Rezerwacje przecinające zakres dat — do grafiku.</summary>
     public List<PozycjaGrafiku> DoGrafiku(DateTime od, DateTime @do)
@@ -18,7 +18,7 @@ public sealed class RezerwacjeRepo
         // A reservation of data D and ilosc_dni N is picked when D+N >= od and D <= do, so the
         // departure day itself counts: a stay from the 1st for 2 nights still appears on a
         // schedule starting the 3rd.
-        var lista = nh.Zapytanie(
+        var lista = _baza.Zapytanie(
             @"SELECT r.*, p.pokoj, g.kto, g.kto1, g.miasto, g.ulica, g.grupa, g.opis AS opisk,
                      TRIM(CONCAT(IFNULL(pl.kto,''),' ',IFNULL(pl.kto1,''))) AS platnikkto, pl.miasto AS platnikmiasto
               FROM rezerwacje r
@@ -42,11 +42,11 @@ public sealed class RezerwacjeRepo
         var idGrup = lista.Select(p => p.Rezerwacja.GrupaId).Where(i => i > 0).Distinct().ToList();
         // Group descriptions are read only when at least one row has a group and the rezgrup table
         // exists; older databases without it keep OpisGrupy unset.
-        if (idGrup.Count > 0 && nh.TabelaIstnieje("rezgrup"))
+        if (idGrup.Count > 0 && _baza.TabelaIstnieje("rezgrup"))
         {
             // The IN list is built from long values, so it holds only numbers; it is never empty
             // here because idGrup.Count is checked first.
-            var opisy = nh.Zapytanie($"SELECT id, opis FROM rezgrup WHERE id IN ({string.Join(",", idGrup)})")
+            var opisy = _baza.Zapytanie($"SELECT id, opis FROM rezgrup WHERE id IN ({string.Join(",", idGrup)})")
                 .Rows.Cast<System.Data.DataRow>().ToDictionary(r => r.Long("id"), r => r.Str("opis"));
             foreach (var p in lista)
                 if (opisy.TryGetValue(p.Rezerwacja.GrupaId, out var o)) p.OpisGrupy = o;
@@ -56,7 +56,7 @@ public sealed class RezerwacjeRepo
 
     public Rezerwacja? Pobierz(long id)
     {
-        var t = nh.Zapytanie("SELECT * FROM rezerwacje WHERE id=@id", new { id });
+        var t = _baza.Zapytanie("SELECT * FROM rezerwacje WHERE id=@id", new { id });
         // Any count other than exactly one row, including zero, yields null.
         return t.Rows.Count == 1 ? Mapuj(t.Rows[0]) : null;
     }
@@ -81,30 +81,30 @@ public sealed class RezerwacjeRepo
         };
         // Id 0 means a new record; the generated key is written back into r so a second call
         // updates instead of inserting again.
-        if (r.Id == 0) r.Id = nh.Wstaw("rezerwacje", d);
-        else nh.Aktualizuj("rezerwacje", r.Id, d);
+        if (r.Id == 0) r.Id = _baza.Wstaw("rezerwacje", d);
+        else _baza.Aktualizuj("rezerwacje", r.Id, d);
         return r.Id;
     }
 
-    public void Usun(long id) => nh.Wykonaj("DELETE FROM rezerwacje WHERE id=@id", new { id });
+    public void Usun(long id) => _baza.Wykonaj("DELETE FROM rezerwacje WHERE id=@id", new { id });
 
     /// <summary>Zmiana terminu (przeciągnięcie na grafiku).</summary>
     public void ZmienTermin(long id, long pokojId, DateTime data, int iloscDni, string godzina)
-        => nh.Wykonaj("UPDATE rezerwacje SET pokoj_id=@pokojId, data=@data, ilosc_dni=@iloscDni, godzina=@godzina WHERE id=@id",
+        => _baza.Wykonaj("UPDATE rezerwacje SET pokoj_id=@pokojId, data=@data, ilosc_dni=@iloscDni, godzina=@godzina WHERE id=@id",
             new { id, pokojId, data = data.Date, iloscDni, godzina });
 
     /// <summary>Zmiana samej liczby dób.</summary>
     public void ZmienIloscDni(long id, int iloscDni)
-        => nh.Wykonaj("UPDATE rezerwacje SET ilosc_dni=@iloscDni WHERE id=@id", new { id, iloscDni });
+        => _baza.Wykonaj("UPDATE rezerwacje SET ilosc_dni=@iloscDni WHERE id=@id", new { id, iloscDni });
 
     /// <summary>Duplikat rezerwacji; zwraca identyfikator nowego rekordu.</summary>
     public long Kopiuj(long id)
     {
         // kolumny jawnie bez id
-        var kolumny = nh.Kolumny("rezerwacje").Where(k => !k.Equals("id", StringComparison.OrdinalIgnoreCase))
+        var kolumny = _baza.Kolumny("rezerwacje").Where(k => !k.Equals("id", StringComparison.OrdinalIgnoreCase))
             .Select(k => $"`{k}`").ToList();
         var lista = string.Join(",", kolumny);
-        using var p = nh.Otworz();
+        using var p = _baza.Otworz();
         using (var skopiuj = p.CreateCommand())
         {
             // The id is interpolated straight into the SQL text; it is a long, so only digits and
@@ -123,14 +123,14 @@ public sealed class RezerwacjeRepo
 
     /// <summary>Liczba zameldowań na pokoju w zakresie dat, z pominięciem podanej rezerwacji.</summary>
     public int IloscZameldowanych(long pokojId, DateTime od, DateTime @do, long pomijajId)
-        => (int)nh.SkalarLong(
+        => (int)_baza.SkalarLong(
             @"SELECT COUNT(*) FROM rezerwacje WHERE pokoj_id=@pokojId AND rodzaj='Z'
               AND (TO_DAYS(data) + ilosc_dni - 1) >= TO_DAYS(@od) AND data <= @do AND id<>@pomijajId",
             new { pokojId, od = od.Date, @do = @do.Date, pomijajId });
 
     /// <summary>Rezerwacje zajmujące podany pokój w zadanym okresie — do wykrywania kolizji</summary>
     public List<PozycjaGrafiku> Kolizje(long pokojId, DateTime od, int dni, long pomijajId)
-        => nh.Zapytanie(
+        => _baza.Zapytanie(
             @"SELECT r.*, g.kto, g.kto1 FROM rezerwacje r LEFT JOIN slowodb g ON r.gosc_id=g.id
               WHERE r.pokoj_id=@pokojId AND r.id<>@pomijajId AND r.rodzaj IN ('R','Z')
                 AND TO_DAYS(r.data) < TO_DAYS(@od) + @dni
@@ -145,32 +145,32 @@ public sealed class RezerwacjeRepo
     public int IloscUslugOczekujacych(long pokojId)
     {
         // Databases without the uslczeka table report zero pending services.
-        if (!nh.TabelaIstnieje("uslczeka")) return 0;
-        return (int)nh.SkalarLong("SELECT COUNT(*) FROM uslczeka WHERE pokoj_id=@pokojId", new { pokojId });
+        if (!_baza.TabelaIstnieje("uslczeka")) return 0;
+        return (int)_baza.SkalarLong("SELECT COUNT(*) FROM uslczeka WHERE pokoj_id=@pokojId", new { pokojId });
     }
 
     /// <summary>Używane typy rezerwacji</summary>
     public List<string> TypyRezerwacji()
     {
         // Without the typrezerwacji column the list is empty rather than the query failing.
-        if (!nh.MaKolumne("rezerwacje", "typrezerwacji")) return [];
-        return nh.Zapytanie("SELECT DISTINCT typrezerwacji FROM rezerwacje WHERE typrezerwacji<>'' ORDER BY typrezerwacji")
+        if (!_baza.MaKolumne("rezerwacje", "typrezerwacji")) return [];
+        return _baza.Zapytanie("SELECT DISTINCT typrezerwacji FROM rezerwacje WHERE typrezerwacji<>'' ORDER BY typrezerwacji")
             .Rows.Cast<System.Data.DataRow>().Select(r => r.Str("typrezerwacji")).ToList();
     }
 
     /// <summary>Rezerwacje z tym samym przyjazdem (data, godzina) i płatnikiem</summary>
     public List<Rezerwacja> TegoSamegoPlatnika(Rezerwacja r)
-        => nh.Zapytanie("SELECT * FROM rezerwacje WHERE data=@data AND godzina=@godzina AND platnik_id=@platnik ORDER BY pokoj_id",
+        => _baza.Zapytanie("SELECT * FROM rezerwacje WHERE data=@data AND godzina=@godzina AND platnik_id=@platnik ORDER BY pokoj_id",
             new { data = r.Data.Date, godzina = r.Godzina, platnik = r.PlatnikId }).Rows.Cast<System.Data.DataRow>().Select(Mapuj).ToList();
 
     /// <summary>Rezerwacje danego pokoju rozpoczynające się w podanej dobie</summary>
     public List<Rezerwacja> PokojuOdDnia(long pokojId, DateTime data)
-        => nh.Zapytanie("SELECT * FROM rezerwacje WHERE pokoj_id=@pokojId AND data=@data",
+        => _baza.Zapytanie("SELECT * FROM rezerwacje WHERE pokoj_id=@pokojId AND data=@data",
             new { pokojId, data = data.Date }).Rows.Cast<System.Data.DataRow>().Select(Mapuj).ToList();
 
     /// <summary>Zapisuje datę i godzinę potwierdzenia rezerwacji</summary>
     public void UstawPotwierdzenie(long id, DateTime kiedy)
-        => nh.Wykonaj("UPDATE rezerwacje SET potwierdzdata=@d, potwierdzgodz=@g WHERE id=@id",
+        => _baza.Wykonaj("UPDATE rezerwacje SET potwierdzdata=@d, potwierdzgodz=@g WHERE id=@id",
             new { id, d = kiedy.Date, g = kiedy.ToString("HHmm") });
 
     /// <summary>Zmiana stanu (rodzaju) rezerwacji; opcjonalnie także znacznika zajętości</summary>
@@ -178,33 +178,33 @@ public sealed class RezerwacjeRepo
     {
         // The occupancy marker is written only when a value is given and the column exists;
         // otherwise only rodzaj changes.
-        if (zajety == null || !nh.MaKolumne("rezerwacje", "zajety"))
+        if (zajety == null || !_baza.MaKolumne("rezerwacje", "zajety"))
         {
-            nh.Wykonaj("UPDATE rezerwacje SET rodzaj=@rodzaj WHERE id=@id", new { id, rodzaj });
+            _baza.Wykonaj("UPDATE rezerwacje SET rodzaj=@rodzaj WHERE id=@id", new { id, rodzaj });
             return;
         }
-        nh.Wykonaj("UPDATE rezerwacje SET rodzaj=@rodzaj, zajety=@zajety WHERE id=@id", new { id, rodzaj, zajety });
+        _baza.Wykonaj("UPDATE rezerwacje SET rodzaj=@rodzaj, zajety=@zajety WHERE id=@id", new { id, rodzaj, zajety });
     }
 
     public void UstawZajety(long id, string zajety)
-        => nh.Wykonaj("UPDATE rezerwacje SET zajety=@zajety WHERE id=@id", new { id, zajety });
+        => _baza.Wykonaj("UPDATE rezerwacje SET zajety=@zajety WHERE id=@id", new { id, zajety });
 
     /// <summary>Czy baza ma kolumnę gwarancji rezerwacji</summary>
-    public bool ObslugujeGwarancje => nh.MaKolumne("rezerwacje", "gwarantowana");
+    public bool ObslugujeGwarancje => _baza.MaKolumne("rezerwacje", "gwarantowana");
 
     /// <summary>
     /// Flips gwarantowana between 1 and 0; any value other than 1, including NULL, becomes 1.
     /// </summary>
     public void PrzelaczGwarancje(long id)
-        => nh.Wykonaj("UPDATE rezerwacje SET gwarantowana=IF(gwarantowana=1,0,1) WHERE id=@id", new { id });
+        => _baza.Wykonaj("UPDATE rezerwacje SET gwarantowana=IF(gwarantowana=1,0,1) WHERE id=@id", new { id });
 
     /// <summary>Podpięcie dokumentu do rezerwacji</summary>
     public void PrzypiszDokument(long id, long idDokumentu)
-        => nh.Wykonaj("UPDATE rezerwacje SET idem=@idDokumentu WHERE id=@id", new { id, idDokumentu });
+        => _baza.Wykonaj("UPDATE rezerwacje SET idem=@idDokumentu WHERE id=@id", new { id, idDokumentu });
 
     /// <summary>Pokoje wolne w całym okresie; G i M zajmują jedną dobę, pozostałe rodzaje — ilosc_dni</summary>
     public HashSet<long> PokojeWolneWOkresie(DateTime od, int dni)
-        => nh.Zapytanie(
+        => _baza.Zapytanie(
             @"SELECT p.id FROM slpoko p
               WHERE p.xx19<>'1' AND NOT EXISTS
               (SELECT 1 FROM rezerwacje r WHERE r.pokoj_id=p.id
@@ -214,20 +214,20 @@ public sealed class RezerwacjeRepo
            .Rows.Cast<System.Data.DataRow>().Select(r => r.Long("id")).ToHashSet();
 
     /// <summary>Czy grupa o podanym numerze istnieje</summary>
-    public bool GrupaIstnieje(long idr) => ObslugujeGrupy && nh.SkalarLong("SELECT COUNT(*) FROM rezgrup WHERE id=@idr", new { idr }) > 0;
+    public bool GrupaIstnieje(long idr) => ObslugujeGrupy && _baza.SkalarLong("SELECT COUNT(*) FROM rezgrup WHERE id=@idr", new { idr }) > 0;
 
     /// <summary>Czy baza obsługuje grupy (tabela rezgrup i kolumna idr)</summary>
-    public bool ObslugujeGrupy => nh.TabelaIstnieje("rezgrup") && nh.MaKolumne("rezerwacje", "idr");
+    public bool ObslugujeGrupy => _baza.TabelaIstnieje("rezgrup") && _baza.MaKolumne("rezerwacje", "idr");
 
     /// <summary>Zakłada nową grupę i zwraca jej numer</summary>
     public long NowaGrupa(long platnikId, string opis, long idPracownika)
-        => nh.Wstaw("rezgrup", new Dictionary<string, object?>
+        => _baza.Wstaw("rezgrup", new Dictionary<string, object?>
         {
             ["idk"] = platnikId, ["opis"] = opis, ["data_zaloz"] = DateTime.Now, ["prac"] = idPracownika
         });
 
     public void UstawGrupe(long id, long idr)
-        => nh.Wykonaj("UPDATE rezerwacje SET idr=@idr WHERE id=@id", new { id, idr });
+        => _baza.Wykonaj("UPDATE rezerwacje SET idr=@idr WHERE id=@id", new { id, idr });
 
     /// <summary>Zwraca grupę rezerwacji; gdy jej nie ma, zakłada nową i przypisuje ją rezerwacji</summary>
     public long ZapewnijGrupe(Rezerwacja r, long idPracownika)
@@ -235,13 +235,13 @@ public sealed class RezerwacjeRepo
         // An existing group is returned as is; only a reservation without a group gets a new
         // rezgrup row with an empty description.
         if (r.GrupaId > 0) return r.GrupaId;
-        var grupa = nh.Wstaw("rezgrup", new Dictionary<string, object?>
+        var grupa = _baza.Wstaw("rezgrup", new Dictionary<string, object?>
         {
             ["idk"] = r.PlatnikId, ["opis"] = "", ["data_zaloz"] = DateTime.Now, ["prac"] = idPracownika
         });
         // The reservation row is updated before r.GrupaId is set, so the in-memory object matches
         // the database after success.
-        nh.Wykonaj("UPDATE rezerwacje SET idr=@idr WHERE id=@id", new { idr = grupa, r.Id });
+        _baza.Wykonaj("UPDATE rezerwacje SET idr=@idr WHERE id=@id", new { idr = grupa, r.Id });
         r.GrupaId = grupa;
         return grupa;
     }
@@ -249,7 +249,7 @@ public sealed class RezerwacjeRepo
     /// <summary>Podsumowanie grupy: opis, płatnik, pracownik i data założenia</summary>
     public (string opis, DateTime? zalozona, long prac, string platnik) Grupa(long idr)
     {
-        var t = nh.Zapytanie(
+        var t = _baza.Zapytanie(
             @"SELECT g.*, TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, k.miasto
               FROM rezgrup g LEFT JOIN slowodb k ON k.id=g.idk WHERE g.id=@idr", new { idr });
         // A missing group gives empty text, no date and zero employee instead of an exception.
@@ -261,7 +261,7 @@ public sealed class RezerwacjeRepo
 
     /// <summary>Rezerwacje należące do grupy, wg numeru pokoju</summary>
     public System.Data.DataTable RezerwacjeGrupy(long idr)
-        => nh.Zapytanie(
+        => _baza.Zapytanie(
             @"SELECT r.id, p.pokoj, r.rodzaj, r.data, r.ilosc_dni, r.idem,
                      TRIM(CONCAT(IFNULL(g.kto,''),' ',IFNULL(g.kto1,''))) AS gosc
               FROM rezerwacje r LEFT JOIN slpoko p ON p.id=r.pokoj_id
@@ -269,13 +269,13 @@ public sealed class RezerwacjeRepo
               WHERE r.idr=@idr ORDER BY p.pokoj", new { idr });
 
     public void ZapiszOpisGrupy(long idr, string opis)
-        => nh.Wykonaj("UPDATE rezgrup SET opis=@opis WHERE id=@idr", new { idr, opis });
+        => _baza.Wykonaj("UPDATE rezgrup SET opis=@opis WHERE id=@idr", new { idr, opis });
 
     /// <summary>Odłącza podane rezerwacje od ich grup</summary>
     public void UsunZGrupy(IEnumerable<long> idRezerwacji)
     {
         // Each reservation is updated by its own statement; an empty sequence does nothing.
-        foreach (var id in idRezerwacji) nh.Wykonaj("UPDATE rezerwacje SET idr=0 WHERE id=@id", new { id });
+        foreach (var id in idRezerwacji) _baza.Wykonaj("UPDATE rezerwacje SET idr=0 WHERE id=@id", new { id });
     }
 
     /// <summary>Płytka kopia rezerwacji (MemberwiseClone)</summary>
@@ -313,8 +313,8 @@ public sealed class RezerwacjeRepo
 /// <summary>Raporty — zestawienia rezerwacji dla zadanego dnia lub zakresu dat.</summary>
 public sealed class RaportyRepo
 {
-    private readonly Baza nh;
-    public RaportyRepo(Baza baza) { nh = baza; }
+    private readonly Baza _baza;
+    public RaportyRepo(Baza baza) { _baza = baza; }
 
     /// <summary>
     /// Departure is data plus ilosc_dni days: arrival on the 1st for 3 nights departs on the 4th.
@@ -329,19 +329,19 @@ public sealed class RaportyRepo
 
     /// <summary>Przyjazdy w zakresie dat</summary>
     public DataTable Przyjazdy(DateTime od, DateTime @do)
-        => nh.Zapytanie("SELECT " + Kolumny + Zrodlo + "WHERE r.data BETWEEN @od AND @do ORDER BY r.data, p.pokoj",
+        => _baza.Zapytanie("SELECT " + Kolumny + Zrodlo + "WHERE r.data BETWEEN @od AND @do ORDER BY r.data, p.pokoj",
             new { od = od.Date, @do = @do.Date });
 
     /// <summary>Wyjazdy w zakresie dat (rezerwacje R i Z)</summary>
     public DataTable Wyjazdy(DateTime od, DateTime @do)
-        => nh.Zapytanie("SELECT " + Kolumny + Zrodlo +
+        => _baza.Zapytanie("SELECT " + Kolumny + Zrodlo +
             "WHERE r.rodzaj IN ('R','Z') AND DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) BETWEEN @od AND @do " +
             "ORDER BY wyjazd, p.pokoj", new { od = od.Date, @do = @do.Date });
 
     /// <summary>W hotelu danego dnia — rezerwacje Z i M, bez wyjeżdżających tego dnia
     /// z przypisanym dokumentem</summary>
     public DataTable WHotelu(DateTime dzien)
-        => nh.Zapytanie("SELECT " + Kolumny + Zrodlo +
+        => _baza.Zapytanie("SELECT " + Kolumny + Zrodlo +
             "WHERE r.rodzaj IN ('Z','M') AND @d BETWEEN r.data AND DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) " +
             "AND NOT (@d = DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AND r.idem<>0) ORDER BY p.pokoj",
             new { d = dzien.Date });
@@ -353,7 +353,7 @@ public sealed class RaportyRepo
         // With takzeZarezerwowane the R and G kinds no longer make a room busy, but the rezerwacje
         // column still counts R bookings for that day.
         var zajete = takzeZarezerwowane ? "('Z','M')" : "('Z','M','R','G')";
-        return nh.Zapytanie(
+        return _baza.Zapytanie(
             @"SELECT p.id, p.pokoj, p.typpok, p.grupap, p.cena,
                      (SELECT COUNT(*) FROM rezerwacje r WHERE r.pokoj_id=p.id AND r.rodzaj='R'
                       AND @d >= r.data AND @d < DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY)) AS rezerwacje

@@ -25,20 +25,20 @@ public sealed class UslugaOczekujaca
 /// <summary>Dostęp do uslczeka. Usługa jest przypisana albo do gościa, albo do pokoju; przypisanie do gościa wymaga kolumny gosc.</summary>
 public sealed class UslugiOczekujaceRepo
 {
-    private readonly Baza mt;
+    private readonly Baza _baza;
     private const string Kolumny = "u.*, s.ind_typ AS symbol";
-    public UslugiOczekujaceRepo(Baza baza) => mt = baza;
+    public UslugiOczekujaceRepo(Baza baza) => _baza = baza;
 
     /// <summary>uslczeka istnieje w tej bazie – bez niej lista jest pusta.</summary>
-    public bool Dostepne => mt.TabelaIstnieje("uslczeka");
+    public bool Dostepne => _baza.TabelaIstnieje("uslczeka");
     /// <summary>Baza ma kolumnę gosc (jej brak = każda usługa jest na pokoju).</summary>
-    public bool NaGoscia => Dostepne && mt.MaKolumne("uslczeka", "gosc");
+    public bool NaGoscia => Dostepne && _baza.MaKolumne("uslczeka", "gosc");
 
     public List<UslugaOczekujaca> Lista(long pokojId, long goscId = 0)
     {
         if (!Dostepne) return [];
         var gdzie = goscId > 0 && NaGoscia ? "u.gosc=@goscId" : "u.pokoj_id=@pokojId";
-        return mt.Zapytanie($"SELECT {Kolumny} FROM uslczeka u LEFT JOIN slusl s ON s.id=u.usluga_id "
+        return _baza.Zapytanie($"SELECT {Kolumny} FROM uslczeka u LEFT JOIN slusl s ON s.id=u.usluga_id "
                 + $"WHERE {gdzie} ORDER BY u.data, u.id", new { pokojId, goscId }).Rows.Cast<DataRow>().Select(Mapuj).ToList();
     }
 
@@ -52,28 +52,28 @@ public sealed class UslugiOczekujaceRepo
             ["godzina"] = string.IsNullOrEmpty(u.Godzina) ? DateTime.Now.ToString("HH:mm") : u.Godzina, ["prac"] = u.Pracownik,
         };
         if (naGoscia) w["gosc"] = u.GoscId;
-        return mt.Wstaw("uslczeka", w);
+        return _baza.Wstaw("uslczeka", w);
     }
 
-    public void Popraw(UslugaOczekujaca u) => mt.Aktualizuj("uslczeka", u.Id, new Dictionary<string, object>
+    public void Popraw(UslugaOczekujaca u) => _baza.Aktualizuj("uslczeka", u.Id, new Dictionary<string, object>
     {
         ["usluga_id"] = u.UslugaId, ["nazwa"] = u.Nazwa, ["ilosc"] = u.Ilosc, ["cena"] = u.Cena, ["upust"] = u.Upust,
     });
 
     /// <summary>Płatnik najnowszego zakwaterowania pokoju (rodzaj Z/M) z datą nie późniejszą niż dziś.</summary>
-    public long PlatnikPokoju(long pokojId) => mt.SkalarLong(
+    public long PlatnikPokoju(long pokojId) => _baza.SkalarLong(
         "SELECT platnik_id FROM rezerwacje WHERE pokoj_id=@pokojId AND rodzaj IN ('Z','M') AND idem=0 AND data<=CURDATE() "
         + "ORDER BY data DESC, id DESC LIMIT 1", new { pokojId });
 
-    public void Usun(long id) => mt.Wykonaj("DELETE FROM uslczeka WHERE id=@id", new { id });
+    public void Usun(long id) => _baza.Wykonaj("DELETE FROM uslczeka WHERE id=@id", new { id });
 
     public void Przenies(IEnumerable<long> ids, long doPokoju, long doGoscia)
     {
         foreach (var id in ids)
         {
-            if (doGoscia > 0 && NaGoscia) mt.Wykonaj("UPDATE uslczeka SET pokoj_id=0, gosc=@doGoscia WHERE id=@id", new { id, doGoscia });
-            else if (NaGoscia) mt.Wykonaj("UPDATE uslczeka SET pokoj_id=@doPokoju, gosc=0 WHERE id=@id", new { id, doPokoju });
-            else mt.Wykonaj("UPDATE uslczeka SET pokoj_id=@doPokoju WHERE id=@id", new { id, doPokoju });
+            if (doGoscia > 0 && NaGoscia) _baza.Wykonaj("UPDATE uslczeka SET pokoj_id=0, gosc=@doGoscia WHERE id=@id", new { id, doGoscia });
+            else if (NaGoscia) _baza.Wykonaj("UPDATE uslczeka SET pokoj_id=@doPokoju, gosc=0 WHERE id=@id", new { id, doPokoju });
+            else _baza.Wykonaj("UPDATE uslczeka SET pokoj_id=@doPokoju WHERE id=@id", new { id, doPokoju });
         }
     }
 

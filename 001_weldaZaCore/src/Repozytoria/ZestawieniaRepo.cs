@@ -12,13 +12,13 @@ namespace weldaZa.Core.Repozytoria;
 /// </summary>
 public sealed class ZestawieniaRepo
 {
-    private readonly Baza nj;
+    private readonly Baza _baza;
 
     private const string Zagraniczny = "IFNULL(g.id_panstwa,0)>1";
     private const string WartoscPozycji = "ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2)";
     private const string Osoba = "TRIM(CONCAT(IFNULL({0}.kto,''),' ',IFNULL({0}.kto1,'')))";
 
-    public ZestawieniaRepo(Baza baza) => nj = baza;
+    public ZestawieniaRepo(Baza baza) => _baza = baza;
 
     /// <summary>
     /// Stawki VAT w kolejności wyświetlania — parą (kod, kolumna dokumentu).
@@ -49,7 +49,7 @@ public sealed class ZestawieniaRepo
 
         // filtr «faktura zbiorcza / jednostkowa» — tylko tam, gdzie struktura
         // ma kolumnę idf
-        if (f.FakturaZbiorcza != 0 && nj.MaKolumne("dokument", "idf"))
+        if (f.FakturaZbiorcza != 0 && _baza.MaKolumne("dokument", "idf"))
             warunki.Add(f.FakturaZbiorcza == 1 ? "d.idf=0" : "d.idf<>0");
 
         // All parameters are always supplied even when their condition was not added, so the
@@ -66,7 +66,7 @@ public sealed class ZestawieniaRepo
         for (var i = 0; i < f.Formy.Count; i++) p["f" + i] = f.Formy[i];
 
         // rodzaj z dokseth (symbol), kwota, zapłata, do zapłaty
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT d.id, d.data, d.czas, t.symbol AS typ, d.sdow, d.kod, " +
             "TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, " +
             "k.nip, k.miasto, d.spzaplaty, d.kwota, d.zaplata, " +
@@ -80,7 +80,7 @@ public sealed class ZestawieniaRepo
 
         // kwoty netto/VAT ze stawek; stawka nieznana w słowniku liczy się
         // jako 0%, a «Z» zawsze jako zwolniona
-        var st = new ParametryRepo(nj).StawkiVat();
+        var st = new ParametryRepo(_baza).StawkiVat();
         // The netto/VAT columns are added after the query, so they are empty until the loop below
         // fills every row.
         foreach (var kol in new[] { "netto", "vat" })
@@ -144,7 +144,7 @@ public sealed class ZestawieniaRepo
     public List<(string Opis, decimal Netto, decimal Vat, decimal Brutto)>
         SumyVat(DataTable sprzedaz)
     {
-        var st = new ParametryRepo(nj).StawkiVat();
+        var st = new ParametryRepo(_baza).StawkiVat();
         var wynik = new List<(string, decimal, decimal, decimal)>();
         foreach (var (kod, kol) in Stawki)
         {
@@ -175,14 +175,14 @@ public sealed class ZestawieniaRepo
         // Entries before the range are counted first, so numbering in the register continues from
         // the earlier total: with 120 earlier check-ins the first row of the range gets number
         // 121.
-        var przed = nj.SkalarLong(
+        var przed = _baza.SkalarLong(
             "SELECT COUNT(*) FROM rezerwacje WHERE rodzaj='Z' AND data<@od",
             new
             {
                 od = od.Date
             });
 
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT r.id, r.data AS przyjazd, " +
             "DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AS wyjazd, " +
             "r.ilosc_dni AS doby, p.pokoj, " +
@@ -235,7 +235,7 @@ public sealed class ZestawieniaRepo
         var doRoku = new DateTime(rok + 1, 1, 1);
         // The query picks stays that overlap the year at all, including ones that started in the
         // previous year, so their nights falling into January are still counted.
-        var rezerwacje = nj.Zapytanie(
+        var rezerwacje = _baza.Zapytanie(
             "SELECT r.data, r.ilosc_dni, r.pokoj_id, " +
             "IF(IFNULL(g.id_panstwa,0)>1,1,0) AS zagr " +
             "FROM rezerwacje r LEFT JOIN slowodb g ON g.id=r.gosc_id " +
@@ -311,7 +311,7 @@ public sealed class ZestawieniaRepo
     {
         var odRoku = new DateTime(rok, 1, 1);
         var doRoku = new DateTime(rok + 1, 1, 1);
-        var rezerwacje = nj.Zapytanie(
+        var rezerwacje = _baza.Zapytanie(
             "SELECT r.data, r.ilosc_dni, " +
             "IF(IFNULL(g.panstwo,'')='', '(nie podano)', g.panstwo) AS panstwo " +
             "FROM rezerwacje r LEFT JOIN slowodb g ON g.id=r.gosc_id " +
@@ -380,7 +380,7 @@ public sealed class ZestawieniaRepo
         if (f.PlatnikDo > 0) warunki.Add("d.kod<=@pDo");
         if (!string.IsNullOrEmpty(f.GodzinaOd)) warunki.Add("d.czas>=@gOd");
         if (!string.IsNullOrEmpty(f.GodzinaDo)) warunki.Add("d.czas<=@gDo");
-        if (f.FakturaZbiorcza != 0 && nj.MaKolumne("dokument", "idf"))
+        if (f.FakturaZbiorcza != 0 && _baza.MaKolumne("dokument", "idf"))
             warunki.Add(f.FakturaZbiorcza == 1 ? "d.idf=0" : "d.idf<>0");
         // The parameters are written into the caller's dictionary, which must be the same one
         // passed to the query using the returned condition.
@@ -413,7 +413,7 @@ public sealed class ZestawieniaRepo
     public DataTable SprzedazUslug(FiltrSprzedazy f)
     {
         var p = new Dictionary<string, object?>();
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT o.ind_typ, MAX(o.usluga) AS usluga, IFNULL(s.vat,'A') AS stawka, " +
             "SUM(o.ilosc) AS ilosc, SUM(ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2)) AS brutto " +
             "FROM dokument d JOIN obroty o ON o.idd=d.id " +
@@ -431,7 +431,7 @@ public sealed class ZestawieniaRepo
     public DataTable SprzedazGrup(FiltrSprzedazy f)
     {
         var p = new Dictionary<string, object?>();
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT IFNULL(s.grupa,'') AS grupa, IFNULL(s.vat,'A') AS stawka, " +
             "SUM(o.ilosc) AS ilosc, SUM(ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2)) AS brutto " +
             "FROM dokument d JOIN obroty o ON o.idd=d.id " +
@@ -459,7 +459,7 @@ public sealed class ZestawieniaRepo
             p["gr1"] = (grupaOd ?? "").Trim();
             p["gr2"] = string.IsNullOrWhiteSpace(grupaDo) ? "zzzz" : grupaDo.Trim();
         }
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT d.id, d.data, d.czas, d.sdow, d.spzaplaty, d.kwota, d.zaplata, d.kod, " +
             "TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, k.miasto, " +
             "o.ind_typ, o.usluga, IFNULL(s.grupa,'') AS grupa, o.ilosc, o.cena, o.upust, " +
@@ -478,7 +478,7 @@ public sealed class ZestawieniaRepo
     /// </summary>
     private void DodajNettoVat(DataTable dt)
     {
-        var st = new ParametryRepo(nj).StawkiVat();
+        var st = new ParametryRepo(_baza).StawkiVat();
         dt.Columns.Add("netto", typeof(decimal));
         dt.Columns.Add("vat", typeof(decimal));
         dt.Columns.Add("stawka_proc", typeof(string));
@@ -507,7 +507,7 @@ public sealed class ZestawieniaRepo
         IDictionary<string, string> nazwyForm)
     {
         var p = new Dictionary<string, object?>();
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT d.data, d.spzaplaty, SUM(d.kwota) AS kwota, COUNT(*) AS ile " +
             "FROM dokument d WHERE " + WarunekDokumentow(f, p) +
             " GROUP BY d.data, d.spzaplaty ORDER BY d.data", p);
@@ -557,7 +557,7 @@ public sealed class ZestawieniaRepo
     public DataTable Zaplaty(FiltrSprzedazy f)
     {
         var p = new Dictionary<string, object?>();
-        var maRaporty = nj.TabelaIstnieje("raport");
+        var maRaporty = _baza.TabelaIstnieje("raport");
         // Without the cash report table the same columns are returned with blank values, so the
         // result has one shape either way.
         var sql =
@@ -569,7 +569,7 @@ public sealed class ZestawieniaRepo
             "FROM dokument d LEFT JOIN slowodb k ON k.id=d.kod " +
             (maRaporty ? "LEFT JOIN raport r ON r.dokument_id=d.id " : "") +
             "WHERE " + WarunekDokumentow(f, p) + " ORDER BY d.data, d.id" + (maRaporty ? ", r.id" : "");
-        return nj.Zapytanie(sql, p);
+        return _baza.Zapytanie(sql, p);
     }
 
     /// <summary>
@@ -577,7 +577,7 @@ public sealed class ZestawieniaRepo
     /// zapłata — wszystkie formy prócz gotówki albo jedna wskazana forma.
     /// </summary>
     public DataTable Nierozliczone(DateTime od, DateTime @do, string? forma = null) =>
-        nj.Zapytanie(
+        _baza.Zapytanie(
             "SELECT d.id, d.data, d.sdow, d.termin, d.spzaplaty, d.kwota, d.zaplata, d.kwota-d.zaplata AS dozaplaty, " +
             "d.kod, TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, k.miasto, k.telefon, " +
             "DATEDIFF(CURDATE(), d.termin) AS dni_po_terminie " +
@@ -599,7 +599,7 @@ public sealed class ZestawieniaRepo
     /// </summary>
     public DataTable RuchPokoi(DateTime dzien)
     {
-        return nj.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT p.id AS pokoj_id, p.pokoj, p.typpok, p.grupap, " +
             "CASE WHEN p.xx13='1' THEN 'tak' ELSE 'nie' END AS posprzatany, " +
             "r.id, r.rodzaj, r.data AS przyjazd, " +
@@ -633,7 +633,7 @@ public sealed class ZestawieniaRepo
         var warunek = posprzatane == true ? " AND p.xx13='1'"
             : posprzatane == false ? " AND IFNULL(p.xx13,'')<>'1'"
             : "";
-        return nj.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT p.id, p.budynek, p.pietro, p.pokoj, p.typpok, p.grupap, p.innedane, " +
             "CASE WHEN p.xx13='1' THEN 'posprzątany' ELSE 'do sprzątania' END AS stan, " +
             "(SELECT GROUP_CONCAT(DISTINCT r.rodzaj) FROM rezerwacje r " +
@@ -654,7 +654,7 @@ public sealed class ZestawieniaRepo
     public DataTable PokojeNiezaplacone(DateTime od, DateTime @do,
         bool tylkoZFaktura = false, bool tylkoGotowka = false)
     {
-        return nj.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT r.id, p.pokoj, r.data AS przyjazd, " +
             "DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AS wyjazd, r.ilosc_dni AS doby, r.cena, " +
             string.Format(Osoba, "g") + " AS gosc, " +
@@ -687,11 +687,11 @@ public sealed class ZestawieniaRepo
         var spraw = "r.data BETWEEN @od AND @do";
         // The domestic/foreign filter applies only when the country column exists; domestic
         // includes guests with no country set.
-        if (kraj != 0 && nj.MaKolumne("slowodb", "id_panstwa"))
+        if (kraj != 0 && _baza.MaKolumne("slowodb", "id_panstwa"))
             spraw += kraj == 1 ? " AND IFNULL(g.id_panstwa,1)<=1" : " AND g.id_panstwa>1";
         if (!string.IsNullOrEmpty(rodzaj)) spraw += " AND r.rodzaj=@rodzaj";
         if (!string.IsNullOrWhiteSpace(grupa)) spraw += " AND g.grupa=@grupa";
-        return nj.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT r.id, p.pokoj, r.rodzaj, r.data AS przyjazd, " +
             "DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AS wyjazd, r.ilosc_dni AS doby, r.cena, " +
             string.Format(Osoba, "g") + " AS gosc, g.miasto, g.grupa, g.panstwo, g.dowod, g.miejsceu, " +
@@ -718,7 +718,7 @@ public sealed class ZestawieniaRepo
     {
         var kogo = jakoGosc ? "r.gosc_id" : "r.platnik_id";
         var druga = jakoGosc ? "r.platnik_id" : "r.gosc_id";
-        return nj.Zapytanie(
+        return _baza.Zapytanie(
             "SELECT r.id, p.pokoj, r.rodzaj, r.data AS przyjazd, " +
             "DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AS wyjazd, r.ilosc_dni AS doby, r.cena, " +
             "TRIM(CONCAT(IFNULL(o.kto,''),' ',IFNULL(o.kto1,''))) AS osoba, " +
@@ -743,7 +743,7 @@ public sealed class ZestawieniaRepo
     /// </summary>
     public DataTable UslugiOczekujace(DateTime od, DateTime @do)
     {
-        var dt = nj.Zapytanie(
+        var dt = _baza.Zapytanie(
             "SELECT 'pobyt' AS pozycja, r.id, p.pokoj, r.data, CAST(r.ilosc_dni AS DECIMAL(10,3)) AS ilosc, r.cena, p.cena AS cena0, p.cena1, p.cena2, " +
             "CONCAT('Pobyt do ', DATE_FORMAT(DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY),'%Y-%m-%d')) AS nazwa, " +
             "TRIM(CONCAT(IFNULL(g.kto,''),' ',IFNULL(g.kto1,''))) AS gosc, TRIM(CONCAT(IFNULL(pl.kto,''),' ',IFNULL(pl.kto1,''))) AS platnik " +
@@ -770,10 +770,10 @@ public sealed class ZestawieniaRepo
             w["wartosc"] = Math.Round(ciena * w.Dec("ilosc"), 2);
         }
 
-        if (nj.TabelaIstnieje("uslczeka"))
+        if (_baza.TabelaIstnieje("uslczeka"))
         {
-            var maGoscCol = nj.MaKolumne("uslczeka", "gosc");
-            var uslugi = nj.Zapytanie(
+            var maGoscCol = _baza.MaKolumne("uslczeka", "gosc");
+            var uslugi = _baza.Zapytanie(
                 "SELECT u.id, p.pokoj, u.data, u.ilosc, u.cena, u.upust, u.nazwa, " + (maGoscCol ? string.Format(Osoba, "g") : "''") + " AS gosc " +
                 "FROM uslczeka u LEFT JOIN slpoko p ON p.id=u.pokoj_id " + (maGoscCol ? "LEFT JOIN slowodb g ON g.id=u.gosc " : "") +
                 "WHERE u.data BETWEEN @od AND @do ORDER BY p.pokoj, u.data",
@@ -821,9 +821,9 @@ public sealed class ZestawieniaRepo
     /// </summary>
     public DataTable Oblozenie(DateTime od, DateTime @do)
     {
-        var wPokoju = nj.SkalarLong(
+        var wPokoju = _baza.SkalarLong(
             "SELECT COUNT(*) FROM slpoko WHERE IFNULL(xx19,'')<>'1'");
-        var pobyty = nj.Zapytanie(
+        var pobyty = _baza.Zapytanie(
             "SELECT r.pokoj_id, r.data, r.ilosc_dni, r.rodzaj " +
             "FROM rezerwacje r JOIN slpoko p ON p.id=r.pokoj_id " +
             "WHERE IFNULL(p.xx19,'')<>'1' AND r.rodzaj IN ('Z','M','R','G') " +
@@ -889,9 +889,9 @@ public sealed class ZestawieniaRepo
         dt.Columns.Add("dzien", typeof(string));
         dt.Columns.Add("sniadan", typeof(int));
         dt.Columns.Add("pokoje", typeof(string));
-        if (!nj.MaKolumne("rezerwacje", "sniadanie")) return dt;
+        if (!_baza.MaKolumne("rezerwacje", "sniadanie")) return dt;
 
-        var pobyty = nj.Zapytanie(
+        var pobyty = _baza.Zapytanie(
             "SELECT r.data, r.ilosc_dni, p.pokoj FROM rezerwacje r " +
             "LEFT JOIN slpoko p ON p.id=r.pokoj_id " +
             "WHERE r.sniadanie=1 AND r.rodzaj IN ('Z','M','R','G') " +
