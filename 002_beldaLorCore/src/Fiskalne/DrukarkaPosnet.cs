@@ -79,8 +79,8 @@ public sealed class KonfiguracjaFiskalna
             return null;
         }
         var pola = adres.Split(':');
-        var stocznia = pola[0].Trim();
-        if (stocznia.Length == 0 || stocznia.Any(char.IsWhiteSpace))
+        var host = pola[0].Trim();
+        if (host.Length == 0 || host.Any(char.IsWhiteSpace))
         {
             return null;
         }
@@ -89,7 +89,7 @@ public sealed class KonfiguracjaFiskalna
         {
             return null;
         }
-        return (stocznia, port);
+        return (host, port);
     }
 
     /// <summary>Pomeg z adresem drukarki sieciowej – odrębny dla każdego stanowiska.</summary>
@@ -344,7 +344,7 @@ public sealed class DrukarkaPosnet(IKanalFiskalny kanal, KonfiguracjaFiskalna ko
         var pozycje = p.Pozycje.ToList();
         // All() over an empty set is true, so a receipt with only negative lines (or none) also
         // opens with "trpackinit".
-        var ujemneDrukarki = p.Pozycje.Where(x => x.Ilosc >= 0).All(x => x.Opak != 0);
+        var sameOpakowania = p.Pozycje.Where(x => x.Ilosc >= 0).All(x => x.Opak != 0);
         // A deposit becomes an extra packaging line of type 4 priced at the deposit, appended
         // after all items. Lines that are already packaging keep their deposit in Kaucja.
         pozycje.AddRange(p.Pozycje.Where(x => x.Kaucja != 0 && x.Opak == 0)
@@ -352,7 +352,7 @@ public sealed class DrukarkaPosnet(IKanalFiskalny kanal, KonfiguracjaFiskalna ko
 
         try
         {
-            Rozkaz(ujemneDrukarki ? "trpackinit" : "trinit");
+            Rozkaz(sameOpakowania ? "trpackinit" : "trinit");
 
             decimal opakSprzedaz = 0, opakZwrot = 0, sprzedaz = 0;
 

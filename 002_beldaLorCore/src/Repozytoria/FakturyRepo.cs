@@ -208,7 +208,7 @@ public sealed class FakturyRepo
             // The number is taken inside the transaction, so a failed insert does not consume a
             // number from the document type's sequence.
             var numer2 = numer.Trim().Length > 0 ? numer.Trim() : _roz.ZwiekszNumer(typ, filia, data);
-            var liczba = _bd.Wstaw("faktury", new Dictionary<string, object?>
+            var idFaktury = _bd.Wstaw("faktury", new Dictionary<string, object?>
             {
                 ["nrprac"] = prac.ToString(), ["data"] = data.Date, ["termin"] = termin.Date,
                 ["kod"] = idSlowodb, ["dokument"] = numer2,
@@ -218,9 +218,9 @@ public sealed class FakturyRepo
             // The id list is rebuilt rather than reusing w, since the added __idf parameter would
             // otherwise end up in the parameters of the earlier netto query's condition.
             var wp = new WarunekSql().W("id", p.Dokumenty);
-            wp.Parametry["__idf"] = liczba;
+            wp.Parametry["__idf"] = idFaktury;
             _bd.Wykonaj("UPDATE dokument SET idf=@__idf WHERE " + wp.Sql, wp.Parametry);
-            return liczba;
+            return idFaktury;
         });
     }
 

@@ -36,8 +36,8 @@ public sealed class NarzedziaRepo
         string P(string kol) => baza.MaKolumne("slpotraw", kol) ? "sp." + kol : "NULL AS " + kol;
         var stawki = parametry.StawkiVat();
 
-        var lp = new List<string>(naglowek) { "", "KALKULACJA POTRAWY" + $"   wydruk {DateTime.Now:yyyy-MM-dd HH:mm}", "" };
-        if (ind.Count == 0) return lp;
+        var linie = new List<string>(naglowek) { "", "KALKULACJA POTRAWY" + $"   wydruk {DateTime.Now:yyyy-MM-dd HH:mm}", "" };
+        if (ind.Count == 0) return linie;
 
         var w = new WarunekSql().W("sp.ind_typ", ind);
         var wiersze = baza.Zapytanie(
@@ -51,11 +51,11 @@ public sealed class NarzedziaRepo
         foreach (var grupa in wiersze.Rows.Cast<DataRow>().GroupBy(r => r.Str("ind_typ").Trim()))
         {
             var p0 = grupa.First();
-            lp.Add(sepa);
-            lp.Add(grupa.Key + "  " + p0.Str("potrawa").Trim());
-            lp.Add($"Ważna od: {Dt(p0["datawazod"])}   do: {Dt(p0["datawaz"])}   wydajność: {p0.Dec("wydaj"):0.###}   gramatura: {p0.Dec("gram"):0.###} {p0.Str("jm").Trim()}   VAT: {stawki.Opis(SumyPZ.Litera(p0.Str("vat")))}");
-            lp.Add($"Cena det. brutto: {Dk(p0.Dec("cena"))}   gastronomiczna: {Dk(p0.Dec("cenagas"))}   happy hour: {Dk(p0.Dec("cenahh"))}   dodatkowa: {Dk(p0.Dec("cenad"))}   zniżkowa: {Dk(p0.Dec("cena2"))}");
-            lp.Add($"{"Lp",3} {"Indeks",-6} {"Nazwa surowca",-26} {"J.m.",-4} {"Zużycie",10} {"Cena zak.",10} {"Wart. netto",11} {"Cena gastr.",11} {"Wart. gastr.",12}");
+            linie.Add(sepa);
+            linie.Add(grupa.Key + "  " + p0.Str("potrawa").Trim());
+            linie.Add($"Ważna od: {Dt(p0["datawazod"])}   do: {Dt(p0["datawaz"])}   wydajność: {p0.Dec("wydaj"):0.###}   gramatura: {p0.Dec("gram"):0.###} {p0.Str("jm").Trim()}   VAT: {stawki.Opis(SumyPZ.Litera(p0.Str("vat")))}");
+            linie.Add($"Cena det. brutto: {Dk(p0.Dec("cena"))}   gastronomiczna: {Dk(p0.Dec("cenagas"))}   happy hour: {Dk(p0.Dec("cenahh"))}   dodatkowa: {Dk(p0.Dec("cenad"))}   zniżkowa: {Dk(p0.Dec("cena2"))}");
+            linie.Add($"{"Lp",3} {"Indeks",-6} {"Nazwa surowca",-26} {"J.m.",-4} {"Zużycie",10} {"Cena zak.",10} {"Wart. netto",11} {"Cena gastr.",11} {"Wart. gastr.",12}");
             var lp0 = 0;
             decimal zn = 0, zg = 0;
             foreach (var r in grupa)
@@ -63,15 +63,15 @@ public sealed class NarzedziaRepo
                 var sur = r.Str("surowiec").Trim(); if (sur.Length > 26) sur = sur[..26];
                 var zuz = r.Dec("zuzycie");
                 zn += r.Dec("cenazaks") * zuz; zg += r.Dec("cenagass") * zuz;
-                lp.Add($"{++lp0,3} {r.Str("ind_mat").Trim(),-6} {sur,-26} {r.Str("jms").Trim(),-4} {zuz.ToString("0.####", pl),10} " +
+                linie.Add($"{++lp0,3} {r.Str("ind_mat").Trim(),-6} {sur,-26} {r.Str("jms").Trim(),-4} {zuz.ToString("0.####", pl),10} " +
                        $"{Dk(r.Dec("cenazaks")),10} {Dk(r.Dec("cenazaks") * zuz),11} {Dk(r.Dec("cenagass")),11} {Dk(r.Dec("cenagass") * zuz),12}");
             }
             var wyd = p0.Dec("wydaj");
-            lp.Add($"{"Razem na wydajność:",-64} {Dk(zn),11} {"",11} {Dk(zg),12}");
-            lp.Add($"{"Razem na porcję:",-64} {Dk(wyd == 0 ? 0 : zn / wyd * p0.Dec("gram")),11} {"",11} {Dk(wyd == 0 ? 0 : zg / wyd * p0.Dec("gram")),12}");
-            lp.Add("");
+            linie.Add($"{"Razem na wydajność:",-64} {Dk(zn),11} {"",11} {Dk(zg),12}");
+            linie.Add($"{"Razem na porcję:",-64} {Dk(wyd == 0 ? 0 : zn / wyd * p0.Dec("gram")),11} {"",11} {Dk(wyd == 0 ? 0 : zg / wyd * p0.Dec("gram")),12}");
+            linie.Add("");
         }
-        return lp;
+        return linie;
     }
 
     // ---- rozmieszczenie klawiszy potraw -------------------------------
@@ -198,9 +198,9 @@ public sealed class NarzedziaRepo
                       "d.id AS did, d.bra, d.brb, d.brc, d.brd, d.bre, d.brf, d.brz, d.br0, d.kwota AS dkwota, d.wargas " +
                       "FROM obroty o JOIN slpotraw s ON s.ind_typ=o.ind_typ LEFT JOIN dokument d ON d.id=o.idd " +
                       "WHERE o.idd>0 AND (d.id IS NULL OR d.data BETWEEN @od AND @do) GROUP BY o.idd";
-            var zwal = baza.Zapytanie(sql, okres);
+            var dokumenty = baza.Zapytanie(sql, okres);
             var suma = 0; var poprawione = 0;
-            foreach (DataRow r in zwal.Rows)
+            foreach (DataRow r in dokumenty.Rows)
             {
                 if (r["did"] is DBNull)
                 {
@@ -228,7 +228,7 @@ public sealed class NarzedziaRepo
                     suma++;
                     log.Add($"Błędnie podsumowany dokument: {r.Long("idd")} # " + string.Join(", ",
                         new[] { ("bra", "va"), ("brb", "vb"), ("brc", "vc"), ("brd", "vd"), ("bre", "ve"), ("brf", "vf"), ("br0", "v0"), ("brz", "vz"), ("dkwota", "kwota") }
-                            .Select(X => Podbij(X.Item1).ToString("N2", pl) + "/" + Podbij(X.Item2).ToString("N2", pl))
+                            .Select(x => Podbij(x.Item1).ToString("N2", pl) + "/" + Podbij(x.Item2).ToString("N2", pl))
                         ) + ", wargas " + Podbij("wargas").ToString("N2", pl) + "/" + Podbij("kwota1").ToString("N2", pl));
                     if (zapisz)
                     {

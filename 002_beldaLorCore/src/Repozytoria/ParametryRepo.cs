@@ -60,8 +60,8 @@ public sealed class ParametryRepo
         {
             // The hundreds digit picks the main item, e.g. 1305 → 3 → item 1003. Options 1900–1999
             // give 9 and never find a main item.
-            var pad = r.pomeg / 100 % 10;
-            var pozycja = menu.FirstOrDefault(x => x.Numer == pad);
+            var nrPozycji = r.pomeg / 100 % 10;
+            var pozycja = menu.FirstOrDefault(x => x.Numer == nrPozycji);
             // Options whose main item is missing, and options with blank text, are skipped.
             if (pozycja == null || r.tresc.Trim().Length == 0) continue;
             pozycja.Opcje.Add(new OpcjaMenu

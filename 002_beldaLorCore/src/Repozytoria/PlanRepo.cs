@@ -239,7 +239,7 @@ public sealed class PlanRepo
 
         var ilosci = new Dictionary<string, decimal>();
 
-        void Dodaj(string af, decimal il) => ilosci[af] = ilosci.GetValueOrDefault(af) + il;
+        void Dodaj(string indPotrawy, decimal il) => ilosci[indPotrawy] = ilosci.GetValueOrDefault(indPotrawy) + il;
 
         foreach (PozycjaPlanu p in poz)
         {
@@ -279,27 +279,27 @@ public sealed class PlanRepo
         // row met.
         foreach (DataRow n in this.raporty.NormyZuzycia().Rows)
         {
-            string af = n.Str("ind_typ").Trim();
-            string am = n.Str("ind_mat").Trim();
+            string indPotrawy = n.Str("ind_typ").Trim();
+            string indSurowca = n.Str("ind_mat").Trim();
 
             // Norm rows with no material index, or for dishes not on the plan, are skipped; dishes
             // without any norm produce no row.
-            if (am.Length == 0 || !ilosci.TryGetValue(af, out decimal il))
+            if (indSurowca.Length == 0 || !ilosci.TryGetValue(indPotrawy, out decimal il))
             {
                 continue;
             }
 
-            if (!wZuzyciu.TryGetValue(am, out DataRow? w))
+            if (!wZuzyciu.TryGetValue(indSurowca, out DataRow? w))
             {
                 w = wyniki.NewRow();
-                w["ind_mat"] = am;
+                w["ind_mat"] = indSurowca;
                 w["nazwasur"] = n.Str("nazwasur").Trim();
                 w["jm"] = n.Str("jm").Trim();
                 w["cenazak"] = n.Dec("cenazak");
                 w["cenagas"] = n.Dec("cenagas");
                 w["rozch"] = 0m;
                 wyniki.Rows.Add(w);
-                wZuzyciu[am] = w;
+                wZuzyciu[indSurowca] = w;
             }
 
             w["rozch"] = w.Dec("rozch") + (il * n.Dec("zuzjedn"));

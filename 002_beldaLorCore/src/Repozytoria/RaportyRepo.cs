@@ -669,27 +669,27 @@ public sealed class RaportyRepo
         dt.Columns.Add("rozch", typeof(decimal));
         dt.Columns.Add("wartosc_zak", typeof(decimal));
         dt.Columns.Add("wartosc_gas", typeof(decimal));
-        var blokady = new Dictionary<string, DataRow>();
+        var wiersze = new Dictionary<string, DataRow>();
         foreach (DataRow r in normy.Rows)
         {
             string typ = r.Str("ind_typ").Trim();
             if (!sprzedaz.TryGetValue(typ, out decimal ilosc)) continue;
             string mat = r.Str("ind_mat").Trim();
             if (mat.Length == 0) continue;
-            if (!blokady.TryGetValue(mat, out DataRow blokada))
+            if (!wiersze.TryGetValue(mat, out DataRow wiersz))
             {
-                blokada = dt.NewRow();
-                blokada["ind_mat"] = mat;
-                blokada["nazwasur"] = r.Str("nazwasur");
-                blokada["jm"] = r.Str("jm");
-                blokada["vat"] = r.Str("vat");
-                blokada["cenazak"] = r.Dec("cenazak");
-                blokada["cenagas"] = r.Dec("cenagas");
-                blokada["rozch"] = 0m;
-                dt.Rows.Add(blokada);
-                blokady[mat] = blokada;
+                wiersz = dt.NewRow();
+                wiersz["ind_mat"] = mat;
+                wiersz["nazwasur"] = r.Str("nazwasur");
+                wiersz["jm"] = r.Str("jm");
+                wiersz["vat"] = r.Str("vat");
+                wiersz["cenazak"] = r.Dec("cenazak");
+                wiersz["cenagas"] = r.Dec("cenagas");
+                wiersz["rozch"] = 0m;
+                dt.Rows.Add(wiersz);
+                wiersze[mat] = wiersz;
             }
-            blokada["rozch"] = blokada.Dec("rozch") + ilosc * r.Dec("zuzjedn");
+            wiersz["rozch"] = wiersz.Dec("rozch") + ilosc * r.Dec("zuzjedn");
         }
         foreach (DataRow r in dt.Rows)
         {

@@ -354,9 +354,9 @@ public sealed class ZakupyRepo
         // When the document type has wyd1grup = 1, lines with the same index and price are merged
         // on the printout with their quantities summed; name, unit, VAT and warehouse come from
         // the first line.
-        bool dt_ = rodzaj.Rows.Count > 0 && rodzaj.Columns.Contains("wyd1grup") && rodzaj.Rows[0].Long("wyd1grup") == 1;
+        bool grupuj = rodzaj.Rows.Count > 0 && rodzaj.Columns.Contains("wyd1grup") && rodzaj.Rows[0].Long("wyd1grup") == 1;
         var pozycje = PozycjeDokumentu(id).Rows.Cast<DataRow>().ToList();
-        var grupy = !dt_
+        var grupy = !grupuj
             ? pozycje.Select(p => (Ind: p.Str("ind_typ").Trim(), Nazwa: p.Str("usluga").Trim(), Jm: p.Str("jm").Trim(), Ilosc: p.Dec("ilosc"), Cena: p.Dec("cena"), Vat: p.Str("vat").Trim(), Mag: p.Str("magazyn").Trim())).ToList()
             : pozycje.GroupBy(p => (Ind: p.Str("ind_typ").Trim(), Cena: p.Dec("cena")))
                 .Select(g => (Ind: g.Key.Ind, Nazwa: g.First().Str("usluga").Trim(), Jm: g.First().Str("jm").Trim(), Ilosc: g.Sum(x => x.Dec("ilosc")), Cena: g.Key.Cena, Vat: g.First().Str("vat").Trim(), Mag: g.First().Str("magazyn").Trim())).ToList();

@@ -234,12 +234,12 @@ public sealed class SalaRepo
         // Both orders are read fresh, because another station may have deleted one of them in the
         // meantime.
         if (Pobierz(doZamowienia) == null || Pobierz(zZamowienia) == null) throw new InvalidOperationException("Zamówienie zostało usunięte na innym stanowisku.");
-        int przenieserst = IlePozycji(zZamowienia);
+        int ilePozycji = IlePozycji(zZamowienia);
         // Items are moved first. The header counter is raised by the count read before the move,
         // and only then is the source header deleted. This way no item is left pointing at a
         // deleted order.
         _baza.Wykonaj("UPDATE zamowie1 SET idz=@do WHERE idz=@z", new { @do = doZamowienia, z = zZamowienia });
-        _baza.Wykonaj("UPDATE zamowie SET poz=poz+@ile, datao=@t WHERE id=@do", new { ile = przenieserst, t = DateTime.Now, @do = doZamowienia });
+        _baza.Wykonaj("UPDATE zamowie SET poz=poz+@ile, datao=@t WHERE id=@do", new { ile = ilePozycji, t = DateTime.Now, @do = doZamowienia });
         _baza.Wykonaj("DELETE FROM zamowie WHERE id=@z", new { z = zZamowienia });
     }
 
@@ -366,10 +366,10 @@ public sealed class SalaRepo
     {
         // Columns missing from this database are filled with constants, so callers always get the
         // same column set.
-        string kauk = _baza.MaKolumne("slpotraw", "kaucja") ? "IFNULL(s.kaucja,0)" : "0";
+        string kaucja = _baza.MaKolumne("slpotraw", "kaucja") ? "IFNULL(s.kaucja,0)" : "0";
         return _baza.Zapytanie(
             $"SELECT z.id, z.poz, z.ind_typ, z.usluga, z.ilosc, z.cena, ROUND(z.ilosc*z.cena,2) AS wartosc, z.upust, z.magazyn, z.godz, z.opsi, " +
-            $"z.doskas, z.wydruk, z.kolwyd, {Qt("czeka", "'4'")}, {Qt("stan", "''")}, {kauk} AS kaucja, IFNULL(s.maxupust,0) AS maxupust " +
+            $"z.doskas, z.wydruk, z.kolwyd, {Qt("czeka", "'4'")}, {Qt("stan", "''")}, {kaucja} AS kaucja, IFNULL(s.maxupust,0) AS maxupust " +
             $"FROM zamowie1 z LEFT JOIN slpotraw s ON s.ind_typ = z.ind_typ WHERE z.idz=@id ORDER BY z.id", new { id = idZamowienia });
     }
 

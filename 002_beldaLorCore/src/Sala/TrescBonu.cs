@@ -31,7 +31,7 @@ public static class TrescBonu {
 			IReadOnlyList<string> nazwyDan, DateTime teraz) {
 		// Applied both to names and descriptions and to every finished line, so header text and
 		// the waiter name are stripped too.
-		string agg(string s) => bezPolskich ? BezPolskich(s) : s;
+		string Tekst(string s) => bezPolskich ? BezPolskich(s) : s;
 		// Narrow printers take 32 columns, wide ones 40; this only sizes the closing rules.
 		int szer = waski ? 32 : 40;
 
@@ -57,7 +57,7 @@ public static class TrescBonu {
 			}
 			poprzedniaKolejnosc = w.Kolejnosc;
 
-			var nazwa = Utnij(agg(w.Nazwa), 29);
+			var nazwa = Utnij(Tekst(w.Nazwa), 29);
 			if (w.Korekta) {
 				wiersze.Add("********** korekta **********");
 				if (waski) {
@@ -72,7 +72,7 @@ public static class TrescBonu {
 			} else {
 				wiersze.Add(waski ? Liczba(w.Ilosc, 7) + " " + nazwa : nazwa + ":" + Liczba(w.Ilosc, 10));
 			}
-			if (w.Opis.Length > 0) wiersze.Add(agg(w.Opis));
+			if (w.Opis.Length > 0) wiersze.Add(Tekst(w.Opis));
 			// Price and line value appear only on wide tickets, e.g. 3 x 12.50 gives W: 37.50.
 			if (!waski) wiersze.Add("C:" + Liczba(w.Cena, 10) + " W:" + Liczba(w.Ilosc * w.Cena, 10));
 		}
@@ -80,6 +80,6 @@ public static class TrescBonu {
 		wiersze.Add("");
 		wiersze.Add(new string('=', szer));
 		wiersze.Add(new string('-', szer));
-		return wiersze.Select(agg).ToList();
+		return wiersze.Select(Tekst).ToList();
 	}
 }

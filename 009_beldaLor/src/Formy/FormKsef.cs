@@ -75,7 +75,7 @@ public sealed class FormKsef : Form
         _od.Value = DateTime.Today.AddDays(-30);
         _do.Value = DateTime.Today;
 
-        var ure = new FlowLayoutPanel
+        var pasek = new FlowLayoutPanel
         {
             Dock = DockStyle.Top, Height = 42, Padding = new Padding(8, 7, 8, 0), BackColor = Ui.TloPaska,
             Controls = { Ui.Etykieta("Od:"), _od, Ui.Etykieta("Do:"), _do, Ui.Etykieta("Pokaż:"), _stan,
@@ -88,7 +88,7 @@ public sealed class FormKsef : Form
         okno.Controls.Add(_bledy);
         dzialy.Panel2.Controls.Add(okno);
         Controls.Add(dzialy);
-        Controls.Add(ure);
+        Controls.Add(pasek);
         Controls.Add(Ui.PasekPrzyciskow(
             Ui.Przycisk("Zamknij", (_, _) => Close(), 90),
             Ui.Przycisk("Excel", (_, _) => _grid.SaveGridToExcel(true), 70),

@@ -17,14 +17,14 @@ public sealed class FormNazwyGrup : Form
         Ui.UstawFormularz(this, "Nazwy pozycji faktur wg 4. znaku grupy", new Size(860, 330), dialog: true);
         // With eight columns, each row holds four label and text-box pairs.
         var tab = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 8, Padding = new Padding(10), AutoScroll = true };
-        // Keyed by the group character; if a code repeats, the later text box is the one saved.
+        // Keyed by the group number; if a code repeats, the later text box is the one saved.
         var pola = new Dictionary<int, TextBox>();
-        foreach (var (znak, grupa, domyslna) in k.Parametry.NazwyGrupFaktur())
+        foreach (var (grupa, znak, nazwa) in k.Parametry.NazwyGrupFaktur())
         {
             tab.Controls.Add(new Label
-                { Text = grupa, AutoSize = true, Font = Ui.CzcionkaPogrubiona, Padding = new Padding(0, 5, 0, 0) });
-            var pole = new TextBox { Text = domyslna, Width = 170, MaxLength = 30 };
-            pola[znak] = pole;
+                { Text = znak, AutoSize = true, Font = Ui.CzcionkaPogrubiona, Padding = new Padding(0, 5, 0, 0) });
+            var pole = new TextBox { Text = nazwa, Width = 170, MaxLength = 30 };
+            pola[grupa] = pole;
             tab.Controls.Add(pole);
         }
         var zapis = Ui.PrzyciskGlowny("Zapisz", (_, _) =>

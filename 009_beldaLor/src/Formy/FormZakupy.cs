@@ -181,8 +181,8 @@ public sealed class FormZakupy : Form
     private void PokazZamowienie()
     {
         long id = IdZamowienia;
-        var bie = Gridy.WierszBiezacy(_zam);
-        if (bie != null) UstawKontrahenta(bie.Long("kod"), bie.Str("kontrahent"));
+        var wiersz = Gridy.WierszBiezacy(_zam);
+        if (wiersz != null) UstawKontrahenta(wiersz.Long("kod"), wiersz.Str("kontrahent"));
         else UstawKontrahenta(0, "");
         // With no order selected (id 0), or when reading items fails, the item list becomes empty
         // rather than null. Sumy and Biezaca rely on it never being null.
@@ -200,8 +200,8 @@ public sealed class FormZakupy : Form
                 p.Ilosc, p.Cena, p.Wartosc, p.Id);
         // The id of the selected item row is captured before the grid is refilled, so the same
         // item stays selected after a refresh.
-        long bied = Gridy.IdBiezacego(_poz);
-        Gridy.Zasil(_poz, dt, bied);
+        long idPozycji = Gridy.IdBiezacego(_poz);
+        Gridy.Zasil(_poz, dt, idPozycji);
         Sumy();
     }
 

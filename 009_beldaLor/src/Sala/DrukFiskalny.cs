@@ -131,15 +131,15 @@ internal static class DrukFiskalny
         if (r is null) return;
         // Older data may lack the zafiskalizowany column; then the document is treated as not yet
         // printed.
-        bool ju = d.Table.Columns.Contains("zafiskalizowany") && d.Int("zafiskalizowany") == 2;
+        bool juzWydrukowany = d.Table.Columns.Contains("zafiskalizowany") && d.Int("zafiskalizowany") == 2;
         var opis = $"Ponowny wydruk dokumentu {d.Str("sdow").Trim()} z {d["data"]:yyyy-MM-dd HH:mm} " +
                    $"na kwotę {d.Dec("kwota") + d.Dec("kaucja"):N2} zł." +
-                   (ju ? "\n\nTEN DOKUMENT ZOSTAŁ JUŻ WYDRUKOWANY NA DRUKARCE FISKALNEJ – " +
+                   (juzWydrukowany ? "\n\nTEN DOKUMENT ZOSTAŁ JUŻ WYDRUKOWANY NA DRUKARCE FISKALNEJ – " +
                          "ponowny wydruk drugi raz zapisze sprzedaż w pamięci fiskalnej." : "") +
                    "\n\nDrukować?";
         // When the document was already printed, the last argument is passed as true, presumably
         // to alter the question's default.
-        if (!Ui.Pytanie(w, opis, "Powtórz paragon", ju)) return;
+        if (!Ui.Pytanie(w, opis, "Powtórz paragon", juzWydrukowany)) return;
         k.Dziennik.Zapisz(prac.Id, 615, d.Long("id"), "Ponowny wydruk " + d.Str("sdow").Trim());
         // ponowny skips the optional-receipt question, since the user has just confirmed the
         // reprint.

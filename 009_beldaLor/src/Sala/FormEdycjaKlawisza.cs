@@ -309,9 +309,9 @@ public sealed class FormEdycjaKlawisza : Form
         // A null from either prompt means the user cancelled, and no copying happens.
         decimal? od = FormLiczby.Pobierz(w, 'E', null, "Powielanie – od ekranu");
         if (od == null) return false;
-        decimal? dodo = FormLiczby.Pobierz(w, 'E', od, "Powielanie – do ekranu");
-        if (dodo == null) return false;
-        int a = (int)od.Value, b = (int)dodo.Value;
+        decimal? doEkranu = FormLiczby.Pobierz(w, 'E', od, "Powielanie – do ekranu");
+        if (doEkranu == null) return false;
+        int a = (int)od.Value, b = (int)doEkranu.Value;
         // The start screen must be at least 1, the end at most 99, and the range must not be
         // reversed; a==b copies to a single screen.
         if (a < 1 || b > 99 || b < a)

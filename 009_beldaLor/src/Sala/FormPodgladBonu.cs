@@ -30,8 +30,7 @@ public sealed class FormPodgladBonu : Form
         // attempt whether or not it succeeded.
         var drukuj = Ui.Przycisk("Drukuj", (_, _) => { Ui.Bezpiecznie(f, () => BonyKuchenne.Graficznie("", linie, tytul), "Wydruk"); f.Close(); }, 100);
         // Takes the first FlowLayoutPanel; this throws if the bar is not a FlowLayoutPanel.
-        var pask = (FlowLayoutPanel)f.Controls.OfType<FlowLayoutPanel>().First();
-        pask.Controls.Add(drukuj);
+        f.Controls.OfType<FlowLayoutPanel>().First().Controls.Add(drukuj);
         f.ShowDialog(w);
     }
 }

@@ -106,8 +106,8 @@ public sealed class FormLiczby : Form
             panel.Controls.Add(b, i % 3, i / 3);
         }
 
-        Button bLewy = Dotyk.Przycisk("OK", (_, _) => Zatwierdz(), Ui.Akcent);
-        panel.Controls.Add(bLewy, 2, 4);
+        Button bOk = Dotyk.Przycisk("OK", (_, _) => Zatwierdz(), Ui.Akcent);
+        panel.Controls.Add(bOk, 2, 4);
         // przycisk Anuluj (poza widokiem) — dla Escape
         var anuluj = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, TabStop = false };
         Controls.Add(anuluj);
@@ -116,7 +116,7 @@ public sealed class FormLiczby : Form
         // the rest.
         Controls.Add(panel);
         Controls.Add(_wartosc);
-        AcceptButton = bLewy;
+        AcceptButton = bOk;
         // Physical keyboard keys are routed through the same handler as on-screen taps; '.' and
         // ',' both mean the decimal point.
         KeyPreview = true;

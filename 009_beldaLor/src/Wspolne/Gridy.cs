@@ -54,10 +54,10 @@ public static class Gridy
 
         // Called on start and again on restore and reset, so it must replace the column set fully
         // and turn the menu back on.
-        void act(List<CustomGridColumnDO> kol) { g.ColumnsSet(kol, true); g.MenuEnabled = true; }
+        void UstawUklad(List<CustomGridColumnDO> kol) { g.ColumnsSet(kol, true); g.MenuEnabled = true; }
 
         // A missing, empty or unreadable saved layout falls back to the defaults.
-        act(Wczytaj(nazwa, domyslne) ?? domyslne);
+        UstawUklad(Wczytaj(nazwa, domyslne) ?? domyslne);
         g.SaveColumnsMenuClicked += (_, e) =>
         {
             try
@@ -69,10 +69,10 @@ public static class Gridy
             }
             catch (Exception ex) { Ui.Blad(g.FindForm(), "Nie udało się zapisać układu: " + ex.Message); }
         };
-        g.UkladDomyslnyClicked += (_, _) => act(domyslne);
+        g.UkladDomyslnyClicked += (_, _) => UstawUklad(domyslne);
         // A failed delete is ignored; the defaults are still applied on screen, though the file
         // may load again at next start.
-        g.UkladZerujClicked += (_, _) => { try { File.Delete(Plik(nazwa)); } catch { } act(domyslne); };
+        g.UkladZerujClicked += (_, _) => { try { File.Delete(Plik(nazwa)); } catch { } UstawUklad(domyslne); };
         return g;
     }
 
