@@ -26,9 +26,9 @@ public sealed class IniFile
                     _sekcje[nazwa] = biezaca = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 continue;
             }
-            var rowneSiu = linia.IndexOf('=');
-            if (rowneSiu > 0 && biezaca is not null)
-                biezaca[linia[..rowneSiu].Trim()] = linia[(rowneSiu + 1)..].Trim();
+            var znakRownosci = linia.IndexOf('=');
+            if (znakRownosci > 0 && biezaca is not null)
+                biezaca[linia[..znakRownosci].Trim()] = linia[(znakRownosci + 1)..].Trim();
         }
     }
 

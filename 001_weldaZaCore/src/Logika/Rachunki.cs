@@ -134,36 +134,36 @@ public sealed class Rachunki(Kontekst kontekst)
                 HashSet<long> idSwoich = grupa.Select(m => m.Id).ToHashSet();
                 // Counts, per day, the other check-ins (Z) in this room that are not among the
                 // selected ones. These are the people the room is shared with that day.
-                Dictionary<DateTime, int> przyszle = [];
+                Dictionary<DateTime, int> inni = [];
                 foreach (DataRow mp in Repo.MeldunkiPokoju(pokoj.Id).Rows)
                 {
                     if (idSwoich.Contains(mp.Long("id")) || mp.Str("rodzaj").Trim() != "Z")
                         continue;
                     // A missing arrival date counts from DateTime.MinValue, and a stay of 0 or
                     // fewer days still counts as one day.
-                    DateTime przychod = mp.Data("data") ?? DateTime.MinValue;
+                    DateTime przyjazd = mp.Data("data") ?? DateTime.MinValue;
                     for (int dzien = 0; dzien < Math.Max(1, mp.Int("ilosc_dni")); dzien++)
-                        przyszle[przychod.AddDays(dzien)] = przyszle.GetValueOrDefault(przychod.AddDays(dzien)) + 1;
+                        inni[przyjazd.AddDays(dzien)] = inni.GetValueOrDefault(przyjazd.AddDays(dzien)) + 1;
                 }
-                // The number of selected entries per day. Together with przyszle it gives everyone
+                // The number of selected entries per day. Together with inni it gives everyone
                 // staying in the room that day.
                 Dictionary<DateTime, int> swoje = doby.GroupBy(d => d.dzien).ToDictionary(g => g.Key, g => g.Count());
-                foreach (List<(DateTime dzien, decimal cena, decimal upust, int ilosc, int przyszlychDni)> dobaUslugi in Ciagi(
+                foreach (List<(DateTime dzien, decimal cena, decimal upust, int ilosc, int osobWPokoju)> dobaUslugi in Ciagi(
                     doby.GroupBy(d => (d.dzien, d.cena, d.upust))
                         .Select(g => (g.Key.dzien, g.Key.cena, g.Key.upust, ilosc: g.Count(),
-                            przyszlychDni: swoje[g.Key.dzien] + przyszle.GetValueOrDefault(g.Key.dzien)))
+                            osobWPokoju: swoje[g.Key.dzien] + inni.GetValueOrDefault(g.Key.dzien)))
                         .OrderBy(x => x.cena).ThenBy(x => x.upust).ThenBy(x => x.ilosc)
-                        .ThenBy(x => x.przyszlychDni).ThenBy(x => x.dzien).ToList(),
-                    (a, b) => a.cena == b.cena && a.upust == b.upust && a.przyszlychDni == b.przyszlychDni && a.ilosc == b.ilosc && b.dzien == a.dzien.AddDays(1)))
+                        .ThenBy(x => x.osobWPokoju).ThenBy(x => x.dzien).ToList(),
+                    (a, b) => a.cena == b.cena && a.upust == b.upust && a.osobWPokoju == b.osobWPokoju && a.ilosc == b.ilosc && b.dzien == a.dzien.AddDays(1)))
                 {
-                    (DateTime dzien, decimal cena, decimal upust, int ilosc, int przyszlychDni) = dobaUslugi[0];
+                    (DateTime dzien, decimal cena, decimal upust, int ilosc, int osobWPokoju) = dobaUslugi[0];
                     // This is the share of the room. For example, 1 own guest out of 3 gives
                     // 0.3333 × 100 = 33.33%. The ratio is rounded to 4 places before scaling.
-                    decimal proc = Math.Round((decimal)ilosc / przyszlychDni, 4) * 100;
+                    decimal proc = Math.Round((decimal)ilosc / osobWPokoju, 4) * 100;
                     // The daily price is split by the same share. For example, a price of 100 at
                     // 1/3 gives 33.33, rounded away from zero. The line quantity is the number of
                     // days in the run.
-                    decimal kwota = Math.Round(cena * ilosc / przyszlychDni, 2, MidpointRounding.AwayFromZero);
+                    decimal kwota = Math.Round(cena * ilosc / osobWPokoju, 2, MidpointRounding.AwayFromZero);
                     zUpustem.Add((dzien, Pokojowa($"Pokój nr: {numer}  od: {dzien:yyyy.MM.dd} - {proc:0.##}%",
                         dobaUslugi.Count, kwota, upust)));
                 }

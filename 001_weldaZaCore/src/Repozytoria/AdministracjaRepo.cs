@@ -134,9 +134,9 @@ public sealed class AdministracjaRepo
             .Select(r =>
             {
                 string jaka = r.Str("jaka");
-                int znak = r.Int("pomeg") / 100 % 10;
+                int nrMenu = r.Int("pomeg") / 100 % 10;
                 return (r.Int("pomeg"),
-                    glowne.GetValueOrDefault(znak, $"Menu {znak}"),
+                    glowne.GetValueOrDefault(nrMenu, $"Menu {nrMenu}"),
                     r.Str("tresc").Trim(),
                     idPracownika >= 1 && jaka.Length >= idPracownika && jaka[(int)idPracownika - 1] == '1');
             })

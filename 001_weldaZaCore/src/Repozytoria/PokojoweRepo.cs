@@ -235,16 +235,16 @@ public sealed class PokojoweRepo
     public long Rozpocznij(long pokojId, long pokojowaId, DateTime teraz)
     {
         UtworzTabele();
-        var ja = PokojeNaDzien(teraz.Date).FirstOrDefault(p => p.PokojId == pokojId);
+        var pokoj = PokojeNaDzien(teraz.Date).FirstOrDefault(p => p.PokojId == pokojId);
         // A second start on a room already in progress returns the open record and inserts
         // nothing.
-        if (ja?.WTrakcie is { } otwarta and > 0) return otwarta;
+        if (pokoj?.WTrakcie is { } otwarta and > 0) return otwarta;
         // The kind of work is fixed at start from today's room state; a room not found in the plan
         // is treated as Wolny and gets "I".
         return _baza.Wstaw("pokojowe_praca", new Dictionary<string, object?>
         {
             ["data"] = teraz.Date, ["pokoj_id"] = pokojId, ["pokojowa_id"] = pokojowaId,
-            ["rodzaj"] = RodzajSprzatania(ja?.Stan ?? StanPokojuDnia.Wolny), ["poczatek"] = teraz,
+            ["rodzaj"] = RodzajSprzatania(pokoj?.Stan ?? StanPokojuDnia.Wolny), ["poczatek"] = teraz,
         });
     }
 
@@ -252,8 +252,8 @@ public sealed class PokojoweRepo
     public void Zakoncz(long pokojId, long pokojowaId, DateTime teraz, string? rodzaj = null)
     {
         UtworzTabele();
-        var ja = PokojeNaDzien(teraz.Date).FirstOrDefault(p => p.PokojId == pokojId);
-        if (ja?.WTrakcie is { } otwarta and > 0)
+        var pokoj = PokojeNaDzien(teraz.Date).FirstOrDefault(p => p.PokojId == pokojId);
+        if (pokoj?.WTrakcie is { } otwarta and > 0)
         {
             // The attendant who stops the work is recorded even if someone else started it. A null
             // rodzaj keeps the kind set at start.
@@ -266,7 +266,7 @@ public sealed class PokojoweRepo
             _baza.Wstaw("pokojowe_praca", new Dictionary<string, object?>
             {
                 ["data"] = teraz.Date, ["pokoj_id"] = pokojId, ["pokojowa_id"] = pokojowaId,
-                ["rodzaj"] = rodzaj ?? RodzajSprzatania(ja?.Stan ?? StanPokojuDnia.Wolny),
+                ["rodzaj"] = rodzaj ?? RodzajSprzatania(pokoj?.Stan ?? StanPokojuDnia.Wolny),
                 ["poczatek"] = null, ["koniec"] = teraz,
             });
         }

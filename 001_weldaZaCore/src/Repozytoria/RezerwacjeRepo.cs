@@ -104,8 +104,8 @@ public sealed class RezerwacjeRepo
         var kolumny = _baza.Kolumny("rezerwacje").Where(k => !k.Equals("id", StringComparison.OrdinalIgnoreCase))
             .Select(k => $"`{k}`").ToList();
         var lista = string.Join(",", kolumny);
-        using var p = _baza.Otworz();
-        using (var skopiuj = p.CreateCommand())
+        using var c = _baza.Otworz();
+        using (var skopiuj = c.CreateCommand())
         {
             // The id is interpolated straight into the SQL text; it is a long, so only digits and
             // a minus sign can appear. Explicit column lists leave id out so the copy gets a fresh
@@ -116,9 +116,9 @@ public sealed class RezerwacjeRepo
         // LAST_INSERT_ID is per connection, so it must run on the same open connection as the
         // INSERT above; a separate Baza call could return another session's value. If the WHERE
         // matched no row, nothing is inserted and the value returned does not belong to a copy.
-        using var kto = p.CreateCommand();
-        kto.CommandText = "SELECT LAST_INSERT_ID()";
-        return Convert.ToInt64(kto.ExecuteScalar());
+        using var lid = c.CreateCommand();
+        lid.CommandText = "SELECT LAST_INSERT_ID()";
+        return Convert.ToInt64(lid.ExecuteScalar());
     }
 
     /// <summary>Liczba zameldowań na pokoju w zakresie dat, z pominięciem podanej rezerwacji.</summary>

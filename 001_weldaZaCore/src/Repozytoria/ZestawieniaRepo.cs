@@ -684,13 +684,13 @@ public sealed class ZestawieniaRepo
     public DataTable WykazGosci(DateTime od, DateTime @do, int kraj = 0,
         string? rodzaj = null, string? grupa = null)
     {
-        var spraw = "r.data BETWEEN @od AND @do";
+        var warunek = "r.data BETWEEN @od AND @do";
         // The domestic/foreign filter applies only when the country column exists; domestic
         // includes guests with no country set.
         if (kraj != 0 && _baza.MaKolumne("slowodb", "id_panstwa"))
-            spraw += kraj == 1 ? " AND IFNULL(g.id_panstwa,1)<=1" : " AND g.id_panstwa>1";
-        if (!string.IsNullOrEmpty(rodzaj)) spraw += " AND r.rodzaj=@rodzaj";
-        if (!string.IsNullOrWhiteSpace(grupa)) spraw += " AND g.grupa=@grupa";
+            warunek += kraj == 1 ? " AND IFNULL(g.id_panstwa,1)<=1" : " AND g.id_panstwa>1";
+        if (!string.IsNullOrEmpty(rodzaj)) warunek += " AND r.rodzaj=@rodzaj";
+        if (!string.IsNullOrWhiteSpace(grupa)) warunek += " AND g.grupa=@grupa";
         return _baza.Zapytanie(
             "SELECT r.id, p.pokoj, r.rodzaj, r.data AS przyjazd, " +
             "DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY) AS wyjazd, r.ilosc_dni AS doby, r.cena, " +
@@ -698,7 +698,7 @@ public sealed class ZestawieniaRepo
             string.Format(Osoba, "pl") + " AS platnik, d.sdow, d.data AS datadok, d.kwota, d.zaplata " +
             "FROM rezerwacje r LEFT JOIN slowodb g ON g.id=r.gosc_id LEFT JOIN slowodb pl ON pl.id=r.platnik_id " +
             "LEFT JOIN slpoko p ON p.id=r.pokoj_id LEFT JOIN dokument d ON d.id=r.idem " +
-            "WHERE " + spraw + " ORDER BY r.data, p.pokoj",
+            "WHERE " + warunek + " ORDER BY r.data, p.pokoj",
             new
             {
                 od = od.Date,
@@ -758,16 +758,16 @@ public sealed class ZestawieniaRepo
         dt.Columns.Add("wartosc", typeof(decimal));
         foreach (DataRow w in dt.Rows)
         {
-            var ciena = w.Dec("cena");
+            var cena = w.Dec("cena");
             // A negative price selects a room price column: -3 takes cena1, -4 takes cena2, any
             // other negative takes the basic price. The fraction part is dropped by the cast.
-            if (ciena < 0)
+            if (cena < 0)
             {
-                var kol = (int)-ciena;
-                ciena = kol == 3 ? w.Dec("cena1") : kol == 4 ? w.Dec("cena2") : w.Dec("cena0");
+                var kol = (int)-cena;
+                cena = kol == 3 ? w.Dec("cena1") : kol == 4 ? w.Dec("cena2") : w.Dec("cena0");
             }
-            w["cena"] = ciena;
-            w["wartosc"] = Math.Round(ciena * w.Dec("ilosc"), 2);
+            w["cena"] = cena;
+            w["wartosc"] = Math.Round(cena * w.Dec("ilosc"), 2);
         }
 
         if (_baza.TabelaIstnieje("uslczeka"))
@@ -821,7 +821,7 @@ public sealed class ZestawieniaRepo
     /// </summary>
     public DataTable Oblozenie(DateTime od, DateTime @do)
     {
-        var wPokoju = _baza.SkalarLong(
+        var liczbaPokoi = _baza.SkalarLong(
             "SELECT COUNT(*) FROM slpoko WHERE IFNULL(xx19,'')<>'1'");
         var pobyty = _baza.Zapytanie(
             "SELECT r.pokoj_id, r.data, r.ilosc_dni, r.rodzaj " +
@@ -853,24 +853,24 @@ public sealed class ZestawieniaRepo
         {
             // A stay occupies days from arrival up to but excluding departure, so the departure
             // day is free for a new arrival.
-            var the = pobyty.Where(x => x.Od <= dzien && dzien < x.Od.AddDays(x.Dni)).ToList();
-            var zamelowane = the.Where(x => x.Rodzaj == "Z" || x.Rodzaj == "M")
+            var tegoDnia = pobyty.Where(x => x.Od <= dzien && dzien < x.Od.AddDays(x.Dni)).ToList();
+            var zameldowane = tegoDnia.Where(x => x.Rodzaj == "Z" || x.Rodzaj == "M")
                 .Select(x => x.Pokoj).Distinct().Count();
-            var zajete = the.Select(x => x.Pokoj).Distinct().Count();
+            var zajete = tegoDnia.Select(x => x.Pokoj).Distinct().Count();
             var w = wynik.NewRow();
             w["data"] = dzien;
             w["dzien"] = ci.DateTimeFormat.GetAbbreviatedDayName(dzien.DayOfWeek);
-            w["zameldowane"] = zamelowane;
+            w["zameldowane"] = zameldowane;
             // Reserved counts rooms occupied only by non-check-in stays; a room with both kinds
             // counts as checked in.
-            w["zarezerwowane"] = zajete - zamelowane;
+            w["zarezerwowane"] = zajete - zameldowane;
             w["zajete"] = zajete;
-            w["wolne"] = Math.Max(0L, wPokoju - zajete);
+            w["wolne"] = Math.Max(0L, liczbaPokoi - zajete);
             w["przyjazdy"] = pobyty.Where(x => x.Od == dzien).Select(x => x.Pokoj).Distinct().Count();
             w["wyjazdy"] = pobyty.Where(x => x.Od.AddDays(x.Dni) == dzien).Select(x => x.Pokoj).Distinct().Count();
             // Occupancy is occupied rooms over all active rooms, one decimal place: 37 of 50 gives
             // 74.0; with no rooms it is 0.
-            w["oblozenie"] = wPokoju == 0 ? 0m : Math.Round(100m * zajete / wPokoju, 1);
+            w["oblozenie"] = liczbaPokoi == 0 ? 0m : Math.Round(100m * zajete / liczbaPokoi, 1);
             wynik.Rows.Add(w);
         }
         wynik.AcceptChanges();

@@ -783,10 +783,10 @@ namespace weldaZa.Wydruki.Edytor
                 if (!zmienne.ContainsKey("$data")) zmienne["$data"] = DateTime.Now.ToString("yyyy.MM.dd");
                 if (!Directory.Exists(KatalogLokalny)) Directory.CreateDirectory(KatalogLokalny);
                 File.WriteAllText(sciezka, _wzor.Zapisz(), Encoding.GetEncoding(1250));
-                Dictionary<string, int> range = new Dictionary<string, int>();
-                // Every sample table starts at range 0.
-                foreach (DataTable t in ds.Tables) range.Add(t.TableName, 0);
-                new Drukuj(ds, "\\_edytor_podglad.wzr", zmienne, range) { drukujDokumentPreview = true }.DrukujPlik(9);
+                Dictionary<string, int> wierszeTabel = new Dictionary<string, int>();
+                // Every sample table starts at row 0.
+                foreach (DataTable t in ds.Tables) wierszeTabel.Add(t.TableName, 0);
+                new Drukuj(ds, "\\_edytor_podglad.wzr", zmienne, wierszeTabel) { drukujDokumentPreview = true }.DrukujPlik(9);
             }
             catch (Exception ex)
             {

@@ -592,19 +592,19 @@ public class Wzor
                 break;
             }
             // nakładanie się pól w tej samej linii
-            List<ElementWzoru> puste = els.Where(x => x.Widoczny).ToList();
-            for (int i = 1; i < puste.Count; i++)
+            List<ElementWzoru> widoczne = els.Where(x => x.Widoczny).ToList();
+            for (int i = 1; i < widoczne.Count; i++)
             {
                 // Elements are sorted by column, so comparing neighbours is enough to find
                 // overlaps.
-                if (puste[i].Kolumna < puste[i - 1].Koniec)
+                if (widoczne[i].Kolumna < widoczne[i - 1].Koniec)
                 {
-                    u.Add(new UwagaWzoru { Linia = linia, Tekst = "Nakładają się: " + Skroc(puste[i - 1].Zrodlo) + " i " + Skroc(puste[i].Zrodlo) });
+                    u.Add(new UwagaWzoru { Linia = linia, Tekst = "Nakładają się: " + Skroc(widoczne[i - 1].Zrodlo) + " i " + Skroc(widoczne[i].Zrodlo) });
                 }
             }
-            if (szerokoscStrony > 0 && puste.Count > 0 && puste.Max(x => x.Koniec) > szerokoscStrony)
+            if (szerokoscStrony > 0 && widoczne.Count > 0 && widoczne.Max(x => x.Koniec) > szerokoscStrony)
             {
-                u.Add(new UwagaWzoru { Linia = linia, Tekst = "Linia wychodzi poza szerokość strony (" + puste.Max(x => x.Koniec) + " > " + szerokoscStrony + ")" });
+                u.Add(new UwagaWzoru { Linia = linia, Tekst = "Linia wychodzi poza szerokość strony (" + widoczne.Max(x => x.Koniec) + " > " + szerokoscStrony + ")" });
             }
         }
         if (petla)

@@ -208,13 +208,13 @@ public sealed class FormGlowna : Form
     /// <summary>Domyślne menu .NET dla pustej bazy (bez autoryzacji — pomoc/wgląd).</summary>
     private void BudujMenuDomyslne()
     {
-        _menu.Items.Add(Ph("Recepcja",
+        _menu.Items.Add(Kategoria("Recepcja",
             ("Grafik", 101),
             ("Pokojowe", 9003),
             ("", 0),
             ("Zmiana pracownika", 103),
             ("Koniec pracy", 105)));
-        _menu.Items.Add(Ph("Raporty",
+        _menu.Items.Add(Kategoria("Raporty",
             ("Przyjazdy", 309), ("Wyjazdy", 312), ("Goście w hotelu", 317), ("Pokoje wolne", 310),
             ("Ruch pokoi", 311), ("Pokoje posprzątane", 326), ("Obłożenie pokoi", 331),
             ("Śniadania", 332), ("", 0),
@@ -224,21 +224,21 @@ public sealed class FormGlowna : Form
             ("Raport szczegółowy", 324), ("Formy płatności wg dni", 313), ("", 0),
             ("Zapłaty do dokumentów", 411), ("Płatności nierozliczone", 314),
             ("Pokoje niezapłacone", 322), ("Usługi oczekujące", 327)));
-        _menu.Items.Add(Ph("Dokumenty",
+        _menu.Items.Add(Kategoria("Dokumenty",
             ("Rachunek za pokój", 201), ("Rachunek za usługi", 203), ("Szybki paragon", 208),
             ("Dopisz usługę", 202), ("", 0),
             ("Przegląd dokumentów", 501), ("Przegląd faktur zbiorczych", 112)));
-        _menu.Items.Add(Ph("Kasa",
+        _menu.Items.Add(Kategoria("Kasa",
             ("Wpłaty / wypłaty", 409), ("Dopłaty do rachunków", 408), ("", 0),
             ("Raport kasowy", 404), ("Przedpłaty", 406), ("", 0),
             ("Zamknij raport kasowy", 407)));
-        _menu.Items.Add(Ph("Słowniki",
+        _menu.Items.Add(Kategoria("Słowniki",
             ("Goście", 503), ("Usługi", 504), ("Pokoje", 9001), ("Cennik", 403)));
-        _menu.Items.Add(Ph("Narzędzia",
+        _menu.Items.Add(Kategoria("Narzędzia",
             ("Edytor wydruków", 9002), ("Drukarka fiskalna", 9004), ("", 0),
             ("Parametry programu", 706), ("Rodzaje dokumentów", 705), ("Słownik państw", 505), ("", 0),
             ("Dodaj stanowisko", 9006), ("Aktualizacja bazy", 9005), ("Aktualizacja programu", 9007)));
-        _menu.Items.Add(Ph("Pomoc", ("O programie", 707)));
+        _menu.Items.Add(Kategoria("Pomoc", ("O programie", 707)));
     }
 
     private void Uruchom(int kod, string tekst)
@@ -288,7 +288,7 @@ public sealed class FormGlowna : Form
 
     private Control BudujPulpit()
     {
-        var cienie = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(250, 251, 253) };
+        var pulpit = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(250, 251, 253) };
         var logo = new Label
         {
             Text = "weldaZa",
@@ -365,10 +365,10 @@ public sealed class FormGlowna : Form
             b.Click += (_, _) => Uruchom(kod, tekst);
             panel.Controls.Add(b);
         }
-        cienie.Controls.Add(logo);
-        cienie.Controls.Add(firma);
-        cienie.Controls.Add(panel);
-        return cienie;
+        pulpit.Controls.Add(logo);
+        pulpit.Controls.Add(firma);
+        pulpit.Controls.Add(panel);
+        return pulpit;
     }
 
     private void Rachunek(TrybRachunku tryb)
@@ -432,7 +432,7 @@ public sealed class FormGlowna : Form
         base.OnFormClosing(e);
     }
 
-    private ToolStripMenuItem Ph(string t, params (string Tekst, int Kod)[] opcje)
+    private ToolStripMenuItem Kategoria(string t, params (string Tekst, int Kod)[] opcje)
     {
         var pozycja = new ToolStripMenuItem(t);
         foreach (var (tekst, kod) in opcje)

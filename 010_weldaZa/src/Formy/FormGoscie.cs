@@ -284,8 +284,8 @@ public sealed class FormGosc : Form
         // without saving and leaves the form open.
         Ui.Bezpiecznie(this, () =>
         {   // ostrzeżenie o duplikacie NIP lub dowodu z pytaniem o zapis
-            string? duzy = _k.Goscie.GoscZTymNip(g.Nip, g.Id);
-            if (duzy is not null && !Ui.Pytanie(this, "Gość o tym numerze NIP jest już w bazie:\n" + duzy + "\n\nCzy mimo to zapisać?"))
+            string? dunip = _k.Goscie.GoscZTymNip(g.Nip, g.Id);
+            if (dunip is not null && !Ui.Pytanie(this, "Gość o tym numerze NIP jest już w bazie:\n" + dunip + "\n\nCzy mimo to zapisać?"))
             {
                 return;
             }

@@ -85,8 +85,8 @@ public sealed partial class FormGrafik
     {
         // Guest name taken from the loaded entry. rezId 0 from the room menu matches no entry,
         // which gives an empty name.
-        var nr = _pozycje.FirstOrDefault(p => p.Rezerwacja.Id == rezId)?.Gosc ?? "";
-        using var form = new FormUslugiPokoju(_k, pokojId, 0, nr);
+        var gosc = _pozycje.FirstOrDefault(p => p.Rezerwacja.Id == rezId)?.Gosc ?? "";
+        using var form = new FormUslugiPokoju(_k, pokojId, 0, gosc);
         form.ShowDialog(this);
         if (form.Zmieniono) Odswiez(wymus: true);
     }
@@ -277,7 +277,7 @@ public sealed partial class FormGrafik
                 using (var form = new FormZmianaTerminu(_wszystkiePokoje, e.Pozycja, r, e.NowyPokoj, e.NowaData, e.NoweDni))
                 {
                     if (form.ShowDialog(this) != DialogResult.OK || form.Pokoj == null) break;
-                    // Carries only the new values. CopyZ puts them on a clone of the full entry so
+                    // Carries only the new values. ZeZmianami puts them on a clone of the full entry so
                     // the check sees all its other fields.
                     var nowa = new Rezerwacja
                     {
@@ -285,7 +285,7 @@ public sealed partial class FormGrafik
                     };
                     // Validation runs on the clone, so r stays unchanged until ZmienTermin
                     // succeeds.
-                    var oc = Ui.Bezpiecznie(this, () => _k.Recepcja.Sprawdz(CopyZ(r, nowa), r.Rodzaj));
+                    var oc = Ui.Bezpiecznie(this, () => _k.Recepcja.Sprawdz(ZeZmianami(r, nowa), r.Rodzaj));
                     if (oc == null || !Ui.PotwierdzOstrzezenia(this, oc, "Czy mimo to kontynuować?")) break;
                     var wynik = Ui.Bezpiecznie(this, () => _k.Recepcja.ZmienTermin(r, form.Pokoj.Id, e.NowaData, e.NoweDni), "Zmiana terminu");
                     if (wynik is { Ok: false })
@@ -299,7 +299,7 @@ public sealed partial class FormGrafik
         Odswiez(wymus: true);
     }
 
-    private static Rezerwacja CopyZ(Rezerwacja r, Rezerwacja zmiany)
+    private static Rezerwacja ZeZmianami(Rezerwacja r, Rezerwacja zmiany)
     {
         var kopia = RezerwacjeRepo.Klon(r);
         kopia.PokojId = zmiany.PokojId;

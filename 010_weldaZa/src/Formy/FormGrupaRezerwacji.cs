@@ -72,22 +72,22 @@ public sealed class FormGrupaRezerwacji : Form
     {
         Ui.Bezpiecznie(this, () =>
         {
-            var (op, data, idem, pl) = _k.Rezerwacje.Grupa(_idr);
+            var (op, data, prac, pl) = _k.Rezerwacje.Grupa(_idr);
             _opis.Text = op;
-            _naglowek.Text = $"Płatnik: {pl}" + (data == null ? "" : $"   •   założona {data:yyyy-MM-dd HH:mm}") + $"   •   prac. {idem}";
+            _naglowek.Text = $"Płatnik: {pl}" + (data == null ? "" : $"   •   założona {data:yyyy-MM-dd HH:mm}") + $"   •   prac. {prac}";
 
             var tab = _k.Rezerwacje.RezerwacjeGrupy(_idr);
             _lista.Items.Clear();
             _ids = new List<long>();
             // Set when any booking in the group has a non-zero idem, which then may lock removal
             // below.
-            var kosztoweSą = false;
+            var saRozliczone = false;
             foreach (DataRow r in tab.Rows)
             {
                 _ids.Add(Convert.ToInt64(r["id"]));
                 if (Convert.ToInt64(r["idem"]) != 0)
                 {
-                    kosztoweSą = true;
+                    saRozliczone = true;
                 }
                 var d = r["data"];
                 var dataStr = d is DateTime dt ? dt.ToString("yyyy-MM-dd") : "";
@@ -95,7 +95,7 @@ public sealed class FormGrupaRezerwacji : Form
             }
             // With such a booking, removal stays enabled only if the employee has either flag; a
             // null employee counts as having neither and locks it.
-            if (kosztoweSą && !(_k.Pracownik?.BlokadaZakonczonychRozliczonych ?? false) && !(_k.Pracownik?.MozeModyfikowacRozliczone ?? false))
+            if (saRozliczone && !(_k.Pracownik?.BlokadaZakonczonychRozliczonych ?? false) && !(_k.Pracownik?.MozeModyfikowacRozliczone ?? false))
             {
                 _usun.Enabled = false;
                 _usun.Text = "Grupa rozliczona";

@@ -307,8 +307,8 @@ public sealed class FormInstalacja : Form
             {
                 // nazwa komputera głównego, o ile wskazuje na podany przez niego adres;
                 // inaczej zostaje sam adres IP
-                var nazwa = o.Komputer.Length > 0 && (await System.Net.Dns.GetHostAddressesAsync(o.Komputer)).Any(a => a.ToString() == o.Host);
-                if (nazwa)
+                var nazwaPasuje = o.Komputer.Length > 0 && (await System.Net.Dns.GetHostAddressesAsync(o.Komputer)).Any(a => a.ToString() == o.Host);
+                if (nazwaPasuje)
                 {
                     host = o.Komputer;
                 }

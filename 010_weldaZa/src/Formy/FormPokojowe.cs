@@ -217,8 +217,8 @@ public sealed class FormPokojowe : Form
             WczytajPrzydzial();
             // The tab title shows the open-issue count only when it is above zero; it is set once
             // at load and not updated later.
-            var ds = Ui.Bezpiecznie(this, () => _k.Pokojowe.Zgloszenia(true).Count);
-            if (ds > 0) tZgloszenia.Text = $"Zgłoszenia ({ds})";
+            var otwarte = Ui.Bezpiecznie(this, () => _k.Pokojowe.Zgloszenia(true).Count);
+            if (otwarte > 0) tZgloszenia.Text = $"Zgłoszenia ({otwarte})";
         };
     }
 

@@ -102,9 +102,9 @@ public sealed class FormRachunek : Form
       AutoSizeMode = AutoSizeMode.GrowAndShrink,
       Padding = new Padding(6, 4, 0, 2),
     };
-    var naliczPrzyciskAvalonia = Ui.PrzyciskGlowny("Przenieś na rachunek ›", (_, _) => Nalicz(), 170);
-    _tip.SetToolTip(naliczPrzyciskAvalonia, "Nalicza pozycje za zaznaczone pobyty i dołącza usługi z tych pokoi (Ctrl+Enter)");
-    panelMeldunki.Controls.Add(naliczPrzyciskAvalonia);
+    var nalicz = Ui.PrzyciskGlowny("Przenieś na rachunek ›", (_, _) => Nalicz(), 170);
+    _tip.SetToolTip(nalicz, "Nalicza pozycje za zaznaczone pobyty i dołącza usługi z tych pokoi (Ctrl+Enter)");
+    panelMeldunki.Controls.Add(nalicz);
     panelMeldunki.Controls.Add(
       Ui.Przycisk("Zaznacz wszystkie", (_, _) => ZaznaczMeldunki(1), 120));
     panelMeldunki.Controls.Add(
@@ -451,9 +451,9 @@ public sealed class FormRachunek : Form
       }
       w.Forma.SelectedIndex = 0;
     }
-    var puste = _tryb == TrybRachunku.SzybkiParagon
+    var paragon = _tryb == TrybRachunku.SzybkiParagon
       ? _rodzaje.FirstOrDefault(r => r.Symbol == "PA") : null;
-    if (_tryb == TrybRachunku.SzybkiParagon && puste is null)
+    if (_tryb == TrybRachunku.SzybkiParagon && paragon is null)
     {
       Ui.Uwaga(this, "Nie można wystawić paragonu – w definicji dokumentów nie ma dokumentu o symbolu PA.");
       Close();
@@ -461,7 +461,7 @@ public sealed class FormRachunek : Form
     }
     // In receipt mode the document kind is fixed to PA. Otherwise FV is preferred, and then the
     // first kind defined.
-    _rodzaj.SelectedItem = puste ?? _rodzaje.FirstOrDefault(r => r.Symbol == "FV") ?? _rodzaje.FirstOrDefault();
+    _rodzaj.SelectedItem = paragon ?? _rodzaje.FirstOrDefault(r => r.Symbol == "FV") ?? _rodzaje.FirstOrDefault();
     _rodzaj.Enabled = _tryb != TrybRachunku.SzybkiParagon;
     if (Korekta is not null)
     {

@@ -31,7 +31,7 @@ public sealed class FormRaport : Form
         CustomFormat = "yyyy-MM-dd",
         Width = 110,
     };
-    private readonly Label _suma = new()
+    private readonly Label _licznik = new()
     {
         AutoSize = true,
         Padding = new Padding(12, 8, 0, 0),
@@ -93,7 +93,7 @@ public sealed class FormRaport : Form
         steruj.Controls.Add(Ui.PrzyciskGlowny("Pokaż", (_, _) => Odswiez(), 90));
         steruj.Controls.Add(Ui.Przycisk("Drukuj", (_, _) => _grid.Drukuj(), 80));
         steruj.Controls.Add(Ui.Przycisk("Excel", (_, _) => _grid.SaveGridToExcel(tylkoWidoczne: true), 80));
-        steruj.Controls.Add(_suma);
+        steruj.Controls.Add(_licznik);
 
         // Docking is laid out from the last-added control, so the bars added after the grid claim
         // their edges before the grid gets the space left over.
@@ -151,7 +151,7 @@ public sealed class FormRaport : Form
             : $"{_tytul} – {od:yyyy-MM-dd} – {@do:yyyy-MM-dd}";
         // This counts the rows returned by the source, one per grid row, whatever the filters
         // inside the query were.
-        _suma.Text = $"Pozycji: {dt.Rows.Count}";
+        _licznik.Text = $"Pozycji: {dt.Rows.Count}";
     }
 
     // ================= GOTOWE ZESTAWY =================

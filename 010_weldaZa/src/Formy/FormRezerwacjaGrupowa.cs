@@ -295,23 +295,23 @@ namespace weldaZa.Formy
             if (_lista == null) return;
             var zaznaczone = _lista.Rows.Cast<DataRow>().Where(r => Convert.ToInt32(r["zaznacz"]) == 1).ToList();
             var osob = zaznaczone.Sum(r => Convert.ToInt32(r["osob"]));
-            var doZaplaty = (int)_osob.Value;
+            var osobRazem = (int)_osob.Value;
             var opis = $"pokoi: {zaznaczone.Count}, miejsc: {osob}";
             // A mismatch between seats and headcount only changes the message. Booking stays
             // possible whenever at least one room is ticked.
-            if (osob == doZaplaty)
+            if (osob == osobRazem)
             {
                 _komentarz.Text = $"OK – pokoje przydzielono prawidłowo ({opis})";
                 _komentarz.ForeColor = Color.DarkGreen;
             }
-            else if (osob > doZaplaty)
+            else if (osob > osobRazem)
             {
-                _komentarz.Text = $"ŹLE – wybrano o {osob - doZaplaty} miejsc za dużo ({opis})";
+                _komentarz.Text = $"ŹLE – wybrano o {osob - osobRazem} miejsc za dużo ({opis})";
                 _komentarz.ForeColor = Color.DarkOrange;
             }
             else
             {
-                _komentarz.Text = $"ŹLE – wybrano o {doZaplaty - osob} miejsc za mało ({opis})";
+                _komentarz.Text = $"ŹLE – wybrano o {osobRazem - osob} miejsc za mało ({opis})";
                 _komentarz.ForeColor = Color.Firebrick;
             }
             _wykonaj.Enabled = zaznaczone.Count > 0;

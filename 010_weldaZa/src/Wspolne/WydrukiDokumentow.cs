@@ -220,7 +220,7 @@ public static class WydrukiDokumentow
         row["spzaplaty"] = forma;
         // The payment code is translated to its description through formyPlatnosci. An unknown
         // code is printed as it is.
-        row["forma"] = formyPlatnosci.TryGetValue(forma, out var nrForma) ? nrForma : forma;
+        row["forma"] = formyPlatnosci.TryGetValue(forma, out var opisFormy) ? opisFormy : forma;
         row["kod"] = r["kod"] is DBNull ? 0L : Convert.ToInt64(r["kod"]);
         row["kto"] = goscKartoteka?.Nazwisko ?? Tekst(r, "platnik");
         row["kto1"] = goscKartoteka?.Imie ?? "";
