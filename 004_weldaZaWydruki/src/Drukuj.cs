@@ -1191,8 +1191,8 @@ namespace weldaZa.Wydruki
                 float hm = drawFont1.GetHeight(ev.Graphics);
                 SizeF size1 = new SizeF();
                 size1 = ev.Graphics.MeasureString("A", drawFont1);
-                swidth = (float)size1.Width / 1.8f;
-                sheight = (float)size1.Height / 1.2f;
+                swidth = size1.Width / 1.8f;
+                sheight = size1.Height / 1.2f;
             }
             catch
             {

@@ -37,10 +37,9 @@ public sealed record DaneSerwisowe(
 
             // Missing keys fall back to defaults: port 3306 when absent or not a number, empty
             // passwords, the default service and user.
-            var haslo = ini.Czytaj("MariaDB", "HasloRoot", "");
             return new DaneSerwisowe(
                 int.TryParse(ini.Czytaj("MariaDB", "Port", "3306"), out var p) ? p : 3306,
-                haslo,
+                ini.Czytaj("MariaDB", "HasloRoot", ""),
                 ini.Czytaj("MariaDB", "Usluga", SerwerBazy.Usluga),
                 ini.Czytaj("MariaDB", "Uzytkownik", UzytkownikDomyslny),
                 ini.Czytaj("MariaDB", "Haslo", ""));

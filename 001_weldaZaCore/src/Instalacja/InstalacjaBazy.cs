@@ -34,7 +34,7 @@ public static class InstalacjaBazy
     /// <summary>Napis połączenia do serwera BEZ bazy (do CREATE DATABASE) — na latin1.</summary>
     public static string PolaczenieSerwera(UstawieniaPolaczenia u)
     {
-        var pb = new MySqlConnectionStringBuilder
+        return new MySqlConnectionStringBuilder
         {
             Server = u.Host,
             Port = (uint)u.Port,
@@ -45,8 +45,7 @@ public static class InstalacjaBazy
             DefaultCommandTimeout = 600,
             ConnectionTimeout = 15,
             SslMode = MySqlSslMode.Preferred,
-        };
-        return pb.ConnectionString;
+        }.ConnectionString;
     }
 
     public static bool Istnieje(UstawieniaPolaczenia u, string nazwa)

@@ -87,7 +87,7 @@ public sealed class UstawieniaProgramu
         if (naglowek.All(s => s.Length == 0))
             naglowek = new[] { "Oblavik s.j.", "ul. Przykładowa 1", "00-000 Przykładowo" };    // nagłówek domyślny
         string host = ini.Czytaj("Root", "ksefHost", "").Trim();
-        var u = new UstawieniaProgramu
+        return new UstawieniaProgramu
         {
             Stanowisko = int.TryParse(ini.Czytaj("Root", "stanowisko", "1").Trim(), out int s) && s > 0 ? s : 1,
             Filia = filiaCalosc.Length > 0 ? filiaCalosc : "0",
@@ -117,7 +117,6 @@ public sealed class UstawieniaProgramu
                 int.TryParse(ini.Czytaj("Root", "ksefPort", "").Trim(), out int p) && p > 0 ? p : 10010,
                 int.TryParse(ini.Czytaj("Root", "trybksef", "").Trim(), out int t) ? t : 0),
         };
-        return u;
     }
 
     // wartości domyślne: Od 10, Do 24, Czas 120 (min),

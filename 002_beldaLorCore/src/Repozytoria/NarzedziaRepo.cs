@@ -186,9 +186,8 @@ public sealed class NarzedziaRepo
             log.Add($"Naprawione ceny ewidencyjne dokumentów zakupu (wargas z pozycji): {n} dokumentów zmienionych");
         }
 
-        var sprawdzSprz = opcje.HasFlag(OpcjeOdtwarzania.SprawdzDokumentySprzedazy);
         var zapisz = opcje.HasFlag(OpcjeOdtwarzania.ZapiszPoprawkiSprzedazy);
-        if (sprawdzSprz)
+        if (opcje.HasFlag(OpcjeOdtwarzania.SprawdzDokumentySprzedazy))
         {
             var sql = "SELECT o.idd, SUM(o.ilosc*o.cena) AS kwota, SUM(o.ilosc*o.cena1) AS kwota1, " +
                       "SUM(IF(s.vat='A',o.ilosc*o.cena,0)) AS va, SUM(IF(s.vat='B',o.ilosc*o.cena,0)) AS vb, " +

@@ -200,10 +200,7 @@ public sealed class FormGlowna : Form
                         // message that the function exists only in the VFP program.
                         if (!_procedury.ContainsKey(o.Procedura)) pozycja.ForeColor = SystemColors.GrayText;
                         pozycja.ToolTipText = _procedury.ContainsKey(o.Procedura) ? "" : "Funkcja dostępna w wersji VFP";
-                        // The option is copied to a local so each Click handler keeps its own
-                        // procedure.
-                        var opcja = o;
-                        pozycja.Click += (_, _) => Uruchom(opcja.Procedura, opcja.Tekst);
+                        pozycja.Click += (_, _) => Uruchom(o.Procedura, o.Tekst);
                         zakladka.DropDownItems.Add(pozycja);
                     }
                 }
@@ -379,8 +376,7 @@ public sealed class FormGlowna : Form
             b.FlatAppearance.MouseOverBackColor = Color.FromArgb(232, 242, 252);
             // Draws a 5-pixel accent stripe along the left edge of every shortcut button.
             b.Paint += (_, e) => { using var br = new SolidBrush(Ui.Akcent); e.Graphics.FillRectangle(br, 0, 0, 5, b.Height); };
-            var kod_ = kod;
-            b.Click += (_, _) => Uruchom(kod_, tekst);
+            b.Click += (_, _) => Uruchom(kod, tekst);
             przyciski.Controls.Add(b);
         }
         panel.Controls.Add(tytul);

@@ -1084,7 +1084,7 @@ public sealed class FormStoliki : Form
 
         // A key named with a number gives a fixed percentage. A name that is not a positive number
         // asks for the value.
-        var upust = ParametryRepoVal(nazwaKlawisza); // klawisz z ustaloną procentową wysokością upustu
+        var upust = ParametryRepo.Val(nazwaKlawisza); // klawisz z ustaloną procentową wysokością upustu
         if (upust <= 0)
         {
             if (FormLiczby.Pobierz(this, 'U') is not { } uv) return;
@@ -1096,11 +1096,9 @@ public sealed class FormStoliki : Form
         PokazZamowienie();
     }
 
-    private static decimal ParametryRepoVal(string s) => ParametryRepo.Val(s);
-
     private void Serwis(string nazwaKlawisza)
     {
-        var pr = ParametryRepoVal(nazwaKlawisza);
+        var pr = ParametryRepo.Val(nazwaKlawisza);
         if (pr <= 0)
         {
             if (FormLiczby.Pobierz(this, 'S') is not { } pv) return;
@@ -1255,10 +1253,10 @@ public sealed class FormStoliki : Form
         dt.Rows.Cast<DataRow>().Select(r =>
         {
             var opis = r.Str("opis").Trim();
-            return ((string)($"Nr {r.Long("id")}   stolik {r.Str("stolik").Trim()}   {r["data"]:HH:mm}\n"
+            return ($"Nr {r.Long("id")}   stolik {r.Str("stolik").Trim()}   {r["data"]:HH:mm}\n"
                              + $"Kelner: {r.Long("kelner")} {r.Str("kelner_nazwa")}\n"
                              + (opis.Length > 0 ? opis + "\n" : "") + r.Str("pozycje")
-                             + $"\nRazem: {r.Dec("wartosc"):N2}"),
+                             + $"\nRazem: {r.Dec("wartosc"):N2}",
                 (object?)(r.Long("id"), r.Str("stolik").Trim()));
         }).ToList();
 
@@ -1363,10 +1361,10 @@ public sealed class FormStoliki : Form
             dt.Rows.Cast<DataRow>().Where(r => r.Long("id") != pomin).Select(r =>
             {
                 var opis = r.Str("opis").Trim();
-                return ((string)($"Nr {r.Long("id")}   stolik {r.Str("stolik").Trim()}   {r["data"]:HH:mm}\n"
+                return ($"Nr {r.Long("id")}   stolik {r.Str("stolik").Trim()}   {r["data"]:HH:mm}\n"
                                  + $"Kelner: {r.Long("kelner")} {r.Str("kelner_nazwa")}\n"
                                  + (opis.Length > 0 ? opis + "\n" : "") + r.Str("pozycje")
-                                 + $"\nRazem: {r.Dec("wartosc"):N2}"), (object?)r.Long("id"));
+                                 + $"\nRazem: {r.Dec("wartosc"):N2}", (object?)r.Long("id"));
             }).ToList();
 
         long docelowe;

@@ -28,17 +28,17 @@ public sealed class FormPokoje : FormSlownik
         // the code expects at least three names.
         if (nazwy != null)
         {
-            ((DataGridView)Grid).Columns["cena"].HeaderText = "Cena " + nazwy[0];
-            ((DataGridView)Grid).Columns["cena1"].HeaderText = "Cena " + nazwy[1];
-            ((DataGridView)Grid).Columns["cena2"].HeaderText = "Cena " + nazwy[2];
+            Grid.Columns["cena"].HeaderText = "Cena " + nazwy[0];
+            Grid.Columns["cena1"].HeaderText = "Cena " + nazwy[1];
+            Grid.Columns["cena2"].HeaderText = "Cena " + nazwy[2];
         }
         // Kolumny xx13/xx19: '1' przedstawiane jako tak/nie.
-        ((DataGridView)Grid).CellFormatting += (_, e) =>
+        Grid.CellFormatting += (_, e) =>
         {
             // RowIndex and ColumnIndex are checked because CellFormatting can also fire for header
             // cells, where an index is -1.
             if (e.RowIndex >= 0 && e.ColumnIndex >= 0 &&
-                (((DataGridView)Grid).Columns[e.ColumnIndex].Name == "xx13" || ((DataGridView)Grid).Columns[e.ColumnIndex].Name == "xx19"))
+                (Grid.Columns[e.ColumnIndex].Name == "xx13" || Grid.Columns[e.ColumnIndex].Name == "xx19"))
                 e.Value = e.Value?.ToString() == "1" ? "tak" : "nie";
         };
     }

@@ -59,9 +59,7 @@ public sealed class FormPokojowe : Form
             menuP.Items.Clear();
             foreach (var p in _pokojowe.Where(p => p.Aktywna))
             {
-                // Copied into a local so each menu item's handler keeps its own housekeeper.
-                var pp = p;
-                menuP.Items.Add($"Przydziel: {p.Nazwa}", null, (_, _) => PrzydzielZaznaczone(pp.Id));
+                menuP.Items.Add($"Przydziel: {p.Nazwa}", null, (_, _) => PrzydzielZaznaczone(p.Id));
             }
             menuP.Items.Add(new ToolStripSeparator());
             // Passing 0 as the housekeeper id is how the removal of an assignment is requested.

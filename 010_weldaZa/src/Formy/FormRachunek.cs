@@ -55,8 +55,8 @@ public sealed class FormRachunek : Form
     tekstPlatnika.Controls.Add(_lblAdres);
     var wybierz = Ui.Przycisk("Płatnik…", (_, _) => WybierzPlatnika(), 100);
     wybierz.Dock = DockStyle.Right;
-    ((Control)pasekPlatnika).Controls.Add(tekstPlatnika);
-    ((Control)pasekPlatnika).Controls.Add(wybierz);
+    pasekPlatnika.Controls.Add(tekstPlatnika);
+    pasekPlatnika.Controls.Add(wybierz);
 
     // meldunki płatnika
     // bool: pole wyboru pod Mono pokazuje i przełącza tylko wartości bool (int 1 widzi jako puste)
@@ -124,7 +124,7 @@ public sealed class FormRachunek : Form
       (_, _) => ZaznaczMeldunki(0));
     _gMeldunki.ContextMenuStrip = menuMeldunki;
 
-    ((Control)_split.Panel1).Controls.Add(_gMeldunki);
+    _split.Panel1.Controls.Add(_gMeldunki);
     _split.Panel1.Controls.Add(panelMeldunki);
 
     // pozycje rachunku
@@ -263,7 +263,7 @@ public sealed class FormRachunek : Form
         reszta.Click += (_, _) => WpiszReszte(nrWiersza);
         wiersz.Controls.Add(reszta);
       }
-      ((Control)wiersz).Controls.Add(w.Numer);
+      wiersz.Controls.Add(w.Numer);
       dokument.Dodaj(nr == 0 ? "Zapłacono:" : $"Zapłacono {nr + 1}:", wiersz);
 
       var index = nr;
