@@ -262,7 +262,7 @@ public sealed class SerwerTelefonow
             // bony przed usunięciem
             var bony = DrukujBony(s, zam);
             _k.Sala.UsunZamowienie(zam.Id);
-            _k.Dziennik.Zapisz(s.Pracownik.Id, 612, zam.Id,
+            _k.Dziennik.Zapisz(s.Pracownik.Id, Kontekst.Zdarzenia.UsuniecieZamowienia, zam.Id,
                 $"Usunięcie zamówienia nr:{zam.Id} (telefon {s.Urzadzenie})");
             return Wynik(bony, null);
         });
@@ -274,7 +274,7 @@ public sealed class SerwerTelefonow
             var zam = Zamowienie(s, id);
             var linie = RachunekProbny.Linie(_k.Ustawienia.Naglowek, _k.Parametry.NazwaRachunkuProbnego(),
                 zam, _k.Sala.Pozycje(zam.Id), s.Pracownik);
-            _k.Dziennik.Zapisz(s.Pracownik.Id, 49000, zam.Id,
+            _k.Dziennik.Zapisz(s.Pracownik.Id, Kontekst.Zdarzenia.RachunekProbny, zam.Id,
                 $"Rach. próbny (telefon), upust:{zam.UpustGoscia:0.00}%");
             return new WynikDto { Linie = linie, Zamowienie = Dto(zam) };
         });
@@ -343,7 +343,7 @@ public sealed class SerwerTelefonow
     /// <summary>
     /// Odpowiadanie na wyszukiwanie serwera w sieci (UDP), żeby zamiast wpisywać adres i port można było wybrać restaurację.
     /// </summary>
-    public async Task OdpowiadajNaWyszukiwanie(int portHttp, CancellationToken ct, int portUdp = 5081)
+    public async Task OdpowiadajNaWyszukiwanie(int portHttp, CancellationToken ct, int portUdp = WyszukiwanieSerwera.PortUdp)
     {
         UdpClient udp;
         try

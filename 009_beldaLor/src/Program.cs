@@ -124,7 +124,7 @@ internal static class Program
 
             // The version is cut at '+' so only the part before it is recorded; the workstation
             // number is padded to width 2.
-            kontekst.Dziennik.Zapisz(kontekst.IdPracownika, 1, 0, $"Wersja:{Application.ProductVersion.Split('+')[0]} .NET  Stanowisko:{kontekst.Ustawienia.Stanowisko,2}");
+            kontekst.Dziennik.Zapisz(kontekst.IdPracownika, Kontekst.Zdarzenia.Start, 0, $"Wersja:{Application.ProductVersion.Split('+')[0]} .NET  Stanowisko:{kontekst.Ustawienia.Stanowisko,2}");
             using var okno = new FormGlowna(kontekst);
             Application.Run(okno);
             // Closing the main window ends the program unless a re-login was requested, in which

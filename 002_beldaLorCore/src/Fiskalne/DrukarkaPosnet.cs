@@ -14,7 +14,7 @@ public sealed class KonfiguracjaFiskalna
 
     public string Host { get; init; } = "";
 
-    public int PortTcp { get; init; } = 6666;
+    public int PortTcp { get; init; } = KanalTcp.PortDomyslny;
 
     public bool Symulacja { get; init; }
 
@@ -84,7 +84,7 @@ public sealed class KonfiguracjaFiskalna
         {
             return null;
         }
-        var port = 6666;
+        var port = KanalTcp.PortDomyslny;
         if (pola.Length > 1 && (!int.TryParse(pola[1].Trim(), out port) || port is < 1 or > 65535))
         {
             return null;

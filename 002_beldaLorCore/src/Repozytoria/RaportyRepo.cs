@@ -122,7 +122,7 @@ public sealed class RaportyRepo
     private void DodajVat(DataTable dt)
     {
         StawkiVat v = _parametry.StawkiVat();
-        const string litery = "ABCDEFZ0";
+        const string litery = StawkiVat.Litery;
         for (int kol = 0; kol < litery.Length; kol++)
         {
             char l = litery[kol];

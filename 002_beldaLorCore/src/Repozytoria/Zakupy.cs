@@ -97,7 +97,7 @@ public sealed class SumyPZ
         char l = string.IsNullOrWhiteSpace(vat) ? 'A' : char.ToUpperInvariant(vat.Trim()[0]);
         // Only the first character counts, case-insensitively. An empty or unknown letter is
         // treated as A.
-        return "ABCDEFZ0".Contains(l) ? l : 'A';
+        return Model.StawkiVat.Litery.Contains(l) ? l : 'A';
     }
 }
 

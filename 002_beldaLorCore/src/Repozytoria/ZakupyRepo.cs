@@ -390,7 +390,7 @@ public sealed class ZakupyRepo
         linie.Add($"{"Stawka",-12} {"Netto",12} {"VAT",12} {"Brutto",12}");
         // Rates A–E are printed only when net or VAT is non-zero. The F rate has no VAT column, so
         // its VAT and gross cells stay empty.
-        foreach (char litera in "ABCDE")
+        foreach (char litera in SumyPZ.LiteryVat)
         {
             decimal netto = d.Dec("br" + litera), vat = d.Dec("v" + char.ToLower(litera));
             if (netto != 0 || vat != 0) linie.Add($"{stawki.Opis(litera),-12} {kw(netto),12} {kw(vat),12} {kw(netto + vat),12}");
@@ -398,8 +398,8 @@ public sealed class ZakupyRepo
         if (d.Dec("brf") != 0) linie.Add($"{stawki.Opis('F'),-12} {kw(d.Dec("brf")),12} {"",12} {"",12}");
         if (d.Dec("br0") != 0) linie.Add($"{"0%",-12} {kw(d.Dec("br0")),12} {kw(0),12} {kw(d.Dec("br0")),12}");
         if (d.Dec("brz") != 0) linie.Add($"{"zw.",-12} {kw(d.Dec("brz")),12} {kw(0),12} {kw(d.Dec("brz")),12}");
-        decimal sumaNet = "ABCDE".Sum(c => d.Dec("br" + c)) + d.Dec("br0") + d.Dec("brz") + d.Dec("brf");
-        decimal sumaVat = "ABCDE".Sum(c => d.Dec("v" + char.ToLower(c)));
+        decimal sumaNet = SumyPZ.LiteryVat.Sum(c => d.Dec("br" + c)) + d.Dec("br0") + d.Dec("brz") + d.Dec("brf");
+        decimal sumaVat = SumyPZ.LiteryVat.Sum(c => d.Dec("v" + char.ToLower(c)));
         // The gross total is the stored kwota, not the sum of the printed net and VAT, so rounding
         // differences show as they were stored.
         linie.Add($"{"Razem",-12} {kw(sumaNet),12} {kw(sumaVat),12} {kw(d.Dec("kwota")),12}");

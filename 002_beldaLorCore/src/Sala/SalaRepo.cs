@@ -563,7 +563,7 @@ public sealed class SalaRepo
     public void PrzejmijZamowienie(long idZamowienia, long prac)
     {
         _baza.Wykonaj("UPDATE zamowie SET kelner=@p WHERE id=@id", new { p = prac, id = idZamowienia });
-        _baza.Wstaw("syslog", new Dictionary<string, object?> { ["idx"] = idZamowienia, ["kto"] = prac, ["data"] = DateTime.Now, ["co"] = 712, ["objaw"] = $"Przejęcie zamówienia nr:{idZamowienia}" });
+        _baza.Wstaw("syslog", new Dictionary<string, object?> { ["idx"] = idZamowienia, ["kto"] = prac, ["data"] = DateTime.Now, ["co"] = Logika.Kontekst.Zdarzenia.PrzejecieZamowienia, ["objaw"] = $"Przejęcie zamówienia nr:{idZamowienia}" });
     }
 
     /// <summary>Zapisuje dane nagłówka zamówienia – opis, rodzaj i opcjonalnie datę realizacji.</summary>
@@ -653,7 +653,7 @@ public sealed class SalaRepo
             });
             if (p.Korekta)
             {
-                _baza.Wstaw("syslog", new Dictionary<string, object?> { ["idx"] = idZamowienia, ["kto"] = prac, ["data"] = teraz, ["co"] = 611, ["objaw"] = $"Zam.:{idZamowienia}, korekta {p.Nazwa} {-p.Ilosc:0.##}" });
+                _baza.Wstaw("syslog", new Dictionary<string, object?> { ["idx"] = idZamowienia, ["kto"] = prac, ["data"] = teraz, ["co"] = Logika.Kontekst.Zdarzenia.Korekta, ["objaw"] = $"Zam.:{idZamowienia}, korekta {p.Nazwa} {-p.Ilosc:0.##}" });
                 // A correction line is deleted once its ticket has been printed and logged. A
                 // normal line is kept and marked as printed.
                 _baza.Wykonaj("DELETE FROM zamowie1 WHERE id=@id", new { id = p.Id });

@@ -290,7 +290,7 @@ namespace beldaLor.Formy
             _ladowanie = false;
             _gridDokumenty.PrintHeader = $"Dokumenty sprzedaży {_od.Value:yyyy-MM-dd} – {_do.Value:yyyy-MM-dd}" +
                 (Status == StatusZaplaty.Zaplacone ? ", tylko zapłacone" : Status == StatusZaplaty.Niezaplacone ? ", tylko niezapłacone" : "");
-            const int limit = 20000;
+            const int limit = DokumentyRepo.LimitWierszy;
             // Reaching exactly the limit is treated as a truncated result. The query itself caps
             // the row count, so when the number of rows equals the limit, more matching documents
             // may exist.

@@ -185,7 +185,7 @@ public sealed class FormInstalacja : Form
         _praca = true;
         Krok("Szukam komputera głównego beldaLor w sieci…", "Komputer główny to ten, na którym jest baza danych restauracji (zwykle przy kasie).");
         List<SerwerWSieci> znalezione;
-        try { znalezione = await WyszukiwanieSerwera.Szukaj(TimeSpan.FromSeconds(4), null, 5081); }
+        try { znalezione = await WyszukiwanieSerwera.Szukaj(TimeSpan.FromSeconds(4), null, WyszukiwanieSerwera.PortUdp); }
         catch (Exception e) { Log("Wyszukiwanie: " + e.Message); znalezione = []; }
         // Nie dołączamy do własnego komputera.
         znalezione = znalezione.Where(s => !JestTenKomputer(s.Ip)).ToList();

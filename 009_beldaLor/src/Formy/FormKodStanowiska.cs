@@ -111,7 +111,7 @@ public sealed class FormKodStanowiska : Form
         // is not detected.
         var lokalne = new[] { System.Net.IPAddress.Loopback };
         async Task<bool> Obecny(TimeSpan czas) =>
-            (await WyszukiwanieSerwera.Szukaj(czas, lokalne, 5081)).Count > 0;
+            (await WyszukiwanieSerwera.Szukaj(czas, lokalne, WyszukiwanieSerwera.PortUdp)).Count > 0;
         bool dziala = await Obecny(TimeSpan.FromSeconds(1.5));
         if (!dziala)
         {

@@ -22,7 +22,7 @@ public sealed class FormKorektaBrutto : Form
         var vat = new Dictionary<char, NumericUpDown>();
         // Rate letters A to E; the same string drives both building the fields and writing them
         // back, so the two always cover the same rates.
-        const string literyV = "ABCDE";
+        const string literyV = SumyPZ.LiteryVat;
         foreach (char lit in literyV)
         {
             tlo.Controls.Add(Etykieta(stawki.Opis(lit)));

@@ -96,7 +96,7 @@ namespace beldaLor.Formy
             Gridy.Zasil(_grid, dt, zaznaczId);
             // The 5000 threshold only adds a hint to narrow the search; the count shown is
             // whatever the list returned.
-            _licznik.Text = dt.Rows.Count >= 5000 ? $"Pozycji: {dt.Rows.Count} (zawęź wyszukiwanie)" : $"Pozycji: {dt.Rows.Count}";
+            _licznik.Text = dt.Rows.Count >= SlownikiRepo.LimitListy ? $"Pozycji: {dt.Rows.Count} (zawęź wyszukiwanie)" : $"Pozycji: {dt.Rows.Count}";
         }
 
         /// <summary>

@@ -221,19 +221,19 @@ public sealed class FormZakupy : Form
         // new ones are added.
         _sumy.Controls.Clear();
         _sumy.Controls.Add(Komorka("Stawka", true));
-        foreach (char s in "ABCDE")
+        foreach (char s in SumyPZ.LiteryVat)
             _sumy.Controls.Add(Komorka(stawki.Opis(s), true));
         _sumy.Controls.Add(Komorka("0%", true));
         _sumy.Controls.Add(Komorka("ZW", true));
         _sumy.Controls.Add(Komorka("Gastr.", true));
         _sumy.Controls.Add(Komorka("Netto:", false));
-        foreach (char s in "ABCDE")
+        foreach (char s in SumyPZ.LiteryVat)
             _sumy.Controls.Add(Komorka(Kwota(sumy.Netto[s]), false));
         _sumy.Controls.Add(Komorka(Kwota(sumy.Zero), false));
         _sumy.Controls.Add(Komorka(Kwota(sumy.Zw), false));
         _sumy.Controls.Add(Komorka(Kwota(sumy.WarGas), false));
         _sumy.Controls.Add(Komorka("Vat:", false));
-        foreach (char s in "ABCDE")
+        foreach (char s in SumyPZ.LiteryVat)
             _sumy.Controls.Add(Komorka(Kwota(sumy.Vat[s]), false));
         _sumy.Controls.Add(Komorka("", false));
         _sumy.Controls.Add(Komorka("", false));

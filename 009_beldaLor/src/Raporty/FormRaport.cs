@@ -535,8 +535,8 @@ public sealed class FormRaport : Form
         _dane = dane;
         ZasilWidok();
         // A row count at the 200000 cap is taken to mean the result was cut off.
-        if (dane.Rows.Count >= 200000)
-            Uwaga(this, "Zakres zbyt duży – ograniczono liczbę wierszy do 200000. Zawęź okres lub filtr.");
+        if (dane.Rows.Count >= RaportyRepo.LimitWierszy)
+            Uwaga(this, $"Zakres zbyt duży – ograniczono liczbę wierszy do {RaportyRepo.LimitWierszy}. Zawęź okres lub filtr.");
         else if (dane.Rows.Count == 0)
             _podsumowanie.Text = "Brak pozycji spełniających wybrane kryteria.";
         _grid?.Focus();

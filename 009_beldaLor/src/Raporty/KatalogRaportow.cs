@@ -1,6 +1,7 @@
 using System.Data;
 using beldaLor.Core.Dane;
 using beldaLor.Core.Logika;
+using beldaLor.Core.Model;
 using beldaLor.Core.Repozytoria;
 using beldaLor.Kontrakt;
 using beldaLor.Wspolne;
@@ -212,7 +213,7 @@ namespace beldaLor.Raporty
             // The letters A–F, Z and 0 are walked in this fixed order, so the VAT register rows
             // always come out in this order. Lowercasing gives the columns "bra"…"brf", "brz" and
             // "br0".
-            foreach (char s in "ABCDEFZ0")
+            foreach (char s in StawkiVat.Litery)
             {
                 // The gross column is built with a lowercase letter, while the net and VAT columns
                 // below keep the uppercase letter, e.g. "bra" with "netto_A" and "vat_A". The

@@ -92,7 +92,7 @@ internal static class DrukFiskalny
             if (wynik == DialogResult.Retry) continue;        // ponów wydruk
             // Entry 616 records the unprinted document; the text is cut to 100 characters with
             // newlines flattened to spaces.
-            k.Dziennik.Zapisz(prac.Id, 616, idDokumentu,
+            k.Dziennik.Zapisz(prac.Id, Kontekst.Zdarzenia.BladFiskalnej, idDokumentu,
                 Utnij($"Dok. {idDokumentu} bez paragonu: {blad.Replace('\n', ' ')}", 100));
             return false;
         }
@@ -140,7 +140,7 @@ internal static class DrukFiskalny
         // When the document was already printed, the last argument is passed as true, presumably
         // to alter the question's default.
         if (!Ui.Pytanie(w, opis, "Powtórz paragon", juzWydrukowany)) return;
-        k.Dziennik.Zapisz(prac.Id, 615, d.Long("id"), "Ponowny wydruk " + d.Str("sdow").Trim());
+        k.Dziennik.Zapisz(prac.Id, Kontekst.Zdarzenia.PonownyParagon, d.Long("id"), "Ponowny wydruk " + d.Str("sdow").Trim());
         // ponowny skips the optional-receipt question, since the user has just confirmed the
         // reprint.
         Dokument(w, k, prac, d.Long("id"), r, ponowny: true);

@@ -1045,7 +1045,7 @@ public sealed class FormStoliki : Form
         _k.Sala.OznaczKasowanie(_zam.Id);
         DrukujBony();
         _k.Sala.UsunZamowienie(_zam.Id);
-        _k.Dziennik.Zapisz(_prac.Id, 612, _zam.Id, $"Usunięcie zamówienia nr:{_zam.Id}");
+        _k.Dziennik.Zapisz(_prac.Id, Kontekst.Zdarzenia.UsuniecieZamowienia, _zam.Id, $"Usunięcie zamówienia nr:{_zam.Id}");
         // Cleared before DoStolikow, so it does not print again or touch the deleted order.
         _zam = null;
         DoStolikow(drukuj: false);
@@ -1327,7 +1327,7 @@ public sealed class FormStoliki : Form
         using var f = new FormPodzial(dt, $"Podział zamówienia {_zam.Id} – stolik {_zam.Stolik}");
         if (f.ShowDialog(this) != DialogResult.OK) return;
         var nowyId = _k.Sala.PodzielZamowienie(_zam.Id, f.DoNowego, _prac.Id, _k.Ustawienia.FiliaStanowiska);
-        _k.Dziennik.Zapisz(_prac.Id, 613, _zam.Id, $"Podział zamówienia nr:{_zam.Id} → nowe nr:{nowyId}");
+        _k.Dziennik.Zapisz(_prac.Id, Kontekst.Zdarzenia.PodzialZamowienia, _zam.Id, $"Podział zamówienia nr:{_zam.Id} → nowe nr:{nowyId}");
         DrukujBony();
         // If everything went to the new order, the old empty one is deleted and the new one is
         // opened.
@@ -1393,7 +1393,7 @@ public sealed class FormStoliki : Form
         }
 
         _k.Sala.ZlaczZamowienia(docelowe, zrodlo);
-        _k.Dziennik.Zapisz(_prac.Id, 614, docelowe, $"Złączenie zamówień: nr {zrodlo} → nr {docelowe}");
+        _k.Dziennik.Zapisz(_prac.Id, Kontekst.Zdarzenia.ZlaczenieZamowien, docelowe, $"Złączenie zamówień: nr {zrodlo} → nr {docelowe}");
         if (_tryb == TrybEkranu.Potrawy && _zam != null)
         {
             // An order that took part in the merge is reopened as the target. The source no longer
@@ -1477,7 +1477,7 @@ public sealed class FormStoliki : Form
         // The print button goes into the preview's first button row.
         f.Controls.OfType<FlowLayoutPanel>().First().Controls.Add(bp);
         f.ShowDialog(this);
-        _k.Dziennik.Zapisz(_prac.Id, 49000, _zam.Id, $"Rach. próbny, upust:{_zam.UpustGoscia:0.00}%");
+        _k.Dziennik.Zapisz(_prac.Id, Kontekst.Zdarzenia.RachunekProbny, _zam.Id, $"Rach. próbny, upust:{_zam.UpustGoscia:0.00}%");
     }
 
     // ---- rozliczenie: rachunek i szybki paragon ----
@@ -1580,7 +1580,7 @@ public sealed class FormStoliki : Form
     private void Szuflada()
     {
         DrukFiskalny.Szuflada(this, _k);
-        _k.Dziennik.Zapisz(_prac.Id, 688, _zam?.Id ?? 0, $"Otwarcie szuflady, zamówienie nr: {_zam?.Id ?? 0}");
+        _k.Dziennik.Zapisz(_prac.Id, Kontekst.Zdarzenia.Szuflada, _zam?.Id ?? 0, $"Otwarcie szuflady, zamówienie nr: {_zam?.Id ?? 0}");
     }
 
     /// <summary>Zmiana kelnera – klawisz 1020 – logowanie pracownika</summary>

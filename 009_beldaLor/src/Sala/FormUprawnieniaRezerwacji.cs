@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using beldaLor.Core.Logika;
+using beldaLor.Core.Model;
 using beldaLor.Wspolne;
 
 namespace beldaLor.Sala;
@@ -23,7 +24,7 @@ public sealed class FormUprawnieniaRezerwacji : Form
     public FormUprawnieniaRezerwacji(Kontekst k)
     {
         _k = k;
-        Ui.UstawFormularz(this, $"Uprawnienie do rezerwacji stolików (perm_prac, pozycja {41})", new Size(560, 520), true);
+        Ui.UstawFormularz(this, $"Uprawnienie do rezerwacji stolików (perm_prac, pozycja {Pracownik.UprawnienieRezerwacji})", new Size(560, 520), true);
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = "ma", HeaderText = "Rezerwacje", Width = 90 });
         foreach (var (nazwa, naglowek, s) in new[] { ("id", "Nr", 50), ("nazwisko", "Nazwisko", 160), ("imie", "Imię", 120), ("prawa", "Prawa", 60), ("grupa", "Grupa", 60) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nazwa, HeaderText = naglowek, Width = s, ReadOnly = true });
@@ -47,7 +48,7 @@ public sealed class FormUprawnieniaRezerwacji : Form
         Load += (_, _) =>
         {
             // On a read failure the grid stays empty and Save does nothing.
-            _dane = Ui.Bezpiecznie(this, () => k.Pracownicy.ListaZUprawnieniem(41), "Odczyt danych");
+            _dane = Ui.Bezpiecznie(this, () => k.Pracownicy.ListaZUprawnieniem(Pracownik.UprawnienieRezerwacji), "Odczyt danych");
             if (_dane == null) return;
             // AcceptChanges clears row states so only rows the user toggles count as Modified.
             _dane.AcceptChanges();
@@ -67,7 +68,7 @@ public sealed class FormUprawnieniaRezerwacji : Form
         if (!Ui.Bezpiecznie(this, () =>
         {
             foreach (var r in zmienione)
-                _k.Pracownicy.UstawUprawnienie(Convert.ToInt64(r["id"]), 41, r["ma"] is true,
+                _k.Pracownicy.UstawUprawnienie(Convert.ToInt64(r["id"]), Pracownik.UprawnienieRezerwacji, r["ma"] is true,
                     _k.IdPracownika, _k.Dziennik);
         }, "Zapis uprawnień")) return;
         // Gdyby ktoś zmienił coś sobie – od razu odśwież sesji.
