@@ -54,7 +54,7 @@ public sealed class ParametryRepo
         // Domyślne wartości — parametry startmag 8001-8010.
         string[] domyslne = { "Łazienka", "Wanna", "Prysznic", "Posprzątany", "Telewizor", "Radio",
             "Nowa wykładzina", "Telefon", "Świeżo malowany", "Wyłączony z eksploatacji" };
-        return Enumerable.Range(0, 10).Select(i => Tresc(8001 + i, domyslne[i])).ToArray();
+        return Enumerable.Range(0, Model.Pokoj.IloscWyposazenia).Select(i => Tresc(8001 + i, domyslne[i])).ToArray();
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public sealed class PokojeRepo
             ["innedane"] = p.Opis, ["pietro"] = p.Pietro, ["budynek"] = p.Budynek,
             ["nrchip"] = p.NrChip,
         };
-        for (int i = 0; i < 10; i++) v[$"xx{10 + i}"] = p.Wyposazenie[i] ? "1" : "0";
+        for (int i = 0; i < Pokoj.IloscWyposazenia; i++) v[$"xx{10 + i}"] = p.Wyposazenie[i] ? "1" : "0";
 
         if (p.Id == 0) return p.Id = _baza.Wstaw("slpoko", v);
         _baza.Aktualizuj("slpoko", p.Id, v);
@@ -53,7 +53,7 @@ public sealed class PokojeRepo
             Grupa = r.Str("grupap").Trim(), Cena = r.Dec("cena"), Cena1 = r.Dec("cena1"), Cena2 = r.Dec("cena2"),
             Opis = r.Str("innedane"), Pietro = r.Str("pietro"), Budynek = r.Str("budynek"), NrChip = r.Long("nrchip"),
         };
-        for (int i = 0; i < 10; i++) p.Wyposazenie[i] = r.Str($"xx{10 + i}") == "1";
+        for (int i = 0; i < Pokoj.IloscWyposazenia; i++) p.Wyposazenie[i] = r.Str($"xx{10 + i}") == "1";
         return p;
     }
 }

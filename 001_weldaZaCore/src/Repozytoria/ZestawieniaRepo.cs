@@ -237,7 +237,7 @@ public sealed class ZestawieniaRepo
         // previous year, so their nights falling into January are still counted.
         var rezerwacje = _baza.Zapytanie(
             "SELECT r.data, r.ilosc_dni, r.pokoj_id, " +
-            "IF(IFNULL(g.id_panstwa,0)>1,1,0) AS zagr " +
+            "IF(" + Zagraniczny + ",1,0) AS zagr " +
             "FROM rezerwacje r LEFT JOIN slowodb g ON g.id=r.gosc_id " +
             "WHERE r.rodzaj='Z' AND r.data<@doRoku " +
             "AND DATE_ADD(r.data, INTERVAL r.ilosc_dni DAY)>@odRoku", new
@@ -415,7 +415,7 @@ public sealed class ZestawieniaRepo
         var p = new Dictionary<string, object?>();
         var dt = _baza.Zapytanie(
             "SELECT o.ind_typ, MAX(o.usluga) AS usluga, IFNULL(s.vat,'A') AS stawka, " +
-            "SUM(o.ilosc) AS ilosc, SUM(ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2)) AS brutto " +
+            "SUM(o.ilosc) AS ilosc, SUM(" + WartoscPozycji + ") AS brutto " +
             "FROM dokument d JOIN obroty o ON o.idd=d.id " +
             "LEFT JOIN slusl s ON s.ind_typ=o.ind_typ " +
             "WHERE " + WarunekDokumentow(f, p) +
@@ -433,7 +433,7 @@ public sealed class ZestawieniaRepo
         var p = new Dictionary<string, object?>();
         var dt = _baza.Zapytanie(
             "SELECT IFNULL(s.grupa,'') AS grupa, IFNULL(s.vat,'A') AS stawka, " +
-            "SUM(o.ilosc) AS ilosc, SUM(ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2)) AS brutto " +
+            "SUM(o.ilosc) AS ilosc, SUM(" + WartoscPozycji + ") AS brutto " +
             "FROM dokument d JOIN obroty o ON o.idd=d.id " +
             "LEFT JOIN slusl s ON s.ind_typ=o.ind_typ " +
             "WHERE " + WarunekDokumentow(f, p) +
@@ -463,7 +463,7 @@ public sealed class ZestawieniaRepo
             "SELECT d.id, d.data, d.czas, d.sdow, d.spzaplaty, d.kwota, d.zaplata, d.kod, " +
             "TRIM(CONCAT(IFNULL(k.kto,''),' ',IFNULL(k.kto1,''))) AS platnik, k.miasto, " +
             "o.ind_typ, o.usluga, IFNULL(s.grupa,'') AS grupa, o.ilosc, o.cena, o.upust, " +
-            "IFNULL(s.vat,'A') AS stawka, ROUND(o.ilosc*ROUND(o.cena*(100-o.upust)*0.01,2),2) AS brutto " +
+            "IFNULL(s.vat,'A') AS stawka, " + WartoscPozycji + " AS brutto " +
             "FROM dokument d JOIN obroty o ON o.idd=d.id " +
             "LEFT JOIN slusl s ON s.ind_typ=o.ind_typ " +
             "LEFT JOIN slowodb k ON k.id=d.kod " +

@@ -225,7 +225,7 @@ public sealed class FormDokumentKasowy : Form
                 TrybKasy.Przedplata => _k.Kasa.Przedplata(_rezerwacjaId, _kontrahent.Id, forma, kwota, tresc, prac, nr),
                 TrybKasy.ZwrotPrzedplaty => _k.Kasa.ZwrotPrzedplaty(_rezerwacjaId, _kontrahent.Id, forma, kwota, tresc, prac, nr),
                 TrybKasy.Doplata => _k.Kasa.Doplata(_dokumentId, forma, kwota, tresc, prac, nr),
-                _ => _k.Kasa.Wystaw(999999, _kontrahent.Id, forma, kwota, tresc, prac, nr),
+                _ => _k.Kasa.Wystaw(KasaRepo.BezDokumentu, _kontrahent.Id, forma, kwota, tresc, prac, nr),
             };
         }, "Zapis dokumentu kasowego") || dok is null)
             return;

@@ -137,7 +137,7 @@ public sealed class FormGrupaRezerwacji : Form
             // empty group no entry is written.
             foreach (long id in _ids.Take(1))
             {
-                _k.Dziennik.Zapisz(id, 0, _k.IdPracownika, 101100, "#grup#" + _opis.Text.Trim() + "|net");
+                _k.Dziennik.Zapisz(id, 0, _k.IdPracownika, Recepcja.KodZapisuRezerwacji, "#grup#" + _opis.Text.Trim() + "|net");
             }
         }, "Zapis informacji o grupie"))
         {

@@ -545,7 +545,7 @@ public sealed class FormInstalacja : Form
                     throw new InvalidOperationException($"Serwer bazy nie uruchomił się (port {port}). Szczegóły: {log}");
                 }
                 root = SerwerBazy.Root(port, hasloRoot);
-                serwis = new DaneSerwisowe(port, hasloRoot, "OblavikMariaDB", "oblavik", SerwerBazy.Haslo(20));
+                serwis = new DaneSerwisowe(port, hasloRoot, SerwerBazy.Usluga, DaneSerwisowe.UzytkownikDomyslny, SerwerBazy.Haslo(20));
                 serwis.Zapisz();
                 Log($"MariaDB 11.4.9 zainstalowany jako usługa OblavikMariaDB, port {port}");
             }
@@ -567,7 +567,7 @@ public sealed class FormInstalacja : Form
                 Log("Baza weldaza już jest – zostaje bez zmian");
             }
             Krok("Ustawianie dostępu do bazy…");
-            var uzytkownik = serwis?.Uzytkownik is { Length: > 0 } zapisany ? zapisany : "oblavik";
+            var uzytkownik = serwis?.Uzytkownik is { Length: > 0 } zapisany ? zapisany : DaneSerwisowe.UzytkownikDomyslny;
             var haslo = serwis?.Haslo is { Length: > 0 } h ? h : SerwerBazy.Haslo(20);
             await Task.Run(() => SerwerBazy.UtworzUzytkownika(root, uzytkownik, haslo));
             ((serwis ?? new DaneSerwisowe(root.Port, root.Haslo, "", uzytkownik, haslo))

@@ -17,7 +17,7 @@ public sealed class FormPokoj : Form
                                    _cena = FormularzPol.Liczba(0, 999999, 2),
                                    _cena1 = FormularzPol.Liczba(0, 999999, 2),
                                    _cena2 = FormularzPol.Liczba(0, 999999, 2);
-    private readonly CheckBox[] _wyposazenie = new CheckBox[10];
+    private readonly CheckBox[] _wyposazenie = new CheckBox[Pokoj.IloscWyposazenia];
 
     public FormPokoj(Kontekst k, Pokoj p)
     {
@@ -29,7 +29,7 @@ public sealed class FormPokoj : Form
         // by position, so each needs at least three and ten entries.
         var nazwyCen = Ui.Bezpiecznie(this, () => k.Parametry.NazwyCen(), "Odczyt danych") ?? ["podstawowa", "specjalna 1", "specjalna 2"];
         var nazwyWyp = Ui.Bezpiecznie(this, () => k.Parametry.NazwyWyposazenia(), "Odczyt danych")
-            ?? [.. Enumerable.Range(1, 10).Select(i => "Wyposażenie " + i)];
+            ?? [.. Enumerable.Range(1, Pokoj.IloscWyposazenia).Select(i => "Wyposażenie " + i)];
 
         var f = new FormularzPol(2);
         f.Naglowek("Pokój");
@@ -45,7 +45,7 @@ public sealed class FormPokoj : Form
         f.Dodaj($"Cena {nazwyCen[2]}:", _cena2);
 
         f.Naglowek("Wyposażenie i stan");
-        for (var i = 0; i < 10; i++)
+        for (var i = 0; i < Pokoj.IloscWyposazenia; i++)
         {
             _wyposazenie[i] = new CheckBox { Text = nazwyWyp[i], AutoSize = true, Checked = p.Wyposazenie[i] };
             // The tenth equipment flag marks the room as out of service and is shown in red to
@@ -83,7 +83,7 @@ public sealed class FormPokoj : Form
         p.Numer = _numer.Text.Trim(); p.Grupa = _grupa.Text.Trim(); p.Typ = ((int)_miejsc.Value).ToString();
         p.Pietro = _pietro.Text.Trim(); p.Budynek = _budynek.Text.Trim(); p.Opis = _opis.Text;
         p.Cena = _cena.Value; p.Cena1 = _cena1.Value; p.Cena2 = _cena2.Value;
-        for (var i = 0; i < 10; i++) p.Wyposazenie[i] = _wyposazenie[i].Checked;
+        for (var i = 0; i < Pokoj.IloscWyposazenia; i++) p.Wyposazenie[i] = _wyposazenie[i].Checked;
         Ui.Bezpiecznie(this, () =>
         {
             // Unlike services, a duplicate room number is a hard stop; p.Id is passed so the room

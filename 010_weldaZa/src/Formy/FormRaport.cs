@@ -189,7 +189,7 @@ public sealed class FormRaport : Form
         new Kol("panstwo", "Państwo", 90),
         new Kol("dowod", "Dokument tożsamości", 110),
         new Kol("gosc_id", "Nr gościa", 60, Widoczna: false)
-    ).UstawDate(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today);
+    ).UstawDate(PoczatekMiesiaca, DateTime.Today);
 
     /// <summary>
     /// Arrivals, departures and in-house guests all share KolumnyPobytu, so each source must return

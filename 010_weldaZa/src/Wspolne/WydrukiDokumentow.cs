@@ -171,7 +171,7 @@ public static class WydrukiDokumentow
             gosc?.Dowod ?? "", gosc?.Telefon ?? "", gosc?.Email ?? "",
             platnik?.NazwaPelna ?? "", cena, (rz.Info ?? "").Replace("\r", " ").Replace("\n", " "));
         ds.Tables.Add(dt);
-        Drukuj(w, ds, "karta.wzr", Zmienne(k));
+        Drukuj(w, ds, WzoryDomyslne.KartaZakwaterowania, Zmienne(k));
     }
 
     private static void DrukujZDanych(IWin32Window w, Kontekst k, System.Data.DataRow r,
@@ -354,7 +354,7 @@ public static class WydrukiDokumentow
         var zmienne = Zmienne(k);
         zmienne["$okres"] = okres;
         zmienne["$filtr"] = string.IsNullOrWhiteSpace(filtr) ? "brak" : filtr;
-        Drukuj(w, ds, "dokumenty.wzr", zmienne);
+        Drukuj(w, ds, WzoryDomyslne.ListaDokumentow, zmienne);
     }
 
     /// <summary>
@@ -370,7 +370,7 @@ public static class WydrukiDokumentow
         string sdow = "";
         // The value 999999 is excluded together with ids of zero or less; for these no document
         // number is looked up.
-        if (dk.DokumentId > 0 && dk.DokumentId != 999999)
+        if (dk.DokumentId > 0 && dk.DokumentId != KasaRepo.BezDokumentu)
             sdow = k.Baza.Skalar("SELECT sdow FROM dokument WHERE id=@id",
                 new { id = dk.DokumentId })?.ToString()?.Trim() ?? "";
 
@@ -398,7 +398,7 @@ public static class WydrukiDokumentow
         ds.Tables.Add(dt);
         var zmienne = Zmienne(k);
         zmienne["$dokument"] = dk.Nr;
-        Drukuj(w, ds, "kasowy.wzr", zmienne);
+        Drukuj(w, ds, WzoryDomyslne.DokumentKasowy, zmienne);
     }
 
     /// <summary>Wydruk raportu kasowego.</summary>
@@ -445,7 +445,7 @@ public static class WydrukiDokumentow
         zmienne["$stanobecny"] = (stanPoprzedni + przychod - rozchod).ToString("N2", Pl).PadLeft(14);
         zmienne["$kp"] = kp.ToString();
         zmienne["$kw"] = kw.ToString();
-        Drukuj(w, ds, "raportkasowy.wzr", zmienne);
+        Drukuj(w, ds, WzoryDomyslne.RaportKasowy, zmienne);
     }
 
     /// <summary>
@@ -491,7 +491,7 @@ public static class WydrukiDokumentow
     {
         Przygotuj(k);
         symbol = (symbol ?? "").Trim();
-        if (symbol.Length == 0) { OtworzEdytor(w, k, "dokument.wzr"); return; }
+        if (symbol.Length == 0) { OtworzEdytor(w, k, WzoryDomyslne.Dokument); return; }
         string wzor = WzoryDomyslne.NazwaDlaSymbolu(symbol);
         // Separate templates are copied only when one is not found. If the user declines, the
         // general template is opened instead.
@@ -500,8 +500,8 @@ public static class WydrukiDokumentow
             if (!Ui.Pytanie(w,
                 $"Dokumenty {symbol} drukują się teraz na wzorze ogólnym dokument.wzr.\n\n" +
                 $"Utworzyć osobny wzór {wzor} (kopia wzoru ogólnego) i otworzyć go w edytorze?",
-                "Edytor wydruków", false)) { OtworzEdytor(w, k, "dokument.wzr"); return; }
-            var zrodlo = UstawieniaWydrukow.ZnajdzWzor("dokument.wzr");
+                "Edytor wydruków", false)) { OtworzEdytor(w, k, WzoryDomyslne.Dokument); return; }
+            var zrodlo = UstawieniaWydrukow.ZnajdzWzor(WzoryDomyslne.Dokument);
             string katalog = UstawieniaWydrukow.KatalogLokalny;
             Directory.CreateDirectory(katalog);
             string docelowy = Path.Combine(katalog, wzor);
