@@ -150,7 +150,7 @@ public sealed record PozycjaZaliczki(string Indeks, string Nazwa, string Vat);
 /// <summary>
 /// Dane dokumentu "części pobytowej" docierane z dokumentu zaliczki (deimprezy.pas tworzyło
 /// obiekt <c>TABeleDokument</c> i wywoływało <c>ok.dodajfaktureimpreza(..., true)</c>).
-/// Kwoty per inna stawka VAT tłumaczą wystawienie pozycji per stawka (decyzja 8).
+/// Kwoty per inna stawka VAT tłumaczą wystawienie pozycji per stawka.
 /// </summary>
 public sealed class DaneZaliczki
 {
@@ -172,8 +172,8 @@ public sealed class DaneZaliczki
 
 /// <summary>
 /// Projekt <em>zwykłej</em> faktury zbiorczej (s03fdm.pas / s06fdm.pas): jeden odbiorca na
-/// pozycje — dokumenty jak w widoku zaznaczania. Tworzenie w repozytorium faktur
-/// (<c>AK-2026-042</c>); ta forma zasila ustalone źródło danych per dokument.
+/// pozycje — dokumenty jak w widoku zaznaczania. Tworzenie w repozytorium faktur;
+/// ta forma zasila ustalone źródło danych per dokument.
 /// </summary>
 public sealed record ProjektFakturyZbiorczej(
     IReadOnlyList<long> Dokumenty, long KodPlatnika, int IluPlatnikow,
