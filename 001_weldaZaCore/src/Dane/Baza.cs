@@ -20,11 +20,11 @@ namespace weldaZa.Core.Dane
     /// </summary>
     public sealed class Baza
     {
+        private readonly UstawieniaPolaczenia _u;
         /// <summary>
         /// Cached table names from SHOW TABLES; null until first needed and reset by
         /// WyczyscStrukture.
         /// </summary>
-        private readonly UstawieniaPolaczenia _u;
         private HashSet<string>? _tabele;
         /// <summary>
         /// Per-table column map, filled lazily by Struktura; table names match case-insensitively.

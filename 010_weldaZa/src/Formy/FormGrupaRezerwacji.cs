@@ -10,11 +10,11 @@ namespace weldaZa.Formy;
 /// </summary>
 public sealed class FormGrupaRezerwacji : Form
 {
+    private readonly Kontekst _k;
     /// <summary>
     /// Each constructor call is bound to one group id; the description is saved under it and its
     /// bookings are listed from it.
     /// </summary>
-    private readonly Kontekst _k;
     private readonly long _idr;
     private readonly TextBox _opis = FormularzPol.Wielowierszowy(120);
     private readonly CheckedListBox _lista = new()

@@ -16,14 +16,14 @@ namespace weldaZa.Formy
     /// </summary>
     public sealed class FormRezerwacjaGrupowa : Form
     {
-        /// <summary>
-        /// Set during programmatic changes so that value-changed handlers skip recalculation,
-        /// re-entry and list invalidation.
-        /// </summary>
         private readonly Kontekst _k;
         private readonly List<Pokoj> _dostepnePokoje;
         private Gosc _platnik;
         private DataTable? _lista;
+        /// <summary>
+        /// Set during programmatic changes so that value-changed handlers skip recalculation,
+        /// re-entry and list invalidation.
+        /// </summary>
         private bool _ladowanie;
 
         private readonly CustomGrid.CustomDataGridView _grid;
