@@ -29,9 +29,9 @@ public static class Kodowanie
     {
         if (string.IsNullOrEmpty(s)) return s!;
         // szybka droga: czysty ASCII nie wymaga konwersji
-        bool niechLat1 = false;
-        foreach (char c in s) if (c >= 128) { niechLat1 = true; break; }
-        if (!niechLat1) return s;
+        bool maZnakiSpozaAscii = false;
+        foreach (char c in s) if (c >= 128) { maZnakiSpozaAscii = true; break; }
+        if (!maZnakiSpozaAscii) return s;
 
         var bajty = new byte[s.Length];
         for (int i = 0; i < s.Length; i++)
@@ -53,9 +53,9 @@ public static class Kodowanie
     public static string DoLatin1(string? s)
     {
         if (string.IsNullOrEmpty(s)) return s ?? "";
-        bool niechLat1 = false;
-        foreach (char c in s) if (c >= 128) { niechLat1 = true; break; }
-        if (!niechLat1) return s;
+        bool maZnakiSpozaAscii = false;
+        foreach (char c in s) if (c >= 128) { maZnakiSpozaAscii = true; break; }
+        if (!maZnakiSpozaAscii) return s;
 
         // Tekst kodujemy w Windows-1250, a każdy bajt zapisujemy jako jeden znak.
         // Bajty 0x80–0x9F zamieniamy na odpowiadający im znak CP1252, o ile taki istnieje.

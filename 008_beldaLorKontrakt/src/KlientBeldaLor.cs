@@ -48,15 +48,15 @@ public sealed class KlientBeldaLor : IDisposable
     // ---- logowanie/ wylogowywanie ---------------------------------------------------//
     public async Task<LogowanieOdpowiedz> Zaloguj(string haslo, string urzadzenie)
     {
-        var otwarcie = await Wyslij<LogowanieOdpowiedz>(HttpMethod.Post, "api/logowanie",
+        var odpowiedz = await Wyslij<LogowanieOdpowiedz>(HttpMethod.Post, "api/logowanie",
             new LogowanieZadanie { Haslo = haslo, Urzadzenie = urzadzenie });
         // Set only after a successful reply; if login fails, Wyslij throws and the previous token
         // and header stay as they were.
-        Token = otwarcie.Token;
+        Token = odpowiedz.Token;
         // Set as a default header, so all later calls, including Obrazek which skips Wyslij, carry
         // it.
         _http.DefaultRequestHeaders.Authorization = new("Bearer", Token);
-        return otwarcie;
+        return odpowiedz;
     }
 
     public async Task Wyloguj()
