@@ -245,7 +245,7 @@ public sealed class RezerwacjeRepo
             r.IdZamowienia = poprzednia.IdZamowienia;
             r.Filia = poprzednia.Filia;     // nie przepinamy rezerwacji między filiami przy edycji
         }
-        else r.Filia = r.Filia.Length > 0 ? r.Filia[..1] : "0";
+        else r.Filia = r.Filia.Length > 0 ? r.Filia[..1] : "0";   // kolumna ma jeden znak, pusta filia to "0"
         // Only active bookings are checked for collisions; a cancelled or no-show booking can be
         // edited onto an occupied table without a warning.
         if (r.Aktywna && !mimoKolizji)
@@ -264,8 +264,7 @@ public sealed class RezerwacjeRepo
             dane["kto"] = kto;
             dane["utworzono"] = teraz;
             dane["idz"] = 0;
-            // The column holds one character; an empty branch is stored as "0".
-            dane["filia"] = r.Filia.Length > 0 ? r.Filia[..1] : "0";
+            dane["filia"] = r.Filia;
             r.Id = _baza.Wstaw("rezstol", dane);
             r.Stan = "R";
             ZapiszDziennik(r.Id, kto, skad, "dodanie", r.Opis + (mimoKolizji ? " (mimo innej rezerwacji stolika)" : ""), SyslogDodanie, r);

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Text;
+using weldaZa.Core.Dane;
 using weldaZa.Core.Logika;
 using weldaZa.Core.Repozytoria;
 using weldaZa.Wspolne;
@@ -327,7 +328,7 @@ public sealed class FormRaportSprzedazy : Form
                 // Rows are grouped by the rate text, so a null rate falls into one group with an
                 // empty key.
                 foreach (var g in dt.Rows.Cast<DataRow>().GroupBy(r => r["stawka_proc"]?.ToString() ?? ""))
-                    s.AppendLine($"  {g.Key,-8} {Kwota(g.Sum(r => r["netto"] is DBNull ? 0m : Convert.ToDecimal(r["netto"]))),11} {Kwota(g.Sum(r => r["vat"] is DBNull ? 0m : Convert.ToDecimal(r["vat"]))),10} {Kwota(g.Sum(r => r["brutto"] is DBNull ? 0m : Convert.ToDecimal(r["brutto"]))),11}");
+                    s.AppendLine($"  {g.Key,-8} {Kwota(g.Sum(r => r.Dec("netto"))),11} {Kwota(g.Sum(r => r.Dec("vat"))),10} {Kwota(g.Sum(r => r.Dec("brutto"))),11}");
                 break;
         }
         // Same line-ending normalisation as the document summary: every break becomes a single

@@ -392,12 +392,6 @@ public sealed class FormRezerwacja : Form
         _od.Enabled = !meldunek;
         _dobowa.Enabled = _godzinowa.Enabled = !meldunek;
         _pokoj.Enabled = !meldunek && !zablokowana;
-        // Once paid, the stay's length cannot be changed. This overrides the mode-based enabling
-        // done in UstawTryb.
-        if (_r.Idem > 0)
-        {
-            _doby.Enabled = _wyjazd.Enabled = false;
-        }
 
         AcceptButton = _r.Id == 0 ? _btnRezerwuj : _btnZapisz;
     }

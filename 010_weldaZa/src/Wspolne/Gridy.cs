@@ -148,7 +148,8 @@ public static class Gridy
             if (!File.Exists(plik)) return null;
             var zapisane = JsonConvert.DeserializeObject<List<CustomGridColumnDO>>(File.ReadAllText(plik));
             if (zapisane is null or { Count: 0 }) return null;
-            // Zapisane kolumny, których nie ma już w widoku, wypadają z układu; pozostałe dostają kolejne numery bez luk.
+            // Zapisane kolumny, których nie ma już w widoku, wypadają z układu; pozostałe dostają
+            // kolejne numery bez luk.
             var wynik = zapisane.Where(z => domyslne.Any(d => d.Name == z.Name)).OrderBy(z => z.DisplayIndex).ToList();
             for (var i = 0; i < wynik.Count; i++) wynik[i].DisplayIndex = i;
             // Columns added to the view since the layout was saved go at the end: with 5 saved
