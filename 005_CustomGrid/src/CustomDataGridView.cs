@@ -306,7 +306,7 @@ namespace CustomGrid
                         break;
                     case "DataGridViewComboBoxColumn":
                         var c1 = new DataGridViewComboBoxColumn();
-                        c1.Items.AddRange(column.comboData);
+                        c1.Items.AddRange(column.comboData ?? new string[0]);
                         c = c1;
                         break;
                     default:
@@ -376,7 +376,7 @@ namespace CustomGrid
                             break;
                         case "DataGridViewComboBoxColumn":
                             var c1 = new DataGridViewComboBoxColumn();
-                            c1.Items.AddRange(column.ComboData);
+                            c1.Items.AddRange(column.ComboData ?? new string[0]);
                             c = c1;
                             break;
                         default:
@@ -906,8 +906,8 @@ namespace CustomGrid
                 {
                     DataGridViewRow gridRow = Rows[iRow];
                     //Set the height of current row as well as cell height
-                    DataRow rw = ((gridRow.DataBoundItem as DataRowView).Row);
-                    if (zaznacz == true)
+                    DataRow? rw = (gridRow.DataBoundItem as DataRowView)?.Row;
+                    if (zaznacz == true && rw != null)
                     {
                         // Pending edits are committed to the grid and then to the DataRow, so a
                         // tick the user has just clicked is seen before "zaznacz" is read.
@@ -1079,10 +1079,9 @@ namespace CustomGrid
                         {
                             Font sumFont = new Font(Font.FontFamily, 6);
                             int i = 0;
-                            // This loop walks all columns by collection index while the data rows
-                            // used displayed order; the two match only when display order equals
-                            // column order.
-                            foreach (DataGridViewColumn GridCol in Columns)
+                            // Walks the printed columns in the same order as the data rows, so i
+                            // indexes the matching geometry and totals.
+                            foreach (DataGridViewColumn GridCol in KolumnyWydruku())
                             {
                                 if (!GridCol.Displayed)
                                 {

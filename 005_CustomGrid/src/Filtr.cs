@@ -254,7 +254,7 @@ namespace CustomGrid
                     string gotowy2 = "";
                     foreach (var warunek in Warunki)
                     {
-                        if (string.IsNullOrEmpty(warunek.Wartosc)) continue;
+                        if (string.IsNullOrEmpty(warunek.Wartosc) || warunek.Kolumna == null) continue;
 
                         if (string.IsNullOrEmpty(gotowy2))
                         {
@@ -402,9 +402,9 @@ namespace CustomGrid
                 foreach (var w in ze)
                 {
                     w.LacznikX = Lacznik.Where(l => l.Header == w.Lacznik).DefaultIfEmpty(Lacznik[0]).First();
-                    w.Kolumna = Kolumny.Where(k => k.Header == w.Zmienna).First();
+                    w.Kolumna = Kolumny.Where(k => k.Header == w.Zmienna).FirstOrDefault();
                 }
-                Warunek.AddRange(ze);
+                Warunek.AddRange(ze.Where(w => w.Kolumna != null));
 
                 PrzeladujWiersze();
             }

@@ -224,11 +224,11 @@ namespace CustomGrid
             for (int d = 0; d < dt.Rows.Count; d++)
             {
                 // Expects columns "zaznacz" and "id" and compares them as text. With no matching
-                // rows the result is " idd in ()".
+                // rows the result is " idd in (NULL)", which matches no document.
                 if (dt.Rows[d]["zaznacz"].ToString() == "0") idemy = idemy + dt.Rows[d]["id"].ToString() + ",";
             }
             if (idemy.Length != 0) idemy = idemy.Remove(idemy.Length - 1);
-            idemy = " idd in (" + idemy + ")";
+            idemy = " idd in (" + (idemy.Length != 0 ? idemy : "NULL") + ")";
             return idemy;
         }
     /// <summary>

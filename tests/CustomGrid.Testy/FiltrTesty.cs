@@ -54,5 +54,14 @@ public class FiltrTesty
         // zakres, a po nim pojedyncza wartość – ta wartość jest równością, nie górną granicą
         filtr.UstawWarunek("[Numer]1-5,7");
         Assert.Equal("1=1 AND (d.sdow >='1' and d.sdow <='5' or d.sdow ='7')", filtr.WarunekSql);
+
+        // zapisany warunek JSON z kolumną, której tu nie ma: ten warunek jest pomijany, reszta zostaje
+        filtr.WarunekJson = "[{\"Wartosc\":\"Kowalski\",\"Zmienna\":\"Kontrahent\",\"Lacznik\":\"i\"},{\"Wartosc\":\"FV*\",\"Zmienna\":\"Numer\",\"Lacznik\":\"i\"}]";
+        Assert.Equal("1=1 AND (d.sdow like 'FV%')", filtr.WarunekSql);
+
+        // tryb testowy: wartość wpisana w wierszu bez wybranej kolumny nie wchodzi do warunku
+        filtr.TrybTestowy = true;
+        Wpisz(g, g.Rows.Count - 1, "ColumnWartosc", "RW");
+        Assert.Equal("d.sdow  LIKE 'FV%' ESCAPE '/'", filtr.WarunekSql);
     }
 }

@@ -52,5 +52,13 @@ public class UkladKolumnTesty
         // Ten sam układ odbudowany w związanej tabeli (Zeruj, Pobierz domyślny, Odczytaj z pliku): kolumna ma typ pola, więc sumy i Excel liczą.
         g.ColumnsSet(JsonConvert.DeserializeObject<List<CustomGridColumnDO>>(json!), true);
         Assert.Equal(typeof(decimal), g.Columns["cena"].ValueType);
+
+        // Kolumna listy zapisuje się bez pozycji (ComboData = null) i z takiego zapisu wczytuje się jako lista.
+        var zListy = new CustomDataGridView();
+        zListy.Columns.Add(new DataGridViewComboBoxColumn { Name = "typ" });
+        nowa.ColumnsSet(JsonConvert.DeserializeObject<List<CustomGridColumnDO>>(JsonConvert.SerializeObject(zListy.CustomColumnsGet())), true);
+        Assert.IsType<DataGridViewComboBoxColumn>(nowa.Columns["typ"]);
+        nowa.SetColumns(zListy.GetColumns());
+        Assert.IsType<DataGridViewComboBoxColumn>(nowa.Columns["typ"]);
     }
 }

@@ -10,20 +10,19 @@ public class WydrukTesty
 {
     static IEnumerable<Button> Przyciski(Control c) => c.Controls.Cast<Control>().SelectMany(k => (k is Button b ? new[] { b } : new Button[0]).Concat(Przyciski(k)));
 
-    [Fact]
-    public void Drukuj_po_OK_pokazuje_podglad_z_tytulem_i_naglowkami()
+    /// <summary>Użytkownik daje OK w oknie drukowania; z podglądu bierzemy pierwszą stronę (strony trzyma pole
+    /// PrintPreviewControl z Mono), okna błędu zamykamy i liczymy.</summary>
+    static (int? stron, Bitmap? strona, List<string> bledy) Podglad(CustomDataGridView g)
     {
-        var g = EksportExcelTesty.Tabela(EksportExcelTesty.Dane());
-        g.PrintHeader = "Towary";
-        g.Dock = DockStyle.Fill;
         using var f = new Form { Width = 800, Height = 400 };
+        g.Dock = DockStyle.Fill;
         f.Controls.Add(g);
         f.Show();
         Application.DoEvents();
 
-        // Użytkownik daje OK w oknie drukowania; z podglądu bierzemy pierwszą stronę (strony trzyma pole PrintPreviewControl z Mono).
         int? stron = null;
         Bitmap? strona = null;
+        var bledy = new List<string>();
         using (var uzytkownik = new System.Windows.Forms.Timer { Interval = 200 })
         {
             uzytkownik.Tick += (_, _) =>
@@ -40,11 +39,21 @@ public class WydrukTesty
                         podglad.Close();
                     }
                     else if (o.Text == "Print") Przyciski(o).Single(b => b.Text == "OK").PerformClick();
+                    else if (o.Text == "Error") { bledy.Add(o.Text); o.Close(); }
                 }
             };
             uzytkownik.Start();
             g.Drukuj();
         }
+        return (stron, strona, bledy);
+    }
+
+    [Fact]
+    public void Drukuj_po_OK_pokazuje_podglad_z_tytulem_i_naglowkami()
+    {
+        var g = EksportExcelTesty.Tabela(EksportExcelTesty.Dane());
+        g.PrintHeader = "Towary";
+        var (stron, strona, _) = Podglad(g);
 
         // bez poprawki strona szła na drukarkę, a podgląd miał 0 stron
         Assert.Equal(1, stron);
@@ -55,5 +64,14 @@ public class WydrukTesty
         Assert.NotEmpty(pas);
         Assert.Contains(Enumerable.Range(0, pas[0] - 1), y => Enumerable.Range(0, strona.Width).Any(x => Ciemny(x, y)));
         Assert.Contains(Enumerable.Range(0, strona.Width).Where(x => !pas.All(y => Ciemny(x, y))), x => pas.Any(y => Ciemny(x, y)));
+
+        // z podsumą, ukrytą kolumną id i wierszem do dopisywania: wydruk kończy się wierszem sum, bez okna błędu
+        g = EksportExcelTesty.Tabela(EksportExcelTesty.Dane());
+        g.ReadOnly = false;
+        g.AllowUserToAddRows = true;
+        g.WydrukPodsuma = true;
+        var (stronZSuma, _, bledy) = Podglad(g);
+        Assert.Empty(bledy);
+        Assert.Equal(1, stronZSuma);
     }
 }
