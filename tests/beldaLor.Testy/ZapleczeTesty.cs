@@ -100,6 +100,20 @@ public class ZapleczeTesty
     }
 
     [Fact]
+    public void SlownikGosci_WymaganyKodZero_NieZapisany()
+    {
+        using var b = BazaTestowa.Nowa("zsg");
+        var k = Kontekst(b);
+        long goscie = b.Baza.SkalarLong("SELECT COUNT(*) FROM slowodb");
+        using var f = new FormEdycjaSlownika(k, Core.Repozytoria.SlownikiRepo.Goscie, null, true);
+        f.Show();
+        Wszystkie(f).OfType<NumericUpDown>().First().Value = 0;
+        Wszystkie(f).OfType<TextBox>().First(t => t.Parent is not UpDownBase).Text = "Nowak";
+        Assert.Equal(["Pole „Kod (nr gościa)” musi być wypełnione."], ZOknami(() => Kliknij(f, "Zapisz"), Odpowiedz(DialogResult.OK)));
+        Assert.Equal(goscie, b.Baza.SkalarLong("SELECT COUNT(*) FROM slowodb"));
+    }
+
+    [Fact]
     public void Parametry_ZapisPracownikMenu_MenuGlowneZbudowaneOdNowa()
     {
         using var b = BazaTestowa.Nowa("zpm");

@@ -136,7 +136,7 @@ public sealed class FormEdycjaSlownika : System.Windows.Forms.Form
         {
             object? v = ctrl switch
             {
-                System.Windows.Forms.NumericUpDown n => p.Rodzaj == RodzajPola.Calkowita ? (long)n.Value : n.Value,
+                System.Windows.Forms.NumericUpDown n => p.Rodzaj == RodzajPola.Calkowita ? (object)(long)n.Value : n.Value,
                 System.Windows.Forms.CheckBox c => c.Checked ? (p.TakNie?.tak ?? "T") : (p.TakNie?.nie ?? "N"),
                 System.Windows.Forms.DateTimePicker d => d.Checked ? d.Value.Date : Baza.PustaData,
                 System.Windows.Forms.ComboBox cb => p.Rodzaj == RodzajPola.ListaIndeks ? (object)(long)System.Math.Max(0, cb.SelectedIndex)
