@@ -15,7 +15,7 @@ internal static class AktualizacjaProgramu
 
     private static IniFile Ini => new IniFile(Program.SciezkaIni);
     private static string Adres => Ini.Czytaj("NET", "AdresAktualizacji", "").Trim() is { Length: > 0 } a
-        ? a : "http://aktualizacje.example/beldalor/wersja.json";
+        ? a : "https://aktualizacje.example/beldalor/wersja.json";
 
     /// <summary>Ciche sprawdzenie przy starcie (bez okien komunikatów): o dostępnej aktualizacji pokazuje
     /// czerwony napis „Dostępna wersja x.y.z” w pasku stanu, który po kliknięciu otwiera dialog

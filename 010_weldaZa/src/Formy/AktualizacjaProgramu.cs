@@ -21,7 +21,7 @@ internal static class AktualizacjaProgramu
 
     private static IniFile Ini => new(Program.SciezkaIni);
     private static string Adres => Ini.Czytaj("NET", "AdresAktualizacji", "").Trim() is { Length: > 0 } a
-        ? a : "http://pobieranie.example/weldaza/wersja.json";
+        ? a : "https://pobieranie.example/weldaza/wersja.json";
 
     /// <summary>Sprawdzenie w tle po starcie. Nic nie robi, gdy się nie uda.</summary>
     public static void SprawdzWTle(Form glowna, bool administrator, ToolStripStatusLabel napis)
