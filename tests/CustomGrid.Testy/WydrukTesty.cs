@@ -12,7 +12,7 @@ public class WydrukTesty
 
     /// <summary>Użytkownik daje OK w oknie drukowania; z podglądu bierzemy pierwszą stronę (strony trzyma pole
     /// PrintPreviewControl z Mono), okna błędu zamykamy i liczymy.</summary>
-    static (int? stron, Bitmap? strona, List<string> bledy) Podglad(CustomDataGridView g)
+    static (int? stron, Bitmap? strona, int bledow) Podglad(CustomDataGridView g)
     {
         using var f = new Form { Width = 800, Height = 400 };
         g.Dock = DockStyle.Fill;
@@ -22,7 +22,7 @@ public class WydrukTesty
 
         int? stron = null;
         Bitmap? strona = null;
-        var bledy = new List<string>();
+        int bledow = 0;
         using (var uzytkownik = new System.Windows.Forms.Timer { Interval = 200 })
         {
             uzytkownik.Tick += (_, _) =>
@@ -39,13 +39,13 @@ public class WydrukTesty
                         podglad.Close();
                     }
                     else if (o.Text == "Print") Przyciski(o).Single(b => b.Text == "OK").PerformClick();
-                    else if (o.Text == "Error") { bledy.Add(o.Text); o.Close(); }
+                    else if (o.Text == "Error") { bledow++; o.Close(); }
                 }
             };
             uzytkownik.Start();
             g.Drukuj();
         }
-        return (stron, strona, bledy);
+        return (stron, strona, bledow);
     }
 
     [Fact]
@@ -70,8 +70,8 @@ public class WydrukTesty
         g.ReadOnly = false;
         g.AllowUserToAddRows = true;
         g.WydrukPodsuma = true;
-        var (stronZSuma, _, bledy) = Podglad(g);
-        Assert.Empty(bledy);
+        var (stronZSuma, _, bledow) = Podglad(g);
+        Assert.Equal(0, bledow);
         Assert.Equal(1, stronZSuma);
     }
 }
